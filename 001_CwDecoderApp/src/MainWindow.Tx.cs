@@ -1,0 +1,8 @@
+using CwDecoder.Core;
+using CwDecoder.Core.Tx;
+
+namespace CwDecoder.App;
+
+public partial class MainWindow
+{
+}

@@ -1,0 +1,5 @@
+namespace CwDecoder.Core;
+
+public sealed partial class Stage2
+{
+}
