@@ -6,7 +6,7 @@
  * long shared substring second, and gives up whenever two candidates are too close to tell apart.
  */
 using System.Text.RegularExpressions;
-using Stage2;
+using static CwDecoder.Core.Stage2;
 
 namespace CwDecoder.Core;
 

@@ -66,7 +66,7 @@ public static class Ctc
     /// Beam search z prefiksowym scaleniem:
     /// zwraca (tekst, znaki strumieniowe (char, frame, p)).
     /// </summary>
-    public static (string Text, List<(char Ch, int T, double P)> Chars) BeamDecode(
+    public static (string Text, List<(char ch, int frame, double gamma)> Chars) BeamDecode(
         double[][] logp, string alphabet, CharLm? lm, double lmW = 0.3,
         int beam = 32, double spaceBonus = 0.0, double prune = -12.0)
     {
@@ -107,7 +107,7 @@ public static class Ctc
     /// </summary>
     public static List<(string Text, double Score)> NBest(
         double[][] logp, string alphabet, CharLm? lm, double lmW = 0.3,
-        int beam = 16, int k = 5)
+        int beam = 16, int hyps = 5)
     {
         // Uses no space bonus and a fixed pruning threshold, so only lmW and beam width change the
         // candidate set.
@@ -123,7 +123,7 @@ public static class Ctc
             .GroupBy(x => x.Text)
             .Select(g => (Text: g.Key, Score: g.Max(x => x.Score)))
             .OrderByDescending(x => x.Score)
-            .Take(k)
+            .Take(hyps)
             .ToList();
     }
 

@@ -29,7 +29,7 @@ public sealed record DecodeResult(
     public string RawText { get; init; } = "";
 
     /// <summary>The <c>TimingLock</c> result from the up-front hint-estimation pass (null when no such pass ran).</summary>
-    public TimingLock.Result Lock { get; init; }
+    public TimingLock.Result? Lock { get; init; }
 
     /// <summary>How many positions the Stage 5 Viterbi / replacement-word pass overrode (diagnostic).</summary>
     public int MachineReplaced { get; init; }

@@ -51,7 +51,7 @@ public static class LiveBench
         // that rounds to 0 becomes 1.
         int n0 = (int)(windowS * 8000), step = Math.Max(1, (int)Math.Round(iv1));
         // Untimed priming of every channel with the full window, run in parallel.
-        Parallel.For(0, n, i => { lives[i].Feed(x.AsSpan(0, n0)); lives[i].Update(updateForwardBack: false, allowShrink: false); });
+        Parallel.For(0, n, i => { lives[i].Feed(x.AsSpan(0, n0)); lives[i].Update(); });
         var ch1 = new List<double>();
         var oth = Enumerable.Range(0, n).Select(_ => new List<double>()).ToArray();
         for (int r = 0; r < WarmUpdates; r++)
@@ -67,7 +67,7 @@ public static class LiveBench
             // The parallelism cap equals the active count, so all selected updates run
             // concurrently and contend as they would live.
             Parallel.ForEach(act, new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, act.Count) },
-                i => { var sw = Stopwatch.StartNew(); lives[i].Update(updateForwardBack: false, allowShrink: false); ms[i] = sw.Elapsed.TotalMilliseconds; });
+                i => { var sw = Stopwatch.StartNew(); lives[i].Update(); ms[i] = sw.Elapsed.TotalMilliseconds; });
             // Round 0 is discarded as the first round after priming.
             if (r > 0)
             {
@@ -162,13 +162,13 @@ public static class LiveBench
             int n0 = (int)(windowS * 8000);
             dec.Feed(x.AsSpan(0, n0));
             // Untimed priming update.
-            dec.Update(updateForwardBack: false, allowShrink: false);
+            dec.Update();
             var slow = new List<double>();
             for (int i = 0; i < 6; i++)
             {
                 dec.Feed(x.AsSpan(n0 + i * 8000, 8000));
                 var sw = Stopwatch.StartNew();
-                dec.Update(updateForwardBack: false, allowShrink: false);
+                dec.Update();
                 double ms = sw.Elapsed.TotalMilliseconds;
                 // Round 0 is kept out of the median unless it ends the run.
                 if (i > 0) slow.Add(ms);
@@ -214,13 +214,13 @@ public static class LiveBench
             var x = LiveBench.Signal(windowS + 10);
             int n0 = (int)(windowS * 8000);
             dec.Feed(x.AsSpan(0, n0));
-            dec.Update(updateForwardBack: false, allowShrink: false);
+            dec.Update();
             // The time limit also includes building the pipeline and priming, because the
             // stopwatch started before both.
             while (n < WarmUpdates && sw.Elapsed.TotalSeconds < maxS)
             {
                 dec.Feed(x.AsSpan(n0 + n * 8000, 8000));
-                dec.Update(updateForwardBack: false, allowShrink: false);
+                dec.Update();
                 n++;
             }
         }

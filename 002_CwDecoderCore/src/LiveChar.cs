@@ -3,4 +3,4 @@ namespace CwDecoder.Core;
 /// <summary>
 /// Znak na żywo: litera, pewność, numer Op i czas T1 w sekundach.
 /// </summary>
-public readonly record struct LiveChar(char Ch, double Conf, int Op, double T1);
+public record struct LiveChar(char Ch, double Conf, int Op, double T1);

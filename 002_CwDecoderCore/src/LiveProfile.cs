@@ -17,6 +17,12 @@ public static class LiveProfile
 {
     public const int Run = 0, Readout = 1, Window = 2, Stage2 = 3, Chars = 4, Tone = 5, Rest = 6;
 
+    /// <summary>Etapy mierzone w CwNet.Predict: przebieg sieci i odczyt wyjść.</summary>
+    public static class Stage
+    {
+        public const int Start = Run, Predict = Readout;
+    }
+
     public static readonly string[] Names =
         { "sieć (Run)", "odczyt wyjść", "okno (kopie)", "etap 2",
           "znaki", "ton", "reszta" };

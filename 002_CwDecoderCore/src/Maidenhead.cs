@@ -52,7 +52,7 @@ public static class Maidenhead
     }
 
     /// <summary>Great-circle distance in km and bearing in degrees (spherical, good enough for logs).</summary>
-    public static (double DistanceKm, double BearingDeg)? Distance(string a, string b)
+    public static (double Km, double Bearing)? Distance(string a, string b)
     {
         if (!IsGrid(a) || !IsGrid(b)) return null;
         var (lat1, lon1) = Center(a);

@@ -78,7 +78,7 @@ public static class MeasureGuard
         try
         {
             var prof = LiveBench.Profile(modelDir, Acceleration.Auto, threads, maxThreads, log,
-                includeGpuProbe: true);            // karta mierzona ZAWSZE / the card ALWAYS measured
+                allowGpu: true);            // karta mierzona ZAWSZE / the card ALWAYS measured
             NoteGpuResult(s, version, prof, log);
             return prof;
         }

@@ -51,6 +51,7 @@ public static class RhythmGlue
     }
 
     public static bool IsQsoWord(string w) => QsoWords.Contains(w);
+    public static bool IsCwToken(string w) => CwTokens.Contains(w);
     public static bool Protected(string w) => w.Any(char.IsDigit) || QsoWords.Contains(w) || Calls.IsCall(w);
 
     public static double? Typical(IReadOnlyCollection<double> gaps)

@@ -260,7 +260,7 @@ public sealed partial class Stage2
                         var (eg, cg, _) = Gap(mi, last);
                         ll += prev == 'c' ? cg : eg;
                     }
-                    RelaxT(nd, new TKey(j + 1, k + 1, e, '\0', mi), ll, [.. path, (j, mi)]);
+                    KeepBest(nd, new TKey(j + 1, k + 1, e, '\0', mi), ll, [.. path, (j, mi)]);
                     // Keeps only the best full-template completion for each consumed count k + 1.
                     if (j + 1 == m && ll > (bestAt.TryGetValue(k + 1, out var ba) ? ba.Item1 : -1e18))
                         bestAt[k + 1] = (ll, [.. path, (j, mi)]);
@@ -273,11 +273,11 @@ public sealed partial class Stage2
                     // A deletion keeps 'c' if the skipped position or the carried marker has it,
                     // so skipping never loses a character boundary.
                     var keep = nt == 'c' || g == 'c' ? 'c' : nt != '\0' ? nt : g;
-                    RelaxT(nd, new TKey(j + 1, k, e + 1, keep, last), sc + Math.Log(PDel), path);
+                    KeepBest(nd, new TKey(j + 1, k, e + 1, keep, last), sc + Math.Log(PDel), path);
                 }
                 //    挿入: 印を雑音として消費し、テンプレート位置は進めない
                 if (e < maxEdits && k < N && j > 0 && pnoise[i + k] > 1e-3)
-                    RelaxT(nd, new TKey(j, k + 1, e + 1, g, last), sc + Math.Log(pnoise[i + k]), path);
+                    KeepBest(nd, new TKey(j, k + 1, e + 1, g, last), sc + Math.Log(pnoise[i + k]), path);
             }
             dp = nd;
             // Stops early once no state can move.

@@ -241,7 +241,7 @@ public sealed partial class Stage2
             }
             if (marks.Count < 2) continue;
             // diarize with the display parameters
-            foreach (var seg in Diarize.Segments(marks, audioReady: true, camera: camera, diarize: Diarize.Display))
+            foreach (var seg in Diarize.Segments(marks, gapUnit: true, tone: camera, weights: Diarize.Display))
                 pre.Add((seg, marks[seg.Start].T0, marks[seg.End - 1].T1));
         }
         // Operators are assigned once across every island's segments, so labels agree between
@@ -336,7 +336,7 @@ public sealed partial class Stage2
         string rawText = string.Join(" ", texts);
         var words = WordsOf(rawText, chars);
         if (_cfg.Boundaries) words = FixBoundaries(words, _cfg.BoundariesMinConf);
-        if (_cfg.Consistency) words = ConsistencyWords(words, ctxSize: 4);
+        if (_cfg.Consistency) words = ConsistencyWords(words, 4);
         if (_cfg.Dictionary) words = _corrector.CorrectWords(words);
         // RawText keeps the pre-correction text, while Text is rebuilt from the corrected words.
         return new Result(string.Join(" ", words.Select(w => w.Text)), chars, timingsAll)

@@ -141,6 +141,14 @@ public sealed partial class Stage2
     /// </summary>
     static readonly double RepPriorLlr = Math.Log(2.0 / 3.0);
 
+    /// <summary>Cache and inputs of <see cref="CachedGapLl"/>.</summary>
+    private struct GapParams
+    {
+        public Dictionary<(int, int), (double, double, double)> gcache;
+        public Timing t;
+        public List<Mark> marks;
+    }
+
     /// <summary>
     /// Memoizes the gap likelihood per (mark, previous mark) pair. The gap is the start of mark mi
     /// minus the end of mark last.

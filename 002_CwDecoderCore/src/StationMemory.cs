@@ -342,7 +342,7 @@ public static class StationMemory
 
   /// <summary>Splits timed elements into blocks wherever the gap between
   /// two elements reaches <paramref name="gap"/> seconds.</summary>
-  public static List<(int A, int B)> Blocks(
+  public static List<(int a, int b)> Blocks(
       IReadOnlyList<(double Start, double End)> times, double gap = BlockGapS)
   {
     // Returns inclusive index ranges into times. A gap at or above gap splits, so 1.0 s splits at

@@ -12,17 +12,6 @@ namespace CwDecoder.Core.Dsp;
 /// <summary>How a channel sits against its nearest neighbour: Uncertain when one is closer than UncertainHz, Together when one is closer than GroupHz.</summary>
 public enum ChannelKind { Normal, Uncertain, Together }
 
-/// <summary>One decode channel: its slot number, its tone and the edges of the band it decodes.</summary>
-public sealed record Channel(
-    int Slot,
-    double Hz,          // the channel's tone
-    double LowHz,       // slot edges
-    double HighHz,
-    bool Manual,              // placed by the operator
-    ChannelKind Kind = ChannelKind.Normal,
-    double LevelDb = double.NegativeInfinity, // the channel's strongest station
-    bool Selected = false);
-
 /// Picks the decode channels for one cycle from the keyed stations around the manual tunings.
 public static class ChannelPlan
 {

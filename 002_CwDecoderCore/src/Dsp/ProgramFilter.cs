@@ -2,6 +2,8 @@
  * Bandpasses at the program's real tone, then shifts the result to the working tone, keeping both
  * stages on one tone and width.
  */
+using CwDecoder.Core.Audio;
+
 namespace CwDecoder.Core.Dsp;
 
 // The narrow passband at the program's own tone followed by the pitch shift

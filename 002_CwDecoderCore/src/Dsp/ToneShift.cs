@@ -2,6 +2,8 @@
  * Set picks the source tone and phase step and narrows the post-filter. Process mixes each block
  * with a running cosine and then bandpasses it, carrying the phase from one call to the next.
  */
+using CwDecoder.Core.Audio;
+
 namespace CwDecoder.Core.Dsp;
 
 // Moves a tracked tone from its real pitch to the decoder's working tone.

@@ -102,7 +102,7 @@ public static class DeepRead
         // the profile is null) and its words padded or cut to 40 characters.
         if (Environment.GetEnvironmentVariable("CW_DOKLADNA_DEBUG") != null)
             for (var i = 0; i < blocks.Count; i++)
-                Console.Error.WriteLine(FormattableString.Invariant(
+                Console.Error.WriteLine(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                     $"{words[blocks[i].a].T0,7:F1} n={profile[i]?.N ?? 0,3} ton={profile[i]?.Tone ?? 0,7:F2} " +
                     $"lev={profile[i]?.LevelDb ?? 0,6:F1} u={1000 * (profile[i]?.Unit ?? 0),5:F1} " +
                     $"r={profile[i]?.DashRatio ?? 0,4:F2}  {string.Join(' ', words.Skip(blocks[i].a).Take(blocks[i].b - blocks[i].a + 1).Select(w => w.Text)).PadRight(40)[..40]}"));

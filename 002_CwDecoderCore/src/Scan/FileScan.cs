@@ -43,7 +43,7 @@ public static class FileScan
     /// everything after it, clustering and voting included.
     /// </summary>
     public sealed record Result(IqInfo Info, List<Track> Tracks, List<Conversation> Conversations,
-                                double ScanS, double ReadS)
+                                double ScanS = 0, double ReadS = 0)
     {
         // Where the reading went: CPU-seconds, and the useful fraction of them.
         public double ExtractCpuS { get; init; }    // channelizing

@@ -193,6 +193,54 @@ public sealed class IqFile : IDisposable
 
     public void Dispose() => _fs.Dispose();
 
+    /// <summary>
+    /// Czyta ramki od <paramref name="frame"/> jako liczby ±1: dla IQ kanał I do i, Q do q (zamienione
+    /// przy swapIq); dla audio średnia kanałów do i, q zostaje nietknięte. Zwraca liczbę ramek (mniej
+    /// na końcu pliku).
+    /// </summary>
+    public int Read(long frame, Span<float> i, Span<float> q)
+    {
+        long left = Math.Max(0, Info.Frames - frame);
+        int n = (int)Math.Min(i.Length, left);
+        if (n <= 0) return 0;
+        var buf = new byte[n * _bytesPerFrame];
+        _fs.Position = _dataPos + frame * _bytesPerFrame;
+        int got = 0;
+        while (got < buf.Length)
+        {
+            int r = _fs.Read(buf, got, buf.Length - got);
+            if (r <= 0) break;
+            got += r;
+        }
+        n = got / _bytesPerFrame;
+        int bps = _bits / 8;
+        for (int k = 0; k < n; k++)
+        {
+            int at = k * _bytesPerFrame;
+            if (_iq)
+            {
+                float a = Sample(buf, at), b = Sample(buf, at + bps);
+                (i[k], q[k]) = _swap ? (b, a) : (a, b);
+            }
+            else
+            {
+                float sum = 0;
+                for (int c = 0; c < _channels; c++) sum += Sample(buf, at + c * bps);
+                i[k] = sum / _channels;
+            }
+        }
+        return n;
+    }
+
+    private float Sample(byte[] b, int at) => (_format, _bits) switch
+    {
+        (3, _) => BitConverter.ToSingle(b, at),
+        (_, 8) => (b[at] - 128) / 128f,
+        (_, 16) => BitConverter.ToInt16(b, at) / 32768f,
+        (_, 24) => ((b[at] | b[at + 1] << 8 | (sbyte)b[at + 2] << 16)) / 8388608f,
+        _ => BitConverter.ToInt32(b, at) / 2147483648f,
+    };
+
     /// <summary>Środek pasma i czas startu z plików opisu obok nagrania (SigMF, .json, .txt)
     ///          albo z nazwy pliku.</summary>
     public static (double? CenterHz, DateTime? StartUtc, string From) Describe(string path)

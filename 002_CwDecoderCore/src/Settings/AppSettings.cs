@@ -255,7 +255,7 @@ public sealed class AppSettings
     {
         new LogTarget(true, "Log (WSJT-X UDP)", LogProtocol.Wsjtx, host, port),
         new LogTarget(false, "", LogProtocol.Wsjtx, "127.0.0.1", 2238),
-        new LogTarget(false, "", LogProtocol.AdifUdp, "127.0.0.1", 2239),
+        new LogTarget(false, "", LogProtocol.Adif, "127.0.0.1", 2239),
     };
 
     // HELP
@@ -355,27 +355,27 @@ public sealed class AppSettings
     public string TxMyAddInfo { get; set; } = "";
 
     // live macro set (whichever mode is active)
-    public string[] TxMacroNames { get; set; } = Tx.TxMacros.Defaults.Select(d => d.name).ToArray();
+    public string[] TxMacroNames { get; set; } = Tx.TxMacros.Defaults.Select(d => d.Fkey).ToArray();
     /// <summary>
     /// The live arrays are what callers edit. Load and Save index entries 0..11, so every macro
     /// array, including the shipped defaults it starts from, must hold at least 12 entries. Colors
     /// start empty, and Load replaces each one with Tx.MacroColors.Normalize of the stored text.
     /// </summary>
-    public string[] TxMacroTexts { get; set; } = Tx.TxMacros.Defaults.Select(d => d.text).ToArray();
+    public string[] TxMacroTexts { get; set; } = Tx.TxMacros.Defaults.Select(d => d.Macro).ToArray();
     public string[] TxMacroColors { get; set; } = Enumerable.Repeat("", 12).ToArray();
 
     // per-mode stores
-    public string[] NormalMacroNames { get; set; } = Tx.TxMacros.Defaults.Select(d => d.name).ToArray();
+    public string[] NormalMacroNames { get; set; } = Tx.TxMacros.Defaults.Select(d => d.Fkey).ToArray();
     /// <summary>
     /// The per-mode stores hold the set that is not live. The store of the active mode goes stale
     /// as soon as the live arrays change, until SyncMacroStores or SetContest copies the live set
     /// into it. Normal starts from the shipped normal defaults and Contest from the contest
     /// defaults.
     /// </summary>
-    public string[] NormalMacroTexts { get; set; } = Tx.TxMacros.Defaults.Select(d => d.text).ToArray();
+    public string[] NormalMacroTexts { get; set; } = Tx.TxMacros.Defaults.Select(d => d.Macro).ToArray();
     public string[] NormalMacroColors { get; set; } = Enumerable.Repeat("", 12).ToArray();
-    public string[] ContestMacroNames { get; set; } = Tx.TxMacros.ContestDefaults.Select(d => d.name).ToArray();
-    public string[] ContestMacroTexts { get; set; } = Tx.TxMacros.ContestDefaults.Select(d => d.text).ToArray();
+    public string[] ContestMacroNames { get; set; } = Tx.TxMacros.ContestDefaults.Select(d => d.Fkey).ToArray();
+    public string[] ContestMacroTexts { get; set; } = Tx.TxMacros.ContestDefaults.Select(d => d.Macro).ToArray();
     public string[] ContestMacroColors { get; set; } = Enumerable.Repeat("", 12).ToArray();
 
     // CONTEST

@@ -1,7 +1,5 @@
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using CwDecoder.Core.Logging;
-using CwDecoder.Core.Rig;
 using CwDecoder.Core.Tx;
 
 namespace CwDecoder.Core.Settings;

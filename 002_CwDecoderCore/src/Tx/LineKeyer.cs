@@ -56,7 +56,8 @@ public sealed class LineKeyer : ICwKeyer
 
     public bool Busy => Volatile.Read(ref _busy) != 0;
 
-    public event Action<string>? Started, Finished;
+    public event Action<string>? Started;
+    public event Action<string?>? Finished;
     public event Action<int>? Progress; // index in the source text
 
     /// <summary>
