@@ -17,8 +17,7 @@ using Avalonia.Threading;
 using CwDecoder.App.Engine;
 using CwDecoder.Core;
 using CwDecoder.Core.Dsp;
-using CwDecoder.Core.Stage1;
-using CwDecoder.Core.Stage2;
+using static CwDecoder.Core.Stage2;
 
 namespace CwDecoder.App;
 

@@ -72,7 +72,7 @@ public partial class MainWindow : Window
                     s.WideToneHz - s.WideFilterHz / 2,
                     s.WideToneHz + s.WideFilterHz / 2,
                     !_autoSel,
-                    ChannelKind.Unconfirmed)
+                    ChannelKind.Normal)
             ];
         }
         // Without the program filter, no mark is drawn for an unknown tone (0) or one outside the
@@ -81,7 +81,7 @@ public partial class MainWindow : Window
         return
         [
             // Bez filtra programu — sam ślad dekodera
-            new WfChannel(1, _listenHz, _listenHz, _listenHz, false, ChannelKind.Unconfirmed)
+            new WfChannel(1, _listenHz, _listenHz, _listenHz, false, ChannelKind.Normal)
         ];
     }
 
@@ -151,9 +151,9 @@ public partial class MainWindow : Window
                 var ch = m.Channels?.FirstOrDefault(c => c.Slot == m.HoverSlot) ?? m.Channels?.OrderBy(c => Math.Abs(c.Hz - hz)).FirstOrDefault();
                 if (ch != null)
                 {
-                    // A kind note is added only for channels whose kind is not Unconfirmed, and
+                    // A kind note is added only for channels whose kind is not Normal, and
                     // every slot with its tone is passed to KindNote.
-                    string kind = ch.Kind == ChannelKind.Unconfirmed ? "" : " · " + KindNote(ch.Slot, ch.Hz, ch.Kind,
+                    string kind = ch.Kind == ChannelKind.Normal ? "" : " · " + KindNote(ch.Slot, ch.Hz, ch.Kind,
                         m.Channels!.Select(c => (c.Slot, c.Hz)));
                     return string.Concat($"{T("wfChTip", "Kanał")} {ch.Slot}: {ch.Hz:0} Hz ({ch.LoHz:0}–{ch.HiHz:0} Hz) — ",
                         ch.Manual ? T("multiManual", "wskazany ręcznie") : T("multiAutoCh", "dobrany przez program"),

@@ -27,13 +27,8 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using CwDecoder.App.Audio;
 using CwDecoder.Core;
-using CwDecoder.Core.Decode;
 using CwDecoder.Core.Settings;
-using CwDecoder.Core.Signal;
-using CwDecoder.Core.Cw;
 using CwDecoder.Core.Dsp;
-using CwDecoder.Core.Preprocess;
-using CwDecoder.Core.QsoLog;
 using CwDecoder.Core.Tx;
 namespace CwDecoder.App;
 

@@ -21,7 +21,6 @@ using CwDecoder.App.Engine;
 using CwDecoder.Core;
 using CwDecoder.Core.Dsp;
 using CwDecoder.Core.Kiwi;
-using CwDecoder.Core.Radio;
 using System.Collections.Concurrent;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -54,7 +53,6 @@ public partial class MainWindow : Window
 
     private static readonly IBrush BlinkText = new SolidColorBrush(Color.Parse("#1C1C1C"));
     private static readonly IBrush HelpText = new SolidColorBrush(Color.Parse("#A8E07E"));
-    private static string _uiCultureFor = "";
     // Frazy nadawania pogrupowane — ustala tłumacz per język.
     internal static readonly (string key, string fallback, string[] items)[] PhraseGroups =
     {
@@ -134,6 +132,9 @@ public partial class MainWindow : Window
     /// when the Tag is not a TLine.
     /// </summary>
     internal static TLine? LineOf(Control c) => c is LineRow row ? (TLine?)row.Line : c.Tag as TLine;
+
+    /// <summary>Zgadnięte pola QSO (klucz → wartość i pewność).</summary>
+    private struct GuessSet { public Dictionary<string, QsoGuess> g; }
 
     private void ApplyGuess(TextBox tb, string key, ref GuessSet a)
     {

@@ -10,7 +10,6 @@
  */
 using Avalonia;
 using CwDecoder.App.Engine;
-using CwDecoder.App.Views;
 using CwDecoder.Core.Settings;
 using System;
 using Avalonia.Controls;
@@ -35,14 +34,10 @@ using Avalonia.Threading;
 using CwDecoder.App;
 using CwDecoder.Core;
 using CwDecoder.Core.Audio;
-using CwDecoder.Core.Cw;
 using CwDecoder.Core.Dsp;
-using CwDecoder.Core.Rx;
-using CwDecoder.Core.Sports;
 using CwDecoder.Core.Tx;
 using NAudio.Wave;
 using QRCoder;
-using static CwDecoder.Core.Dsp.SignalToolkit;
 
 namespace CwDecoder.App;
 

@@ -13,12 +13,9 @@ using Avalonia.Rendering.Composition;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using CwDecoder.Core.Scan;
-using CwDecoder.Core.Signals;
-using CwDecoder.Core.Protocol;
 using CwDecoder.Core.Tx;
 using CwDecoder.App.Analysis;
 using CwDecoder.App.Engine;
-using CwDecoder.App.Widgets;
 using QRCoder;
 using A = Avalonia;
 using AP = Avalonia.Controls.Primitives;
@@ -191,7 +188,7 @@ public partial class MainWindow : Window
             using (var iq = IqFile.Open(dfile, null, null, false))
             {
                 var info = iq.Info;
-                var req = new AnalysisRequest(dfile, info.IsIq ? info.CenterHz : null, info.StartUtc, 0, 0, AnalysisAccuracy.Max, false);
+                var req = new AnalysisRequest(dfile, info.IsIq ? info.CenterHz : null, info.StartUtc, 0, 0, AnalysisAccuracy.Full, false);
                 var dst = new Conversation("", double.Parse(av.V("--deep-hz")!, ci), double.Parse(av.V("--deep-t0") ?? "0", ci), double.Parse(av.V("--deep-t1")!, ci), 0, 0, new(), new());
                 var aiArg = av.V("--deep-ai");
                 if (aiArg is not null)
@@ -260,7 +257,7 @@ public partial class MainWindow : Window
         if (an is not null)
         {
             var accS = av.V("--analyze-acc");
-            var acc = accS switch { "fast" => AnalysisAccuracy.Fast, "max" => AnalysisAccuracy.Max, _ => AnalysisAccuracy.Balanced };
+            var acc = accS == "fast" ? AnalysisAccuracy.Fast : AnalysisAccuracy.Full;
             double t0 = 0, t1 = 0; // sekundy → ms
             if (av.V("--analyze-range") is { } rng)
             {

@@ -21,7 +21,7 @@ using CwDecoder.App.Engine;
 using CwDecoder.Core;
 using CwDecoder.Core.Dsp;
 using CwDecoder.Core.Settings;
-using CwDecoder.Core.Stage2;
+using static CwDecoder.Core.Stage2;
 
 namespace CwDecoder.App;
 

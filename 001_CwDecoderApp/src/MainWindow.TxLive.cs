@@ -5,8 +5,6 @@
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using CwDecoder.Core;
-using CwDecoder.Core.Rx;
-using CwDecoder.Core.Modules;
 using CwDecoder.Core.Tx;
 
 namespace CwDecoder.App;

@@ -34,11 +34,9 @@ using SkiaSharp;
 using CwDecoder.App.Audio;
 using CwDecoder.Core;
 using CwDecoder.Core.Dsp;
-using CwDecoder.App.Dialogs;
 using CwDecoder.App.Engine;
 using CwDecoder.Core.Settings;
 
-using static CwDecoder.App.Ui;
 
 namespace CwDecoder.App;
 

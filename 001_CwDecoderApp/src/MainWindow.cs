@@ -28,14 +28,10 @@ using CwDecoder.App.Analysis;
 using CwDecoder.App.Controls;
 using CwDecoder.App.Engine;
 using CwDecoder.Core;
-using CwDecoder.Core.Decoder;
 using CwDecoder.Core.Dsp;
-using CwDecoder.Core.Pskreporter;
-using CwDecoder.Core.Qrz;
 using CwDecoder.Core.Samples;
 using CwDecoder.Core.Scan;
 using CwDecoder.Core.Settings;
-using CwDecoder.Core.Source;
 using CwDecoder.Core.Tx;
 
 namespace CwDecoder.App;
@@ -51,8 +47,6 @@ public partial class MainWindow : Window
     private readonly Dictionary<TextBox, string> _autoValue = [];
     private readonly List<Pipeline> _oldPipes = [];
     private string _srcLabel = "";
-    private int _compact = -1;
-    private string _toolbarKey = "";
     /// <summary>
     /// Width shared by the REC toggle and the Start button. It is measured in the constructor and
     /// never drops below 92.

@@ -25,9 +25,8 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using CwDecoder.App.Engine;
-using CwDecoder.App.Theme;
 using CwDecoder.Core;
-using CwDecoder.Core.Morse;
+using static CwDecoder.Core.Morse;
 using CwDecoder.Core.Settings;
 
 namespace CwDecoder.App;

@@ -22,7 +22,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using L = CwDecoder.App.Lang;
 using Pub = CwDecoder.Core.Publishing.Publisher;
 
 namespace CwDecoder.App;
@@ -254,7 +253,7 @@ public sealed partial class SettingsWindow : Window
     }
 
     /// <summary>Keyer page: the Polish one for a Polish locale, the English one otherwise.</summary>
-    public static string OwnKeyerUrl => L.Locale.StartsWith("pl", StringComparison.OrdinalIgnoreCase)
+    public static string OwnKeyerUrl => App.Lang.Locale.StartsWith("pl", StringComparison.OrdinalIgnoreCase)
         ? "https://keyer-site.example/cwkeyer/"
         : "https://keyer-site.example/en/cwkeyer-2/";
 
@@ -342,7 +341,7 @@ public sealed partial class SettingsWindow : Window
         var w = new Window { Title = T("language", "Język"), SizeToContent = SizeToContent.WidthAndHeight,
             CanResize = false, WindowStartupLocation = WindowStartupLocation.CenterOwner };
         WindowLook.Apply(w);
-        var ok = new Button { Content = L.G("OK", "OK"), IsDefault = true, IsCancel = true, MinWidth = 80,
+        var ok = new Button { Content = App.Lang.G("OK", "OK"), IsDefault = true, IsCancel = true, MinWidth = 80,
             Classes = { "green" }, HorizontalAlignment = HorizontalAlignment.Right };
         ok.Click += (_, _) => w.Close();
         w.Content = new StackPanel { Margin = new Thickness(20, 16), Spacing = 14, MaxWidth = 420, Children =

@@ -14,7 +14,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
-using CwDecoder.App.Settings;
 using CwDecoder.Core.Settings;
 
 namespace CwDecoder.App.Analysis;

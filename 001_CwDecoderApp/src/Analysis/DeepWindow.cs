@@ -24,7 +24,6 @@ using Avalonia.Media.Immutable;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using CwDecoder.App.Engine;
-using CwDecoder.App.Gui;
 using CwDecoder.Core;
 using CwDecoder.Core.Scan;
 using CwDecoder.Core.Settings;

@@ -17,7 +17,7 @@ using CwDecoder.Core;
 using CwDecoder.Core.Classic;
 using CwDecoder.Core.Dsp;
 using CwDecoder.Core.Settings;
-using CwDecoder.Core.Stage2;
+using static CwDecoder.Core.Stage2;
 
 namespace CwDecoder.App.Engine;
 

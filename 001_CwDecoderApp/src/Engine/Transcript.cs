@@ -10,7 +10,7 @@
 using System.Globalization;
 using System.Text;
 using CwDecoder.Core;
-using CwDecoder.Core.Stage2;
+using static CwDecoder.Core.Stage2;
 
 namespace CwDecoder.App.Engine;
 
