@@ -7,19 +7,6 @@ namespace CwDecoder.Core
         public static Result? Decode(double[] audio8k, double[] key, double[] freq, int threads = 1) => throw new NotImplementedException();
     }
 }
-namespace CwDecoder.Core.Kiwi
-{
-    public sealed class KiwiRanking
-    {
-        public static KiwiRanking Load(string path) => throw new NotImplementedException();
-        public void Save() {}
-        public void Learn(List<KiwiReceiver> fresh) {}
-        public List<KiwiReceiver> Known(DateTime utc) => throw new NotImplementedException();
-        public bool IsBad(KiwiReceiver r, DateTime utc) => false;
-        public static string BandOf(double hz) => "";
-        public double Score(KiwiReceiver r, string band, string dayPart) => 0;
-    }
-}
 namespace CwDecoder.Core.Factory
 {
     public static class FactoryDsp
