@@ -1,12 +1,4 @@
 // TEMPORARY throwaway declarations - to be replaced
-namespace CwDecoder.Core
-{
-    public static class TimingLock
-    {
-        public sealed class Result { public bool Locked; public IReadOnlyList<Stage2.Word> Words = []; public double Wpm; public string Text = ""; public double Validity; }
-        public static Result? Decode(double[] audio8k, double[] key, double[] freq, int threads = 1) => throw new NotImplementedException();
-    }
-}
 namespace CwDecoder.Core.Kiwi
 {
     public sealed class KiwiRanking
