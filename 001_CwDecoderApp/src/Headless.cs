@@ -202,7 +202,7 @@ internal static class Headless
             null => null,
             "auto" => ModelTier.Auto,
             "max" => ModelTier.Max,
-            "eko" or "eco" => ModelTier.Eco,
+            "eko" or "eco" => ModelTier.Eko,
             "classic" or "klasyczny" => ModelTier.Classic,
             _ => throw new UsageException("--net must be auto, max, eko or classic"),
         };
@@ -212,9 +212,9 @@ internal static class Headless
         public AudioChannel Channel() => (Str("--channel")?.ToLowerInvariant()) switch
         {
             null or "auto" => AudioChannel.Auto,
-            "left" or "main" => AudioChannel.Main,
-            "right" or "sub" => AudioChannel.Sub,
-            "mix" => AudioChannel.Both,
+            "left" or "main" => AudioChannel.Left,
+            "right" or "sub" => AudioChannel.Right,
+            "mix" => AudioChannel.Mix,
             _ => throw new UsageException("--channel must be auto, left, right or mix"),
         };
     }
@@ -464,7 +464,7 @@ internal static class Headless
         var costs = new List<LiveCost>();
         // Only the two network tiers are timed. A tier with no model file in the folder is
         // skipped, so the profile may hold costs for one tier only.
-        foreach (ModelTier tier in new[] { ModelTier.Max, ModelTier.Eco })
+        foreach (ModelTier tier in new[] { ModelTier.Max, ModelTier.Eko })
         {
             string? onnx = ModelSelector.PathFor(md, tier);
             if (onnx is null) continue;
@@ -554,14 +554,14 @@ internal static class Headless
         // Classic is planned as if it were Eco, so the pipeline below still loads a network file
         // while the engine runs with Classic set.
         bool cliClassic = tier == ModelTier.Classic;     // the user asked for the classic decoder
-        var plan = LivePlan.Choose(profile, cliClassic ? ModelTier.Eco : tier, Acceleration.Auto,
+        var plan = LivePlan.Choose(profile, cliClassic ? ModelTier.Eko : tier, Acceleration.Auto,
             interval ?? 1.0);
         // An explicit --threads wins. Otherwise the measured thread count of the chosen plan is
         // used, and the earlier default only when the plan has none.
         th = threads > 0 ? threads : (plan.Cost.Threads > 0 ? plan.Cost.Threads : th);
         double iv = interval ?? plan.IntervalS;
         // even Eko cannot keep up at the longest interval: the classic decoder instead
-        if (tier == ModelTier.Auto && plan.Cost.Tier == ModelTier.Eco
+        if (tier == ModelTier.Auto && plan.Cost.Tier == ModelTier.Eko
             && plan.IntervalS >= 3 && plan.Cost.UpdateMs > 1200) cliClassic = true;
 
         // The network file follows the plan's tier, falling back to Max or failing in Onnx when
@@ -622,7 +622,7 @@ internal static class Headless
             {
                 // Auto on Eko falls back to the classic decoder; Max that was not asked for
                 // falls back to Eko
-                if (tier == ModelTier.Auto && plan.Cost.Tier == ModelTier.Eco && !engine.Classic)
+                if (tier == ModelTier.Auto && plan.Cost.Tier == ModelTier.Eko && !engine.Classic)
                 {
                     engine.SwitchToClassic();
                     Console.Error.WriteLine("\n(the computer is too slow even for Eko - switching to the classic decoder)");
@@ -630,7 +630,7 @@ internal static class Headless
                 }
                 else if (plan.Cost.Tier == ModelTier.Max && tier != ModelTier.Max)
                 {
-                    string? eko = ModelSelector.PathFor(md, ModelTier.Eco);
+                    string? eko = ModelSelector.PathFor(md, ModelTier.Eko);
                     // Without an Eco model file there is nothing to fall back to, and Max stays in
                     // use.
                     if (eko is null) return;
@@ -856,7 +856,7 @@ internal static class Headless
             throw new UsageException("--accuracy must be fast or full");
         // An explicit --net wins over the accuracy default. Auto and Classic become Max because a
         // scan needs a network.
-        ModelTier tier = o.Net() ?? (acc == "fast" ? ModelTier.Eco : ModelTier.Max);
+        ModelTier tier = o.Net() ?? (acc == "fast" ? ModelTier.Eko : ModelTier.Max);
         if (tier is ModelTier.Auto or ModelTier.Classic) tier = ModelTier.Max;
         // When this is null, FileScan.AutoThreads picks the count below.
         int? threads = (int?)o.Num("--threads", 1, 64);

@@ -99,7 +99,7 @@ public partial class MainWindow : Window
             ResetModel(); // model/akcelerator/wątki/profil zmienione → model od nowa
         // Miniaturka forces the waterfall on and Blisko forces it off. Any other mode enables it
         // only when more than two processors are present, so a two-core machine gets no waterfall.
-        wf.Enabled = App.Settings.Waterfall switch { WaterfallMode.Miniaturka => true, WaterfallMode.Blisko => false,
+        wf.Enabled = App.Settings.Waterfall switch { WaterfallMode.Always => true, WaterfallMode.Never => false,
             _ => Environment.ProcessorCount > 2 };
         wf.IsVisible = wf.Enabled; // off → pas nieobecny w layoucie (nie pusty pas)
         ks.IsVisible = App.Settings.ShowKeyStrip;

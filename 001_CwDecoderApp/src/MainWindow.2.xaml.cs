@@ -43,10 +43,10 @@ public partial class MainWindow : Window
         // An open settings window supplies its current, possibly unsaved list, so the result
         // matches what that window shows; otherwise a new list is copied from saved settings.
         var list = sw?.LogTargetsNow() ?? s.LogTargets.ToList();
-        while (list.Count < 3) list.Add(new Core.LogTarget(false, "", Core.LogProtocol.Hamlog, "127.0.0.1", 2237));
+        while (list.Count < 3) list.Add(new Core.LogTarget(false, "", Core.LogProtocol.Wsjtx, "127.0.0.1", 2237));
 
         // Only the first Ral entry counts; any later Ral entries are left as they are.
-        var ral  = list.FindIndex(t => t.Protocol == Core.LogProtocol.Ral);
+        var ral  = list.FindIndex(t => t.Protocol == Core.LogProtocol.DalvoBex);
         var same = list.FindIndex(t => t.Host == host && t.Port == port);
         string msg;
         if (ral >= 0)
@@ -65,7 +65,7 @@ public partial class MainWindow : Window
             }
         }
         else if (same >= 0)
-        { var t = list[same]; list[same] = t with { Enabled = true, Protocol = Core.LogProtocol.Ral, Name = t.Name.Length > 0 ? t.Name : DalvoBexName }; msg = "istniejący cel oznaczony jako DalvoBex"; }
+        { var t = list[same]; list[same] = t with { Enabled = true, Protocol = Core.LogProtocol.DalvoBex, Name = t.Name.Length > 0 ? t.Name : DalvoBexName }; msg = "istniejący cel oznaczony jako DalvoBex"; }
         else
         {
             // miejsce po kimś, kto wyłączony, ale ma własną nazwę — żal zgubić ustawienie
@@ -80,13 +80,13 @@ public partial class MainWindow : Window
                 tbQsoStatus.Text = T("ralNoSlot", "DalvoBex: brak wolnego miejsca na liście programów logujących (Ustawienia → Logbook)");
                 return;
             }
-            list[free] = new Core.LogTarget(true, DalvoBexName, Core.LogProtocol.Ral, host, port);
+            list[free] = new Core.LogTarget(true, DalvoBexName, Core.LogProtocol.DalvoBex, host, port);
             msg = "nowy cel";
         }
 
         // Found again after the changes. Any other enabled entry with the same host and port is
         // then disabled, so that address keeps exactly one enabled target, the Ral one.
-        var ralIdx = list.FindIndex(t => t.Protocol == Core.LogProtocol.Ral);
+        var ralIdx = list.FindIndex(t => t.Protocol == Core.LogProtocol.DalvoBex);
         for (int k = 0; k < list.Count; k++)
         {
             if (k == ralIdx || !list[k].Enabled || list[k].Host != host || list[k].Port != port) continue;

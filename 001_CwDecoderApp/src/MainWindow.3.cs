@@ -231,7 +231,7 @@ public partial class MainWindow : Window {
     var mt = ModelTask().GetAwaiter().GetResult();
     // File decoding takes the Tier1 model when ModelSelector finds one, else the chosen model;
     // live decoding always uses the chosen one.
-    var tier = file ? CwDecoder.Core.ModelSelector.PathFor(ModelDir()!, Settings.ModelTier.Tier1) ?? mt.OnnxPath : mt.OnnxPath;
+    var tier = file ? CwDecoder.Core.ModelSelector.PathFor(ModelDir()!, Settings.ModelTier.Max) ?? mt.OnnxPath : mt.OnnxPath;
     // Threads: a positive user setting always wins. Otherwise file decoding uses cores minus one
     // within 1..8, and live decoding uses the plan's threads, falling back to NetThreads.
     var m = App.Settings.NetThreads > 0 ? App.Settings.NetThreads : file ? Math.Clamp(Environment.ProcessorCount - 1, 1, 8) : (mt.Threads > 0 ? mt.Threads : NetThreads());
@@ -312,7 +312,7 @@ public partial class MainWindow : Window {
         retry = false;
         // When automatic measuring is held and no profile is stored, a fallback profile is built
         // from the fingerprint, the thread count and whether Tier2 and Tier1 models exist.
-        p ??= HardwareProfile.Fallback(HardwareProfile.CurrentFingerprint(dir), n, ModelSelector.PathFor(dir, Settings.ModelTier.Tier2) != null, ModelSelector.PathFor(dir, Settings.ModelTier.Tier1) != null);
+        p ??= HardwareProfile.Fallback(HardwareProfile.CurrentFingerprint(dir), n, ModelSelector.PathFor(dir, Settings.ModelTier.Eko) != null, ModelSelector.PathFor(dir, Settings.ModelTier.Max) != null);
       }
       if (retry) Settings.AppLog.Add("model", "pomiar wydajności — powód: " + why);
       if (retry) {
@@ -327,8 +327,8 @@ public partial class MainWindow : Window {
         s.HwProfile = p.Serialize(); s.Accel = Settings.Acceleration.Auto; // ranking i plan z jednego wyniku, bez drugiego pomiaru
         try { s.Save(); } catch { } // jedno zapisanie, dopiero po wyniku
       }
-      // ModelTier.Next is treated as Tier2 when choosing the plan.
-      return ModelChoice.FromPlan(LivePlan.Choose(p, s.Model == Settings.ModelTier.Next ? Settings.ModelTier.Tier2 : s.Model, s.Accel, s.UpdateIntervalS), dir);
+      // Classic is planned as Eko (its engine still loads a network).
+      return ModelChoice.FromPlan(LivePlan.Choose(p, s.Model == Settings.ModelTier.Classic ? Settings.ModelTier.Eko : s.Model, s.Accel, s.UpdateIntervalS), dir);
     });
     // The continuation receives the task itself, so ShowModel runs on the UI thread whether the
     // choice succeeded or failed.

@@ -239,7 +239,7 @@ public partial class MainWindow
         string la = "nadawanie";
         AppLog.Add(la, $"{(fromMacro ? "makro" : "tekst")}: {r.Text} ({App.Settings.TxWpm} WPM, {App.Settings.TxBackend})");
         // Oś czasu dla analizatora: jeden wpis na nadanie, z UTC startu.
-        if (App.Settings.TxBackend != TxBackend.NoKeyLines)
+        if (App.Settings.TxBackend != TxBackend.None)
         {
             // One timeline entry per send, not for NoKeyLines. TDec places the start in decoder
             // audio time, for example 480000 samples at 48000 Hz gives 10.0 s.
@@ -268,7 +268,7 @@ public partial class MainWindow
     {
         var s = App.Settings;
         return s.TxBackend == TxBackend.Hamlib
-            || ((s.TxBackend == TxBackend.SerialLine || s.TxBackend == TxBackend.WinKeyer)
+            || ((s.TxBackend == TxBackend.Serial || s.TxBackend == TxBackend.WinKeyer)
                 && s.RigEnabled && s.RigBackend == RigBackend.Hamlib);
     }
 
@@ -281,7 +281,7 @@ public partial class MainWindow
         if (!UsesHamlib()) return null;
         // PTT must come from the radio itself with the Hamlib backend, or with a serial keyer that
         // has no PTT line.
-        bool wantsPtt = s.TxBackend == TxBackend.Hamlib || (s.TxBackend == TxBackend.SerialLine && s.TxPttLine == KeyLine.None);
+        bool wantsPtt = s.TxBackend == TxBackend.Hamlib || (s.TxBackend == TxBackend.Serial && s.TxPttLine == KeyLine.None);
         // Cleared first so a fix from an earlier check never shows with a new result.
         _txFix = null;
         string host = s.RigHost; int port = s.RigPort;               // lokalnie — bez dostępu z wątku w tle
@@ -341,7 +341,7 @@ public partial class MainWindow
     private string KeyerSig()
     {
         var s = App.Settings;
-        return s.TxBackend == TxBackend.NoKeyLines
+        return s.TxBackend == TxBackend.None
             ? $"N|{s.TxHand}|{s.TxMaxS}"
             : s.TxBackend == TxBackend.Hamlib
             ? $"H|{s.RigHost}|{s.RigPort}|{s.TxMaxS}"
@@ -364,7 +364,7 @@ public partial class MainWindow
         {
             // The keyer with no key lines gets a fixed 150 and 0 in the places where the serial
             // keyer takes TxLeadMs and TxTailMs.
-            if (s.TxBackend == TxBackend.NoKeyLines)
+            if (s.TxBackend == TxBackend.None)
                 _keyer = new LineKeyer(new NoKeyLines(),
                     150, 0, s.TxHand, s.TxMaxS);
             else if (s.TxBackend == TxBackend.Hamlib)
@@ -497,7 +497,7 @@ public partial class MainWindow
         // keeps none.
         _txSent = -1;
         // Receive audio is muted during sending except with NoKeyLines.
-        bool suppress = App.Settings.TxBackend != TxBackend.NoKeyLines;
+        bool suppress = App.Settings.TxBackend != TxBackend.None;
         _txMuted = suppress;
         if (_engine is not null) _engine.Mute = suppress;
         double t = (DateTime.UtcNow - _sessionStartUtc).TotalSeconds;
@@ -524,7 +524,7 @@ public partial class MainWindow
         // are no key lines or sidetone is enabled.
         var s = App.Settings;
         return s.TxShow && !s.MonitorMuted
-            && (s.TxBackend == TxBackend.NoKeyLines || s.TxSidetone);
+            && (s.TxBackend == TxBackend.None || s.TxSidetone);
     }
 
     // Głośnik budujemy w tle, żeby otwieranie urządzenia audio nie blokowało interfejsu;
@@ -591,7 +591,7 @@ public partial class MainWindow
         var s = App.Settings;
         _sidetone?.Stop();
         _sidetone = null;
-        if (s.MonitorMuted || (s.TxBackend != TxBackend.NoKeyLines && !s.TxSidetone) || !EnsureTxMonitor())
+        if (s.MonitorMuted || (s.TxBackend != TxBackend.None && !s.TxSidetone) || !EnsureTxMonitor())
         {
             return;
         }
@@ -621,7 +621,7 @@ public partial class MainWindow
         string host = s.RigHost;
         int port = s.RigPort;
         // Przy linii COM PTT wyprzedza klucz o LeadMs — doliczamy to do oczekiwania.
-        int wait = s.TxBackend == TxBackend.SerialLine ? s.TxLeadMs : 0;
+        int wait = s.TxBackend == TxBackend.Serial ? s.TxLeadMs : 0;
         var k = _keyer;
         int gen = Volatile.Read(ref _txGen);
         _txNoAir = false;
@@ -695,7 +695,7 @@ public partial class MainWindow
         var s = App.Settings;
         // Waiting for RX applies only to serial or WinKeyer keying under Hamlib rig control, not
         // to the Hamlib backend.
-        bool ask = (s.TxBackend == TxBackend.SerialLine || s.TxBackend == TxBackend.WinKeyer)
+        bool ask = (s.TxBackend == TxBackend.Serial || s.TxBackend == TxBackend.WinKeyer)
                    && s.RigEnabled && s.RigBackend == RigBackend.Hamlib;
         string host = s.RigHost; int port = s.RigPort;   // lokalnie — bez dostępu z wątku w tle
         // Odbiór odmutowujemy, gdy radio wróci na RX (albo po chwili) — w tle, bez blokowania UI.
@@ -727,7 +727,7 @@ public partial class MainWindow
             });
             // With a serial PTT line the message names that line in upper case; otherwise it
             // points to BK-IN and CW mode.
-            TxInfo(s2.TxBackend == TxBackend.SerialLine && s2.TxPttLine != KeyLine.None
+            TxInfo(s2.TxBackend == TxBackend.Serial && s2.TxPttLine != KeyLine.None
                 ? string.Format(T("txNoAirPtt", "Radio nie przeszło na nadawanie — przerwane. Sprawdź w radiu: PTT z portu ({0}) albo włącz BK-IN."),
                     s2.TxPttLine.ToString().ToUpperInvariant())
                 : T("txNoAir", "Radio nie przeszło na nadawanie — przerwane. Sprawdź w radiu BK-IN i tryb CW."),

@@ -141,8 +141,8 @@ public partial class MainWindow
             : _helpTip);
         if (closed) HideHelpAsk();
         // The help button appears only when the collector state came from the network and is
-        // Zbiera or Pauza. Hiding it also hides the help prompt.
-        var visible = HelpSender.KnownCollector is { FromNetwork: true, State: CollectorState.Zbiera or CollectorState.Pauza };
+        // Open or Busy. Hiding it also hides the help prompt.
+        var visible = HelpSender.KnownCollector is { FromNetwork: true, State: CollectorState.Open or CollectorState.Busy };
         if (btnHelp.IsVisible != visible)
         {
             btnHelp.IsVisible = visible;

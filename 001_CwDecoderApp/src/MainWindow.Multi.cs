@@ -98,10 +98,10 @@ public partial class MainWindow
     void PreloadEko()
     {
         var t = _modelTask;
-        if (!MultiOn || t is not { IsCompletedSuccessfully: true, Result.Tier: ModelTier.Full }) return;
+        if (!MultiOn || t is not { IsCompletedSuccessfully: true, Result.Tier: ModelTier.Max }) return;
         var m = t.Result;
         var c = Caps(m);
-        if (c is null || App.Settings.Model != CwDecoder.Core.Settings.Model.Auto) return;
+        if (c is null || App.Settings.Model != ModelTier.Auto) return;
         var (max, _, _) = MultiLimits();
         // With max 4 this checks group sizes 2, 3 and 4. If the caps can't run all n channels for
         // any of them, the eko model starts loading now, before a plan asks for it.
@@ -114,7 +114,7 @@ public partial class MainWindow
         var t = _modelTask;
         // Null means every slot uses the main model: the model isn't loaded yet, there is a single
         // channel, or the main model is already eko.
-        if (t is not { IsCompletedSuccessfully: true } || plan.Count <= 1 || t.Result.Tier != ModelTier.Full) return null;
+        if (t is not { IsCompletedSuccessfully: true } || plan.Count <= 1 || t.Result.Tier != ModelTier.Max) return null;
         var m = t.Result;
         // Indexed directly by slot number, so entries 0 and 1 stay null and slot 1 always keeps
         // the main model.

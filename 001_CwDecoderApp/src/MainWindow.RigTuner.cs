@@ -92,7 +92,7 @@ public partial class MainWindow
     #region Logi na stacji
     /// <summary>Cele „pokaż w logu”: włączone cele logu, które przyjmują ramkę statusu.</summary>
     static IEnumerable<LogTarget> LogShowTargets()
-        => App.Settings.LogTargets.Where(t => t.Enabled && t.Protocol is LogProtocol.WsjtxUdp or LogProtocol.Adif);
+        => App.Settings.LogTargets.Where(t => t.Enabled && t.Protocol is LogProtocol.Wsjtx or LogProtocol.DalvoBex);
 
     /// <summary>Podpis przycisku „pokaż w logu” zależy od listy celów (same cele DalvoBex —
     /// nazwa programu, inaczej „w programie logującym”); bez włączonego celu przycisk znika.</summary>
@@ -100,9 +100,9 @@ public partial class MainWindow
     {
         var targets = LogShowTargets().ToList();
         btnShowInRal.IsVisible = targets.Count > 0;
-        // The program-specific label is used only when every target uses WsjtxUdp, so any Adif
+        // The program-specific label is used only when every target is DalvoBex, so any other
         // target switches to the generic wording.
-        bool onlyRal = targets.Count > 0 && targets.All(x => x.Protocol == LogProtocol.WsjtxUdp);
+        bool onlyRal = targets.Count > 0 && targets.All(x => x.Protocol == LogProtocol.DalvoBex);
         btnShowInRal.Content = onlyRal
             ? T("btnShowInRal", "Pokaż w DalvoBex")
             : T("btnShowInLog", "Pokaż w programie logującym");

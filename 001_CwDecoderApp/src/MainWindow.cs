@@ -267,8 +267,8 @@ public partial class MainWindow : Window
         // processors.
         wf.Enabled = App.Settings.Waterfall switch
         {
-            WaterfallMode.On => true,
-            WaterfallMode.Off => false,
+            WaterfallMode.Always => true,
+            WaterfallMode.Never => false,
             _ => Environment.ProcessorCount > 2
         };
         wf.IsVisible = wf.Enabled;

@@ -39,7 +39,7 @@ public static class ModelText
         try { plan = LivePlan.Choose(prof, mode, accel, 1.0); } catch (InvalidOperationException) { return null; }
         if (caps.Gpu != plan.Cost.Gpu || (!caps.Gpu && caps.Threads != plan.Cost.Threads))
             return null;                             // pomiar z innym sprzętem albo liczbą wątków
-        return caps.Limits(mode, plan.Cost.Tier == Settings.ModelTier.Eco);
+        return caps.Limits(mode, plan.Cost.Tier == Settings.ModelTier.Eko);
     }
 
     /// <summary>Jedno zdanie multi do okienka „wydajność sprzętu" (dla poziomu Auto).</summary>
@@ -72,18 +72,18 @@ public static class ModelText
         {
             Settings.ModelTier.Auto,
         };
-        if (prof is null) { list.Add(Settings.ModelTier.Max); list.Add(Settings.ModelTier.Eco); list.Add(Settings.ModelTier.MaxPlus); return list; }
-        foreach (var tier in new[] { Settings.ModelTier.Max, Settings.ModelTier.Eco })
+        if (prof is null) { list.Add(Settings.ModelTier.Max); list.Add(Settings.ModelTier.Eko); list.Add(Settings.ModelTier.Classic); return list; }
+        foreach (var tier in new[] { Settings.ModelTier.Max, Settings.ModelTier.Eko })
         {
             var cost = prof.Costs
                 .Where(x => x.Tier == tier && (accel == Settings.Acceleration.Auto || !x.Gpu))
                 .OrderBy(x => x.UpdateMs).FirstOrDefault();
             if (cost is null) continue;
             // poziom inny niż Eko tylko wtedy, gdy jedno odświeżenie mieści się w 1200 ms
-            if (tier != Settings.ModelTier.Eco && LivePlan.CostAt(cost, 3.0) > 1200.0) continue;
+            if (tier != Settings.ModelTier.Eko && LivePlan.CostAt(cost, 3.0) > 1200.0) continue;
             list.Add(tier);
         }
-        list.Add(Settings.ModelTier.MaxPlus);
+        list.Add(Settings.ModelTier.Classic);
         return list;
     }
 }

@@ -256,7 +256,7 @@ public sealed class SampleWindow : Window
             GateKind.Soon => Tn("gateSoon", "Następna wysyłka za # min — przerwa chroni zbieracz przed zalaniem.", $"{Math.Max(1, (int)Math.Ceiling(_gate.Wait.TotalMinutes))}"),
             _ => _status.Text,
         };
-        _closed = col.FromNetwork && col.State == CollectorState.Full;
+        _closed = col.FromNetwork && col.State == CollectorState.Closed;
         var note = col.Note.Length > 0 ? " " + col.Note : "";
         if (_closed)
         {
@@ -264,7 +264,7 @@ public sealed class SampleWindow : Window
                 (HelpSender.DroppedOnClose > 0 ? " " + Tn("closedDropped", "Paczki czekające na wysłanie (#) zostały usunięte z dysku.", $"{HelpSender.DroppedOnClose}") : "");
             HelpSender.DroppedOnClose = 0;
         }
-        else if (col.FromNetwork && col.State is CollectorState.CatchingUp or CollectorState.Waiting or CollectorState.Paused && _gate.Kind is GateKind.Ok or GateKind.Soon or GateKind.Day)
+        else if (col.FromNetwork && col.State is CollectorState.Busy && _gate.Kind is GateKind.Ok or GateKind.Soon or GateKind.Day)
             _status.Text = T("busyMsg", "Dziękujemy! Teraz przetwarzamy nagrania — zbieranie wróci za kilka dni. Możesz wysłać: paczka poczeka na dysku i wyjdzie sama.") + note;
         ShowTesterHelp(_gate.Kind == GateKind.Day && !_closed);
         Ready();
@@ -402,7 +402,7 @@ public sealed class SampleWindow : Window
                 _bar.Value = 1;
                 _status.Text = Tn("sent", "Dziękujemy! Paczka # dotarła.", id);
             }
-            else if (_col is { FromNetwork: true } c && c.State is CollectorState.CatchingUp or CollectorState.Waiting or CollectorState.Paused)
+            else if (_col is { FromNetwork: true } c && c.State is CollectorState.Busy)
                 _status.Text = Tn("busyQueued", "Paczka # czeka na dysku — wyjdzie sama, gdy zbieranie ruszy. Dziękujemy!", id);
             else
                 _status.Text = T("queued", "Teraz się nie udało — paczka czeka, program wyśle ją sam później.") + (res.Error is null ? "" : " (" + App.Tc(res.Error) + ")");

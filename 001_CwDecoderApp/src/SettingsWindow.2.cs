@@ -402,7 +402,7 @@ public sealed partial class SettingsWindow : Window
         rowsT = _logRows;
         // Registered here because it checks the logger targets this page edits.
         _validate.Add(OwnKeyerTargetError);
-        while (edited.Count < 3) edited.Add(new LogTarget(false, "", LogProtocol.WsjtX, "127.0.0.1", 2237));
+        while (edited.Count < 3) edited.Add(new LogTarget(false, "", LogProtocol.Wsjtx, "127.0.0.1", 2237));
         for (int i = 0; i < 3; i++)
         {
             var t = edited[i];
@@ -440,7 +440,7 @@ public sealed partial class SettingsWindow : Window
             // host is trimmed, and an empty port value falls back to 2237.
             _apply.Add(() => edited[r] = new LogTarget(
                 en.IsChecked == true, name.Text ?? "",
-                proto.SelectedIndex == 1 ? LogProtocol.Adif : proto.SelectedIndex == 2 ? LogProtocol.DalvoBex : LogProtocol.WsjtX,
+                proto.SelectedIndex == 1 ? LogProtocol.Adif : proto.SelectedIndex == 2 ? LogProtocol.DalvoBex : LogProtocol.Wsjtx,
                 (thost.Text ?? "").Trim(), (int)(tport.Value ?? 2237)));
         }
         _cur.Children.Add(tg);

@@ -199,12 +199,12 @@ public sealed partial class SettingsWindow : Window
         // A blank or whitespace-only name counts as empty, and such a target is saved disabled
         // even if its box is ticked.
         var n = (name.Text ?? "").Trim();
-        // Index 1 is N1MM and 2 is ADIF; 0, no selection (-1) and anything else fall back to
+        // Index 1 is ADIF and 2 is DalvoBex; 0, no selection (-1) and anything else fall back to
         // WSJT-X.
         var protocol = proto.SelectedIndex switch
         {
-            1 => LogProtocol.N1mm,
-            2 => LogProtocol.Adif,
+            1 => LogProtocol.Adif,
+            2 => LogProtocol.DalvoBex,
             _ => LogProtocol.Wsjtx,
         };
         edited[idx] = new LogTarget(en.IsChecked == true && n.Length > 0, n, protocol,

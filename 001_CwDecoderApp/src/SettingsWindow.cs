@@ -64,8 +64,8 @@ public sealed partial class SettingsWindow : Window
         // Index 0, no selection (-1) and any unknown index all yield Wsjtx.
         var proto = r.Proto.SelectedIndex switch
         {
-            1 => LogProtocol.N1mm,
-            2 => LogProtocol.Adif,
+            1 => LogProtocol.Adif,
+            2 => LogProtocol.DalvoBex,
             _ => LogProtocol.Wsjtx,
         };
         // A null port becomes 2237, and the decimal cast drops any fraction, so 2237.9 gives 2237.
@@ -87,8 +87,8 @@ public sealed partial class SettingsWindow : Window
             name.Text = t.Name;
             proto.SelectedIndex = t.Protocol switch
             {
-                LogProtocol.N1mm => 1,
-                LogProtocol.Adif => 2,
+                LogProtocol.Adif => 1,
+                LogProtocol.DalvoBex => 2,
                 _ => 0,
             };
             host.Text = t.Host;

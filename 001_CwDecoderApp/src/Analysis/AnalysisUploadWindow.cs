@@ -281,14 +281,14 @@ public sealed class AnalysisUploadWindow : Window
                 string why = gate2 switch
                 {
                     AnalysisGate.SdrOff => T("sdrOff", "Nagrania SDR są teraz wyłączone na serwerze — spróbuj później."),
-                    AnalysisGate.PlanOnly => string.Format(T("testersOnly", "Po kompresji {0} — nagrania SDR większe niż {1} MB mogą wysyłać tylko testerzy. Wytnij krótszy kawałek albo zostań testerem."), mb, col.Analysis.FreeMb),
+                    AnalysisGate.SdrTestersOnly => string.Format(T("testersOnly", "Po kompresji {0} — nagrania SDR większe niż {1} MB mogą wysyłać tylko testerzy. Wytnij krótszy kawałek albo zostań testerem."), mb, col.Analysis.FreeMb),
                     _ => string.Format(T("tooBig", "Po kompresji {0} — to więcej niż {1} MB, które przyjmuje serwer. Wytnij krótszy kawałek."), mb,
                         col.Tester ? col.Analysis.TesterMaxMb : col.Analysis.MaxMb),
                 };
                 Say(why, Warn);
                 // The tester button is offered only for the testers-only case and only when the
                 // user has not already marked themselves as a tester.
-                if (gate2 == AnalysisGate.PlanOnly && !App.Settings.HelpTester)
+                if (gate2 == AnalysisGate.SdrTestersOnly && !App.Settings.HelpTester)
                 {
                     var link = new Button { Content = T("testerLink", "Zostań testerem…") };
                     link.Click += async (_, _) => await new TesterRequestWindow().ShowDialog(this);

@@ -366,10 +366,10 @@ public sealed class AnalysisWindow : Window
     {
         using var iq = IqFile.Open(r.Path, center: r.CenterHz);
         var settings = App.Settings;
-        var tier = r.Accuracy == AnalysisAccuracy.Fast ? ModelTier.Fast : ModelTier.Balanced;
+        var tier = r.Accuracy == AnalysisAccuracy.Fast ? ModelTier.Eko : ModelTier.Max;
         // A missing fast model falls back to the balanced one. If neither exists the analysis
         // fails with FileNotFoundException, which Run shows in the dialog.
-        var modelPath = ModelSelector.PathFor(_modelDir, tier) ?? ModelSelector.PathFor(_modelDir, ModelTier.Balanced) ?? throw new FileNotFoundException("brak pliku sieci w katalogu models");
+        var modelPath = ModelSelector.PathFor(_modelDir, tier) ?? ModelSelector.PathFor(_modelDir, ModelTier.Max) ?? throw new FileNotFoundException("brak pliku sieci w katalogu models");
         Pipeline? pipe = null;
         // karta graficzna, jeśli jest dostępna i nie wyłączona w ustawieniach
         if (CwNet.GpuAvailable && settings.Accel != Acceleration.Cpu && !settings.GpuBlocked)

@@ -417,14 +417,14 @@ public sealed class DeepWindow : Window
             var read = await Task.Run(() =>
             {
                 using var iq = IqFile.Open(_req.Path, centerHz: _req.CenterHz);
-                var onnx = CwDecoder.Core.ModelSelector.PathFor(_modelDir, ModelTier.Exact)
+                var onnx = CwDecoder.Core.ModelSelector.PathFor(_modelDir, ModelTier.Max)
                            ?? throw new System.IO.FileNotFoundException("brak pliku sieci w katalogu models");
                 var set = App.Settings;
                 Pipeline? gpu = null;
                 // The GPU pipeline is tried only when a device is available, acceleration is not
                 // forced to CPU and the GPU is not blocked; any error while building it falls back
                 // to CPU.
-                if (CwNet.GpuAvailable && set.Accel != Acceleration.CpuOnly && !set.GpuBlocked)
+                if (CwNet.GpuAvailable && set.Accel != Acceleration.Cpu && !set.GpuBlocked)
                     try
                     {
                         gpu = new Pipeline(_modelDir, null, 0, onnx, true);

@@ -253,8 +253,8 @@ public static class HelpSender
     public static event Action? ClosedChanged;
     private static void UpdateClosed(Collector c)
     {
-        // For a Disabled or offline config, the stored status is not touched.
-        if (!c.FromNetwork || c.State == CollectorState.Disabled)
+        // For a Blocked or offline config, the stored status is not touched.
+        if (!c.FromNetwork || c.State == CollectorState.Blocked)
             return; // bez zbieracza lub z wyłączonym zbieraniem — status nietknięty
         bool closed = c.State == CollectorState.Closed;
         if (closed)
