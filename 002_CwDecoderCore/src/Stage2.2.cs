@@ -298,6 +298,48 @@ public sealed partial class Stage2
         // next mark they need.
         var future = new Dictionary<int, List<Hyp>>();
         var tcache = new Dictionary<int, List<(double ll, string code, int adv, (int i, int j)[] path)>>();
+        // Edit budget of a template word: words of four or more characters (TEST, NAME, context
+        // callsigns) get MaxEditsLong, shorter ones a single edit.
+        int TmplEdits(string w) => w.Length >= 4 ? _cfg.MaxEditsLong : 1;
+        // Cheap gate before template matching at mark n. A template can complete from n only if,
+        // even with its whole edit budget spent on deletions, its remaining cells find marks from
+        // n on with no pause between them, and those marks span no more than the template's
+        // nominal length (symbols plus element and character gaps) stretched by two timing
+        // spreads. A pause is a gap longer than a lost dash can leave at a character boundary
+        // (character gap + dash + element gap) stretched by one gap spread, so a template never
+        // bridges a real pause yet survives a dropped mark. True when some template passes.
+        bool HasMoteDense(int n)
+        {
+            int maxNeed = 1;
+            foreach (var (w, cells) in _templates) maxNeed = Math.Max(maxNeed, cells.Count - TmplEdits(w));
+            // run counts the marks from n on before the first pause.
+            double pause = (t.Char + t.Dash + t.Elem) * Math.Exp(t.SGap);
+            int run = 1;
+            while (run < maxNeed && n + run < N && marks[n + run].T0 - marks[n + run - 1].T1 <= pause) run++;
+            double stretch = Math.Exp(2 * Math.Max(t.SMark, t.SGap));
+            foreach (var (w, cells) in _templates)
+            {
+                int need = Math.Max(1, cells.Count - TmplEdits(w));
+                if (need > run) continue;
+                double dur = 0;
+                foreach (var (d, role) in cells)
+                    dur += (d == '.' ? t.Dot : t.Dash) + (role == 'c' ? t.Char : role == 'e' ? t.Elem : 0);
+                if (marks[n + need - 1].T1 - marks[n].T0 <= stretch * dur) return true;
+            }
+            return false;
+        }
+        // Every completion of every template matched from mark n: MatchTemplate's score, the
+        // template word, the number of marks consumed and the (template position, mark index)
+        // alignment. Memoised in tcache, since up to eight hypotheses ask at the same mark.
+        List<(double ll, string code, int adv, (int i, int j)[] path)> TmplStrings(int n)
+        {
+            if (tcache.TryGetValue(n, out var res)) return res;
+            res = [];
+            foreach (var (w, cells) in _templates)
+                foreach (var (span, sc, path) in MatchTemplate(marks, n, cells, t, mll, pnoise, TmplEdits(w)))
+                    res.Add((sc, w, span, path));
+            return tcache[n] = res;
+        }
         var active = new List<Hyp> { new(0, "", "", null, null, null) };
         var emitTimeBuf = new List<(double ll, string code, string ainit, CharNode chars, double? cs)>(4);
         // first is true while active is already sorted and capped from the previous step; merging

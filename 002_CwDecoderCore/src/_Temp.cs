@@ -51,11 +51,3 @@ namespace CwDecoder.Core.Classic
         public static R Decode(float[] audio8k, double toneHz) => throw new NotImplementedException();
     }
 }
-namespace CwDecoder.Core
-{
-    public sealed partial class Stage2
-    {
-        bool HasMoteDense(int n) => false;
-        List<(double ll, string code, int adv, (int i, int j)[] path)> TmplStrings(int n) => new();
-    }
-}
