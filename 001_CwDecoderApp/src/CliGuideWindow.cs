@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using System;
+using Avalonia.Input.Platform;
 
 namespace CwDecoder.App;
 
@@ -12,7 +13,7 @@ namespace CwDecoder.App;
 public sealed class CliGuideWindow : Window
 {
     private const string Sect = "CliGuideWindow";
-    private static string T(string key, string def) => Lang.Get(Sect, key, def);
+    private static string T(string key, string def) => App.Lang.Get(Sect, key, def);
 
     /// <summary>Ścieżka, którą warto wpisać podczas testu – bezwzględna, gdy da się ją
     /// ustalić (wtedy polecenie wkleja się niezależnie od bieżącego katalogu).</summary>
@@ -91,7 +92,7 @@ public sealed class CliGuideWindow : Window
         });
 
         Content = new ScrollViewer { HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled, Content = panel };
-        Lang.SaveIfChanged();
+        App.Lang.SaveIfChanged();
     }
 
     private static readonly FontFamily Mono = new("Consolas, Cascadia Mono, Menlo, DejaVu Sans Mono, Liberation Mono, monospace");

@@ -6,6 +6,8 @@
  * posts the report, queues it on disk on refusal, or routes it through the author's contact form.
  * Flags for busy, done, queued and site-down drive which buttons stay enabled afterwards.
  */
+using Avalonia.Input.Platform;
+
 namespace CwDecoder.App;
 
 // Okno wywróconej poprzedniej sesji: podgląd dokładnie tego, co wyjdzie,

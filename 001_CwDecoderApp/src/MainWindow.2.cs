@@ -34,7 +34,7 @@ public partial class MainWindow : Window
         // request, and the wizard awaits that run.
         var ctx = new WizardContext
         {
-            Devices = _devices.Select(d => d.Label).ToList(), DeviceIndex = cbDevice.SelectedIndex,
+            Devices = _devices.Select(d => d.Name).ToList(), DeviceIndex = cbDevice.SelectedIndex,
             WaitModel = () => ModelTask(),
             Remeasure = async () => { _remeasure = true; ResetModel(); await ModelTask(); },
         };

@@ -17,6 +17,7 @@ using Avalonia.Media;
 using CwDecoder.App.Controls;
 using CwDecoder.App.Engine;
 using CwDecoder.Core;
+using Avalonia.Platform.Storage;
 
 namespace CwDecoder.App;
 

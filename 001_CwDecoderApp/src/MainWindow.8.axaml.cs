@@ -20,6 +20,7 @@ using CwDecoder.App.Engine;
 using CwDecoder.Core;
 using CwDecoder.Core.Dsp;
 using CwDecoder.Core.Tx;
+using Settings = CwDecoder.Core.Settings;
 
 namespace CwDecoder.App;
 

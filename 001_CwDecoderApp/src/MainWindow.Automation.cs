@@ -64,7 +64,7 @@ public partial class MainWindow : Window
         {
             var wctx = new WizardContext
             {
-                Devices = _devices.Select(d => d.name).ToList(),
+                Devices = _devices.Select(d => d.Name).ToList(),
                 DeviceIndex = cbDevice.SelectedIndex,
                 WaitModel = () => ModelTask(),
                 Remeasure = () => MeasureNoiseAsync()
@@ -77,7 +77,7 @@ public partial class MainWindow : Window
                 await Task.Delay(1000);
                 var vis = ElementComposition.GetElementVisual(wiz);
                 if (vis != null)
-                { using var bmp = await vis.Compositor.CreateCompositionVisualSnapshot(vis); bmp.Save(wshot.Replace(".png", $"_{i + 1}.png")); }
+                { using var bmp = await vis.Compositor.CreateCompositionVisualSnapshot(vis, 1); bmp.Save(wshot.Replace(".png", $"_{i + 1}.png")); }
             }
             wiz.Close();
             Close();
@@ -94,7 +94,7 @@ public partial class MainWindow : Window
             await Task.Delay(1200);
             var gv = ElementComposition.GetElementVisual(guide);
             if (gv != null)
-            { using var bmp = await gv.Compositor.CreateCompositionVisualSnapshot(gv); bmp.Save(rshot); }
+            { using var bmp = await gv.Compositor.CreateCompositionVisualSnapshot(gv, 1); bmp.Save(rshot); }
             guide.Close();
             Close();
             return;
@@ -139,7 +139,7 @@ public partial class MainWindow : Window
             await Task.Delay(int.TryParse(av.V("--after-ms"), out var am) ? am : 1200);
             var dv = ElementComposition.GetElementVisual(dialog);
             if (dv != null)
-            { using var bmp = await dv.Compositor.CreateCompositionVisualSnapshot(dv); bmp.Save(ashot); }
+            { using var bmp = await dv.Compositor.CreateCompositionVisualSnapshot(dv, 1); bmp.Save(ashot); }
             dialog.Close(); // dialog wcześniejszy niż MainWindow → zamyka bez kończenia apki
             Close();
             return;
@@ -156,7 +156,7 @@ public partial class MainWindow : Window
                 if (av.V("--macrolist-err") is not null) { TapeMacro(App.Settings.TxMacroTexts.FirstOrDefault(m => m.Contains('!')) ?? ""); await Task.Delay(300); }
                 var mv = ElementComposition.GetElementVisual(ml);
                 if (mv != null)
-                { using var bmp = await mv.Compositor.CreateCompositionVisualSnapshot(mv); bmp.Save(mshot); }
+                { using var bmp = await mv.Compositor.CreateCompositionVisualSnapshot(mv, 1); bmp.Save(mshot); }
                 ml.Close();
             }
             Close();
@@ -172,7 +172,7 @@ public partial class MainWindow : Window
             await Task.Delay(1200);
             var cfv = ElementComposition.GetElementVisual(cfg);
             if (cfv != null)
-            { using var bmp = await cfv.Compositor.CreateCompositionVisualSnapshot(cfv); bmp.Save(cshot); }
+            { using var bmp = await cfv.Compositor.CreateCompositionVisualSnapshot(cfv, 1); bmp.Save(cshot); }
             cfg.Close();
             Close();
             return;
@@ -201,7 +201,7 @@ public partial class MainWindow : Window
                     await Task.Delay(2500); // w trakcie analizy (klatki/RMS)
                     var gv = ElementComposition.GetElementVisual(dw);
                     if (gv != null)
-                    { using var bmp = await gv.Compositor.CreateCompositionVisualSnapshot(gv); bmp.Save(dwp); }
+                    { using var bmp = await gv.Compositor.CreateCompositionVisualSnapshot(gv, 1); bmp.Save(dwp); }
                 }
                 for (var w = 0; w < 600 && !dw.Finished; w++) await Task.Delay(500);
                 if (av.V("--deep-explain") is not null)
@@ -213,7 +213,7 @@ public partial class MainWindow : Window
                 await Task.Delay(800);
                 var dv = ElementComposition.GetElementVisual(dw);
                 if (dv != null)
-                { using var bmp = await dv.Compositor.CreateCompositionVisualSnapshot(dv); bmp.Save(dshot); }
+                { using var bmp = await dv.Compositor.CreateCompositionVisualSnapshot(dv, 1); bmp.Save(dshot); }
                 if (av.V("--deep-text") is { } textOut) System.IO.File.WriteAllText(textOut, dw.Export());
                 dw.Close();
             }
@@ -247,7 +247,7 @@ public partial class MainWindow : Window
             }
             var sv = ElementComposition.GetElementVisual(sw);
             if (sv != null)
-            { using var bmp = await sv.Compositor.CreateCompositionVisualSnapshot(sv); bmp.Save(sshot); }
+            { using var bmp = await sv.Compositor.CreateCompositionVisualSnapshot(sv, 1); bmp.Save(sshot); }
             sw.Close();
             Close();
             return;
@@ -310,7 +310,7 @@ public partial class MainWindow : Window
         var v = ElementComposition.GetElementVisual(this);
         if (v != null)
         {
-            using var bmp = await v.Compositor.CreateCompositionVisualSnapshot(v);
+            using var bmp = await v.Compositor.CreateCompositionVisualSnapshot(v, 1);
             bmp.Save(png);
         }
         Close();

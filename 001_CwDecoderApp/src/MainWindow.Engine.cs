@@ -22,6 +22,7 @@ using CwDecoder.Core;
 using CwDecoder.Core.Dsp;
 using CwDecoder.Core.Settings;
 using static CwDecoder.Core.Stage2;
+using CwDecoder.Core.Audio;
 
 namespace CwDecoder.App;
 

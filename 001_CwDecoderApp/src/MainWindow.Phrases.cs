@@ -498,15 +498,15 @@ public partial class MainWindow
     /// <summary>Radio jeszcze nie odpowiada, ale warto dać mu czas: świeżo wystartowany OmniRig / rigctld potrzebuje kilku sekund.</summary>
     private static bool RigConnecting
         => DateTime.UtcNow - _rigSrcSince < TimeSpan.FromSeconds(App.Settings.RigBackend == RigBackend.OmniRig ? 20 : 8)
-           && _rigSrc?.Why is not (RigWhy.ProcessDead or RigWhy.NotConfigured or RigWhy.Disabled);
+           && _rigSrc?.Why is not (RigWhy.NoProgram or RigWhy.NotConfigured or RigWhy.Disabled);
 
     /// <summary>
     /// This applies on Windows only: rigctld is the chosen backend and gets no answer while an
     /// OmniRig process is running.
     /// </summary>
     private static bool OmniHoldsPort => OperatingSystem.IsWindows()
-        && App.Settings.RigBackend == RigBackend.HamlibRigctld
-        && _rigSrc?.Why == RigWhy.NoAnswer && OmniRigCom.ProcessRunning;
+        && App.Settings.RigBackend == RigBackend.Hamlib
+        && _rigSrc?.Why == RigWhy.NotResponding && OmniRigCom.ProcessRunning;
 
     /// <summary>Krótki opis, czemu radio nie odpowiada.</summary>
     private string RigWhyText() => OmniHoldsPort
@@ -514,8 +514,8 @@ public partial class MainWindow
         : (_rigSrc?.Why ?? RigWhy.None) switch
         {
             RigWhy.Starting => T("whyStarting", "czekam na pierwszy odczyt"),
-            RigWhy.NotRunning => T("whyNoRigctld", "rigctld nie działa"),
-            RigWhy.ProcessDead => T("whyNoOmni", "OmniRig nie ruszył"),
+            RigWhy.NoService => T("whyNoRigctld", "rigctld nie działa"),
+            RigWhy.NoProgram => T("whyNoOmni", "OmniRig nie ruszył"),
             RigWhy.NotConfigured => T("whyNotConf", "radio nieustawione w OmniRig"),
             RigWhy.Disabled => T("whyDisabled", "radio wyłączone w OmniRig"),
             RigWhy.PortBusy => T("whyPortBusy", "port COM zajęty"),

@@ -96,7 +96,7 @@ namespace CwDecoder.App
             var d = Maidenhead.Distance(App.Settings.MyGrid, (txGrid.Text ?? "").Trim());
             // 1.1: zawody mają własną podpowiedź (nr stacji + km); km w panelu byłoby sprzeczne
             tbDistance.IsVisible = d != null && !ContestOn;
-            if (d != null) tbDistance.Text = $"{d.Value.km:0} km · {T("bearing", "azymut")} {d.Value.bearing:0}°";
+            if (d != null) tbDistance.Text = $"{d.Value.Km:0} km · {T("bearing", "azymut")} {d.Value.Bearing:0}°";
         }
 
         /// <summary>Wyzeruj ramkę QSO i zacznij od nowa — do ręcznej wymiany znaków.</summary>

@@ -35,10 +35,10 @@ public partial class MainWindow
         // to the generic no-answer message.
         return (_rigSrc?.Why ?? default) switch
         {
-            RigWhy.NoRigctld => T("whyNoRigctldTip", "Pod tym adresem nie działa rigctld. Uruchom HamlibStarter (DalvoBex) albo rigctld ręcznie — albo wybierz OmniRig."),
+            RigWhy.NoService => T("whyNoRigctldTip", "Pod tym adresem nie działa rigctld. Uruchom HamlibStarter (DalvoBex) albo rigctld ręcznie — albo wybierz OmniRig."),
             RigWhy.PortBusy => T("whyPortBusyTip", "Port COM radia trzyma inny program (np. rigctld z HamlibStarter, gdy wybrany jest OmniRig). Zamknij go albo wybierz Hamlib."),
-            RigWhy.NoOmniRig => T("whyNoOmniTip", "OmniRig nie jest zainstalowany albo nie wystartował — zainstaluj go albo wybierz Hamlib."),
-            RigWhy.OmniNoRig or RigWhy.OmniNoPort => T("whyOmniConfTip", "Ustaw radio w oknie ustawień OmniRig (model radia, port COM, prędkość)."),
+            RigWhy.NoProgram => T("whyNoOmniTip", "OmniRig nie jest zainstalowany albo nie wystartował — zainstaluj go albo wybierz Hamlib."),
+            RigWhy.NotConfigured or RigWhy.Disabled => T("whyOmniConfTip", "Ustaw radio w oknie ustawień OmniRig (model radia, port COM, prędkość)."),
             _ => T("rigNoAnswer", "radio nie odpowiada — sprawdź Hamlib / OmniRig (Ustawienia → Radio)"),
         };
     }

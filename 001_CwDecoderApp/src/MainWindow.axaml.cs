@@ -335,11 +335,11 @@ async Task TuneTo(double? target){
         ApplySoftParams();
         ShowTune();
         var rows=await RowsAfterTune();
-        // When no rows arrive after tuning, the result is Awaiting with drift 0.
-        var (check,drift)=rows is {} rw ? TuneCheck.After(before!,rw.Item1,rw.Item2,target.Value,pitch) : (TuneCheck.Result.Awaiting,0.0);
+        // When no rows arrive after tuning, the result is Unclear with drift 0.
+        var (check,drift)=rows is {} rw ? TuneCheck.After(before!,rw.Item1,rw.Item2,target.Value,pitch) : (TuneCheck.Result.Unclear,0.0);
         // Drift counts as the measured tone only when the signal moved.
         double? now=check==TuneCheck.Result.Moved ? drift : null;
-        if(check==TuneCheck.Result.Stuck){ // sygnał nie poszedł za radiem = dźwięk spoza radia (np. drugi odbiornik SUB) — bez poprawki
+        if(check==TuneCheck.Result.Stayed){ // sygnał nie poszedł za radiem = dźwięk spoza radia (np. drugi odbiornik SUB) — bez poprawki
             string ag="Dostrój";
             AppLog.Add(ag,$"sprawdzenie: sygnał został na {drift:0.0} Hz — nie idzie za radiem (kanał dźwięku: {_picker?.Current??"?"})");
             // Remembering the stuck tone makes `ShowTune` stop offering a tune for it.

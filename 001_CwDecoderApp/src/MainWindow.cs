@@ -40,7 +40,7 @@ public partial class MainWindow : Window
 {
     private readonly List<Button> _aiButtons = [];
     private Transcript _tr = new(null, DateTime.UtcNow);
-    private List<(string, string)> _devices = [];
+    private List<(string Id, string Name)> _devices = [];
     private readonly DispatcherTimer _rigTimer = new() { Interval = TimeSpan.FromSeconds(1) };
     private DateTime _qsoStart = DateTime.UtcNow;
     private readonly HashSet<TextBox> _userEdited = [];
@@ -60,7 +60,7 @@ public partial class MainWindow : Window
     private DateTime _sessionStartUtc = DateTime.UtcNow;
     private string _sessionSource = "";
     private readonly Dictionary<string, double> _recOffsets = [];
-    private readonly Dictionary<string, (int, int, bool)> _repeats = [];
+    private readonly Dictionary<string, (int N, int NInst, bool Strong)> _repeats = [];
     private List<QsoExtractor.CallChip> _textCalls = [];
     private bool _txInfoIdle = true;
     private string _bottomKey = "";

@@ -236,24 +236,24 @@ public sealed class SampleWindow : Window
         _gate = HelpSender.Gate(col, p.Corrections, p.AudioS, p.Words);
         var lim = col.LimitsFor(HelpSender.InstallId);
         var ci = UiCulture();
-        if (_gate.Kind == GateKind.NoFix) _noFixBox.IsVisible = true;
+        if (_gate.Kind == GateKind.FewCorrections) _noFixBox.IsVisible = true;
         if (_noFix.IsChecked == true)
             _gate = HelpSender.GateNoFix(col, p.AudioS, p.Words, ChosenTags().Count > 0 || !string.IsNullOrWhiteSpace(_note.Text));
-        _later = _gate.IsLimit && (_noFix.IsChecked != true || _gate.Kind != GateKind.Day) && _gate.Wait <= SampleGate.MaxDefer
+        _later = _gate.IsLimit && (_noFix.IsChecked != true || _gate.Kind != GateKind.DayLimit) && _gate.Wait <= SampleGate.MaxDefer
             ? DateTime.UtcNow + _gate.Wait : null;
         _status.Text = _gate.Kind switch
         {
             GateKind.Ok => _noFix.IsChecked == true ? T("noFixOk", "Wyślesz bez poprawek — dziękujemy, przyjrzymy się temu fragmentowi.") : "",
-            GateKind.Tags => T("gateTags", "Zaznacz „Co słychać?” albo napisz, co jest ciekawego w tym fragmencie."),
-            GateKind.Day when _noFix.IsChecked == true =>
+            GateKind.NeedTags => T("gateTags", "Zaznacz „Co słychać?” albo napisz, co jest ciekawego w tym fragmencie."),
+            GateKind.DayLimit when _noFix.IsChecked == true =>
                 Tn("gateNoFixDay", "Limit wysyłek bez poprawek: # na dobę — następna za # godz.", $"{5}", $"{Math.Max(1, (int)Math.Ceiling(_gate.Wait.TotalHours))}"),
-            GateKind.NoFix => Tn("gateFix", "Poprawione słowa: najmniej # (kliknij słowo w tekście, by je poprawić) — próbki bez poprawek mało uczą.", $"{lim.MinCorrections}"),
-            GateKind.Short => Tn("gateShort", "Za mało dźwięku z tekstem — najmniej # s.", lim.MinAudioS.ToString("0", ci)),
-            GateKind.Words => Tn("gateWords", "Za mało odczytanych słów — najmniej #.", $"{lim.MinWords}"),
-            GateKind.Day when _later is { } l1 => Tn("gateDayLater", "Dzisiejszy limit wysyłek (#) już jest — kliknij „Wyślij później”: paczka poczeka na dysku, a program wyśle ją sam ok. # (gdy będzie włączony).", $"{lim.PerDay}", When(l1)),
-            GateKind.Day => Tn("gateDay", "Limit wysyłek na dobę (#) — następna za # godz.", $"{lim.PerDay}", $"{Math.Max(1, (int)Math.Ceiling(_gate.Wait.TotalHours))}"),
-            GateKind.Soon when _later is { } l2 => Tn("gateSoonLater", "Przerwa między wysyłkami — kliknij „Wyślij później”: paczka poczeka na dysku, a program wyśle ją sam ok. # (gdy będzie włączony).", When(l2)),
-            GateKind.Soon => Tn("gateSoon", "Następna wysyłka za # min — przerwa chroni zbieracz przed zalaniem.", $"{Math.Max(1, (int)Math.Ceiling(_gate.Wait.TotalMinutes))}"),
+            GateKind.FewCorrections => Tn("gateFix", "Poprawione słowa: najmniej # (kliknij słowo w tekście, by je poprawić) — próbki bez poprawek mało uczą.", $"{lim.MinCorrections}"),
+            GateKind.TooShort => Tn("gateShort", "Za mało dźwięku z tekstem — najmniej # s.", lim.MinAudioS.ToString("0", ci)),
+            GateKind.FewWords => Tn("gateWords", "Za mało odczytanych słów — najmniej #.", $"{lim.MinWords}"),
+            GateKind.DayLimit when _later is { } l1 => Tn("gateDayLater", "Dzisiejszy limit wysyłek (#) już jest — kliknij „Wyślij później”: paczka poczeka na dysku, a program wyśle ją sam ok. # (gdy będzie włączony).", $"{lim.PerDay}", When(l1)),
+            GateKind.DayLimit => Tn("gateDay", "Limit wysyłek na dobę (#) — następna za # godz.", $"{lim.PerDay}", $"{Math.Max(1, (int)Math.Ceiling(_gate.Wait.TotalHours))}"),
+            GateKind.TooSoon when _later is { } l2 => Tn("gateSoonLater", "Przerwa między wysyłkami — kliknij „Wyślij później”: paczka poczeka na dysku, a program wyśle ją sam ok. # (gdy będzie włączony).", When(l2)),
+            GateKind.TooSoon => Tn("gateSoon", "Następna wysyłka za # min — przerwa chroni zbieracz przed zalaniem.", $"{Math.Max(1, (int)Math.Ceiling(_gate.Wait.TotalMinutes))}"),
             _ => _status.Text,
         };
         _closed = col.FromNetwork && col.State == CollectorState.Closed;
@@ -264,9 +264,9 @@ public sealed class SampleWindow : Window
                 (HelpSender.DroppedOnClose > 0 ? " " + Tn("closedDropped", "Paczki czekające na wysłanie (#) zostały usunięte z dysku.", $"{HelpSender.DroppedOnClose}") : "");
             HelpSender.DroppedOnClose = 0;
         }
-        else if (col.FromNetwork && col.State is CollectorState.Busy && _gate.Kind is GateKind.Ok or GateKind.Soon or GateKind.Day)
+        else if (col.FromNetwork && col.State is CollectorState.Busy && _gate.Kind is GateKind.Ok or GateKind.TooSoon or GateKind.DayLimit)
             _status.Text = T("busyMsg", "Dziękujemy! Teraz przetwarzamy nagrania — zbieranie wróci za kilka dni. Możesz wysłać: paczka poczeka na dysku i wyjdzie sama.") + note;
-        ShowTesterHelp(_gate.Kind == GateKind.Day && !_closed);
+        ShowTesterHelp(_gate.Kind == GateKind.DayLimit && !_closed);
         Ready();
     }
 

@@ -32,7 +32,7 @@ internal static class TesterCard
     /// <summary>
     /// Localized text from the AboutWindow section, with the given default as fallback.
     /// </summary>
-    private static string T(string key, string def) => Lang.Get(Sect, key, def);
+    private static string T(string key, string def) => App.Lang.Get(Sect, key, def);
 
     public static bool Wanted(out string call)
     {

@@ -6,6 +6,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using CwDecoder.App.Engine;
+using Avalonia.Input.Platform;
 
 namespace CwDecoder.App;
 

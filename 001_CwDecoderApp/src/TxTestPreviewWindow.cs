@@ -33,7 +33,7 @@ public sealed class TxTestPreviewWindow : Window
     /// Looks up a localized string under this window's section, with the Polish text as the
     /// fallback.
     /// </summary>
-    static string T(string key, string def) => Lang.Get(Sect, key, def);
+    static string T(string key, string def) => App.Lang.Get(Sect, key, def);
 
     // Co już jest nadane, a co dopiero będzie.
     static readonly IBrush Dim    = new SolidColorBrush(Color.Parse("#8A8A8A"));

@@ -344,7 +344,7 @@ public sealed class TxTestWindow : Window
             : string.Format(CultureInfo.CurrentUICulture,
               T("hintBand2", "Sugerowane pasmo o tej porze: {2} (ok. {0} km od KO13ae, na trasie {1})."),
                 Math.Round(s.Value.Km / 10) * 10, s.Value.Night ? T("night", "noc") : T("day", "dzień"), s.Value.Band);
-        var km = Maidenhead.Distance(_grid, "KO13ae")?.km;
+        var km = Maidenhead.Distance(_grid, "KO13ae")?.Km;
         // The pattern is false when the distance is null, for example without a valid locator, so
         // the near text is shown then.
         bool far = km is > 500;
@@ -491,7 +491,7 @@ public sealed class TxTestWindow : Window
         var (mk, mm) = _rigNow();
         // Runs only with CAT; Unknown passes like Ok, so a reading the check can't judge doesn't
         // block sending.
-        if (_cat && TxTestCheck.Rig(mk, mm, f) is not (TxTestCheck.Problem.Ok or TxTestCheck.Problem.Unknown))
+        if (_cat && TxTestCheck.Rig(mk, mm, f) is not (TxTestCheck.Problem.None or TxTestCheck.Problem.Unknown))
             return T("rigNotYet", "Radio nie stoi jeszcze na częstotliwości testu (zobacz linię pod polem).");
         // The antenna confirmation is required only after TuneNow has made it visible.
         if (_antenna.IsVisible && _antenna.IsChecked != true)
@@ -512,7 +512,7 @@ public sealed class TxTestWindow : Window
         return TxTestCheck.Rig(rigKhz, rigMode, wantKhz) switch
         {
             TxTestCheck.Problem.OtherBand => string.Format(CultureInfo.CurrentUICulture, T("rigOtherBand", "Radio stoi na {0} kHz, a test ma iść na {1} kHz ({2}). Przełącz radio na to pasmo."), k(rigKhz!.Value), k(wantKhz), bandName),
-            TxTestCheck.Problem.Off => string.Format(CultureInfo.CurrentUICulture, T("rigAway", "Radio stoi na {0} kHz, a test ma iść na {1} kHz. Przestrój radio albo zmień częstotliwość w polu."), k(rigKhz!.Value), k(wantKhz)),
+            TxTestCheck.Problem.Away => string.Format(CultureInfo.CurrentUICulture, T("rigAway", "Radio stoi na {0} kHz, a test ma iść na {1} kHz. Przestrój radio albo zmień częstotliwość w polu."), k(rigKhz!.Value), k(wantKhz)),
             TxTestCheck.Problem.NotCw => string.Format(CultureInfo.CurrentUICulture, T("rigNotCw", "Radio jest w trybie {0}. Przełącz je na CW."), rigMode),
             _ => null,
         };
@@ -545,7 +545,7 @@ public sealed class TxTestWindow : Window
         {
             // With no parsed frequency the rig counts as Ok, so only the in-band test below
             // decides the line's colour.
-            var prob = Freq is { } want ? TxTestCheck.Rig(rk, rm, want) : TxTestCheck.Problem.Ok;
+            var prob = Freq is { } want ? TxTestCheck.Rig(rk, rm, want) : TxTestCheck.Problem.None;
             // An empty band name means RigStatus found no band for the reading, and the brackets
             // are then left out.
             var band = new RigStatus(rk.Value * 1000, "CW", 0).Band;
@@ -557,7 +557,7 @@ public sealed class TxTestWindow : Window
             // A mismatch with the target asks the user to tune, in words that depend on whether a
             // tuner exists; otherwise a reading outside every band gives a warning; otherwise the
             // line turns green.
-            if (prob is TxTestCheck.Problem.OtherBand or TxTestCheck.Problem.Off or TxTestCheck.Problem.NotCw && Freq is { } target)
+            if (prob is TxTestCheck.Problem.OtherBand or TxTestCheck.Problem.Away or TxTestCheck.Problem.NotCw && Freq is { } target)
                 _rigLine.Text = string.Format(CultureInfo.CurrentUICulture, _tune != null
                     ? T("rigSetTo", "Ustaw radio na {0} kHz CW (przycisk poniżej). Teraz: {1}.")
                     : T("rigSetToHand2", "Ustaw radio ręcznie na {0} kHz CW (sterowanie radiem z programu jest wyłączone: Ustawienia → Radio). Teraz: {1}."), Khz(target), show);
@@ -566,7 +566,7 @@ public sealed class TxTestWindow : Window
             else { _rigLine.Text = string.Format(CultureInfo.CurrentUICulture, T("rigOk", "Radio: {0} ✓"), show); _rigLine.Foreground = Green; }
             // The button appears for any result other than Ok, Unknown included, but only with a
             // tuner and a frequency inside the checked band.
-            var needsTune = prob != TxTestCheck.Problem.Ok && _tune is not null
+            var needsTune = prob != TxTestCheck.Problem.None && _tune is not null
                 && Freq is { } f && Band?.Contains(f) == true;
             _tuneBtn.IsVisible = needsTune;
             if (needsTune)

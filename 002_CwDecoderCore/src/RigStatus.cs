@@ -10,7 +10,7 @@ namespace CwDecoder.Core;
 /// <summary>
 /// What the rig is now doing: frequency in Hz, mode and receive passband in Hz.
 /// </summary>
-public sealed record RigStatus(double FreqHz, string Mode, int PassbandHz)
+public sealed record RigStatus(double FreqHz, string Mode, int PassbandHz = 0)
 {
     /// <summary>
     /// The label often names the radio ("IC-7300"); empty when it doesn't

@@ -24,6 +24,8 @@ using CwDecoder.Core.Scan;
 using CwDecoder.Core.Settings;
 using CwDecoder.App.Audio;
 using CwDecoder.App.Engine;
+using Avalonia.Input.Platform;
+using Avalonia.Platform.Storage;
 
 namespace CwDecoder.App.Analysis;
 
@@ -182,11 +184,11 @@ public sealed class AnalysisWindow : Window
     /// <summary>Odświeża pasek odsłuchu.</summary>
     private readonly Avalonia.Threading.DispatcherTimer _playTimer;
 
-    public AnalysisWindow(string? path = null)
+    public AnalysisWindow(string modelDir, string? path = null)
     {
         // The XAML has to be loaded before FindControl can return any of the named controls below.
         AvaloniaXamlLoader.Load(this);
-        _modelDir = ModelLocator.FindDir();
+        _modelDir = modelDir;
         _list = this.FindControl<StackPanel>("List")!;
         _body = this.FindControl<StackPanel>("Conv")!;
         Lang.Apply(this);
@@ -364,7 +366,7 @@ public sealed class AnalysisWindow : Window
     /// </summary>
     private (FileScan.Result, IqInfo) Work(AnalysisRequest r, Action<string, double> prog, CancellationToken ct)
     {
-        using var iq = IqFile.Open(r.Path, center: r.CenterHz);
+        using var iq = IqFile.Open(r.Path, centerHz: r.CenterHz);
         var settings = App.Settings;
         var tier = r.Accuracy == AnalysisAccuracy.Fast ? ModelTier.Eko : ModelTier.Max;
         // A missing fast model falls back to the balanced one. If neither exists the analysis
@@ -373,9 +375,9 @@ public sealed class AnalysisWindow : Window
         Pipeline? pipe = null;
         // karta graficzna, jeśli jest dostępna i nie wyłączona w ustawieniach
         if (CwNet.GpuAvailable && settings.Accel != Acceleration.Cpu && !settings.GpuBlocked)
-            try { pipe = new Pipeline(_modelDir, gpu: true, modelPath: modelPath); }
+            try { pipe = new Pipeline(_modelDir, gpu: true, onnxPath: modelPath); }
             catch (Exception e) { AppLog.Add("analiza", "karta niedostępna: " + e.Message.Split('\n')[0]); }
-        pipe ??= new Pipeline(_modelDir, threads: 1, modelPath: modelPath);
+        pipe ??= new Pipeline(_modelDir, netThreads: 1, onnxPath: modelPath);
         try
         {
             var band = new BandScan.Options(25, 12, 6, 120, 80, false, 200, 3000, 20, r.LoHz, r.HiHz);
@@ -654,7 +656,7 @@ public sealed class AnalysisWindow : Window
             await Task.Run(() =>
             {
                 float[] x;
-                using (var iq = IqFile.Open(src, center: center))
+                using (var iq = IqFile.Open(src, centerHz: center))
                     x = Channelizer.Extract(iq, c.Hz, Math.Max(0, c.T0 - 0.5), c.T1 + 1, 600, 250);
                 WriteAudio(path, ext, x, 8000);
             });
@@ -728,7 +730,7 @@ public sealed class AnalysisWindow : Window
         {
             try
             {
-                using var iq = IqFile.Open(path, center: center);
+                using var iq = IqFile.Open(path, centerHz: center);
                 foreach (var (ws, wx) in Channelizer.ExtractChunks(iq, c.Hz, t0, t1,
                              chunk, 600, 250, ct))
                     q.Add((ws, wx), ct);

@@ -15,6 +15,7 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using CwDecoder.Core.Settings;
+using Avalonia.Input.Platform;
 
 namespace CwDecoder.App.Analysis;
 

@@ -144,6 +144,14 @@ public sealed class DeepWindow : Window
         _time = time;
     }
 
+    /// <summary>Dokładny odczyt rozmowy z nagrania: okno czyta ją jeszcze raz (DeepRead) i pokazuje wynik.</summary>
+    public DeepWindow(string modelDir, AnalysisRequest req, IqInfo info, Conversation conv)
+        : this(T("title", "Dokładna analiza rozmowy"),
+            $"{new ScanReport().Freq(info, conv.Hz)} · {ScanReport.Time(info, conv.T0)}–{ScanReport.Time(info, conv.T1)}{(info.StartUtc.HasValue ? " UTC" : "")}")
+    {
+        (_modelDir, _req, _info, _conv) = (modelDir, req, info, conv);
+    }
+
     /// <summary>Wspólna budowa okna: nagłówek, przyciski, odczyt programu, panel AI i nakładka postępu.</summary>
     DeepWindow(string title, string header)
     {

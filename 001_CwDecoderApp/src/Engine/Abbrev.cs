@@ -26,7 +26,7 @@ public static class Abbrev
     /// <summary>
     /// Looks up key in this section and passes the built-in Polish text as the default.
     /// </summary>
-    static string T(string key, string def) => Lang.Get(Sect, key, def);
+    static string T(string key, string def) => App.Lang.Get(Sect, key, def);
 
     /// <summary>Tłumaczenie w pełnej formie — jak w zestawieniu.</summary>
     public static string? Explain(string word)

@@ -42,7 +42,7 @@ public static class AnalysisPackage
         "A-" + nowUtc.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) + "-" + install;
 
     /// <summary>Plan obcięcia pakietu do limitu bajtów na podstawie szacowanych bajtów na sekundę wyjścia.</summary>
-    public static AnalysisTrim.Plan PlanFor(string src, FileScan.Result res, long limitBytes, Func<ScanWord, bool> edited, CancellationToken ct)
+    public static AnalysisTrim.Plan PlanFor(string src, FileScan.Result res, long limitBytes, Func<ScanWord, bool> edited, CancellationToken ct = default)
     {
         // The band is chosen first because the WAV bytes-per-second measurement runs on the
         // narrowed band.

@@ -60,7 +60,7 @@ public sealed class HamlibKeyer : ICwKeyer, IDisposable
     public event Action<string?>? Finished;
     public event Action<bool>? Key;
 
-    public HamlibKeyer(string host, int port, double maxTxS, double extraS = 0.6)
+    public HamlibKeyer(string host, int port, double maxTxS = 120, double extraS = 0.6)
     {
         _host = host; _port = port;
         // For example, 2 becomes 5 and 900 becomes 600.
