@@ -42,17 +42,17 @@ public partial class MainWindow : Window
         var bp1 = _fileBp = new ProgramFilter(f.Fs, s.WideToneHz, s.WideFilterHz);
         ApplyFastMain();
         job.Preprocess = a => bp1.Process(a);
-        // Reports how far the filter's current tone has moved from the configured wide tone.
-        job.ToneOffset = () => bp1.ToneHz - s.WideToneHz;
+        // Reports the filter's tone shift, as the live path does.
+        job.ToneOffset = () => bp1.OffsetHz;
         ShowMarks();
-        job.RawSamples += (buf, n) => spec.Push(buf, n);
+        job.RawSamples += (buf, _) => spec.Push(buf);
         var sw = _decodeSw;
         sw.Restart();
-        // t is measured from the start of the slice, so pos + t gives the position within the
+        // t is the fraction of the slice decoded, so pos + t·dur gives the position within the
         // whole file.
         job.Updated += (st, t) => Dispatcher.UIThread.Post(() =>
         {
-            if (!cts.IsCancellationRequested) ShowFileState(f, st, pos + t, dur, sw.Elapsed);
+            if (!cts.IsCancellationRequested) ShowFileState(f, st, pos + t * dur, dur, sw.Elapsed);
         });
         SetHealth(Health.Busy, T("decodingFile", "dekoduję plik…"));
         var live = LivePipe();
@@ -63,17 +63,17 @@ public partial class MainWindow : Window
         {
             _mtext = new MultiText();
             var roots = SlotRoots(_plan);
-            multi = new MultiLive(f.Fs, slot => roots[slot], s.WindowS, s.CommitDelayS, null, 3d, null, null);
+            multi = new MultiLive(f.Fs, slot => roots?.Invoke(slot) ?? live, s.WindowS, s.CommitDelayS, null, 3d, null, null);
             multi.SetChannels(chans, 0d);
             var m = multi;
             // The plan is captured at start; if _plan is replaced mid-run, samples stop reaching
             // this decoder.
             var applied = _plan;
-            job.RawSamples += (buf, n) => { if (ReferenceEquals(applied, _plan)) m.Push(buf, n); };
+            job.RawSamples += (buf, _) => { if (ReferenceEquals(applied, _plan)) m.Feed(buf); };
         }
         try
         {
-            await Task.Run(() => job.Run(x, f.Fs, live, cts.Token), cts.Token);
+            await Task.Run(() => job.Run(x, f.Fs, live, null, s.WindowS, s.CommitDelayS, cts.Token), cts.Token);
             // An empty callback at Background priority runs after the Updated posts already queued
             // at higher priority, so the last progress shows before the final flush.
             await Dispatcher.UIThread.InvokeAsync(() => { }, DispatcherPriority.Background);

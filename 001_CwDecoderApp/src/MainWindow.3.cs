@@ -137,7 +137,7 @@ public partial class MainWindow : Window {
     // and SessionEnded tear the session down. OnStart then opens a new engine on the newly
     // selected device.
     if (prevRec != null) { _recResume = true; _recCarryS += prevRec.DurationS; }
-    StopEngine(showTimer: false);
+    StopEngine(false);
     SessionEnded();
     OnStart(null, new RoutedEventArgs());
   }

@@ -389,7 +389,7 @@ public partial class MainWindow
     }
 
     /// <summary>Tryb wielu kanałów: włączony w ustawieniach, poza trybem klasycznym i przy co najmniej 2 kanałach.</summary>
-    private bool MultiOn => App.Settings.MultiMode && !ClassicNow && MultiLimits().Nch >= 2;
+    private bool MultiOn => App.Settings.MultiMode && !ClassicNow && MultiLimits().Max >= 2;
 
     /// <summary>Podpina obsługę kanałów na spektrogramie i przycisk pełnego auto.</summary>
     private void InitMulti()

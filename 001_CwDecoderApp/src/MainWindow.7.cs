@@ -77,7 +77,7 @@ public partial class MainWindow
     /// fix) and _txErrShown, which TapeEnter and TapeMacroNow check to restore ShowTxReady after an
     /// error. Passing a fix shows btnTxFix and stores its action for OnTxFix.
     /// </summary>
-    private void TxInfo(string text, bool error = false, (string Label, Func<string> Do)? fix = null, string? tip = null)
+    private void TxInfo(string text, bool error = false, (string Label, Func<string?> Do)? fix = null, string? tip = null)
     {
         tbTxInfo.Inlines?.Clear();
         tbTxInfo.Text = text;

@@ -24,8 +24,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>One displayed word, as handed to the provider.</summary>
-    readonly record struct WordItem(string Sig, TWord Word, string Text, double Conf,
-                                    bool Provisional);
+    readonly record struct WordItem(string Sig, TWord? Word, string Text, double Conf,
+                                    bool Provisional = false);
 
     /// <summary>One decoded file playing back.</summary>
     sealed class FileSess

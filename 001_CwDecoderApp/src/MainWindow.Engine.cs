@@ -167,7 +167,7 @@ public partial class MainWindow
         if (_livePipe != null || _preload is { IsCompleted: false } || ShotOnly) return;
         _preload = Task.Run(() => {
             Pipeline p;
-            try { p = NewPipe(LiveDecoder.Config, graph: false); }
+            try { p = NewPipe(LiveDecoder.Config, false); }
             catch (Exception ex) { AppLog.Add("model", "wczytanie w tle: " + ex.Message); return; }
             // Invoke, not Post: _preload completes only after _livePipe has been assigned, so
             // OnStart can await _preload and then trust the _livePipe check.

@@ -101,6 +101,8 @@ public partial class MainWindow
     private TxBackend _txBackendSeen;
     private (string Label, Func<string?> Do)? _txFix;
     private Func<string?>? _txFixDo;
+    /// <summary>Dodatkowy odbiorca zdarzeń klucza (wciśnięty / puszczony).</summary>
+    private Action<bool>? _txKeyTap;
     private int _txGen, _livePos, _lockSent;
     private DispatcherTimer? _txLockTimer;
     private DateTime? _txLockBeat, _txLockIdle, _liveBurstAt;

@@ -60,7 +60,7 @@ public partial class MainWindow
             src.Seek(pos);
             StartLive(src, true);
         }
-        else _ = RunFast(f, pos);
+        else _ = DecodeFileAsync(f, pos);
         UpdatePanel();
     }
 

@@ -261,7 +261,7 @@ public partial class MainWindow
         if (_deliveredUtc > _sentUtc)
         {
             AppLog.Add("zawody", "makro z numerem: DalvoBex nie podał nowego numeru w 1 s — nadaję obecny");
-            TxInfo(T("sentLate", "DalvoBex nie podał nowego numeru — poszedł obecny") + " (" + App.Settings.ContestSent + ")", bad: true);
+            TxInfo(T("sentLate", "DalvoBex nie podał nowego numeru — poszedł obecny") + " (" + App.Settings.ContestSent + ")", error: true);
         }
         // The macro always runs, whether or not a new number arrived.
         go();
@@ -539,7 +539,7 @@ public partial class MainWindow
         // keeps channel numbers.
         bool same = string.Equals(_fsn?.Path, path, StringComparison.OrdinalIgnoreCase);
         CloseFile();
-        StopEngine(fullDisplay: false);
+        StopEngine(false);
         // Duration in seconds is samples divided by rate, e.g. 2,646,000 samples at 44100 Hz is 60
         // s.
         _fsn = new FileSess { Path = path, X = x, Fs = fs, Dur = x.Length / (double)fs, Speed = speed, Band = band };
