@@ -127,6 +127,18 @@ public class App : Application {
 		AppLog.AddException(ex, where);
 	}
 
+	/// <summary>Tryb diagnostyczny: kółko myszy nad kontrolkami trafia do dziennika.</summary>
+	public static void LogScrollEvents(params Control[] cs) {
+		foreach (var c in cs)
+			c.PointerWheelChanged += (_, e) => AppLog.Debug($"przewijanie {c.GetType().Name}: {e.Delta.Y:0.##}");
+	}
+
+	/// <summary>Tryb diagnostyczny: rozmiar i położenie przewijanego widoku z kontrolką, gdy się zmieniają.</summary>
+	public static void LogScrollLook(Control c) {
+		if (c.Parent is ScrollViewer sv)
+			sv.ScrollChanged += (_, _) => AppLog.Debug($"widok {c.GetType().Name}: przesunięcie {sv.Offset.Y:0}, widać {sv.Viewport.Height:0} z {sv.Extent.Height:0}");
+	}
+
 	public override void OnFrameworkInitializationCompleted() {
 		// Handlers are attached first so failures in the rest of start-up are logged; unobserved
 		// task exceptions are only logged and marked observed, without a crash marker.

@@ -65,11 +65,11 @@ public partial class MainWindow
             var pick = new Button { Content = T("chipPick", "Wpisz jako rozmówcę"), Classes = { "green" } };
             var web = new Button { Content = T("qrzWeb", "Zobacz na QRZ.com") };
             var fly = new Flyout { Placement = PlacementMode.BottomEdgeAlignedLeft, Content = panel };
-            pick.Click += (_, _) => { Book.InviteCall(call); fly.Hide(); };
+            pick.Click += (_, _) => { PickCall(call); fly.Hide(); };
             web.Click += (_, _) =>
             {
                 // Failures to open the browser are swallowed so the flyout still closes.
-                try { Cat.OpenUrl("https://www.qrz.com/db/" + call); } catch { }
+                try { _ = OpenQrzPage(call); } catch { }
                 fly.Hide();
             };
             panel.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Margin = new(0, 6, 0, 0), Children = { pick, web } });

@@ -2,6 +2,7 @@
  * The main window's shared state: the constants and fields that its partial files read and write.
  */
 using Avalonia.Controls;
+using Avalonia.Input.Platform;
 using Avalonia.Threading;
 using CwDecoder.App.Audio;
 using CwDecoder.App.Controls;
@@ -42,7 +43,8 @@ public partial class MainWindow
     private const string Bolt = "M9,1 L3,9 H7 L6,15 L13,6 H9 Z";
     private const string Chip = "M4,4 H12 V12 H4 Z M6,1 V4 M10,1 V4 M6,12 V15 M10,12 V15 M1,6 H4 M1,10 H4 M12,6 H15 M12,10 H15";
 
-    internal static MainWindow? Instance { get; private set; }
+    internal static MainWindow? Instance =>
+        (Avalonia.Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow as MainWindow;
 
     // Dekodowanie
     private DecoderEngine? _engine;
@@ -134,4 +136,13 @@ public partial class MainWindow
     private object? _helpTip;
     private string? _mainNote, _mainHeadKey;
     private double _mainNoteAt, _barBlockBelow, _bottomNeed, _radioBarW, _toolbarMin;
+}
+
+/// <summary>Tekst do schowka okna głównego.</summary>
+internal static class Copied
+{
+    public static async Task Copy(string text)
+    {
+        if (MainWindow.Instance?.Clipboard is { } cb) await cb.SetTextAsync(text);
+    }
 }

@@ -26,6 +26,8 @@ public sealed class Corrector
     private readonly Vocab _vocab;
     private readonly List<(string Word, string M)> _seqs;
     private List<(string Word, string M)>? _engSeqs;
+    /// <summary>Odczyty odrzucone przez człowieka: nie wracają jako poprawka ani propozycja.</summary>
+    private readonly HashSet<string> _refuted = new(StringComparer.Ordinal);
 
     public Corrector(Vocab vocab)
     {
@@ -66,7 +68,7 @@ public sealed class Corrector
         var s = MorseSeq(word);
         // MinLen doubles as the length window here: only sequences within 3 characters of the
         // input's sequence length are scored.
-        var ranked = _seqs.Where(v => Math.Abs(v.M.Length - s.Length) <= MinLen)
+        var ranked = _seqs.Where(v => Math.Abs(v.M.Length - s.Length) <= MinLen && !_refuted.Contains(v.Word))
             .Select(v => (d: MorseDist(s, v.M), w: v.Word))
             .OrderBy(x => x.d).ThenBy(x => x.w, StringComparer.Ordinal).ToList();
         if (ranked.Count == 0) return null;
@@ -88,7 +90,7 @@ public sealed class Corrector
     }
 
     /// Słowa najbliżej w Morsie (do wyboru człowieka): słownik + sesja.
-    public List<(string Word, double D)> Candidates(string word,
+    public List<(string Word, double Dist)> Candidates(string word,
         IEnumerable<string>? session = null, int k = 6, double maxDist = 3.0)
     {
         var s = MorseSeq(word);
@@ -103,7 +105,7 @@ public sealed class Corrector
         var best = new Dictionary<string, double>();
         foreach (var (wd, m) in pool)
         {
-            if (wd == word || Math.Abs(m.Length - s.Length) > 4) continue;
+            if (wd == word || _refuted.Contains(wd) || Math.Abs(m.Length - s.Length) > 4) continue;
             double d = MorseDist(s, m);
             if (d > maxDist) continue;
             if (!best.TryGetValue(wd, out double prev) || d < prev) best[wd] = d;
@@ -117,7 +119,7 @@ public sealed class Corrector
 
     /// Bliskie w Morsie wyrazy z listy podpowiedzi.
     /// Progi: różnica długości sekwencji ≤ 6, d ≤ max(3, 30% dłuższej sekwencji).
-    public static List<(string Word, double D)> Near(string word, IEnumerable<string> hints)
+    public static List<(string Word, double Dist)> Near(string word, IEnumerable<string> hints)
     {
         var s = MorseSeq(word);
         if (s.Length == 0) return new();
@@ -131,6 +133,9 @@ public sealed class Corrector
             .Select(x => (x.w, x.d))
             .OrderBy(x => x.d).ThenBy(x => x.w, StringComparer.Ordinal).ToList();
     }
+
+    /// <summary>Człowiek odrzucił ten odczyt (np. kawałek scalony z sąsiednim słowem).</summary>
+    public void Refute(string word) => _refuted.Add(word);
 
     // --- rozklejanie sklejek ---
 

@@ -191,7 +191,7 @@ public sealed class AnalysisWindow : Window
         _modelDir = modelDir;
         _list = this.FindControl<StackPanel>("List")!;
         _body = this.FindControl<StackPanel>("Conv")!;
-        Lang.Apply(this);
+        WindowLook.Apply(this);
         _status = this.FindControl<TextBlock>("Status")!;
         _mapBox = this.FindControl<Border>("MapBox")!;
         _map = new ConversationMap();
