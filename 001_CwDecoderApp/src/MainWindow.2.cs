@@ -36,7 +36,7 @@ public partial class MainWindow : Window
         {
             Devices = _devices.Select(d => d.Name).ToList(), DeviceIndex = cbDevice.SelectedIndex,
             WaitModel = () => ModelTask(),
-            Remeasure = async () => { _remeasure = true; ResetModel(); await ModelTask(); },
+            Remeasure = MeasureNoiseAsync,
         };
         TxStop(); // kreator nie nadaje w tle
         var w = new WizardWindow(ctx);

@@ -201,7 +201,7 @@ public partial class MainWindow : Window
         // The QRZ button follows the checkbox, and its click also checks the box. Trim('?') drops
         // uncertainty marks at the ends of the call.
         var qrzB = new Button { Content = T("chipQrz", "Sprawdź w QRZ.com"), IsVisible = w.IsCallWord };
-        qrzB.Click += (_, _) => { if (isCall.IsChecked == true) OpenQrz(w.Text.Trim('?')); };
+        qrzB.Click += (_, _) => { if (isCall.IsChecked == true) _ = OpenQrzPage(w.Text.Trim('?')); };
         // Here the checkbox only drives the QRZ button's visibility and gates its click.
         isCall.IsCheckedChanged += (_, _) => qrzB.IsVisible = isCall.IsChecked == true;
         pnl.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10,
@@ -228,7 +228,7 @@ public partial class MainWindow : Window
                 line.Words.Remove(nx);
                 w.Heard = null; w.Conf = 1;
                 fly?.Hide();
-                Rerender();
+                RebuildText();
             };
             pnl.Children.Add(merge);
         }
@@ -253,7 +253,7 @@ public partial class MainWindow : Window
                 w.Text = signal; w.Edited = false;
                 // The match and its mark fall together with the edit.
                 w.Heard = null; w.Conf = 1; w.Mark = null;
-                fly?.Hide(); Rerender();
+                fly?.Hide(); RebuildText();
             };
             pnl.Children.Add(fix);
         }
@@ -329,7 +329,7 @@ public partial class MainWindow : Window
     /// <summary>The transcript as plain text, for saving.</summary>
     private string PlainText()
         => string.Join(Environment.NewLine,
-            spLines.OfType<WrapPanel>().Select(p => string.Join(" ",
+            spLines.Children.OfType<WrapPanel>().Select(p => string.Join(" ",
                 p.Children.Select(c => c switch
                 {
                     // A word prints its text.

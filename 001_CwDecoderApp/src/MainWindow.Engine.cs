@@ -56,7 +56,7 @@ public partial class MainWindow
             menu.Items.Add(new Separator());
             var measure = new MenuItem { Header = T("mMeasure", "Zmierz wydajność sprzętu…") };
             // Opens the settings dialog directly at its model section.
-            measure.Click += async (_, _) => await OpenSettings(SettingsDialog.SectionModel);
+            measure.Click += async (_, _) => await OpenSettings(SettingsWindow.PageDecoder);
             menu.Items.Add(measure);
             menu.ShowAt(spModel);
         };

@@ -53,7 +53,7 @@ public partial class MainWindow
         }
         // The filter read runs on a worker thread. The code after the await updates controls, so
         // it must continue on the UI thread.
-        var filters = await Task.Run(() => src.ReadFilters(mode));
+        var filters = await Task.Run(() => src.Filters(mode));
         if (filters.Count == 0)
         {
             // An empty list gets a different message depending on whether the source is an
@@ -77,12 +77,11 @@ public partial class MainWindow
             var hz = f.Hz;
             b.Click += (_, _) =>
             {
-                CwLog.Add("radio", "filtr ręcznie → " + FmtHz(hz) + (name.Length > 0 ? " (" + name + ")" : "") + "  mode=" + mode);
-                // Each chip re-sends the mode read when the flyout opened, together with its own
-                // width. The refresh is posted at background priority so the rig state is read
+                AppLog.Add("radio", "filtr ręcznie → " + FmtHz(hz) + (name.Length > 0 ? " (" + name + ")" : "") + "  mode=" + mode);
+                // Each chip sets its own width in the mode read when the flyout opened. The refresh is posted at background priority so the rig state is read
                 // again after the change.
-                src.SetMode(mode, hz);
-                Dispatcher.UIThread.Post(() => _ = RefreshRigAsync(), DispatcherPriority.Background);
+                src.SetPassband(hz);
+                Dispatcher.UIThread.Post(() => _ = RigTick(), DispatcherPriority.Background);
             };
             wp.Children.Add(b);
         }

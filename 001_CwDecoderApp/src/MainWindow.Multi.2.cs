@@ -260,11 +260,11 @@ public partial class MainWindow
         var words = lines.Reverse().TakeWhile(l => l.Note == null).Reverse().SelectMany(l => l.Words).ToList();
         // Skip(1) with index i makes words[i] the word before w, so only words directly after "DE"
         // are kept. Example: "CQ DE SP5ABC" yields SP5ABC.
-        var call = words.Skip(1).Where((w, i) => words[i].Text == "DE" && anc(w))
+        var call = words.Skip(1).Where((w, i) => words[i].Text == "DE" && IsSolidCall(w))
                         .GroupBy(w => w.Text).OrderByDescending(g => g.Count()).FirstOrDefault()?.Key;
         // The fallback needs at least two occurrences; on equal counts the first group in word
         // order wins, because OrderByDescending is stable.
-        return call ?? words.Where(anc).GroupBy(w => w.Text).Where(g => g.Count() >= 2)
+        return call ?? words.Where(IsSolidCall).GroupBy(w => w.Text).Where(g => g.Count() >= 2)
                             .OrderByDescending(g => g.Count()).FirstOrDefault()?.Key;
     }
 

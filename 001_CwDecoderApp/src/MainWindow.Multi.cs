@@ -367,7 +367,7 @@ public partial class MainWindow
                 RemovePane(other);
                 BuildPaneLayout();
             }
-            else UpdatePaneContent(pane);
+            else RenderPane(pane);
             return;
         }
         if (!_panes.TryGetValue(from, out var fromPane)) return;
@@ -377,8 +377,8 @@ public partial class MainWindow
             (fromPane.Tr, toPane.Tr) = (toPane.Tr, fromPane.Tr);
             (fromPane.Hz, toPane.Hz) = (toPane.Hz, fromPane.Hz);
             (fromPane.SilentSince, toPane.SilentSince) = (toPane.SilentSince, fromPane.SilentSince);
-            UpdatePaneContent(fromPane);
-            UpdatePaneContent(toPane);
+            RenderPane(fromPane);
+            RenderPane(toPane);
             return;
         }
         // When only the source has a pane, a new pane is built for the target from its plan entry

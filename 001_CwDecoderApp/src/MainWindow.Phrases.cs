@@ -104,7 +104,7 @@ public partial class MainWindow
                     });
                 // Each entry is a code and its meaning. The code sits in a fixed 90-wide monospace
                 // column docked left, and the text fills the rest and wraps.
-                foreach (var (code, text) in PhraseGroups[g].Item3)
+                foreach (var (code, text) in PhraseGroups[g].Item3.Select(c => (c, Engine.Abbrev.MeaningOf(c) ?? "")))
                 {
                     var tbCode = new TextBlock { Text = code, FontFamily = mono, Width = 90 };
                     DockPanel.SetDock(tbCode, Dock.Left);

@@ -253,9 +253,9 @@ public partial class MainWindow
             var b = new Button { Content = l, Classes = { "chip" }, Margin = new Thickness(0, 0, 4, 4), MinWidth = 50 };
             // Bieżący mod podświetlony — bez tego lista nie mówi, co jest włączone
             if (string.Equals(rig.Mode, m, StringComparison.OrdinalIgnoreCase)) b.Classes.Add("current");
-            // SetMode is called with width 0, which the header text presents as keeping the filter
+            // SetMode changes only the mode, which the header text presents as keeping the filter
             // width.
-            b.Click += async (_, _) => { fly.Hide(); await RigCommand(src => src.SetMode(m, 0), T("tunerMode", "Tryb") + ": " + m); };
+            b.Click += async (_, _) => { fly.Hide(); await RigCommand(src => src.SetMode(m), T("tunerMode", "Tryb") + ": " + m); };
             grid.Children.Add(b);
         }
         fly.Content = new StackPanel { Spacing = 6, Children =
@@ -284,9 +284,9 @@ public partial class MainWindow
             chip.Click += async (_, _) =>
             {
                 fly.Hide();
-                // Band jumps call TuneTo with force: true and skip the RigTuner.PlanTo check used
+                // Band jumps call TuneTo with bandJump: true and skip the RigTuner.PlanTo check used
                 // for LCD clicks.
-                await RigCommand(s => s.TuneTo(to, force: true), "Pasmo " + b);
+                await RigCommand(s => s.TuneTo(to, bandJump: true), "Pasmo " + b);
             };
             grid.Children.Add(chip);
         }

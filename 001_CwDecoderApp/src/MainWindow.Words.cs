@@ -358,14 +358,16 @@ public partial class MainWindow
             // first occurrence. If the word is missing, as a marked word is, the whole row is
             // copied.
             var i = ws.IndexOf(word);
-            // After the row's words come the words of the rows CompletedLines yields, up to but
-            // not including this row.
+            // After the row's words come the words of the rows that follow it.
             return string.Join(' ', (i < 0 ? ws.AsEnumerable() : ws.Skip(i))
-                .Concat(CompletedLines(box!).TakeWhile(l => l != row).SelectMany(RowWords)));
+                .Concat(CompletedLines(box!).SkipWhile(l => l != row).Skip(1).SelectMany(RowWords)));
         }));
-        m.Items.Add(CopyItem(T("cpAll", "Kopiuj cały tekst"), () => TranscriptText));
+        m.Items.Add(CopyItem(T("cpAll", "Kopiuj cały tekst"), () => PlainText()));
         return m;
     }
+
+    /// <summary>Wiersze tekstu w panelu, w kolejności wyświetlania.</summary>
+    private static IEnumerable<Panel> CompletedLines(Panel box) => box.Children.OfType<Panel>();
 
     // The minimum width of a hidden word's ellipsis.
     private static double HiddenWordWidth => App.Settings.FontSize * 1.2;

@@ -369,7 +369,7 @@ public partial class MainWindow
         add("mRecFolder", "Otwórz folder nagrań i sesji", "Tu są nagrania „Nagrywaj” i to, co zapisuje „Zapisz…” — folder ustawisz w Ustawienia → Nagrania i sesje", () =>
         {
             // Opens the recordings folder through the shell; any failure is ignored.
-            try { Process.Start(new ProcessStartInfo(ResolvePath(App.Settings.RecordDir)) { UseShellExecute = true }); }
+            try { Process.Start(new ProcessStartInfo(RecFolder()) { UseShellExecute = true }); }
             catch { }
         });
         var recent = RecentFiles.List();
@@ -427,22 +427,22 @@ public partial class MainWindow
         macroOnTx.Click += async (_, _) =>
         {
             App.Settings.TxMacroListOnTx = macroOnTx.IsChecked;
-            if (macroOnTx.IsChecked == true) await Dispatcher.UIThread.InvokeAsync(TxMacroWindow.OpenOrFocus);
+            if (macroOnTx.IsChecked == true) await Dispatcher.UIThread.InvokeAsync(ShowMacroList);
         };
         var txFKeysItem = new MenuItem { Header = T("txOptFKeys", "Pokazuj przyciski F1–F12 w głównym oknie"),
             ToggleType = MenuItemToggleType.CheckBox, IsChecked = App.Settings.TxShowFKeys };
         txFKeysItem.Click += (_, _) =>
         {
             App.Settings.TxShowFKeys = txFKeysItem.IsChecked;
-            ApplyTxMode();
+            ApplyTxSettings();
         };
         // Zawody w samej głównej: raz = włączone, drugi = wyłączone — bez Ustawień.
         var contestItem = new MenuItem { Header = T("mContest", "Zawody"),
             ToggleType = MenuItemToggleType.CheckBox, IsChecked = App.Settings.ContestOn };
         ToolTip.SetTip(contestItem, T("mContest_tip", "Pola „Wysł.” i „Odebr.”, makra zawodów, kolejka QSO — szczegóły w Ustawienia → Zawody"));
-        contestItem.Click += (_, _) => ToggleContest();
+        contestItem.Click += (_, _) => SetContestMode(!ContestOn, null);
         var macroList = new MenuItem { Header = T("txMacroListTitle", "Makra F1-F12") + "…" };
-        macroList.Click += async (_, _) => await Dispatcher.UIThread.InvokeAsync(TxMacroWindow.OpenOrFocus);
+        macroList.Click += async (_, _) => await Dispatcher.UIThread.InvokeAsync(ShowMacroList);
         menu.Items.Add(contestItem);
         menu.Items.Add(macroList);
         menu.Items.Add(macroOnTx); menu.Items.Add(txFKeysItem);
@@ -451,12 +451,7 @@ public partial class MainWindow
         add("mHelp", "Pomoc", "Jak działa program, pytania i odpowiedzi, lista zmian — działa bez internetu", ShowHelp);
         var about = new MenuItem { Header = T("lbAbout", "O programie") };
         ToolTip.SetTip(about, T("btnAbout_tip", "O programie, autorzy, wsparcie"));
-        about.Click += (_, _) =>
-        {
-            var info = new InfoWindow(T("lbAbout", "O programie"), BuildAbout());
-            info.LinkRequested += OpenExternal;
-            info.Show(this);
-        };
+        about.Click += async (_, _) => await ShowAbout();
         menu.Items.Add(about);
         // The menu opens anchored to the File button.
         menu.ShowAt(btnFile);
