@@ -41,6 +41,11 @@ public struct DeviceInfo
     public double defaultSampleRate;
 }
 
+public struct HostApiInfo
+{
+    public string name;
+}
+
 public sealed class PortAudioException(string message, int code) : Exception(message)
 {
     public int ErrorCode { get; } = code;
@@ -81,6 +86,14 @@ public static class PortAudio
             defaultHighInputLatency = d.defaultHighInputLatency, defaultHighOutputLatency = d.defaultHighOutputLatency,
             defaultSampleRate = d.defaultSampleRate,
         };
+    }
+
+    public static HostApiInfo GetHostApiInfo(int hostApi)
+    {
+        var p = Native.Pa_GetHostApiInfo(hostApi);
+        if (p == IntPtr.Zero) throw new PortAudioException("Invalid host API index", -9978);
+        var h = Marshal.PtrToStructure<Native.PaHostApiInfo>(p);
+        return new HostApiInfo { name = Marshal.PtrToStringUTF8(h.name) ?? "" };
     }
 
     public static string GetErrorText(int code) => Marshal.PtrToStringUTF8(Native.Pa_GetErrorText(code)) ?? code.ToString();
@@ -157,6 +170,14 @@ static class Native
     }
 
     [StructLayout(LayoutKind.Sequential)]
+    public struct PaHostApiInfo
+    {
+        public int structVersion, type;
+        public IntPtr name;
+        public int deviceCount, defaultInputDevice, defaultOutputDevice;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
     public struct PaStreamParameters
     {
         public int device, channelCount;
@@ -171,6 +192,7 @@ static class Native
     [DllImport(PortAudio.Lib)] public static extern int Pa_GetDefaultInputDevice();
     [DllImport(PortAudio.Lib)] public static extern int Pa_GetDefaultOutputDevice();
     [DllImport(PortAudio.Lib)] public static extern IntPtr Pa_GetDeviceInfo(int device);
+    [DllImport(PortAudio.Lib)] public static extern IntPtr Pa_GetHostApiInfo(int hostApi);
     [DllImport(PortAudio.Lib)] public static extern IntPtr Pa_GetErrorText(int code);
     [DllImport(PortAudio.Lib)] public static extern int Pa_OpenStream(out IntPtr stream, IntPtr inParams, IntPtr outParams,
         double sampleRate, CULong framesPerBuffer, CULong flags, PaStreamCallback callback, IntPtr userData);
