@@ -1,5 +1,3 @@
 // TEMPORARY throwaway declarations - to be replaced
 namespace CwDecoder.Core.Samples { public sealed class SampleQueue { } public static class SampleTags { public sealed record Result(IReadOnlyList<string> Tags, string Detail); } }
 namespace CwDecoder.Core.Publishing { public static class Publisher { } }
-namespace CwDecoder.App.Engine { public sealed class FileReplaySource { } }
-namespace CwDecoder.App.Audio { public sealed class TxSidetone { } public static class Pa { } public sealed class PortAudioSource { } public sealed class WasapiSource { } }
