@@ -8,6 +8,7 @@
  * Settings saves that fail are ignored throughout.
  */
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.IO;
 using System.Net.Http;
 using System.Security.Cryptography;
@@ -345,6 +346,21 @@ public static class HelpSender
     public static SampleQueue Queue => _queue is { } q && q.Folder == Folder
         ? q
         : _queue = new SampleQueue(Folder);
+
+    /// <summary>„Wyślij teraz” na stronie ustawień: czekające paczki od razu.</summary>
+    public static void Flush() => _ = SendNowAsync(null, CancellationToken.None);
+
+    /// <summary>Wysłane paczki, najnowsze pierwsze: numer, data, rozmiar.</summary>
+    public static string SentText()
+    {
+        var c = CultureInfo.CurrentUICulture;
+        var rows = Queue.Sent().OrderByDescending(x => x.SentUtc).ToList();
+        return rows.Count == 0
+            ? App.Lang.Get("SettingsWindow", "helpSentNone", "Jeszcze nic nie wysłano.")
+            : string.Join("\n", rows.Take(30).Select(r => $"{r.Id}  ·  {r.SentUtc.ToLocalTime().ToString("g", c)}  ·  {SampleQueue.Mb(r.Bytes, c)}"));
+    }
+
+    public static int PendingCount() => Queue.Pending().Count;
 
     /// <summary>Wysyła czekające paczki w tle, gdy nikt nie wysyła na żądanie.</summary>
     public static async Task RetryAsync()
