@@ -22,6 +22,8 @@ using Avalonia.Threading;
 using CwDecoder.App.Audio;
 using CwDecoder.Core.Tx;
 using CwDecoder.Core;
+using CwDecoder.Core.Settings;
+using Settings = CwDecoder.Core.Settings;
 
 namespace CwDecoder.App;
 
@@ -51,6 +53,59 @@ public sealed partial class SettingsWindow : Window
         _cur = new StackPanel();
         // Collects the editor controls of the three logger-target rows built on the Logbook page.
         _logRows = new();
+
+        // Controls and state the pages share with the local functions at the end of this constructor.
+        // Dekoder: multi i wydajność sprzętu.
+        CheckBox multiChk = null!;
+        ComboBox multiMaxPick = null!, accPick = null!;
+        TextBlock multiWhy = null!, multiMaxWhy = null!, hwInfo = null!;
+        Button hwBtn = null!;
+        // Set once the multi notes exist; `MeasureHw` and `Rebuild` refresh the notes through it.
+        Action? multiRefresh = null;
+        // Radio (CAT): the rows `RigRowsVisibility` shows and hides.
+        CheckBox rigOn = null!, tuneOn = null!;
+        ComboBox backend = null!, omniNo = null!;
+        TextBox host = null!;
+        NumericUpDown port = null!;
+        TextBlock rigWarn = null!, testResult = null!;
+        Button lHamlib = null!;
+        StackPanel rTest = null!;
+        Control rBackend = null!, rOmni = null!, rHost = null!, rPort = null!, rTune = null!, rPitch = null!;
+        // Logbook: working copy of the targets and the rows that edit them (the same list as `_logRows`).
+        List<LogTarget> edited = null!;
+        List<(CheckBox On, TextBox Name, ComboBox Proto, TextBox Host, NumericUpDown Port)> rowsT = null!;
+        TextBox recBox = null!;
+        // Nagrania do nauki: state line and its two colours.
+        TextBlock helpState = null!;
+        IBrush stOk = null!, stOff = null!;
+        // QRZ i spoty.
+        HashSet<string> chosen = null!;
+        List<CheckBox> srcChecks = null!;
+        Button clr = null!;
+        TextBox qUser = null!, qPass = null!;
+        TextBlock qRes = null!;
+        // Nadawanie: keying method, ports and lines, live sending, hand style.
+        RadioButton rbCom = null!, rbHamlib = null!, rbWk = null!, rbWords = null!, rbChars = null!;
+        List<(string key, string text)> ports = null!;
+        (string, string)[] keyItems = null!, pttItems = null!;
+        ComboBox portBox = null!, keyBox = null!, pttBox = null!;
+        CheckBox cbWkOwn = null!, cbLive = null!, cbHand = null!;
+        Control wkRow = null!, wkOwnRow = null!, liveRow = null!, handRow = null!;
+        List<Control> serialRows = null!;
+        Slider slHand = null!;
+        TextBlock tbHand = null!;
+        // Makra F1–F12: the editors, and per set (0 = zwykłe QSO, 1 = zawody) the names, texts and colours.
+        TextBox[] names = null!, texts = null!;
+        Button[] swatches = null!;
+        string[][] bufN = null!, bufT = null!, bufC = null!;
+        int curSet = 0;
+        // The F-row marked as the current macro; no row carries that mark, so it stays -1.
+        int curMacroIdx = -1;
+        RadioButton rbSetC = null!;
+        TextBlock txInfo = null!;
+        // Window frame: page list and one ScrollViewer per page.
+        ListBox list = null!;
+        List<ScrollViewer> views = null!;
 
         StartTrace.Mark("SW ctor start");
         // The Background-priority post queues the last trace mark behind pending layout and render
@@ -218,10 +273,10 @@ public sealed partial class SettingsWindow : Window
         // With no measured profile the tuple is null; otherwise `ModelText.Multi` gives CPU and
         // GPU station counts for the saved model and acceleration. Only the CPU count is used
         // here.
-        var mh = phw is null ? ((int cpu, int gpu)?)null : ModelText.Multi(phw, _s.Model, _s.Accel);
+        var mh = phw is null ? ((int Streams, int Cap)?)null : ModelText.Multi(phw, _s.Model, _s.Accel);
         // With no profile the limit falls back to 4. Example: a profile giving cpu = 2 offers
         // "automatic", 1 and 2.
-        int limit = mh?.cpu ?? 4;
+        int limit = mh?.Streams ?? 4;
         var mm = new List<(string, string)> { ("0", T("mmAuto", "automatycznie")) };
         // `Math.Max(1, limit)` keeps at least the option "1" even if the profile yields 0, so the
         // list is never only "automatic".
@@ -334,7 +389,7 @@ public sealed partial class SettingsWindow : Window
         var btn = new Button { Content = T("rigTest", "Sprawdź połączenie") };
         // Awaited inside an async handler so the UI stays responsive while the connection test
         // runs; the result lands in `testResult`.
-        btn.Click += async (_, _) => await TestRigConnection();
+        btn.Click += (_, _) => TestRigConnection(testResult, host, port, backend, omniNo);
         rTest = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Children = { btn, testResult } };
         _cur.Children.Add(rTest);
         tuneOn = Check(_s.TuneEnabled, v => _s.TuneEnabled = v);
@@ -998,5 +1053,191 @@ public sealed partial class SettingsWindow : Window
         // run.
         App.Lang.SaveIfChanged();
         StartTrace.Mark("SW ctor koniec");
+
+        // ----- Dekoder: multi -----
+
+        // Station limit of the saved profile for the model now in `_s` (4 without a measurement). Item k
+        // of the station pick is k stations, so a pick above the limit is brought down to it; run from
+        // the model's apply step, this keeps the cap that the pick's own apply step stores within reach.
+        void MultiLimit()
+        {
+            var hw = HardwareProfile.Parse(_s.HwProfile);
+            int lim = Math.Max(1, (hw is null ? null : ModelText.Multi(hw, _s.Model, _s.Accel))?.Streams ?? 4);
+            if (multiMaxPick.SelectedIndex > lim) multiMaxPick.SelectedIndex = lim;
+            Rebuild();
+        }
+
+        // Records the multi switch and the station cap it goes with (0 = automatic) in the program log.
+        void MultiGo(int max) => AppLog.Add("ustawienia", _s.MultiMode
+            ? "multi włączone, najwięcej stacji: " + (max > 0 ? max.ToString() : "automatycznie")
+            : "multi wyłączone");
+
+        // Re-derives the multi notes from the saved profile; does nothing before the notes exist.
+        void Rebuild() => multiRefresh?.Invoke();
+
+        // "Not available" under the multi switch when the measured computer reads one station only, and
+        // under the station pick the reason of a limit below 4. Without a measurement both stay hidden.
+        void RefreshMultiNote(HardwareProfile? hw)
+        {
+            var m = hw is null ? null : ModelText.Multi(hw, _s.Model, _s.Accel);
+            multiWhy.IsVisible = m is { Streams: < 2 };
+            multiMaxWhy.IsVisible = m is { Streams: >= 2 and < 4 };
+            if (m is { } x)
+                multiMaxWhy.Text = T("multiMaxWhy", "Więcej niż # stacji naraz ten komputer nie udźwignie (pomiar wydajności sprzętu).")
+                    .Replace("#", $"{x.Streams}");
+        }
+
+        // ----- Dekoder: wydajność sprzętu -----
+
+        // Measures the hardware on demand, like „Zmierz ponownie” at start: the graphics card is tried
+        // again, and the profile is stored with acceleration back on automatic (one result ranks both).
+        // Progress goes to `info`; the button stays disabled and says so until the measurement ends.
+        async Task MeasureHw(Button b, TextBlock info, ComboBox acc)
+        {
+            var dir = MainWindow.ModelDir();
+            if (dir is null) { info.Text = T("hwNoModel", "Nie znaleziono modelu sieci — nie ma czego mierzyć."); return; }
+            var caption = b.Content;
+            b.IsEnabled = false;
+            b.Content = T("hwMeasuring", "Mierzę…");
+            info.Text = T("hwWait2", "mierzę wydajność komputera… (ok. 20–60 s; także ile stacji naraz)");
+            _s.GpuBlocked = false; _s.GpuBlockedSig = ""; _s.GpuUnusableSig = "";
+            int th = MainWindow.NetThreads(), mx = MainWindow.MaxThreads();
+            var main = MainWindow.Instance!;
+            // Progress is posted from the measuring thread and may arrive after the result: then it is dropped.
+            bool running = true;
+            try
+            {
+                var p = await Task.Run(() => MeasureInProcess(dir, th, mx, main,
+                    m => Dispatcher.UIThread.Post(() => { if (running) info.Text = m; })));
+                running = false;
+                _s.HwProfile = p.Serialize();
+                _s.Accel = Acceleration.Auto;
+                acc.SelectedIndex = 0;
+                try { _s.Save(); } catch { }
+                HwFill();
+                multiRefresh?.Invoke();
+            }
+            catch (Exception ex)
+            {
+                running = false;
+                App.LogError("model", ex);
+                info.Text = T("hwFail", "pomiar się nie udał — program wybierze model przy nasłuchu") + " (" + ex.Message + ")";
+            }
+            finally { b.Content = caption; b.IsEnabled = true; }
+        }
+
+        // The verdict for the saved profile, its multi sentence and, with a graphics card present, why
+        // the card is off or uncertain — the same text as the start wizard's hardware page.
+        void HwFill()
+        {
+            var p = HardwareProfile.Parse(_s.HwProfile);
+            try
+            {
+                hwInfo.Text = p is null
+                    ? T("hwNone", "Jeszcze nie zmierzono — program zmierzy przy pierwszym nasłuchu albo po kliknięciu przycisku.")
+                    : ModelText.Verdict(p, _s.Accel) + "\n" + ModelText.MultiVerdict(p, _s.Accel);
+            }
+            catch (InvalidOperationException) { hwInfo.Text = T("hwNoPlan", "Zmierzony profil nie pasuje do wybranego przyspieszenia — zmierz ponownie."); }
+            if (_s.GpuBlocked && CwNet.GpuAvailable) hwInfo.Text += "\n" + ModelText.GpuBlockedNote;
+            else if (p?.GpuBusy == true && CwNet.GpuAvailable) hwInfo.Text += "\n" + ModelText.GpuBusyNote;
+        }
+
+        // ----- Radio (CAT) -----
+
+        // Rig rows only while rig reading is on; OmniRig's number for the OmniRig backend, the rigctld
+        // address, port and HamlibStarter link for Hamlib; the CW pitch with tuning from the program on.
+        void RigRowsVisibility()
+        {
+            bool on = rigOn.IsChecked == true;
+            bool omni = backend.SelectedIndex == 1;
+            rBackend.IsVisible = rigWarn.IsVisible = rTest.IsVisible = rTune.IsVisible = on;
+            rOmni.IsVisible = on && omni;
+            rHost.IsVisible = rPort.IsVisible = lHamlib.IsVisible = on && !omni;
+            rPitch.IsVisible = on && tuneOn.IsChecked == true;
+        }
+
+        // ----- Logbook -----
+
+        // Two enabled logger targets on one address and port would both land in one program; the
+        // Logbook text asks for a port per program. Reads the rows, since validation runs before apply.
+        string? OwnKeyerTargetError()
+        {
+            var dup = rowsT.Where(x => x.On.IsChecked == true)
+                .Select(x => (Host: string.IsNullOrWhiteSpace(x.Host.Text) ? "127.0.0.1" : x.Host.Text.Trim().ToLowerInvariant(),
+                    Port: (int)(x.Port.Value ?? 2237)))
+                .GroupBy(x => x).FirstOrDefault(g => g.Count() > 1);
+            return dup is null ? null
+                : string.Format(T("tgSamePort", "Dwa programy logujące mają ten sam adres i port ({0}:{1}) — każdy program potrzebuje własnego portu."),
+                    dup.Key.Host, dup.Key.Port);
+        }
+
+        // ----- Nagrania do nauki -----
+
+        // Asks the collection server for the state of „Nadaj test do nauki” once the window is open.
+        async void HelpStateRefresh(object? sender, EventArgs e) => await RefreshHelpState(helpState, stOk, stOff);
+
+        // ----- Nadawanie -----
+
+        // Hand style: the slider and its value only with the style on; the value in whole percent.
+        void UpdHand()
+        {
+            bool on = cbHand.IsChecked == true;
+            slHand.IsEnabled = on;
+            tbHand.Opacity = on ? 1 : 0.5;
+            tbHand.Text = $"{(int)(slHand.Value + 0.5)} %";
+        }
+
+        // Rows that belong to the chosen keying method: port and lines for DTR / RTS, the keyer's port and
+        // the DORRARO switch for WinKeyer, live sending for all but Hamlib, hand style where the program
+        // shapes the dots itself (DTR / RTS, DORRARO keyer).
+        void SerialRowsVisibility()
+        {
+            bool com = rbCom.IsChecked == true, wk = rbWk.IsChecked == true;
+            foreach (var r in serialRows) r.IsVisible = com;
+            wkRow.IsVisible = wkOwnRow.IsVisible = wk;
+            liveRow.IsVisible = rbHamlib.IsChecked != true;
+            handRow.IsVisible = com || (wk && cbWkOwn.IsChecked == true);
+        }
+
+        // ----- Makra F1–F12 -----
+
+        // The note under the buttons: which set the editors hold and whether F1–F12 use it now.
+        void MacroNoteUpdate()
+        {
+            txInfo.Text = (curSet == 1
+                    ? T("txInfoContest", "Zestaw „Zawody”: przyciski F1–F12 biorą go, gdy zawody są włączone.")
+                    : T("txInfoNormal", "Zestaw „Zwykłe QSO”: przyciski F1–F12 biorą go poza zawodami."))
+                + " " + (curSet == (_s.ContestOn ? 1 : 0) ? T("txInfoInUse", "Teraz w użyciu.") : T("txInfoIdle", "Teraz nieużywany."));
+        }
+
+        // Keeps what the editors hold in the outgoing set's buffers and shows the other set.
+        void SwitchSet(int set)
+        {
+            if (set == curSet) return;
+            bufN[curSet] = [.. names.Select(c => c.Text ?? "")];
+            bufT[curSet] = [.. texts.Select(c => c.Text ?? "")];
+            curSet = set;
+            for (int i = 0; i < names.Length; i++)
+            {
+                names[i].Text = bufN[curSet][i];
+                texts[i].Text = bufT[curSet][i];
+            }
+            RefreshSwatches(-1);
+        }
+
+        // A picked colour waits in `bufC` until OK; the note under the buttons says so, naming the key when
+        // it is the row marked current.
+        void ApplyMacroColor(bool current, string hex)
+        {
+            var what = MacroColors.Normalize(hex).Length > 0 ? T("txColorSet", "Kolor wybrany") : T("txColorNone", "Bez koloru");
+            txInfo.Text = (current ? $"F{curMacroIdx + 1}: " : "") + what + " — " + T("txColorOk", "przyciski w głównym oknie zmienią się po OK.");
+        }
+
+        // Redraws swatch `idx` from the shown set's colours, or every swatch for -1.
+        void RefreshSwatches(int idx)
+        {
+            for (int i = 0; i < swatches.Length; i++)
+                if (idx < 0 || i == idx) SwatchShow(swatches[i], bufC[curSet][i]);
+        }
     }
 }

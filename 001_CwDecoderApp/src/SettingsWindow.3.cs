@@ -205,6 +205,36 @@ public sealed partial class SettingsWindow : Window
     private Control LineTestBox(Func<string> port, Func<KeyLine> keyLine, Func<KeyLine> pttLine)
     {
         var state = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 12, Opacity = 0.85 };
+        // The port the last line button opened, kept open so its lines stay as set.
+        SerialKeyLines? held = null;
+        void Release() { held?.Dispose(); held = null; }
+        // A small button that first frees the held port (the action opens it again) and shows a failure
+        // to open the port in the state line instead of letting it escape the click.
+        Button W(Action act)
+        {
+            var b = new Button { Padding = new Thickness(8, 3), Margin = new Thickness(0, 0, 6, 6), MinWidth = 0 };
+            b.Click += (_, _) =>
+            {
+                Release();
+                try { act(); }
+                catch (Exception ex) { state.Text = string.Format(T("txLinesErr", "Nie da się otworzyć portu {0}: {1}"), port(), ex.Message); }
+            };
+            return b;
+        }
+        // Keeps the port a line button has just set and reports it. A line left on goes off by itself
+        // after LineTester.AutoOffS seconds, and closing the window turns it off at once.
+        void Click(SerialKeyLines h, string msg)
+        {
+            held = h;
+            state.Text = msg;
+            Avalonia.Threading.DispatcherTimer.RunOnce(() =>
+            {
+                if (held != h) return;
+                Release();
+                state.Text = T("txLinesAutoOff", "Linie wyłączone (minęło 10 s).");
+            }, TimeSpan.FromSeconds(LineTester.AutoOffS));
+            Closed += (_, _) => { if (held == h) Release(); };
+        }
         Button Sq(string label, Action act)
         {
             var b = W(act); b.Content = label; return b;
@@ -229,6 +259,31 @@ public sealed partial class SettingsWindow : Window
         // adds its own short burst when the window closes.
         Closed += (_, _) => _ = CwTelegrapher.TestBurst(port(), keyLine(), 100);
         return new StackPanel { Spacing = 2, Children = { row, state } };
+    }
+
+    /// <summary>Pages in list order: the label shown on the left and the page's panel.</summary>
+    private readonly List<(object Label, Control Page)> _pages = [];
+    /// <summary>Indexes of pages listed as sub-pages of the one before them (indented on the list).</summary>
+    private readonly HashSet<int> _subPages = [];
+    /// <summary>Raised while the macro page switches sets.</summary>
+    private bool _setupCx;
+
+    /// <summary>
+    /// Starts the next page: a new panel becomes _cur, headed by the translated title and, when desc is
+    /// not empty, the description looked up under descKey, or key + "_desc" when descKey is null. The
+    /// list label is the title, indented for a sub-page and with the buoy icon for the help page.
+    /// </summary>
+    private void Add(string key, string label, string desc, string? descKey)
+    {
+        var title = T(key, label);
+        object item = key == "pgHelp" ? HelpItem(title)
+            : _subPages.Contains(_pages.Count) ? new TextBlock { Text = title, Margin = new Thickness(14, 0, 0, 0) }
+            : title;
+        _cur = new StackPanel { Spacing = 10, Margin = new Thickness(18, 14, 18, 18) };
+        _cur.Children.Add(new TextBlock { Text = title, FontSize = 18, FontWeight = FontWeight.SemiBold });
+        if (desc.Length > 0)
+            _cur.Children.Add(new TextBlock { Text = T(descKey ?? key + "_desc", desc), TextWrapping = TextWrapping.Wrap, Opacity = 0.85 });
+        _pages.Add((item, _cur));
     }
 
     /// <summary>
