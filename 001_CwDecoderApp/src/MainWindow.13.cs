@@ -114,6 +114,17 @@ public partial class MainWindow
         ShowSpotHint();
     }
 
+    /// <summary>Czyści bazę spotów i pamięć QRZ (Ustawienia → QRZ i spoty).</summary>
+    internal void ClearHintStores()
+    {
+        _spots.Clear();
+        SaveSpots();
+        _qrz?.Clear();
+        try { File.Delete(Path.Combine(DataDir(), "qrz_cache.json")); } catch { }
+        ShowNearSpots();
+        ShowSpotHint();
+    }
+
     /// <summary>Zapis QSO z panelu: w zawodach przez kolejkę, inaczej od razu do ADIF i programów
     /// logujących, z pustymi polami uzupełnionymi z QRZ.</summary>
     async Task LogQsoOnce()

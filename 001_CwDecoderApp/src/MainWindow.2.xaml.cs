@@ -367,7 +367,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Buduje jeden <see cref="Button"/> na każde z 12 makr. Kliknięcie nadaje tekst makra.
     /// </summary>
-    private void BuildTxMacros()
+    internal void BuildTxMacros()
     {
         var s = App.Settings;
         // Clears the old menu and buttons so the method can be called again after settings change.

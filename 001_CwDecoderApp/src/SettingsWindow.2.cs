@@ -154,8 +154,9 @@ public sealed partial class SettingsWindow : Window
                 try
                 {
                     // The script runs through /bin/bash with the program folder as working
-                    // directory; the path goes through `SpScript.Arg` as one argument.
-                    var r = SpScript.Start("generating", "/bin/bash", new[] { SpScript.Arg(Path.Combine(App.BaseDir, "install.sh")) }, App.BaseDir);
+                    // directory; the path goes as one argument.
+                    var r = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("/bin/bash")
+                        { ArgumentList = { Path.Combine(App.BaseDir, "install.sh") }, WorkingDirectory = App.BaseDir })!;
                     // Waits at most 15 s on the UI thread. On timeout the script keeps running and
                     // the user is only told to try again, so a second click can start a second
                     // run.
@@ -516,9 +517,9 @@ public sealed partial class SettingsWindow : Window
         // the program.
         recBox = Text(_s.RecordingsFolder, v => _s.RecordingsFolder = v.Trim(), 400);
         var open = new Button { Content = T("recOpen", "Otwórz"), Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
-        // Opens whatever `Recorder.Folder()` returns at click time, which may differ from text
-        // still being typed in the box.
-        open.Click += (_, _) => ShellOpen.Url(Recorder.Folder());
+        // Opens the saved recordings folder at click time, which may differ from text still being
+        // typed in the box.
+        open.Click += (_, _) => MainWindow.RevealInFolder(AppSettings.Resolve(App.DataDir, App.Settings.RecordingsFolder), this);
         // The button is docked right and added first, so the path box added last fills the
         // remaining width.
         var fb = new DockPanel();
@@ -585,7 +586,7 @@ public sealed partial class SettingsWindow : Window
         clr = new Button { Content = T("spotsClear", "Wyczyść bazę spotów") };
         // Clears both the spot database and the QRZ cache at once, not on OK, so Cancel does not
         // bring them back.
-        clr.Click += (_, _) => { SpotsDb.Clear(); QrzDb.Clear(); WarnUi.Info(this, T("spotsClearedInfo", "Baza spotów i pamięć QRZ wyczyszczone.")); };
+        clr.Click += (_, _) => { MainWindow.Instance?.ClearHintStores(); WarnUi.Info(this, T("spotsClearedInfo", "Baza spotów i pamięć QRZ wyczyszczone.")); };
         _cur.Children.Add(clr);
 
         _cur.Children.Add(new TextBlock { Text = "QRZ.com", FontWeight = FontWeight.SemiBold, Margin = new Thickness(0, 10, 0, 0) });
@@ -604,9 +605,9 @@ public sealed partial class SettingsWindow : Window
         Row("qrzDaily", "Limit zapytań na dobę", "Ochrona przed blokadą konta przez QRZ.", Number(_s.QrzDailyMax, 20, 1000, 10, v => _s.QrzDailyMax = (int)v), null);
         qRes = new TextBlock { VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
         var qTest = new Button { Content = T("qrzTest", "Sprawdź logowanie") };
-        // The test reads the user name from `_s.QrzUser` and the password straight from the box,
-        // then shows ✓ or ✗ from the bool that `Qrz.Login` returns.
-        qTest.Click += async (_, _) => { qRes.Text = T("qrzTesting", "sprawdzam…"); var good = await Qrz.Login(_s.QrzUser, qPass.Text ?? ""); qRes.Text = good ? T("qrzOk", "✓ Logowanie udane") : T("qrzFail", "✗ Nie udało się (login / hasło / subskrypcja XML)"); };
+        // The test logs in with the user and password typed in the boxes and shows ✓ with the
+        // account kind, or ✗ with QRZ's error.
+        qTest.Click += (_, _) => TestQrzLogin(qRes, qUser, qPass);
         _cur.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Children = { qTest, qRes } });
 
         // --- Nadawanie (TX) ---
@@ -843,10 +844,15 @@ public sealed partial class SettingsWindow : Window
         rbSetC.IsCheckedChanged += (_, _) => { _setupCx = true; try { SwitchSet(rbSetC.IsChecked == true ? 1 : 0); } finally { _setupCx = false; } MacroNoteUpdate(); };
         _cur.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 14, Children = { new TextBlock { Text = T("txSetLabel", "Zestaw:"), FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center }, rbNormal, rbSetC } });
         _cur.Children.Add(Note(T("txSetNote", "W zawodach przyciski F1–F12 biorą zestaw „Zawody”, poza zawodami — „Zwykłe QSO”. Każdy zestaw ma swoje kolory.")));
-        // On OK the visible editors are flushed into the current set's buffer first. Set 0 is then
-        // written to the `NormalMacro*` arrays and set 1 to the `TxMacro*` arrays, and the main
-        // window's macro bar is rebuilt if a main window exists.
-        _apply.Add(() => { bufN[curSet] = [.. names.Select(c => c.Text ?? "")]; bufT[curSet] = [.. texts.Select(c => c.Text ?? "")]; bufC[curSet] = [.. bufC[curSet]]; _s.NormalMacroNames = [.. bufN[0]]; _s.TxMacroNames = [.. bufN[1]]; _s.NormalMacroTexts = [.. bufT[0]]; _s.TxMacroTexts = [.. bufT[1]]; _s.NormalMacroColors = [.. bufC[0]]; _s.TxMacroColors = [.. bufC[1]]; MainWindow.Instance?.BuildMacroBarX(); });
+        // On OK the visible editors are flushed into the current set's buffer first. The set of the
+        // active mode goes to the live `TxMacro*` arrays and the other one to its store, as the
+        // buffers were filled above, and the main window's macro bar is rebuilt if it exists.
+        _apply.Add(() => { bufN[curSet] = [.. names.Select(c => c.Text ?? "")]; bufT[curSet] = [.. texts.Select(c => c.Text ?? "")]; bufC[curSet] = [.. bufC[curSet]];
+            int live = _s.ContestOn ? 1 : 0;
+            _s.TxMacroNames = [.. bufN[live]]; _s.TxMacroTexts = [.. bufT[live]]; _s.TxMacroColors = [.. bufC[live]];
+            if (_s.ContestOn) { _s.NormalMacroNames = [.. bufN[0]]; _s.NormalMacroTexts = [.. bufT[0]]; _s.NormalMacroColors = [.. bufC[0]]; }
+            else { _s.ContestMacroNames = [.. bufN[1]]; _s.ContestMacroTexts = [.. bufT[1]]; _s.ContestMacroColors = [.. bufC[1]]; }
+            MainWindow.Instance?.BuildTxMacros(); });
 
         // Nagłówki kolumn dla siatki makr (Kolor / Nazwa / Makro) nad wierszami bezpośrednio pod przyciskami.
         _cur.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Children = { new TextBlock { Width = 34 }, Head("txHdrColor", "Kolor", 42), Head("txHdrName", "Nazwa", 138), Head("txHdrText", "Makro", double.NaN) } });
@@ -890,11 +896,12 @@ public sealed partial class SettingsWindow : Window
         txInfo = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 12, Opacity = 0.85 };
         var restore = new Button { Content = T("txRestore", "Przywróć domyślne makra tego zestawu") };
         // Resets only the current set, and only in the buffers and editors. The contest set gets
-        // `RbMacroDefaults.Default(true)`, and nothing is stored until OK.
+        // the contest defaults, and nothing is stored until OK.
         restore.Click += (_, _) =>
         {
-            bufN[curSet] = TxMacros.Default();
-            bufT[curSet] = RbMacroDefaults.Default(curSet == 1);
+            var d = curSet == 1 ? TxMacros.ContestDefaults : TxMacros.Defaults;
+            bufN[curSet] = [.. d.Select(x => x.Fkey)];
+            bufT[curSet] = [.. d.Select(x => x.Macro)];
             bufC[curSet] = MacroColors.Defaults();
             for (int i = 0; i < 12; i++)
             {

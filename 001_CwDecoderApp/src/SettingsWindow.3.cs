@@ -22,7 +22,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Pub = CwDecoder.Core.Publishing.Publisher;
+using Pub = CwDecoder.App.Engine.HelpSender;
 
 namespace CwDecoder.App;
 
@@ -251,13 +251,11 @@ public sealed partial class SettingsWindow : Window
             Sq("RTS OFF", () => { var h = new SerialKeyLines(port(), keyLine(), pttLine()); h.Write(false, false); Click(h, "RTS wyłączony"); }),
         } };
         var test = Sq("Test CW", () => { });
-        // The getters are read when clicked; the returned task is discarded so the UI thread does
-        // not wait for the burst.
-        test.Click += (_, _) => _ = CwTelegrapher.TestBurst(port(), keyLine(), 700);
+        // The getters are read when clicked; the keyer sends TEST on its own thread.
+        test.Click += (_, _) => TestCw(port, keyLine, pttLine, state, test);
         row.Children.Add(test);
-        // This subscription is made once per LineTestBox call, so every box built for this window
-        // adds its own short burst when the window closes.
-        Closed += (_, _) => _ = CwTelegrapher.TestBurst(port(), keyLine(), 100);
+        // Closing the window releases any port the tester holds.
+        Closed += CloseLineTester;
         return new StackPanel { Spacing = 2, Children = { row, state } };
     }
 

@@ -121,6 +121,13 @@ public sealed class QrzClient
     // ustawiane po udanym logowaniu na podstawie pola SubExp
     public bool? Subscriber { get; private set; }
 
+    /// <summary>Czyści pamięć odpowiedzi (także plik).</summary>
+    public void Clear()
+    {
+        lock (_cache) _cache.Clear();
+        try { File.Delete(_cachePath); } catch { }
+    }
+
     /// <summary>
     /// Returns null on success, otherwise an error text. A failed login leaves the key null, and
     /// Subscriber changes only when a key arrives.

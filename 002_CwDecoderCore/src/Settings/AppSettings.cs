@@ -336,6 +336,8 @@ public sealed class AppSettings
 
     /// <summary>Effective hand-keying percentage, 0 when off.</summary>
     public int TxHand => TxHandOn ? Math.Clamp(TxHandPct, 1, 20) : 0;
+    /// <summary>Kształt rytmu ręki; 0 = zwykły (jedyny, jaki zna nadawanie).</summary>
+    public int TxHandShape { get; set; }
 
     public bool TxWkOwn { get; set; }
     /// <summary>
