@@ -1,5 +1,4 @@
 // TEMPORARY throwaway declarations - to be replaced
-namespace CwDecoder.Core.Samples { public sealed class SampleQueue { } public static class SampleTags { public sealed record Result(IReadOnlyList<string> Tags, string Detail); } }
 namespace CwDecoder.Core.Publishing { public static class Publisher { } }
 namespace CwDecoder.App.Engine { public sealed class SessionRecorder { } public static class SaveAudio { public sealed record Fragment(short[] Pcm, int Fs, double T0, string From); } public sealed class MultiText { } }
 namespace CwDecoder.App.Controls { public enum WfSpot { None, Channel, Remove, Selection, SoftEdge, RadioEdge, Listen, Scale } }
