@@ -78,7 +78,7 @@ public sealed class TxTestPreviewWindow : Window
         var tpl  = TxTestTexts.Pick(c.IsSlot ? c.Filler : c.Long, used, rnd);
         int seed = rnd.Next();
 
-        _info = new TextBlock { Foreground = CwColors.Brush };
+        _info = new TextBlock { Foreground = MainWindow.TxText };
 
         _text = new SelectableTextBlock { LineHeight = 26, [TextBlock.FontFamilyProperty] = new FontFamily("Consolas") };
 

@@ -600,7 +600,7 @@ public sealed class TxTestWindow : Window
     /// Copies the checkbox's visibility at creation and then mirrors every later IsVisible change
     /// through PropertyChanged.
     /// </summary>
-    static Border Framed(CheckBox c) => new()
+    static Border Framed(CheckBox c) => new Border
     {
         Child = c, Padding = new Avalonia.Thickness(10, 6), CornerRadius = new Avalonia.CornerRadius(5),
         BorderThickness = new Avalonia.Thickness(1), BorderBrush = new SolidColorBrush(Color.Parse("#8A7A40")),
