@@ -154,7 +154,7 @@ public sealed class AnalysisWindow : Window
     private AudioMonitor? _audio;
 
     /// <summary>Własne nadawanie (początek, koniec, tekst) dokładane do rozmów tego samego nagrania.</summary>
-    public IReadOnlyList<(double, double, string)> OwnTx { get; init; }
+    public IReadOnlyList<(double, double, string)> OwnTx { get; init; } = [];
     /// <summary>Test: analiza od razu po otwarciu, potem wybór rozmowy, zrzut ekranu i zamknięcie.</summary>
     public (AnalysisRequest Req, string? Shot, int Pick)? Auto { get; init; }
     /// <summary>Stan zapisany przez SaveState (plik JSON, ścieżka nagrania): odtwarzany po starcie.</summary>
