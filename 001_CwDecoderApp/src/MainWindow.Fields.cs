@@ -131,8 +131,10 @@ public partial class MainWindow
     private TaskCompletionSource? _editClosed;
     private DispatcherTimer? _blinkTimer;
     private DateTime _blinkAboutUntil, _blinkHelpUntil;
-    private bool _blinkAbout, _blinkHelp, _blinkPhase, _helpAsked, _updTipShown, _closing, _exitOnClose, _windowOpened,
+    private bool _blinkAbout, _blinkHelp, _blinkPhase, _helpAsked, _updTipShown, _closing, _windowOpened,
         _compactHooked, _barWatch, _wrapWatch, _widthDrag;
+    /// <summary>--analyze-shot: zamknięcie okna analizy kończy program (raz).</summary>
+    private bool _exitOnClose = true;
     private object? _helpTip;
     private string? _mainNote, _mainHeadKey;
     private double _mainNoteAt, _barBlockBelow, _bottomNeed, _radioBarW, _toolbarMin;

@@ -1,0 +1,36 @@
+using System.Reflection;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using CwDecoder.App;
+
+namespace CwDecoder.Tests;
+
+/// <summary>The program's own App, on Avalonia's headless platform.</summary>
+public static class HeadlessApp
+{
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    static HeadlessUnitTestSession? _session;
+    public static HeadlessUnitTestSession Session => _session ??= HeadlessUnitTestSession.StartNew(typeof(HeadlessApp));
+}
+
+public class WindowTests
+{
+    [Fact]
+    public void MainWindowLoadsItsViewWithEveryNamedControl()
+    {
+        HeadlessApp.Session.Dispatch(() =>
+        {
+            var w = new MainWindow();
+            w.Show();
+            // The view's named controls are the window's internal Control fields (MainWindow.Controls.cs).
+            var named = typeof(MainWindow).GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
+                .Where(f => f.IsAssembly && typeof(Control).IsAssignableFrom(f.FieldType)).ToList();
+            Assert.Equal(231, named.Count);
+            Assert.All(named, f => Assert.NotNull(f.GetValue(w)));
+            Assert.IsType<DockPanel>(((Border)typeof(MainWindow).GetField("bdMain", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(w)!).Child);
+            w.Close();
+        }, CancellationToken.None).Wait();
+    }
+}
