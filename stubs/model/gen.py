@@ -1,8 +1,8 @@
 # Stand-in for the trained CW network (cwnet.onnx / cwnet_eko.onnx): no trained model can be had
 # here, so this writes an ONNX graph with no weights that computes the network's outputs from the
 # audio itself. Per 2 ms frame (16 samples at 8 kHz): e = frame power in dB smoothed over ±2
-# frames; key logit = e against the local peak (0.8 s back), confidence = peak against the floor
-# (3 s back) in dB; edge rows from the key's change; frequency row 0 (= freq_mid, 600 Hz). All
+# frames; key logit = e against the local peak (0.8 s back); confidence = peak against the floor
+# (3 s back) in dB, both of e averaged over 50 ms, so that narrow-band noise does not look keyed; edge rows from the key's change; frequency row 0 (= freq_mid, 600 Hz). All
 # rows are delayed by lookahead_frames, as the real network's are. It handles one clean tone; the
 # program's own band-pass and decoding downstream do the rest.
 # Run with Debian's python3-onnx:  python3 gen.py ../../models cwnet ; python3 gen.py ../../models cwnet_eko
@@ -25,9 +25,10 @@ g = [K("c16", 16, TP.INT64), K("i0", [0], TP.INT64), K("i1", [1], TP.INT64), K("
      N("AveragePool", ["pw3"], ["sm"], kernel_shape=[5], pads=[2, 2], count_include_pad=0),
      N("Add", ["sm", "eps"], ["sme"]), N("Log", ["sme"], ["lg"]), N("Mul", ["lg", "db"], ["e"]),
      N("MaxPool", ["e"], ["pk"], kernel_shape=[RB + L - 1], pads=[RB, L - 2]),
-     N("Mul", ["e", "m1"], ["ne"]), N("MaxPool", ["ne"], ["nfl"], kernel_shape=[FB + L - 1], pads=[FB, L - 2]),
+     N("AveragePool", ["e"], ["es"], kernel_shape=[25], pads=[12, 12], count_include_pad=0),
+     N("Mul", ["es", "m1"], ["ne"]), N("MaxPool", ["ne"], ["nfl"], kernel_shape=[FB + 1], pads=[FB, 0]),
      N("Sub", ["e", "pk"], ["r"]), N("Add", ["r", "k6"], ["r6"]), N("Clip", ["r6", "klo", "khi"], ["kl"]),
-     N("Add", ["pk", "nfl"], ["snr"]), N("Sub", ["snr", "off"], ["c0"]), N("Clip", ["c0", "clo", "chi"], ["cf"]),
+     N("MaxPool", ["es"], ["pks"], kernel_shape=[RB - 11], pads=[RB - 12, 0]), N("Add", ["pks", "nfl"], ["snr"]), N("Sub", ["snr", "off"], ["c0"]), N("Clip", ["c0", "clo", "chi"], ["cf"]),
      N("Pad", ["kl", "pad1"], ["klp"], mode="edge"), N("Slice", ["klp", "i0", "T", "i2"], ["kprev"]),
      N("Sub", ["kl", "kprev"], ["d"]), N("Mul", ["d", "two"], ["d2"]), N("Add", ["d2", "m6"], ["up"]),
      N("Sub", ["m6", "d2"], ["dn"]), N("Sub", ["kl", "kl"], ["fq"]),
