@@ -15,6 +15,7 @@ public static class HeadlessApp
     public static HeadlessUnitTestSession Session => _session ??= HeadlessUnitTestSession.StartNew(typeof(HeadlessApp));
 }
 
+[Collection("window")]
 public class WindowTests
 {
     [Fact]
