@@ -1022,9 +1022,9 @@ public sealed partial class SettingsWindow : Window
             // Runs the validators in registration order and stops at the first non-null message.
             var v = _validate.Select(f => f()).FirstOrDefault(e => e is not null);
             if (v is not null) { _err.Text = v; return; }
-            // Keeps the language from before the apply step, to notice a change made on the
-            // General page.
-            var prev = _s.Language;
+            // Keeps the language shown before the apply step (the one in use when none was
+            // chosen yet), to notice a change made on the General page.
+            var prev = curLang;
             foreach (var f in _apply) f();
             // A failed save is swallowed and the window still closes; the new values stay in
             // memory.

@@ -18,7 +18,7 @@ namespace CwDecoder.App.Engine;
 /// pobierania paczki, przycisk otwiera stronę z wydaniem.</summary>
 public static class UpdateCheck
 {
-	public const string VersionUrl = "https://downloads.example/download/adds/CwDecoder/wersja.json";
+	public static string VersionUrl => App.Settings.UpdUrl;
 	/// <summary>
 	/// Locales starting with "pl" get the Polish page, and all others get the English one.
 	/// </summary>

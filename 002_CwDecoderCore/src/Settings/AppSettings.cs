@@ -162,6 +162,7 @@ public sealed class AppSettings
     // UPD
     public string UpdLastCheckUtc { get; set; } = "";
     public string UpdLatest { get; set; } = "";
+    public string UpdUrl { get; set; } = "https://downloads.example/download/adds/CwDecoder/wersja.json";
 
     // RIG
     public bool RigEnabled { get; set; }
@@ -539,6 +540,7 @@ public sealed class AppSettings
         s.TxTestKiwiSkip = ini.Read("TXTEST", "KiwiSkip", s.TxTestKiwiSkip);
         s.UpdLastCheckUtc = ini.Read("UPD", "LastCheckUtc", s.UpdLastCheckUtc);
         s.UpdLatest = ini.Read("UPD", "Latest", s.UpdLatest);
+        s.UpdUrl = ini.Read("UPD", "Url", s.UpdUrl);
         s.WinX = ini.ReadInt("UI", "WinX", s.WinX);
         s.WinY = ini.ReadInt("UI", "WinY", s.WinY);
         s.WinW = ini.ReadDouble("UI", "WinW", s.WinW);
@@ -771,6 +773,7 @@ public sealed class AppSettings
         ini.Write("TXTEST", "KiwiSkip", TxTestKiwiSkip);
         ini.Write("UPD", "LastCheckUtc", UpdLastCheckUtc);
         ini.Write("UPD", "Latest", UpdLatest);
+        ini.Write("UPD", "Url", UpdUrl);
         ini.Write("UI", "WinX", WinX);
         ini.Write("UI", "WinY", WinY);
         ini.Write("UI", "WinW", WinW);
