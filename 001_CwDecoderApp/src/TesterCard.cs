@@ -114,7 +114,7 @@ internal static class TesterCard
                     try
                     {
                         Bitmap? fl = await Photo("flag_" + demo.Iso,
-                            "https://static.qrz.com/static/flags-iso/flat/32/" + demo.Iso + ".png", 64);
+                            App.Settings.QrzFlagsUrl + demo.Iso + ".png", 64);
                         // Fill changes controls, so it must run on the UI thread.
                         Dispatcher.UIThread.Post(() => Fill(demo, demoImg, fl));
                     }
@@ -192,7 +192,7 @@ internal static class TesterCard
                 {
                     try
                     {
-                        fl = await Photo("flag_" + r.Iso, "https://static.qrz.com/static/flags-iso/flat/32/" + r.Iso + ".png", 64);
+                        fl = await Photo("flag_" + r.Iso, App.Settings.QrzFlagsUrl + r.Iso + ".png", 64);
                     }
                     catch { }
                 }

@@ -64,7 +64,8 @@ public sealed record QrzRecord(string Call, string Name, string Qth, string Coun
 // cache w pamięci + w pliku (ograniczony TTL i rozmiar)
 public sealed class QrzClient
 {
-    public const string Url = "https://xmldata.qrz.com/xml/current/";
+    // CWDECODER_QRZ_URL: inny adres usługi (np. lokalny serwer zastępczy)
+    public static string Url => Environment.GetEnvironmentVariable("CWDECODER_QRZ_URL") ?? "https://xmldata.qrz.com/xml/current/";
     public string User { get; set; } = "";
     public string Password { get; set; } = "";
     public TimeSpan MinGap { get; set; } = TimeSpan.FromSeconds(5);

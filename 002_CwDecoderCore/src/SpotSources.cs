@@ -71,6 +71,9 @@ public static class SpotSources
                         + "&b=20&b=30&b=40&b=80&b=160&m=CW&valid=1&spam=1",
                     _ => throw new ArgumentException(src)
                 };
+                // CWDECODER_SPOTS_URL: inny serwer (schemat i host) dla tych samych ścieżek
+                if (Environment.GetEnvironmentVariable("CWDECODER_SPOTS_URL") is { Length: > 0 } host)
+                    url = host.TrimEnd('/') + new Uri(url).PathAndQuery;
                 // AddRange fully enumerates the lazy Parse inside the try, so a response that is
                 // not valid JSON is reported as that source's error.
                 all.AddRange(Parse(src, await http.GetStringAsync(url, ct)));

@@ -299,6 +299,10 @@ public sealed class AppSettings
     /// Load clamps this to 20..1000.
     /// </summary>
     public int QrzDailyMax { get; set; } = 200;
+    /// <summary>
+    /// Address of the flag images (ISO code + ".png" is appended).
+    /// </summary>
+    public string QrzFlagsUrl { get; set; } = "https://static.qrz.com/static/flags-iso/flat/32/";
 
     // TX
     public bool TxShow { get; set; }
@@ -618,6 +622,7 @@ public sealed class AppSettings
         s.QrzUser = ini.Read("QRZ", "User", s.QrzUser);
         s.QrzPasswordProtected = ini.Read("QRZ", "Password", s.QrzPasswordProtected);
         s.QrzDailyMax = Math.Clamp(ini.ReadInt("QRZ", "DailyMax", s.QrzDailyMax), 20, 1000);
+        s.QrzFlagsUrl = ini.Read("QRZ", "FlagsUrl", s.QrzFlagsUrl);
         s.TxShow = ini.ReadBool("TX", "Show", s.TxShow);
         s.TxMacroListOnTx = ini.ReadBool("TX", "MacroListOnTx", s.TxMacroListOnTx);
         s.TxShowFKeys = ini.ReadBool("TX", "ShowFKeys", s.TxShowFKeys);
@@ -824,6 +829,7 @@ public sealed class AppSettings
         ini.Write("QRZ", "User", QrzUser);
         ini.Write("QRZ", "Password", QrzPasswordProtected);
         ini.Write("QRZ", "DailyMax", QrzDailyMax);
+        ini.Write("QRZ", "FlagsUrl", QrzFlagsUrl);
         // Writes at most LogTargetSlots entries; if LogTargets holds fewer, this call writes no
         // higher TargetN keys.
         for (int i = 0; i < LogTargets.Count && i < LogTargetSlots; i++)
