@@ -314,16 +314,15 @@ public class TxJobTests
         InWindow(_ => { }, async w =>
         {
             w.txCall.Text = "DL1ABC"; w.txRstSent.Text = "";
-            await FocusTx(w);
-            Key(w, Avalonia.Input.Key.H, RawInputModifiers.Control);
-            Key(w, Avalonia.Input.Key.D, RawInputModifiers.Control);
-            Key(w, Avalonia.Input.Key.M, RawInputModifiers.Control);
-            Key(w, Avalonia.Input.Key.S, RawInputModifiers.Control);
+            async Task Ctrl(Key k) { await FocusTx(w); Key(w, k, RawInputModifiers.Control); }
+            await Ctrl(Avalonia.Input.Key.H);
+            await Ctrl(Avalonia.Input.Key.D);
+            await Ctrl(Avalonia.Input.Key.M);
+            await Ctrl(Avalonia.Input.Key.S);
             Assert.Equal("DL1ABC DE SP9ABC <SK> ", w.txTx.Text);
-            Key(w, Avalonia.Input.Key.R, RawInputModifiers.Control);
+            await Ctrl(Avalonia.Input.Key.R);
             Assert.Equal("DL1ABC DE SP9ABC <SK> ", w.txTx.Text);
             Assert.Contains("raport nadany", w.tbTxInfo.Text);
-            await Task.CompletedTask;
         });
     }
 
