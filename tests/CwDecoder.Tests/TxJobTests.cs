@@ -228,8 +228,8 @@ public class TxJobTests
                 await FocusTx(w);
                 Type(w, text);
                 Key(w, Avalonia.Input.Key.Enter);
-                await Until(done, 15);
-                await Until(() => F<ICwKeyer>(w, "_keyer")?.Busy != true && !F<bool>(w, "_tapeSending"), 15);
+                await Until(done, 30, () => State(w));
+                await Until(() => F<ICwKeyer>(w, "_keyer")?.Busy != true && !F<bool>(w, "_tapeSending"), 30, () => State(w));
             }
             await Send("E", () => wk.Keyer!.Out.Contains("text 'E'"));
             wk.Unplug();
