@@ -426,7 +426,7 @@ public partial class MainWindow
         bool on = ContestOn;
         gdExchange.IsVisible = on;
         txName.IsVisible = lbName.IsVisible = gdQth.IsVisible = !on;
-        tbDistance.IsVisible = !on && (tbDistance.Text?.Length ?? 0) > 0;
+        ShowDistance();
         string name = App.Settings.ContestName;
         tbQsoTitle.Text = (on ? "🏁 " : "") + T("tbQsoTitle", "QSO") + (on && name.Length > 0 ? " · " + name : "");
         tbContest.IsVisible = on;

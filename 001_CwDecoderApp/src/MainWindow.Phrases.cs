@@ -189,7 +189,8 @@ public partial class MainWindow
         btnNow.Click += (_, _) => { SetQsoStart(DateTime.UtcNow); _startManual = true; };
         // wpisanie znaku ustawia automatyczny początek (przycisk NOW nadpisuje)
         txCall.TextChanged += (_, _) => AutoQsoStart();
-        txStart.TextChanged += (_, _) =>
+        // TextChanging runs at once, while `_startFilling` is still set; TextChanged is posted later.
+        txStart.TextChanging += (_, _) =>
         {
             // The flag is set while SetQsoStart or ResetQsoStart writes the box, so the code's own
             // writes are not taken as a manual entry.
@@ -270,7 +271,7 @@ public partial class MainWindow
     private void SetQsoStart(DateTime utc)
     {
         _qsoStart = utc; _startSet = true;
-        // The flag makes the TextChanged handler skip this write, so an automatic start is not
+        // The flag makes the TextChanging handler skip this write, so an automatic start is not
         // turned into a manual one.
         _startFilling = true;                   // to nasze wpisanie — nie przerywa automatu
         // Only hours and minutes are shown; the full UTC value stays in _qsoStart.

@@ -5,7 +5,7 @@
  * repeated readings, and ShowRepeats turns them, with the calls found in the text, into clickable
  * chips that route to PickCall. The shared `_filling` flag, `_autoValue`, `_userEdited`,
  * `_qrzFilled` and `_repeatFilled` record who wrote each field last. Every programmatic write must
- * set `_filling` first, or the TextChanged handler records it as a manual edit.
+ * set `_filling` first, or the TextChanging handler records it as a manual edit.
  */
 using System;
 using System.Collections.Generic;
@@ -33,7 +33,8 @@ namespace CwDecoder.App
             chUdp.IsChecked = App.Settings.UdpEnabled;
             // 0.6: po ręcznej korekcie pole nie jest już ruszane przez ekstrakcję
             foreach (var tb in QsoBoxes.Append(txComment).Append(txRstSent))
-                tb.TextChanged += (_, _) =>
+                // TextChanging runs at once, while `_filling` is still set; TextChanged is posted later.
+                tb.TextChanging += (_, _) =>
                 {
                     // Changes made by the code itself run inside `_filling` and never count as
                     // user edits.

@@ -492,12 +492,9 @@ public sealed partial class SettingsWindow : Window
                 Grid.SetColumn(c, Array.IndexOf(ctrls, c));
                 tg.Children.Add(c);
             }
-            // On OK this rebuilds the row's target from the controls. A null name becomes "", the
-            // host is trimmed, and an empty port value falls back to 2237.
-            _apply.Add(() => edited[r] = new LogTarget(
-                en.IsChecked == true, name.Text ?? "",
-                proto.SelectedIndex == 1 ? LogProtocol.Adif : proto.SelectedIndex == 2 ? LogProtocol.DalvoBex : LogProtocol.Wsjtx,
-                (thost.Text ?? "").Trim(), (int)(tport.Value ?? 2237)));
+            // On OK this rebuilds the row's target from the controls; the last row stores the list
+            // in the settings (SaveLogTarget).
+            _apply.Add(() => SaveLogTarget(edited, r, name, en, proto, thost, tport));
         }
         _cur.Children.Add(tg);
         // Applies only when a QRZ account is set on the QRZ page; the row text explains the

@@ -220,7 +220,7 @@ public sealed class AppSettings
     /// a path to a base folder and returns an absolute one unchanged.
     /// </summary>
     public string TextLogFolder { get; set; } = "LOGS";
-    public string AdifFile { get; set; } = "LOGS\\cwdecoder.adi";
+    public string AdifFile { get; set; } = Path.Combine("LOGS", "cwdecoder.adi");
     public bool AdifEnabled { get; set; } = true;
     public bool UdpEnabled { get; set; }
     public string UdpHost { get; set; } = "127.0.0.1";
