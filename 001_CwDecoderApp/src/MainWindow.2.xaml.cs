@@ -111,6 +111,7 @@ public partial class MainWindow : Window
         try { s.Save(); } catch { }
         Core.Settings.AppLog.Add(DalvoBexName, $"adres {host}:{port} z parametru — {msg}");
         ShowRalButton();
+        ShowTargets();
     }
 
     /// <summary>Pyta, czy zmienić adres DalvoBex przy rozbieżności z ustawieniami.</summary>

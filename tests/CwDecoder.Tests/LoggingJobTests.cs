@@ -438,6 +438,7 @@ public class LoggingJobTests : IDisposable
                 s.LogTargets);
             Assert.True(w.chUdp.IsChecked);
             Assert.True(w.btnShowInRal.IsVisible);
+            Assert.EndsWith($"DalvoBex (DalvoBex 127.0.0.1:{ral.Port})", (string)ToolTip.GetTip(w.chUdp)!);   // the panel's list of loggers
             Assert.Contains($"Target2=1|DalvoBex|DalvoBex|127.0.0.1|{ral.Port}", File.ReadAllText(Ini));
             w.txCall.Text = "SP5XYZ";
             Click(w.btnLog);
@@ -584,7 +585,7 @@ public class LoggingJobTests : IDisposable
         q.AppendToAdif(adi);
         var text = File.ReadAllText(adi);
         Assert.StartsWith(Qso.AdifHeader, text);
-        Assert.Equal(1, Regex.Matches(text, "<EOH>").Count);
+        Assert.Single(Regex.Matches(text, "<EOH>"));
         Assert.Equal(3, Regex.Matches(text, "<EOR>\r\n").Count);
         Assert.DoesNotMatch("[^\r]\n", text);
     }
