@@ -167,7 +167,7 @@ public sealed class CrashReportWindow : Avalonia.Controls.Window
         string subject = pl ? "CW Dekoder: awaria " + ticket : "CW Decoder: crash " + ticket;
         // The subject is percent-escaped, so spaces and the colon of a subject such as "CW
         // Decoder: crash " plus the ticket become safe in the query string.
-        return (pl ? "https://author.example/kontakt/" : "https://author.example/en/contact/")
+        return App.Settings.HelpAuthorUrl + (pl ? "kontakt/" : "en/contact/")
             + "?your-subject=" + Uri.EscapeDataString(subject);
     }
 

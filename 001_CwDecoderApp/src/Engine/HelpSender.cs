@@ -159,7 +159,7 @@ public static class HelpSender
         try
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(6));
-            using var req = new HttpRequestMessage(HttpMethod.Head, "https://dalvobex.com/kontakt/");
+            using var req = new HttpRequestMessage(HttpMethod.Head, App.Settings.HelpContactUrl);
             req.Headers.TryAddWithoutValidation("User-Agent", UserAgent);
             using var resp = await Http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, cts.Token);
             // Any status below 500, including 404, means the site answered, so the network is up.

@@ -21,7 +21,7 @@ namespace CwDecoder.App.Engine;
 public static class HelpersList
 {
     /// <summary>Adres pliku na stronie.</summary>
-    public const string Url = "https://dalvobex.com/download/adds/CwDecoder/pomogli.json";
+    public static string Url => App.Settings.HelpersUrl;
 
     /// <summary>Limit zapasowy liczby nicków — normalnie plik nie jest większy niż kilka KB.</summary>
     private const int MaxCount = 2000;

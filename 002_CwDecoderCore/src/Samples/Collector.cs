@@ -8,7 +8,8 @@ namespace CwDecoder.Core.Samples;
 public sealed record Collector(
     string Type, string Url, string Token, int MaxMb, bool Enabled, string Message)
 {
-    public const string ConfigUrl = "https://collector.example/cw/zbieracz.php";
+    public static string ConfigUrl =>
+        Environment.GetEnvironmentVariable("CWDECODER_COLLECTOR_URL") ?? "https://collector.example/cw/zbieracz.php";
 
     internal const string AppKey = "APP_KEY_PLACEHOLDER";
 

@@ -269,6 +269,9 @@ public sealed class AppSettings
     public bool HelpClosed { get; set; }
     public bool HelpHidden { get; set; }
     public string HelpRequestUtc { get; set; } = "";
+    public string HelpContactUrl { get; set; } = "https://dalvobex.com/kontakt/";
+    public string HelpersUrl { get; set; } = "https://dalvobex.com/download/adds/CwDecoder/pomogli.json";
+    public string HelpAuthorUrl { get; set; } = "https://author.example/";
     public bool CoffeeNever { get; set; }
     public string CoffeeUtc { get; set; } = "";
     public int CoffeeSessions { get; set; }
@@ -604,6 +607,9 @@ public sealed class AppSettings
         s.HelpClosed = ini.ReadBool("HELP", "Closed", s.HelpClosed);
         s.HelpHidden = ini.ReadBool("HELP", "Hidden", s.HelpHidden);
         s.HelpRequestUtc = ini.Read("HELP", "RequestUtc", s.HelpRequestUtc);
+        s.HelpContactUrl = ini.Read("HELP", "ContactUrl", s.HelpContactUrl);
+        s.HelpersUrl = ini.Read("HELP", "HelpersUrl", s.HelpersUrl);
+        s.HelpAuthorUrl = ini.Read("HELP", "AuthorUrl", s.HelpAuthorUrl);
         s.CoffeeNever = ini.ReadBool("HELP", "CoffeeNever", s.CoffeeNever);
         s.CoffeeUtc = ini.Read("HELP", "CoffeeUtc", s.CoffeeUtc);
         s.CoffeeSessions = ini.ReadInt("HELP", "CoffeeSessions", s.CoffeeSessions);
@@ -810,6 +816,9 @@ public sealed class AppSettings
         ini.Write("HELP", "Closed", HelpClosed);
         ini.Write("HELP", "Hidden", HelpHidden);
         ini.Write("HELP", "RequestUtc", HelpRequestUtc);
+        ini.Write("HELP", "ContactUrl", HelpContactUrl);
+        ini.Write("HELP", "HelpersUrl", HelpersUrl);
+        ini.Write("HELP", "AuthorUrl", HelpAuthorUrl);
         ini.Write("HELP", "CoffeeNever", CoffeeNever);
         ini.Write("HELP", "CoffeeUtc", CoffeeUtc);
         ini.Write("HELP", "CoffeeSessions", CoffeeSessions);
