@@ -206,10 +206,11 @@ public sealed class SampleQueue
                     byte[] data;
                     try { data = File.ReadAllBytes(ZipPath(it.Id)); }
                     catch (IOException) { continue; }   // removed meanwhile
-                    error = await PutAsync(http, c.DavUrl(it.Id + ".zip"),
-                        Body(data, "application/zip", p => progress?.Report(new SendProgress(it.Id, p, data.Length))), ua, ct);
-                    if (error is not null)
+                    // A dropped package's notice stays unless this upload fails.
+                    if (await PutAsync(http, c.DavUrl(it.Id + ".zip"),
+                        Body(data, "application/zip", p => progress?.Report(new SendProgress(it.Id, p, data.Length))), ua, ct) is { } err)
                     {
+                        error = err;
                         Postpone(todo.Skip(n), DateTime.UtcNow + RetryAfter);
                         break;
                     }
