@@ -24,7 +24,7 @@ namespace CwDecoder.Tests;
 [Collection("window")]
 public class CollectorJobTests : IDisposable
 {
-    const string Text = "CQ CQ CQ DE SP5XYZ SP5XYZ SP5XYZ K DL1ABC DE SP5XYZ GM OM TNX FER CALL UR RST 599 599 K";
+    const string Text = "CQ CQ CQ DE SP5XYZ SP5XYZ SP5XYZ K DL1ABC DE SP5XYZ GM OM K";
     readonly string _dir = Directory.CreateTempSubdirectory("cwdec-collector-test").FullName;
     static readonly string DataDir = AppContext.BaseDirectory;
     static readonly string Ini = Path.Combine(DataDir, "settings.ini");
@@ -41,6 +41,7 @@ public class CollectorJobTests : IDisposable
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("CWDECODER_COLLECTOR_URL", _url);
+        Fresh();
         var now = AppSettings.Load(Ini);
         foreach (var p in Touched.Select(typeof(AppSettings).GetProperty)) p!.SetValue(now, p.GetValue(_before));
         now.Save();
@@ -473,7 +474,14 @@ sealed class CollectorStub : IDisposable
 
     // .NET reads the trusted roots from the process's native environment the first time it checks
     // a certificate, so it is set before any https call of this run.
-    static CollectorStub() => setenv("SSL_CERT_DIR", CertDir, 1);
+    static CollectorStub()
+    {
+        setenv("SSL_CERT_DIR", CertDir, 1);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            foreach (var d in new[] { CertDir, KeyDir }) try { Directory.Delete(d, true); } catch (IOException) { }
+        };
+    }
 
     public readonly string Dir = Directory.CreateTempSubdirectory("cwdec-collector").FullName;
     Process? _p;
