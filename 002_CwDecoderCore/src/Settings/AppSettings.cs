@@ -221,7 +221,7 @@ public sealed class AppSettings
     /// a path to a base folder and returns an absolute one unchanged.
     /// </summary>
     public string TextLogFolder { get; set; } = "LOGS";
-    public string AdifFile { get; set; } = "LOGS\\cwdecoder.adi";
+    public string AdifFile { get; set; } = Path.Combine("LOGS", "cwdecoder.adi");
     public bool AdifEnabled { get; set; } = true;
     public bool UdpEnabled { get; set; }
     public string UdpHost { get; set; } = "127.0.0.1";
@@ -270,6 +270,9 @@ public sealed class AppSettings
     public bool HelpClosed { get; set; }
     public bool HelpHidden { get; set; }
     public string HelpRequestUtc { get; set; } = "";
+    public string HelpContactUrl { get; set; } = "https://dalvobex.com/kontakt/";
+    public string HelpersUrl { get; set; } = "https://dalvobex.com/download/adds/CwDecoder/pomogli.json";
+    public string HelpAuthorUrl { get; set; } = "https://author.example/";
     public bool CoffeeNever { get; set; }
     public string CoffeeUtc { get; set; } = "";
     public int CoffeeSessions { get; set; }
@@ -300,6 +303,10 @@ public sealed class AppSettings
     /// Load clamps this to 20..1000.
     /// </summary>
     public int QrzDailyMax { get; set; } = 200;
+    /// <summary>
+    /// Address of the flag images (ISO code + ".png" is appended).
+    /// </summary>
+    public string QrzFlagsUrl { get; set; } = "https://static.qrz.com/static/flags-iso/flat/32/";
 
     // TX
     public bool TxShow { get; set; }
@@ -606,6 +613,9 @@ public sealed class AppSettings
         s.HelpClosed = ini.ReadBool("HELP", "Closed", s.HelpClosed);
         s.HelpHidden = ini.ReadBool("HELP", "Hidden", s.HelpHidden);
         s.HelpRequestUtc = ini.Read("HELP", "RequestUtc", s.HelpRequestUtc);
+        s.HelpContactUrl = ini.Read("HELP", "ContactUrl", s.HelpContactUrl);
+        s.HelpersUrl = ini.Read("HELP", "HelpersUrl", s.HelpersUrl);
+        s.HelpAuthorUrl = ini.Read("HELP", "AuthorUrl", s.HelpAuthorUrl);
         s.CoffeeNever = ini.ReadBool("HELP", "CoffeeNever", s.CoffeeNever);
         s.CoffeeUtc = ini.Read("HELP", "CoffeeUtc", s.CoffeeUtc);
         s.CoffeeSessions = ini.ReadInt("HELP", "CoffeeSessions", s.CoffeeSessions);
@@ -620,6 +630,7 @@ public sealed class AppSettings
         s.QrzUser = ini.Read("QRZ", "User", s.QrzUser);
         s.QrzPasswordProtected = ini.Read("QRZ", "Password", s.QrzPasswordProtected);
         s.QrzDailyMax = Math.Clamp(ini.ReadInt("QRZ", "DailyMax", s.QrzDailyMax), 20, 1000);
+        s.QrzFlagsUrl = ini.Read("QRZ", "FlagsUrl", s.QrzFlagsUrl);
         s.TxShow = ini.ReadBool("TX", "Show", s.TxShow);
         s.TxMacroListOnTx = ini.ReadBool("TX", "MacroListOnTx", s.TxMacroListOnTx);
         s.TxShowFKeys = ini.ReadBool("TX", "ShowFKeys", s.TxShowFKeys);
@@ -813,6 +824,9 @@ public sealed class AppSettings
         ini.Write("HELP", "Closed", HelpClosed);
         ini.Write("HELP", "Hidden", HelpHidden);
         ini.Write("HELP", "RequestUtc", HelpRequestUtc);
+        ini.Write("HELP", "ContactUrl", HelpContactUrl);
+        ini.Write("HELP", "HelpersUrl", HelpersUrl);
+        ini.Write("HELP", "AuthorUrl", HelpAuthorUrl);
         ini.Write("HELP", "CoffeeNever", CoffeeNever);
         ini.Write("HELP", "CoffeeUtc", CoffeeUtc);
         ini.Write("HELP", "CoffeeSessions", CoffeeSessions);
@@ -827,6 +841,7 @@ public sealed class AppSettings
         ini.Write("QRZ", "User", QrzUser);
         ini.Write("QRZ", "Password", QrzPasswordProtected);
         ini.Write("QRZ", "DailyMax", QrzDailyMax);
+        ini.Write("QRZ", "FlagsUrl", QrzFlagsUrl);
         // Writes at most LogTargetSlots entries; if LogTargets holds fewer, this call writes no
         // higher TargetN keys.
         for (int i = 0; i < LogTargets.Count && i < LogTargetSlots; i++)
