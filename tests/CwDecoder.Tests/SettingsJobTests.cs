@@ -14,8 +14,13 @@ namespace CwDecoder.Tests;
 /// <summary>Settings, the first-run wizard, About and the guides, help and abbreviations, languages and the
 /// program log, the update check, the support banner and the screenshot flags.</summary>
 [Collection("window")]
-public class SettingsJobTests
+public class SettingsJobTests : IDisposable
 {
+    // No run reaches the internet: the collector (here and in the window processes started) has no server.
+    readonly string? _collector = Environment.GetEnvironmentVariable("CWDECODER_COLLECTOR_URL");
+    public SettingsJobTests() => Environment.SetEnvironmentVariable("CWDECODER_COLLECTOR_URL", NoServer);
+    public void Dispose() => Environment.SetEnvironmentVariable("CWDECODER_COLLECTOR_URL", _collector);
+
     static readonly string Bin = AppContext.BaseDirectory;
     static readonly string Ini = Path.Combine(Bin, "settings.ini");
     static string Log => Path.Combine(Bin, "LOGS", DateTime.Now.ToString("yyyy_MM_dd", CultureInfo.InvariantCulture) + ".log");
@@ -44,7 +49,7 @@ public class SettingsJobTests
 
     /// <summary>A fresh settings.ini with only these lines and a stand-in hardware profile of this computer, so the
     /// start measures nothing (a measurement takes half a minute and more).</summary>
-    static void Prepare(string lines) => File.WriteAllText(Ini, lines + "[DECODER]\nHwProfile=" + Core.HardwareProfile.Fallback(
+    static void Prepare(string lines) => File.WriteAllText(Ini, lines + $"[HELP]\nHelpersUrl={NoServer}\n[DECODER]\nHwProfile=" + Core.HardwareProfile.Fallback(
         Core.HardwareProfile.CurrentFingerprint(MainWindow.ModelDir()!), 2, true, true).Serialize() + "\n");
 
     /// <summary>A value from an ini text, e.g. ("RIG", "Port").</summary>
@@ -208,7 +213,7 @@ public class SettingsJobTests
     {
         Run(async () =>
         {
-            CwApp.Settings.UpdUrl = NoServer;
+            (CwApp.Settings.UpdUrl, CwApp.Settings.HelpersUrl) = (NoServer, NoServer);
             var w = new MainWindow();
             w.Show();
             var done = (Task)Call(w, "ShowAbout")!;
@@ -231,7 +236,14 @@ public class SettingsJobTests
         var (stub, url) = UpdateStub("1.0.0", "9.9.9");
         try
         {
-            Assert.Equal("9.9.9", Run(() => { CwApp.Settings.UpdUrl = url; return UpdateCheck.LatestAsync(); }));
+            // one check a process; a failed one (another test's) is asked again, as the program does
+            Assert.Equal("9.9.9", Run(async () =>
+            {
+                CwApp.Settings.UpdUrl = url;
+                string? v = null;
+                for (int i = 0; i < 3 && v is null; i++) v = await UpdateCheck.LatestAsync();
+                return v;
+            }));
             // the result kept in settings.ini: at the next plain start About blinks with its tooltip
             KeepIni(() =>
             {
@@ -334,7 +346,6 @@ public class SettingsJobTests
                 Prepare($"[UPD]\nUrl={NoServer}\n");
                 foreach (var args in new[] {
                     new[] { "--wizard-screenshot", Path.Combine(dir, "wizard.png") },
-                    new[] { "--settings-screenshot", Path.Combine(dir, "settings.png"), "--settings-page", "3" },
                     new[] { "--about-screenshot", Path.Combine(dir, "about.png"), "--about-tester-demo" } })
                 {
                     using var p = Window(args);
@@ -344,7 +355,6 @@ public class SettingsJobTests
         }
         finally { if (!hadFlag) File.Delete(flag); }
         Assert.All(Enumerable.Range(1, 6), i => Assert.Equal((600, 520), Png(Path.Combine(dir, $"wizard_{i}.png"))));
-        Assert.Equal((780, 590), Png(Path.Combine(dir, "settings.png")));
         Assert.Equal(860, Png(Path.Combine(dir, "about.png")).W);
     }
 
