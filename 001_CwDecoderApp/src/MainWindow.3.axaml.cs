@@ -261,10 +261,10 @@ public partial class MainWindow : Window
         // _editFly holds the open popup and is cleared when it closes.
         _editFly = fly;
         fly.Closed += (_, _) => _editFly = null;
-        fly.ShowAt(anchor);
         // The box can take focus only once the flyout has put it in the visual tree. Selecting all
         // lets typing replace the whole word.
         box.AttachedToVisualTree += (_, _) => { box.Focus(); box.SelectAll(); };
+        fly.ShowAt(anchor);
     }
 
     /// <summary>Readability of a confidence, as a percentage and a verdict.</summary>
@@ -333,11 +333,13 @@ public partial class MainWindow : Window
                 p.Children.Select(c => c switch
                 {
                     // A word prints its text.
-                    TextBlock => (c.Tag as TWord)?.Text ?? ((TextBlock)c).Text,
+                    TextBlock => c.Tag as string ?? ((TextBlock)c).Text,
                     // Score badges are left out.
                     _ when ((c as Control)?.Classes.Contains("score") ?? false) => "",
-                    _ => "[" + string.Join(", ", (c as StackPanel)!.Children
-                        .OfType<TextBlock>().Select(t => t.Text)) + "]"
+                    StackPanel sp => "[" + string.Join(", ", sp.Children
+                        .OfType<TextBlock>().Select(t => t.Text)) + "]",
+                    // The sender badge is left out too.
+                    _ => ""
                 })
                 .Where(s => !string.IsNullOrEmpty(s)))));
 
