@@ -161,8 +161,6 @@ public class MainWindowJobTests : IDisposable
         Window(async w =>
         {
             Click(w.btnDemo);
-            await Task.Delay(1000);
-            Console.WriteLine($"DEMO after {w.tbHealth.Text} | {w.lbEmptyHint.Text} | {w.btnDemo.IsEnabled}");
             await Until(() => w.tbFileName.Text == "demo_EN.wav" && w.tbProgress.Text?.StartsWith("odtwarzam") == true);
             Assert.False(w.btnPlay.IsEnabled);                           // playing in real time
             Click(w.btnFast);                                            // the rest at full speed
@@ -306,7 +304,8 @@ public class MainWindowJobTests : IDisposable
         string day = Path.Combine(AppContext.BaseDirectory, "RECORDINGS", "REC", DateTime.UtcNow.ToString("yyyy-MM-dd"));
         Window(async w =>
         {
-            Assert.False(w.tgRec.IsEnabled);                             // only while listening
+            Click(w.tgRec);                                              // only while listening: it unticks itself
+            Assert.False(w.tgRec.IsChecked);
             w.cbDevice.SelectedIndex = w.cbDevice.ItemCount - 1;         // the silent input
             Click(w.btnStart);
             await Until(() => w.tgRec.IsEnabled);
