@@ -34,7 +34,7 @@ public class MainWindowJobTests : IDisposable
         {
             foreach (var n in new[] { "AudioDevice", "AudioChannel", "AutoStartLive", "WideToneHz", "WideFilterHz", "HideBelow", "MonitorMuted",
                          "MonitorVolume", "RecentFiles", "TextLogEnabled", "HwProfile", "WizardShown", "UpdLastCheckUtc",
-                         "SaveText", "SaveAudio", "SaveKind", "SaveRangeMin" })
+                         "SaveText", "SaveAudio", "SaveKind", "SaveRangeMin", "Starts" })
             {
                 var p = typeof(AppSettings).GetProperty(n)!;
                 _kept[p] = p.GetValue(App.App.Settings);
@@ -130,6 +130,51 @@ public class MainWindowJobTests : IDisposable
     /// <summary>Waits for the file's final pass (its name in the player, the lamp's "decoded").</summary>
     static Task FileDone(MainWindow w, string name) =>
         Until(() => w.tbFileName.Text == name && w.tbHealth.Text?.StartsWith("plik zdekodowany") == true);
+
+    // ---- the built program under Xvfb ----
+
+    /// <summary>Runs the built window under Xvfb (HOME in the test folder: no user sound setup) until it closes
+    /// itself, or stops it once <paramref name="done"/> holds; gives its exit code.</summary>
+    int Gui(Func<bool>? done, params string[] args)
+    {
+        var psi = new ProcessStartInfo("xvfb-run") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var a in new[] { "-a", "-s", "-screen 0 1600x1000x24", "dotnet", Path.Combine(AppContext.BaseDirectory, "CwDecoder.dll") }.Concat(args))
+            psi.ArgumentList.Add(a);
+        psi.Environment["HOME"] = _dir;
+        using var p = Process.Start(psi)!;
+        _ = p.StandardOutput.ReadToEndAsync();
+        _ = p.StandardError.ReadToEndAsync();
+        var sw = Stopwatch.StartNew();
+        while (!p.WaitForExit(200))
+        {
+            if (done?.Invoke() == true) { p.Kill(true); p.WaitForExit(); return -1; }
+            if (sw.Elapsed.TotalSeconds > 120) { p.Kill(true); throw new TimeoutException(string.Join(' ', args)); }
+        }
+        return p.ExitCode;
+    }
+
+    static string LogDir => Path.Combine(AppContext.BaseDirectory, "LOGS");
+
+    /// <summary>The program's own log, from a length read before.</summary>
+    static string AppLogFrom(long from)
+    {
+        var f = new DirectoryInfo(LogDir).GetFiles("????_??_??.log").MaxBy(f => f.LastWriteTimeUtc);
+        if (f == null || f.Length <= from) return "";
+        using var s = new FileStream(f.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        s.Position = from;
+        return new StreamReader(s).ReadToEnd();
+    }
+
+    static long AppLogLength() => new DirectoryInfo(LogDir) is { Exists: true } d
+        ? d.GetFiles("????_??_??.log").MaxBy(f => f.LastWriteTimeUtc)?.Length ?? 0 : 0;
+
+    static string TextLogTail()
+    {
+        string log = Path.Combine(LogDir, $"cw_{DateTime.UtcNow:yyyy-MM-dd}.txt");
+        return File.Exists(log) ? File.ReadAllLines(log).LastOrDefault() ?? "" : "";
+    }
+
+    static bool IsPng(string path) => File.Exists(path) && File.ReadAllBytes(path).Take(4).SequenceEqual(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' });
 
     // ---- one test a job ----
 
@@ -401,5 +446,45 @@ public class MainWindowJobTests : IDisposable
             Assert.Equal("Głośność odsłuchu 46%", ToolTip.GetTip(w.slVolume));
             return Task.CompletedTask;
         });
+    }
+    [Fact]
+    public void TheAutomationFlagsDecodeReplayAndListenInTheWindowAndWriteWhatItShows()
+    {
+        string a = Wav("a.wav", Cq), b = Wav("b.wav", "TEST DE SP9ABC K", 22, 700);
+        string[] png = new[] { "decode", "replay", "live" }.Select(n => Path.Combine(_dir, n + ".png")).ToArray();
+        App.App.Settings.TextLogEnabled = true;
+        App.App.Settings.AudioDevice = "none:";
+        App.App.Settings.Save();
+        // --decode with the word editor open on the second word
+        Assert.Equal(0, Gui(null, "--decode", a, "--fix-word", "1", "--screenshot", png[0]));
+        Assert.True(IsPng(png[0]));
+        Assert.EndsWith("  A  " + Cq, TextLogTail());
+        // --replay twice as fast: the 9.4 s recording ends (with its last word) before the shot at 8 s
+        Assert.Equal(0, Gui(null, "--replay", b, "--speed", "2", "--screenshot", png[1], "--after", "8"));
+        Assert.True(IsPng(png[1]));
+        Assert.EndsWith("  A  TEST DE SP9ABC K", TextLogTail());
+        // --live on the saved input
+        long from = AppLogLength();
+        Assert.Equal(0, Gui(null, "--live", "--screenshot", png[2], "--after", "2"));
+        Assert.True(IsPng(png[2]));
+        Assert.Contains("START wejście: BRAK", AppLogFrom(from));
+    }
+
+    [Fact]
+    public void AutoStartLiveListensOnAPlainStartOnly()
+    {
+        var s = App.App.Settings;
+        s.AutoStartLive = s.WizardShown = true;
+        s.AudioDevice = "none:";
+        s.UpdLastCheckUtc = DateTime.UtcNow.ToString("o");                // no release check
+        s.Save();
+        // A screenshot run does not start listening by itself …
+        long from = AppLogLength();
+        Assert.Equal(0, Gui(null, "--screenshot", Path.Combine(_dir, "shot.png"), "--after", "2"));
+        Assert.DoesNotContain("START wejście", AppLogFrom(from));
+        // … a plain start does.
+        from = AppLogLength();
+        Gui(() => AppLogFrom(from).Contains("START wejście: BRAK"));
+        Assert.Contains("nasłuch przy starcie: BRAK", AppLogFrom(from));
     }
 }
