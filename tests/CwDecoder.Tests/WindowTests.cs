@@ -11,6 +11,10 @@ public static class HeadlessApp
 {
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
+    /// <summary>No test reaches the collector's internet address: it points at a closed local port unless a test starts the stand-in.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void NoCollector() => Environment.SetEnvironmentVariable("CWDECODER_COLLECTOR_URL", "https://127.0.0.1:9/cw/zbieracz.php");
+
     static HeadlessUnitTestSession? _session;
     public static HeadlessUnitTestSession Session => _session ??= HeadlessUnitTestSession.StartNew(typeof(HeadlessApp));
 }
