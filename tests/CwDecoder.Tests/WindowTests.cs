@@ -13,7 +13,13 @@ public static class HeadlessApp
 
     /// <summary>No test reaches the collector's internet address: it points at a closed local port unless a test starts the stand-in.</summary>
     [System.Runtime.CompilerServices.ModuleInitializer]
-    internal static void NoCollector() => Environment.SetEnvironmentVariable("CWDECODER_COLLECTOR_URL", "https://127.0.0.1:9/cw/zbieracz.php");
+    internal static void NoCollector()
+    {
+        Environment.SetEnvironmentVariable("CWDECODER_COLLECTOR_URL", "https://127.0.0.1:9/cw/zbieracz.php");
+        // The tests read the program's own (Polish) texts, whatever the machine's language.
+        var s = CwDecoder.Core.Settings.AppSettings.Load(Path.Combine(AppContext.BaseDirectory, "settings.ini"));
+        if (s.Language == "") { s.Language = "pl-PL"; s.Save(); }
+    }
 
     static HeadlessUnitTestSession? _session;
     public static HeadlessUnitTestSession Session => _session ??= HeadlessUnitTestSession.StartNew(typeof(HeadlessApp));
