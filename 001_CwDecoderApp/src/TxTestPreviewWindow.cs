@@ -80,7 +80,7 @@ public sealed class TxTestPreviewWindow : Window
 
         _info = new TextBlock { Foreground = MainWindow.TxText };
 
-        _text = new SelectableTextBlock { LineHeight = 26, [TextBlock.FontFamilyProperty] = new FontFamily("Consolas") };
+        _text = new SelectableTextBlock { LineHeight = 26, TextWrapping = TextWrapping.Wrap, [TextBlock.FontFamilyProperty] = new FontFamily("Consolas") };
 
         _note = new TextBlock
         {
@@ -89,7 +89,7 @@ public sealed class TxTestPreviewWindow : Window
         };
 
         _state = new TextBlock { Foreground = new SolidColorBrush(Color.Parse("#A8E07E")) };
-        _bar   = new ProgressBar { Height = 10 };
+        _bar   = new ProgressBar { Height = 10, Maximum = 1 };
 
         _close = new Button { Content = T("close", "Zamknij"), IsVisible = false };
 

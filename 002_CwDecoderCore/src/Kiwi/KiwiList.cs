@@ -40,7 +40,8 @@ public sealed record KiwiReceiver(
 /// </summary>
 public static class KiwiList
 {
-    public const string Url = "http://rx.linkfanel.net/kiwisdr_com.js";
+    // CWDECODER_KIWILIST_URL: inny adres listy (np. lokalny serwer zastępczy)
+    public static string Url => Environment.GetEnvironmentVariable("CWDECODER_KIWILIST_URL") ?? "http://rx.linkfanel.net/kiwisdr_com.js";
     public const string UserAgent = "cw-decoder";
 
     /// <summary>
