@@ -35,24 +35,6 @@ public class TxJobTests
         return ((IPEndPoint)s.LocalEndPoint!).Port;
     }
 
-    /// <summary>A started process whose output is collected line by line.</summary>
-    sealed class Host : IDisposable
-    {
-        readonly Process _p;
-        readonly StringBuilder _out = new();
-        public Host(string file, params string[] args)
-        {
-            var psi = new ProcessStartInfo(file) { RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var a in args) psi.ArgumentList.Add(a);
-            _p = Process.Start(psi)!;
-            _p.OutputDataReceived += (_, e) => { lock (_out) _out.AppendLine(e.Data); };
-            _p.ErrorDataReceived += (_, e) => { lock (_out) _out.AppendLine(e.Data); };
-            _p.BeginOutputReadLine(); _p.BeginErrorReadLine();
-        }
-        public string Out { get { lock (_out) return _out.ToString(); } }
-        public void Dispose() { try { _p.Kill(true); _p.WaitForExit(2000); } catch { } _p.Dispose(); }
-    }
-
     static Host Rigctld(int port)
     {
         var h = new Host("rigctld", "-m", "1", "-T", "127.0.0.1", "-t", port.ToString(), "-vvvvv");

@@ -29,39 +29,15 @@ public class TxTestJobTests
 {
     static readonly string Stubs = Path.Combine(Path.GetDirectoryName(Synth.ModelDir)!, "stubs");
 
-    /// <summary>A started process whose output is collected line by line.</summary>
-    sealed class Proc : IDisposable
-    {
-        readonly Process _p;
-        readonly StringBuilder _out = new();
-        public Proc(string file, params string[] args)
-        {
-            var psi = new ProcessStartInfo(file) { RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var a in args) psi.ArgumentList.Add(a);
-            _p = Process.Start(psi)!;
-            _p.OutputDataReceived += (_, e) => { lock (_out) _out.AppendLine(e.Data); };
-            _p.ErrorDataReceived += (_, e) => { lock (_out) _out.AppendLine(e.Data); };
-            _p.BeginOutputReadLine(); _p.BeginErrorReadLine();
-        }
-        public string Out { get { lock (_out) return _out.ToString(); } }
-        /// <summary>Waits for a line starting with <paramref name="head"/> and gives the lines so far.</summary>
-        public string[] Wait(string head)
-        {
-            for (int i = 0; i < 100 && !Out.Split('\n').Any(l => l.StartsWith(head)); i++) Thread.Sleep(100);
-            return Out.Split('\n', StringSplitOptions.TrimEntries);
-        }
-        public void Dispose() { try { _p.Kill(true); _p.WaitForExit(2000); } catch { } _p.Dispose(); }
-    }
-
     /// <summary>stubs/kiwi: receivers ringing lat,lon, each on its own port, and the list on the first.</summary>
     sealed class Kiwi : IDisposable
     {
-        readonly Proc _p;
+        readonly Host _p;
         public readonly List<int> Ports = [];
         public readonly string ListUrl;
         public Kiwi(string wav, params string[] args)
         {
-            _p = new Proc("python3", [Path.Combine(Stubs, "kiwi", "kiwi.py"), wav, .. args]);
+            _p = new Host("python3", [Path.Combine(Stubs, "kiwi", "kiwi.py"), wav, .. args]);
             var lines = _p.Wait("list ");
             Ports.AddRange(lines.Where(l => l.StartsWith("receiver ")).Select(l => int.Parse(l.Split(' ')[^1])));
             ListUrl = lines.First(l => l.StartsWith("list ")).Split(' ')[1];
@@ -121,7 +97,7 @@ public class TxTestJobTests
         KiwiRecorder.WriteWav(wav, Synth.Tone("CQ CQ DE SP5XYZ K", 20).Select(v => (short)(v * 30000)).ToArray(), 8000);
         var (la, lo) = Maidenhead.Center("KO02md");
         int rigPort = FreePort();
-        using var rig = new Proc("rigctld", "-m", "1", "-T", "127.0.0.1", "-t", rigPort.ToString(), "-vvvvv");
+        using var rig = new Host("rigctld", "-m", "1", "-T", "127.0.0.1", "-t", rigPort.ToString(), "-vvvvv");
         for (int i = 0; i < 50; i++) try { using var c = new TcpClient("127.0.0.1", rigPort); break; } catch { Thread.Sleep(100); }
         // The radio in CW on 40 m with break-in on, as the keyer wants it.
         foreach (var cmd in new[] { "F 7030000", "M CW 500", "U SBKIN 1" })
