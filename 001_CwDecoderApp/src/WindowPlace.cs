@@ -16,10 +16,10 @@ namespace CwDecoder.App;
 internal static class WindowPlace
 {
     /// <summary>
-    /// This is true when any command-line argument ends with "screenshot", ignoring case. It is
-    /// checked again on every access.
+    /// This is true when any command-line argument ends with "shot" (--screenshot, --analyze-shot…),
+    /// ignoring case. It is checked again on every access.
     /// </summary>
-    private static bool ShotRun => Environment.GetCommandLineArgs().Any(a => a.EndsWith("screenshot", StringComparison.OrdinalIgnoreCase));
+    private static bool ShotRun => Environment.GetCommandLineArgs().Any(a => a.EndsWith("shot", StringComparison.OrdinalIgnoreCase));
     /// <summary>Czy choć 120 px szerokiego pasa TYTUŁU okna leży na jakimś ekranie — ratunek przed
     /// „okno poza ekranem" (zmiana monitora/skoku DPI).</summary>
     public static bool TitleVisible(Avalonia.Controls.Screens? screens, PixelRect win)

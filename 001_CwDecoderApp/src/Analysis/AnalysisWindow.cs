@@ -189,6 +189,7 @@ public sealed class AnalysisWindow : Window
         // The XAML has to be loaded before FindControl can return any of the named controls below.
         AvaloniaXamlLoader.Load(this);
         _modelDir = modelDir;
+        _ownTxPath = path;
         _list = this.FindControl<StackPanel>("List")!;
         _body = this.FindControl<StackPanel>("Conv")!;
         WindowLook.Apply(this);
@@ -201,6 +202,7 @@ public sealed class AnalysisWindow : Window
         _mapBox.Child = _map;
         _miMap = this.FindControl<MenuItem>("ViewMap")!;
         _miMap.Click += (_, _) => ShowMap(!_mapBox.IsVisible);
+        _mapBox.IsVisible = _miMap.IsChecked = App.Settings.AnalysisMap;   // lista albo mapa jak przy ostatnim wyborze
         _miSend = this.FindControl<MenuItem>("SendAnalysis")!;
         // Stays disabled until EstimateUpload has planned the upload for the finished analysis.
         _miSend.IsEnabled = false;       // po analizie: liczę, ile zajmie wysyłka, i pokazuję czas na podpowiedzi
