@@ -200,8 +200,8 @@ public class AnalysisJobTests : IDisposable
             // the report: txt, csv and html in <folder>/two_analiza, the html opened by the desktop
             Picker.Pick(w, _dir);
             Click(w.FindControl<MenuItem>("FileSave")!);
-            string html = Path.Combine(_dir, "two_analiza", "conversations.html");
-            await Until(() => File.Exists(opened));
+            string html = Path.Combine(_dir, "two_analiza", "rozmowy.html");
+            await Until(() => File.Exists(opened) && File.ReadAllText(opened).Contains('\n'));
             Assert.Equal(html, File.ReadAllText(opened).Trim());
             Assert.Contains("DL2ABC", File.ReadAllText(Path.ChangeExtension(html, ".txt")));
             Assert.True(File.Exists(Path.ChangeExtension(html, ".csv")));
@@ -305,16 +305,17 @@ public class AnalysisJobTests : IDisposable
             Click(Buttons(w)[^2]);
             var d = (DeepWindow)w.OwnedWindows.Single();
             await Until(() => d.Finished);
-            Assert.Contains(Sp, Words(Get<StackPanel>(d, "_prog")));
+            // the stand-in network may read the first word otherwise, as it does at a recording's start
+            const string Call = "DE SP5XYZ SP5XYZ K";
+            Assert.Contains(Call, Words(Get<StackPanel>(d, "_prog")));
             Assert.False(Get<Button>(d, "_btnFix").IsVisible);   // the AI assistant is off
             var buttons = d.GetLogicalDescendants().OfType<Button>().ToList();
             Click(buttons[0]);
-            Assert.Contains(Sp, await Clip(w, Sp));
+            Assert.Contains(Call, await Clip(w, Call));
             Picker.Pick(d, txt);
             Click(buttons[1]);
-            await Until(() => File.Exists(txt));
-            Assert.Contains("two.wav", File.ReadAllText(txt));
-            Assert.Contains("  00:01 A: " + Sp, File.ReadAllText(txt));
+            await Until(() => File.Exists(txt) && File.ReadAllText(txt).Contains("two.wav"));
+            Assert.Matches(@"  \d\d:\d\d A: .*" + Call, File.ReadAllText(txt));
             d.Close();
             w.Close();
             return 0;

@@ -253,6 +253,8 @@ public class CollectorJobTests : IDisposable
             try
             {
                 Point(stub);
+                // a download started by an earlier window of this run is not this test's
+                typeof(HelpersList).GetField("_task", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
                 var list = await HelpersList.FetchAsync();
                 Assert.Equal([("Jan", "SP5STUB")], list!);
                 Assert.Equal(list, HelpersList.Current());

@@ -206,11 +206,11 @@ public class MainWindowJobTests : IDisposable
         Window(async w =>
         {
             Click(w.btnDemo);
-            await Until(() => w.tbFileName.Text == "demo_EN.wav" && w.tbProgress.Text?.StartsWith("odtwarzam") == true);
+            await Until(() => w.tbFileName.Text == "demo_PL.wav" && w.tbProgress.Text?.StartsWith("odtwarzam") == true);
             Assert.False(w.btnPlay.IsEnabled);                           // playing in real time
             Click(w.btnFast);                                            // the rest at full speed
-            await FileDone(w, "demo_EN.wav");
-            Assert.Equal(["CQ DE W1ABC K"], Lines(w));
+            await FileDone(w, "demo_PL.wav");
+            Assert.Equal(["CQ DE SP5XYZ K"], Lines(w));
         });
     }
 

@@ -182,7 +182,8 @@ public class TxJobTests
             await FocusTx(w);
             Key(w, Avalonia.Input.Key.F1);
             // The first word goes out whole; Esc lands while the keyer keys the D of the second.
-            await Until(() => wk.Keyer!.Out.Split("keying 'D'").Length == 3, 20, () => w.tbTxInfo.Text + "\n" + wk.Keyer!.Out);
+            // and the window has its echo
+            await Until(() => wk.Keyer!.Out.Split("keying 'D'").Length == 3 && F<int>(w, "_txSent") >= 0, 20, () => w.tbTxInfo.Text + "\n" + wk.Keyer!.Out);
             Key(w, Avalonia.Input.Key.Escape);
             await Until(() => wk.Keyer!.Out.Contains("clear buffer"), 5, () => State(w) + "\n" + wk.Keyer!.Out);
             await Until(() => F<ICwKeyer>(w, "_keyer")?.Busy == false, 5);
