@@ -18,11 +18,12 @@ public static class HeadlessApp
         Environment.SetEnvironmentVariable("CWDECODER_COLLECTOR_URL", "https://127.0.0.1:9/cw/zbieracz.php");
         // The tests read the program's own (Polish) texts, whatever the machine's language.
         var s = CwDecoder.Core.Settings.AppSettings.Load(Path.Combine(AppContext.BaseDirectory, "settings.ini"));
-        // and a stand-in hardware profile, so no window measures in the background and saves its settings late
+        // and a hardware profile of a usual computer, so no window measures in the background and saves its settings late
         if (s.Language == "" || s.HwProfile == "")
         {
             if (s.Language == "") s.Language = "pl-PL";
-            if (s.HwProfile == "") s.HwProfile = CwDecoder.Core.HardwareProfile.Fallback(CwDecoder.Core.HardwareProfile.CurrentFingerprint(Synth.ModelDir), 2, true, true).Serialize();
+            if (s.HwProfile == "") s.HwProfile = CwDecoder.Core.HardwareProfile.CurrentFingerprint(Synth.ModelDir)
+                + $";{DateTime.UtcNow:yyyy-MM-dd HH:mm};Max/cpu/2/200.0,Eko/cpu/2/150.0;cpu/2/1/2,3,4";
             s.Save();
         }
     }
