@@ -73,20 +73,8 @@ public class AnalysisJobTests : IDisposable
         return d.FullName;
     }
 
-    /// <summary>8 kHz mono WAV: each over (text, speed, tone, start s) keyed with 5 ms edges, a little noise.</summary>
-    string Wav(string name, params (string Text, double Wpm, double Hz, double At)[] overs)
-    {
-        var marks = overs.Select(o => (o.Hz, M: Synth.Marks(o.Text, o.Wpm, o.At))).ToList();
-        var x = new double[(int)((marks.Max(m => m.M[^1].Off) + 2) * 8000)];
-        foreach (var (hz, m) in marks)
-            foreach (var (on, off) in m)
-                for (int i = (int)(on * 8000); i < (int)(off * 8000); i++)
-                    x[i] += 0.3 * Math.Min(1, Math.Min(i / 8000.0 - on, off - i / 8000.0) / 0.005) * Math.Sin(2 * Math.PI * hz * i / 8000);
-        var rnd = new Random(5);
-        string path = Path.Combine(_dir, name);
-        KiwiRecorder.WriteWav(path, x.Select(v => (short)((v + 0.01 * (rnd.NextDouble() - 0.5)) * 32767)).ToArray(), 8000);
-        return path;
-    }
+    /// <summary>8 kHz mono WAV of keyed overs (text, speed, tone, start s), 2 s after the last.</summary>
+    string Wav(string name, params (string Text, double Wpm, double Hz, double At)[] overs) => Synth.Overs(Path.Combine(_dir, name), 2, overs);
 
     /// <summary>The two-station recording of the scan job: SP5XYZ at 550 Hz, DL2ABC at 900 Hz.</summary>
     string Two() => Wav("two.wav", (Sp, 18, 550, 1), (Dl, 25, 900, 2));

@@ -14,13 +14,8 @@ namespace CwDecoder.Tests;
 /// <summary>Settings, the first-run wizard, About and the guides, help and abbreviations, languages and the
 /// program log, the update check, the support banner and the screenshot flags.</summary>
 [Collection("window")]
-public class SettingsJobTests : IDisposable
+public class SettingsJobTests
 {
-    // No run reaches the internet: the collector (here and in the window processes started) has no server.
-    readonly string? _collector = Environment.GetEnvironmentVariable("CWDECODER_COLLECTOR_URL");
-    public SettingsJobTests() => Environment.SetEnvironmentVariable("CWDECODER_COLLECTOR_URL", NoServer);
-    public void Dispose() => Environment.SetEnvironmentVariable("CWDECODER_COLLECTOR_URL", _collector);
-
     static readonly string Bin = AppContext.BaseDirectory;
     static readonly string Ini = Path.Combine(Bin, "settings.ini");
     static string Log => Path.Combine(Bin, "LOGS", DateTime.Now.ToString("yyyy_MM_dd", CultureInfo.InvariantCulture) + ".log");

@@ -1,4 +1,5 @@
 using CwDecoder.Core;
+using CwDecoder.Core.Kiwi;
 
 namespace CwDecoder.Tests;
 
@@ -63,5 +64,20 @@ static class Synth
                 x[i] = (float)(amp * edge * Math.Sin(2 * Math.PI * hz * t));
             }
         return x;
+    }
+
+    /// <summary>8 kHz mono 16-bit WAV: each over (text, speed, tone, start s) keyed with 5 ms edges, a little noise,
+    /// <paramref name="tail"/> seconds after the last mark.</summary>
+    public static string Overs(string path, double tail, params (string Text, double Wpm, double Hz, double At)[] overs)
+    {
+        var marks = overs.Select(o => (o.Hz, M: Marks(o.Text, o.Wpm, o.At))).ToList();
+        var x = new double[(int)((marks.Max(m => m.M[^1].Off) + tail) * 8000)];
+        foreach (var (hz, m) in marks)
+            foreach (var (on, off) in m)
+                for (int i = (int)(on * 8000); i < (int)(off * 8000); i++)
+                    x[i] += 0.3 * Math.Min(1, Math.Min(i / 8000.0 - on, off - i / 8000.0) / 0.005) * Math.Sin(2 * Math.PI * hz * i / 8000);
+        var rnd = new Random(5);
+        KiwiRecorder.WriteWav(path, x.Select(v => (short)((v + 0.01 * (rnd.NextDouble() - 0.5)) * 32767)).ToArray(), 8000);
+        return path;
     }
 }

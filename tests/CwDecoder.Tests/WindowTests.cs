@@ -11,14 +11,14 @@ public static class HeadlessApp
 {
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
-    /// <summary>No test reaches the collector's internet address: it points at a closed local port unless a test starts the stand-in.</summary>
+    /// <summary>What every test starts from: the collector at a closed local port (no test reaches its internet
+    /// address unless a test starts the stand-in), the program's own Polish texts and a usual computer's hardware
+    /// profile, so no window measures in the background and saves its settings late.</summary>
     [System.Runtime.CompilerServices.ModuleInitializer]
-    internal static void NoCollector()
+    internal static void TestDefaults()
     {
         Environment.SetEnvironmentVariable("CWDECODER_COLLECTOR_URL", "https://127.0.0.1:9/cw/zbieracz.php");
-        // The tests read the program's own (Polish) texts, whatever the machine's language.
         var s = CwDecoder.Core.Settings.AppSettings.Load(Path.Combine(AppContext.BaseDirectory, "settings.ini"));
-        // and a hardware profile of a usual computer, so no window measures in the background and saves its settings late
         if (s.Language == "" || s.HwProfile == "")
         {
             if (s.Language == "") s.Language = "pl-PL";
