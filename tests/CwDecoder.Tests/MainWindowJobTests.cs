@@ -353,7 +353,7 @@ public class MainWindowJobTests : IDisposable
             Assert.False(w.tgRec.IsChecked);
             w.cbDevice.SelectedIndex = w.cbDevice.ItemCount - 1;         // the silent input
             Click(w.btnStart);
-            await Until(() => w.tgRec.IsEnabled);
+            await Until(() => w.tbHealth.Text == "nasłuch");                // listening: REC is enabled before that too
             Click(w.tgRec);
             Assert.StartsWith("nagrywam: ", w.tbHealth.Text);
             await Task.Delay(1500);
