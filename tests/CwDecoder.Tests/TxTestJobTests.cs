@@ -75,14 +75,15 @@ public class TxTestJobTests
     /// <summary>The 6-hour question to the collector, as the window's timer asks it.</summary>
     static Task AskTxTest() => (Task)typeof(MainWindow).GetMethod("AskTxTest", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, null)!;
 
-    /// <summary>A frequency sweep 500-1500 Hz over 2 s at 12 kHz: every stretch of it is found in one place only.</summary>
+    /// <summary>A frequency sweep 400-1000 Hz (CW pitches) over 2 s at 12 kHz, a whole number of cycles so its loop
+    /// joins smoothly: every stretch of it is found in one place only.</summary>
     static short[] Sweep()
     {
         var x = new short[24000];
         for (int i = 0; i < x.Length; i++)
         {
             double t = i / 12000.0;
-            x[i] = (short)(12000 * Math.Sin(2 * Math.PI * (500 * t + 250 * t * t)));
+            x[i] = (short)(12000 * Math.Sin(2 * Math.PI * (400 * t + 150 * t * t)));
         }
         return x;
     }
