@@ -158,7 +158,8 @@ public class CollectorJobTests : IDisposable
                 Click(Get<Button>(tw, "_send"));
                 await Until(() => Directory.GetFiles(stub.Share, "tester_*.json").Length == 1, 30, "request on the share");
                 await Until(() => !Get<Button>(tw, "_send").IsEnabled, 5, "sent once");
-                Assert.False(HelpSender.CanRequest);
+                // the 24 h wait starts once the program has the collector's answer, a moment after the file lands
+                await Until(() => !HelpSender.CanRequest, 5, "the next request waits a day");
 
                 // The collector's operator adds the install; the next config carries tester: true.
                 stub.Set(new { state = "open", testers = new[] { HelpSender.InstallId } });
