@@ -101,11 +101,16 @@ public class TxTestJobTests
         using var rig = new Host("rigctld", "-m", "1", "-T", "127.0.0.1", "-t", rigPort.ToString(), "-vvvvv");
         for (int i = 0; i < 50; i++) try { using var c = new TcpClient("127.0.0.1", rigPort); break; } catch { Thread.Sleep(100); }
         // The radio in CW on 40 m with break-in on, as the keyer wants it.
+        // (a connection rigctld resets just after its start is tried again)
         foreach (var cmd in new[] { "F 7030000", "M CW 500", "U SBKIN 1" })
-        {
-            using var c = new TcpClient("127.0.0.1", rigPort);
-            c.GetStream().Write(Encoding.ASCII.GetBytes(cmd + "\n")); c.GetStream().ReadByte();
-        }
+            for (int i = 0; ; i++)
+                try
+                {
+                    using var c = new TcpClient("127.0.0.1", rigPort);
+                    c.GetStream().Write(Encoding.ASCII.GetBytes(cmd + "\n")); c.GetStream().ReadByte();
+                    break;
+                }
+                catch (IOException) when (i < 3) { Thread.Sleep(200); }
         using var coll = new CollectorStub(new { txtest = new { allowed = true, limit = 5, languages = "en" } });
         using var kiwi = new Kiwi(wav, "--receivers", "2", "--near", FormattableString.Invariant($"{la},{lo}"), "--km", "500");
         var env = new[] { "CWDECODER_COLLECTOR_URL", "CWDECODER_KIWILIST_URL" }.ToDictionary(k => k, Environment.GetEnvironmentVariable);
