@@ -42,14 +42,15 @@ public class ScanJobTests
 
         string iq = Wav("iq_7030kHz.wav", 48000, 2, true, (Sp, 20, -5000), (Dl, 25, 2000));
         string outDir = Path.Combine(_dir, "R");
-        Assert.Equal(0, Cli.Run("--scan", a, iq, "--out", outDir, "--conversations", "txt").Code);
+        Assert.Equal(0, Cli.Run("--scan", a, iq, "--out", outDir, "--conversations", "txt", "--threads", "3").Code);
         Assert.True(File.Exists(Path.Combine(outDir, "a", "conversations.json")));
         var talks = Directory.GetFiles(Path.Combine(outDir, "iq_7030kHz", "conversations")).Select(Path.GetFileName).Order().ToList();
         Assert.Equal(2, talks.Count);
         Assert.StartsWith("iq_7030kHz_7025.00kHz", talks[0]);
-        // SP5XYZ's call: which pooled pipeline fork reads a segment varies, and the stand-in network can misread a later word
-        Assert.Contains("CQ CQ DE SP5XYZ", File.ReadAllText(Path.Combine(outDir, "iq_7030kHz", "conversations", talks[0]!)));
+        // each station's whole text, with the signals read on three threads
+        Assert.Contains(Sp, File.ReadAllText(Path.Combine(outDir, "iq_7030kHz", "conversations", talks[0]!)));
         Assert.StartsWith("iq_7030kHz_7032.00kHz", talks[1]);
+        Assert.Contains(Dl, File.ReadAllText(Path.Combine(outDir, "iq_7030kHz", "conversations", talks[1]!)));
     }
 
     [Fact]

@@ -204,11 +204,12 @@ public sealed class IqFile : IDisposable
         int n = (int)Math.Min(i.Length, left);
         if (n <= 0) return 0;
         var buf = new byte[n * _bytesPerFrame];
-        _fs.Position = _dataPos + frame * _bytesPerFrame;
+        long pos = _dataPos + frame * _bytesPerFrame;
         int got = 0;
         while (got < buf.Length)
         {
-            int r = _fs.Read(buf, got, buf.Length - got);
+            // Własny offset, bez wspólnej pozycji strumienia: Read woła kilka wątków naraz.
+            int r = RandomAccess.Read(_fs.SafeFileHandle, buf.AsSpan(got), pos + got);
             if (r <= 0) break;
             got += r;
         }
