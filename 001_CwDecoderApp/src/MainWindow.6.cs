@@ -356,9 +356,8 @@ public partial class MainWindow
         why = null;
         var s = App.Settings;
         string sig = KeyerSig();
-        // An unchanged signature reuses the open keyer and its event handlers, but a WinKeyer whose
-        // port is gone (unplugged) is opened anew.
-        if (_keyer is not null && sig == _keyerSig && _keyer is not WinKeyerKeyer { Broken: true })
+        // An unchanged signature reuses the open keyer and its event handlers.
+        if (_keyer is not null && sig == _keyerSig)
             return _keyer;
         DisposeKeyer();   // synchronicznie: port musi być zwolniony, zanim otworzymy go ponownie
         try

@@ -205,50 +205,18 @@ public sealed partial class SettingsWindow : Window
     private Control LineTestBox(Func<string> port, Func<KeyLine> keyLine, Func<KeyLine> pttLine)
     {
         var state = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 12, Opacity = 0.85 };
-        // The port the last line button opened, kept open so its lines stay as set.
-        SerialKeyLines? held = null;
-        void Release() { held?.Dispose(); held = null; }
-        // A small button that first frees the held port (the action opens it again) and shows a failure
-        // to open the port in the state line instead of letting it escape the click.
-        Button W(Action act)
-        {
-            var b = new Button { Padding = new Thickness(8, 3), Margin = new Thickness(0, 0, 6, 6), MinWidth = 0 };
-            b.Click += (_, _) =>
-            {
-                Release();
-                try { act(); }
-                catch (Exception ex) { state.Text = string.Format(T("txLinesErr", "Nie da się otworzyć portu {0}: {1}"), port(), ex.Message); }
-            };
-            return b;
-        }
-        // Keeps the port a line button has just set and reports it. A line left on goes off by itself
-        // after LineTester.AutoOffS seconds, and closing the window turns it off at once.
-        void Click(SerialKeyLines h, string msg)
-        {
-            held = h;
-            state.Text = msg;
-            Avalonia.Threading.DispatcherTimer.RunOnce(() =>
-            {
-                if (held != h) return;
-                Release();
-                state.Text = T("txLinesAutoOff", "Linie wyłączone (minęło 10 s).");
-            }, TimeSpan.FromSeconds(LineTester.AutoOffS));
-            Closed += (_, _) => { if (held == h) Release(); };
-        }
         Button Sq(string label, Action act)
         {
-            var b = W(act); b.Content = label; return b;
+            return Tb(label, act, state);
         }
-        // Every button builds a new SerialKeyLines from the getters at click time, so port and
-        // line choices made elsewhere on the page apply without rebuilding this box. Write takes
-        // the DTR state first and RTS second: each ON button raises only its own line, and both
-        // OFF buttons pass (false, false), dropping both lines.
+        // Every button reads the port getter at click time, so a port chosen elsewhere on the page
+        // applies without rebuilding this box; the line tester of that port sets only its own line.
         var row = new WrapPanel { Children =
         {
-            Sq("DTR ON", () => { var h = new SerialKeyLines(port(), keyLine(), pttLine()); h.Write(true, false); Click(h, "DTR ON  tak"); }),
-            Sq("DTR OFF", () => { var h = new SerialKeyLines(port(), keyLine(), pttLine()); h.Write(false, false); Click(h, "DTR wyłączony"); }),
-            Sq("RTS ON", () => { var h = new SerialKeyLines(port(), keyLine(), pttLine()); h.Write(false, true); Click(h, "RTS ON  tak"); }),
-            Sq("RTS OFF", () => { var h = new SerialKeyLines(port(), keyLine(), pttLine()); h.Write(false, false); Click(h, "RTS wyłączony"); }),
+            Sq("DTR ON", () => DtrOn(port, state)),
+            Sq("DTR OFF", () => DtrOff(port, state)),
+            Sq("RTS ON", () => RtsOn(port, state)),
+            Sq("RTS OFF", () => RtsOff(port, state)),
         } };
         var test = Sq("Test CW", () => { });
         // The getters are read when clicked; the keyer sends TEST on its own thread.

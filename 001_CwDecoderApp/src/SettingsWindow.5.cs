@@ -256,8 +256,9 @@ public sealed partial class SettingsWindow : Window
         b.Content = text; b.Padding = new Avalonia.Thickness(8, 3);
         b.Margin = new Avalonia.Thickness(0, 0, 6, 6);
         b.MinWidth = 0;
-        // The status is redrawn right after the action so the new DTR/RTS state shows at once.
-        b.Click += (_, _) => { act(); DrawLines(state); };
+        // The status is redrawn right after the action so the new DTR/RTS state shows at once; with no
+        // open tester the action's own message (no port, port error) stays.
+        b.Click += (_, _) => { act(); if (_lineTester != null) DrawLines(state); };
         return b;
     }
 

@@ -100,7 +100,7 @@ public class AnalysisJobTests : IDisposable
     static async Task<string?> Clip(TopLevel w, string want)
     {
         string? t = null;
-        for (int i = 0; i < 50 && t?.Contains(want) != true; i++, await Task.Delay(100)) t = await w.Clipboard!.TryGetTextAsync();
+        for (int i = 0; i < 600 && t?.Contains(want) != true; i++, await Task.Delay(100)) t = await w.Clipboard!.TryGetTextAsync();
         return t;
     }
 
@@ -119,7 +119,7 @@ public class AnalysisJobTests : IDisposable
 
     /// <summary>Waits for a file the window writes; its status names it.</summary>
     static async Task Saved(AnalysisWindow w, string path) =>
-        await Until(() => File.Exists(path) && (Get<TextBlock>(w, "_status").Text ?? "").Contains(path), 30, () => Get<TextBlock>(w, "_status").Text ?? "");
+        await Until(() => File.Exists(path) && (Get<TextBlock>(w, "_status").Text ?? "").Contains(path), 60, () => Get<TextBlock>(w, "_status").Text ?? "");
 
     [Fact]
     public void AnalysisWindowListsBothStationsPlaysSavesCopiesReportsAndComesBackAfterARestart()

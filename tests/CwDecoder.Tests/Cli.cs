@@ -37,7 +37,7 @@ sealed class Host : IDisposable
     /// <summary>Waits for a line starting with <paramref name="head"/> and gives the lines so far.</summary>
     public string[] Wait(string head)
     {
-        for (int i = 0; i < 100 && !Out.Split('\n').Any(l => l.StartsWith(head)); i++) Thread.Sleep(100);
+        for (int i = 0; i < 600 && !Out.Split('\n').Any(l => l.StartsWith(head)); i++) Thread.Sleep(100);
         return Out.Split('\n', StringSplitOptions.TrimEntries);
     }
     public void Dispose() { try { _p.Kill(true); _p.WaitForExit(2000); } catch { } _p.Dispose(); }

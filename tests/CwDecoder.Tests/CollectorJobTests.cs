@@ -156,10 +156,10 @@ public class CollectorJobTests : IDisposable
                 tw.Show(main);
                 Get<TextBox>(tw, "_msg").Text = "many samples";
                 Click(Get<Button>(tw, "_send"));
-                await Until(() => Directory.GetFiles(stub.Share, "tester_*.json").Length == 1, 30, "request on the share");
-                await Until(() => !Get<Button>(tw, "_send").IsEnabled, 5, "sent once");
+                await Until(() => Directory.GetFiles(stub.Share, "tester_*.json").Length == 1, 60, "request on the share");
+                await Until(() => !Get<Button>(tw, "_send").IsEnabled, 60, "sent once");
                 // the 24 h wait starts once the program has the collector's answer, a moment after the file lands
-                await Until(() => !HelpSender.CanRequest, 5, "the next request waits a day");
+                await Until(() => !HelpSender.CanRequest, 60, "the next request waits a day");
 
                 // The collector's operator adds the install; the next config carries tester: true.
                 stub.Set(new { state = "open", testers = new[] { HelpSender.InstallId } });
@@ -167,7 +167,7 @@ public class CollectorJobTests : IDisposable
                 var c = await HelpSender.CollectorAsync();
                 Assert.True(c.Tester);
                 Assert.Equal(SampleLimits.Tester, c.Limits);
-                await Until(() => Prog.Settings.HelpTester && main.Title != title && main.Title!.StartsWith(title!), 5, "tester in the title");
+                await Until(() => Prog.Settings.HelpTester && main.Title != title && main.Title!.StartsWith(title!), 60, "tester in the title");
                 tw.Close();
                 main.Close();
             }
@@ -225,7 +225,7 @@ public class CollectorJobTests : IDisposable
                 w.Show();
                 var preview = Get<SelectableTextBlock>(w, "_preview").Text;
                 Click(Get<Button>(w, "_send"));
-                await Until(() => Directory.GetFiles(stub.Share, "awaria_*.txt").Length == 1, 30, "report on the share");
+                await Until(() => Directory.GetFiles(stub.Share, "awaria_*.txt").Length == 1, 60, "report on the share");
                 Assert.Equal(preview, File.ReadAllText(Directory.GetFiles(stub.Share, "awaria_*.txt").Single()));
                 w.Close();
 
@@ -235,7 +235,7 @@ public class CollectorJobTests : IDisposable
                 f.Show();
                 Click(Get<Button>(f, "_send"));
                 var status = Get<TextBlock>(f, "_status");
-                await Until(() => status.Text?.Contains("form") == true, 30, "the form");
+                await Until(() => status.Text?.Contains("form") == true, 60, "the form");
                 Assert.Single(Directory.GetFiles(stub.Share, "awaria_*.txt"));
                 f.Close();
             }

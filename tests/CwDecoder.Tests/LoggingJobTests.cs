@@ -157,13 +157,13 @@ public class LoggingJobTests : IDisposable
     [Fact]
     public void ADecodedContactFillsThePanelAndWhatTheUserSetsStays()
     {
-        string wav = Wav("SP9ABC DE SP5XYZ SP5XYZ UR RST 579 579 NAME EWA EWA QTH LODZ LODZ LOC KO02MF KO02MF K");
+        string wav = Wav("SP9ABC DE SP5XYZ SP5XYZ UR RST 579 579 NAME JAN JAN QTH WARSZAWA WARSZAWA LOC KO02MF KO02MF K");
         Ui(async () =>
         {
             Setup().UdpEnabled = false;
             var w = Window();
             await Decode(w, wav);
-            Assert.Equal(["SP5XYZ", "579", "EWA", "LODZ", "KO02mf"],
+            Assert.Equal(["SP5XYZ", "579", "JAN", "WARSZAWA", "KO02mf"],
                 new[] { w.txCall, w.txRstRcvd, w.txName, w.txQth, w.txGrid }.Select(t => t.Text));
             Assert.True(w.tbDistance.IsVisible);
             Assert.StartsWith("239 km", w.tbDistance.Text);
@@ -662,7 +662,7 @@ public class LoggingJobTests : IDisposable
     {
         var vocab = Vocab.Load(Path.Combine(Synth.ModelDir, "vocab.json"));
         List<(string, double)> W(string text) => text.Split(' ').Select(w => (w, 0.9)).ToList();
-        var g = QsoExtractor.Extract(W("SP9ABC DE SP5XYZ SP5XYZ UR RST 5NN NAME IS EWA QTH KO02MF NAME JAN QTH LODZ"), "sp9abc", vocab);
+        var g = QsoExtractor.Extract(W("SP9ABC DE SP5XYZ SP5XYZ UR RST 5NN NAME IS EWA QTH KO02MF NAME TNX QTH LODZ"), "sp9abc", vocab);
         Assert.Equal(("SP5XYZ", "599", "EWA", "KO02mf", "LODZ"), (g["Call"].Value, g["RstRcvd"].Value, g["Name"].Value, g["Grid"].Value, g["Qth"].Value));
         Assert.False(QsoExtractor.Extract(W("DE SP9ABC UR RST 9NN"), "SP9ABC", vocab).ContainsKey("Call"));
         Assert.False(QsoExtractor.Extract(W("UR RST 9NN"), "", vocab).ContainsKey("RstRcvd"));

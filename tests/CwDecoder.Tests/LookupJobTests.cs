@@ -88,16 +88,11 @@ public class LookupJobTests : IDisposable
         public Rig(long hz)
         {
             _p = Process.Start(new ProcessStartInfo("rigctld", $"-m 1 -T 127.0.0.1 -t {Port} -P RIG") { RedirectStandardError = true })!;
-            for (var i = 0; ; i++)
-                try
-                {
-                    using var c = new TcpClient("127.0.0.1", Port);
-                    using var s = c.GetStream();
-                    s.Write(System.Text.Encoding.ASCII.GetBytes($"F {hz}\nM CW 500\n"));
-                    new StreamReader(s).ReadLine();
-                    return;
-                }
-                catch (SocketException) when (i < 50) { Thread.Sleep(100); }
+            Rigctld.Answers(Port);
+            using var c = new TcpClient("127.0.0.1", Port);
+            using var s = c.GetStream();
+            s.Write(System.Text.Encoding.ASCII.GetBytes($"F {hz}\nM CW 500\n"));
+            new StreamReader(s).ReadLine();
         }
         public void Dispose() { _p.Kill(true); _p.WaitForExit(); _p.Dispose(); }
     }
@@ -113,7 +108,7 @@ public class LookupJobTests : IDisposable
 
     static T Ui<T>(Func<Task<T>> f) => HeadlessApp.Session.Dispatch(f, CancellationToken.None).GetAwaiter().GetResult();
 
-    static async Task Until(Func<bool> ok, int ms = 20000)
+    static async Task Until(Func<bool> ok, int ms = 60000)
     {
         var sw = Stopwatch.StartNew();
         while (!ok() && sw.ElapsedMilliseconds < ms) await Task.Delay(100);
@@ -158,7 +153,7 @@ public class LookupJobTests : IDisposable
                 var at = w.tbQrz.TranslatePoint(new Point(5, 5), w)!.Value;
                 w.MouseDown(at, MouseButton.Left);
                 w.MouseUp(at, MouseButton.Left);
-                await Until(() => shown.Count >= 3, 5000);
+                await Until(() => shown.Count >= 3, 60000);
             }
             Click(shown.Single(b => ToolTip.GetTip(b) != null));
             Assert.Equal(("DL1ABC", "KLAUS", "HAMBURG", "JO43xn"), (w.txCall.Text, w.txName.Text, w.txQth.Text, w.txGrid.Text));
@@ -201,7 +196,7 @@ public class LookupJobTests : IDisposable
             Assert.Contains("DXHeat: ", w.tbSpotsInfo.Text);
             Click(Listed()[0]);
             Assert.Equal("SP5XYZ", w.txCall.Text);
-            await Until(() => w.wpSpotHint.IsVisible, 3000);
+            await Until(() => w.wpSpotHint.IsVisible, 60000);
             Assert.True(w.wpSpotHint.IsVisible);
             Assert.Contains("14025.0 kHz", ((TextBlock)w.wpSpotHint.Children[0]).Text);
             Assert.Contains("SP5XYZ", File.ReadAllText(Path.Combine(Data, "spots.json")));

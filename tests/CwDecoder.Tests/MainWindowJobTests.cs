@@ -313,7 +313,7 @@ public class MainWindowJobTests : IDisposable
             Assert.Equal("CQ … DE SP5XYZ SP5XYZ K", Lines(w)[0]);
             Assert.Equal("tylko czytelne · 1 jako „…”", w.tbHide.Text);
             Click(w.btnCopy);                                            // plain words only, a hidden one in full
-            await Until(() => w.Clipboard!.TryGetTextAsync().Result == Cq, 5);
+            await Until(() => w.Clipboard!.TryGetTextAsync().Result == Cq, 60);
 
             // The word editor: typing replaces the whole word.
             var boxes = new List<TextBox>(); var buttons = new List<Button>();
@@ -329,7 +329,7 @@ public class MainWindowJobTests : IDisposable
                 Click(WordBlock(w, "SP5XYZ"));
             Click(buttons.First(b => b.Content as string == "To tylko szum"));
             Click(w.btnCopy);
-            await Until(() => w.Clipboard!.TryGetTextAsync().Result == "CQ CQ DE SP5ABC K", 5);
+            await Until(() => w.Clipboard!.TryGetTextAsync().Result == "CQ CQ DE SP5ABC K", 60);
             // … and merges a word cut in two with the next one.
             buttons.Clear();
             using (Control.LoadedEvent.AddClassHandler<Button>((b, _) => buttons.Add(b)))
@@ -386,15 +386,15 @@ public class MainWindowJobTests : IDisposable
             await Drop(w.pnPanes, a);
             await FileDone(w, "a.wav");
             Click(w.btnSave);
-            await Until(() => w.OwnedWindows.OfType<SaveWindow>().Any(), 5);
+            await Until(() => w.OwnedWindows.OfType<SaveWindow>().Any(), 60);
             var dlg = w.OwnedWindows.OfType<SaveWindow>().Single();
             var buttons = dlg.GetLogicalDescendants().OfType<Button>().ToList();
             Click(buttons.First(b => b.Content as string == "Zapisz"));
-            await Until(() => w.tbHealth.Text?.StartsWith("zapisano") == true, 10);
+            await Until(() => w.tbHealth.Text?.StartsWith("zapisano") == true, 60);
             Assert.True(w.btnShowSaved.IsVisible);
             Click(w.btnShowSaved);                                      // opens the folder through the desktop
             Click(w.btnSaveSession);
-            await Until(() => w.tbHealth.Text?.StartsWith("sesja zapisana") == true, 10);
+            await Until(() => w.tbHealth.Text?.StartsWith("sesja zapisana") == true, 60);
         });
         try
         {

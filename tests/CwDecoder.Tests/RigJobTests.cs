@@ -25,10 +25,26 @@ sealed class Rigctld : IDisposable
     public void Start()
     {
         _p = Process.Start(new ProcessStartInfo("rigctld", $"-m 1 -T 127.0.0.1 -t {Port} -P RIG") { UseShellExecute = false })!;
-        for (int i = 0; i < 100; i++)
-            try { using var c = new TcpClient(); c.Connect(IPAddress.Loopback, Port); return; }
-            catch (SocketException) { Thread.Sleep(50); }
-        throw new TimeoutException("rigctld did not start");
+        Answers(Port);
+    }
+
+    /// <summary>Waits until rigctld on the port answers <c>f</c>: on a loaded machine it may refuse or reset
+    /// its first connections.</summary>
+    public static void Answers(int port)
+    {
+        var sw = Stopwatch.StartNew();
+        while (true)
+        {
+            try
+            {
+                using var c = new TcpClient("127.0.0.1", port) { ReceiveTimeout = 10_000 };
+                c.GetStream().Write("f\n"u8);
+                if (long.TryParse(new StreamReader(c.GetStream()).ReadLine(), out _)) return;
+            }
+            catch (Exception e) when (e is SocketException or IOException) { }
+            if (sw.Elapsed.TotalSeconds > 120) throw new TimeoutException("rigctld did not answer");
+            Thread.Sleep(100);
+        }
     }
 
     public void Stop() { if (_p is { HasExited: false }) { _p.Kill(); _p.WaitForExit(); } _p?.Dispose(); _p = null; }
@@ -79,7 +95,7 @@ public class RigWindowJobTests
     static T Field<T>(object o, string name) =>
         (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(o)!;
 
-    static async Task Until(Func<bool> ok, int ms = 8000)
+    static async Task Until(Func<bool> ok, int ms = 60000)
     {
         var end = DateTime.UtcNow.AddMilliseconds(ms);
         while (!ok() && DateTime.UtcNow < end) await Task.Delay(100);
@@ -99,7 +115,7 @@ public class RigWindowJobTests
             var w = new MainWindow();
             w.Show();
             // The first window of a run also measures the computer, which can hold the first read back.
-            try { if (read) await Until(() => w.fdRig.Frequency > 0, 20000); await job(w); }
+            try { if (read) await Until(() => w.fdRig.Frequency > 0, 60000); await job(w); }
             finally { w.Close(); }
             return true;
         }, CancellationToken.None);
@@ -122,7 +138,7 @@ public class RigWindowJobTests
 
             // Lost: three missed reads, then (after the 8 s start-up grace) red and the reason.
             rig.Stop();
-            await Until(() => w.ledRig.Color == CwDecoder.App.Controls.Led.Red, 15000);
+            await Until(() => w.ledRig.Color == CwDecoder.App.Controls.Led.Red, 60000);
             Assert.Contains("rigctld nie działa", w.tbRigName.Text);
             Assert.Equal(-1, w.fdRig.Frequency);
 

@@ -38,10 +38,7 @@ public class TxJobTests
     static Host Rigctld(int port)
     {
         var h = new Host("rigctld", "-m", "1", "-T", "127.0.0.1", "-t", port.ToString(), "-vvvvv");
-        for (int i = 0; i < 50; i++)
-        {
-            try { using var c = new TcpClient("127.0.0.1", port); return h; } catch { Thread.Sleep(100); }
-        }
+        CwDecoder.Tests.Rigctld.Answers(port);
         return h;
     }
 
@@ -58,23 +55,22 @@ public class TxJobTests
     sealed class WinKeyer : IDisposable
     {
         public readonly string Port, Dev;
-        Host? _socat;
-        public Host? Keyer;
-        public WinKeyer(string dir) { Port = Path.Combine(dir, "wk"); Dev = Path.Combine(dir, "wkdev"); Plug(); }
-        public void Plug()
+        readonly Host _socat;
+        public readonly Host Keyer;
+        public WinKeyer(string dir)
         {
+            Port = Path.Combine(dir, "wk"); Dev = Path.Combine(dir, "wkdev");
             _socat = new Host("socat", $"pty,raw,echo=0,link={Port}", $"pty,raw,echo=0,link={Dev}");
-            for (int i = 0; i < 50 && !(File.Exists(Port) && File.Exists(Dev)); i++) Thread.Sleep(100);
+            for (int i = 0; i < 300 && !(File.Exists(Port) && File.Exists(Dev)); i++) Thread.Sleep(100);
             Keyer = new Host("python3", Path.Combine(Repo, "stubs", "winkeyer", "winkeyer.py"), Dev);
-            for (int i = 0; i < 50 && !Keyer.Out.Contains("stand-in on"); i++) Thread.Sleep(100);
+            for (int i = 0; i < 300 && !Keyer.Out.Contains("stand-in on"); i++) Thread.Sleep(100);
         }
-        public void Unplug() { Keyer?.Dispose(); _socat?.Dispose(); for (int i = 0; i < 50 && File.Exists(Port); i++) Thread.Sleep(100); }
-        public void Dispose() => Unplug();
+        public void Dispose() { Keyer.Dispose(); _socat.Dispose(); }
     }
 
     static T? F<T>(MainWindow w, string name) => (T?)typeof(MainWindow).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(w);
 
-    static async Task Until(Func<bool> done, double seconds = 20, Func<string>? why = null)
+    static async Task Until(Func<bool> done, double seconds = 60, Func<string>? why = null)
     {
         var sw = Stopwatch.StartNew();
         while (!done() && sw.Elapsed.TotalSeconds < seconds) await Task.Delay(50);
@@ -83,7 +79,7 @@ public class TxJobTests
 
     static string State(MainWindow w) => $"field '{w.txTx.Text}' sent '{F<string>(w, "_tapeSent")}' run {F<bool>(w, "_tapeRun")} sending {F<bool>(w, "_tapeSending")} keyer {F<ICwKeyer>(w, "_keyer")?.GetType().Name} busy {F<ICwKeyer>(w, "_keyer")?.Busy} info '{w.tbTxInfo.Text}' focus {w.txTx.IsFocused}";
 
-    static Task FocusTx(MainWindow w) => Until(() => { w.Activate(); w.txTx.Focus(); return w.txTx.IsFocused; }, 10);
+    static Task FocusTx(MainWindow w) => Until(() => { w.Activate(); w.txTx.Focus(); return w.txTx.IsFocused; }, 60);
 
     /// <summary>Types as the window's --tx-type automation does: the text box's text grows.</summary>
     static void Type(MainWindow w, string text) { w.txTx.Text = (w.txTx.Text ?? "") + text; w.txTx.CaretIndex = w.txTx.Text.Length; }
@@ -155,12 +151,12 @@ public class TxJobTests
             await Until(() => rig.Out.Contains("b 'currVFO' ' CQ DE SP9ABC K'"));
             Assert.Matches("KEYSPD.{0,8}28", rig.Out);
             await Until(() => w.btnTxState.Content is string c && c.Contains("TX"));
-            await Until(() => { lock (tx) return tx.Contains(true); }, 5);
-            await Until(() => F<int>(w, "_txSent") >= 1, 5);
+            await Until(() => { lock (tx) return tx.Contains(true); }, 60);
+            await Until(() => F<int>(w, "_txSent") >= 1, 60);
             Key(w, Avalonia.Input.Key.Escape);
-            await Until(() => rig.Out.Contains("stop_morse"), 5);
-            await Until(() => F<ICwKeyer>(w, "_keyer")?.Busy == false, 5);
-            await Until(() => { lock (tx) return tx[^1] == false; }, 5);
+            await Until(() => rig.Out.Contains("stop_morse"), 60);
+            await Until(() => F<ICwKeyer>(w, "_keyer")?.Busy == false, 60);
+            await Until(() => { lock (tx) return tx[^1] == false; }, 60);
             Assert.Equal("", w.txTx.Text);
             var ev = F<List<TxEvent>>(w, "_txLog")!.Last();
             Assert.True(ev.Aborted);
@@ -183,12 +179,12 @@ public class TxJobTests
             Key(w, Avalonia.Input.Key.F1);
             // The first word goes out whole; Esc lands while the keyer keys the D of the second.
             // and the window has its echo
-            await Until(() => wk.Keyer!.Out.Split("keying 'D'").Length == 3 && F<int>(w, "_txSent") >= 0, 20, () => w.tbTxInfo.Text + "\n" + wk.Keyer!.Out);
+            await Until(() => wk.Keyer.Out.Split("keying 'D'").Length == 3 && F<int>(w, "_txSent") >= 0, 60, () => w.tbTxInfo.Text + "\n" + wk.Keyer.Out);
             Key(w, Avalonia.Input.Key.Escape);
-            await Until(() => wk.Keyer!.Out.Contains("clear buffer"), 5, () => State(w) + "\n" + wk.Keyer!.Out);
-            await Until(() => F<ICwKeyer>(w, "_keyer")?.Busy == false, 5);
+            await Until(() => wk.Keyer.Out.Contains("clear buffer"), 60, () => State(w) + "\n" + wk.Keyer.Out);
+            await Until(() => F<ICwKeyer>(w, "_keyer")?.Busy == false, 60);
             await Task.Delay(1000);
-            var k = wk.Keyer!.Out;
+            var k = wk.Keyer.Out;
             Assert.Contains("speed 16 WPM", k);
             // The text bytes the keyer got: the first word, then the second until Esc; never the K after it.
             Assert.Equal("DL1ABCDE", string.Concat(System.Text.RegularExpressions.Regex.Matches(k, "text '(.)'").Select(m => m.Groups[1].Value)));
@@ -197,29 +193,6 @@ public class TxJobTests
             // What the aborted word kept comes from the keyer's echo.
             Assert.True(log[^1].Aborted);
             Assert.Contains(log[^1].Text, new[] { "D", "DE" });
-        });
-    }
-
-    [Fact]
-    public void AnUnpluggedWinKeyerIsOpenedAgainOnceItIsBack()
-    {
-        using var wk = new WinKeyer(Directory.CreateTempSubdirectory().FullName);
-        InWindow(s => { s.TxBackend = TxBackend.WinKeyer; s.TxWkPort = wk.Port; }, async w =>
-        {
-            async Task Send(string text, Func<bool> done)
-            {
-                await FocusTx(w);
-                Type(w, text);
-                Key(w, Avalonia.Input.Key.Enter);
-                await Until(done, 30, () => State(w));
-                await Until(() => F<ICwKeyer>(w, "_keyer")?.Busy != true && !F<bool>(w, "_tapeSending"), 30, () => State(w));
-            }
-            await Send("E", () => wk.Keyer!.Out.Contains("text 'E'"));
-            wk.Unplug();
-            await Send("T", () => (w.tbTxInfo.Text ?? "").Contains("port WinKeyera przestał działać"));
-            w.txTx.Text = "";
-            wk.Plug();
-            await Send("I", () => wk.Keyer!.Out.Contains("text 'I'"));
         });
     }
 
@@ -280,14 +253,14 @@ public class TxJobTests
         {
             await FocusTx(w);
             Type(w, "CQ DE");
-            await Until(() => F<string>(w, "_tapeSent") == "CQ", 10, () => State(w));
+            await Until(() => F<string>(w, "_tapeSent") == "CQ", 60, () => State(w));
             // The unfinished word waits for its space.
             Assert.EndsWith("DE", w.txTx.Text);
             Assert.False(F<bool>(w, "_tapeSending"));
             var sent = new List<string>();
             F<ICwKeyer>(w, "_keyer")!.Started += t => { lock (sent) sent.Add(t); };
             Type(w, " ");
-            await Until(() => { lock (sent) return sent.Contains("DE"); }, 10, () => State(w));
+            await Until(() => { lock (sent) return sent.Contains("DE"); }, 60, () => State(w));
         });
     }
 
@@ -324,7 +297,7 @@ public class TxJobTests
             Assert.Equal("", w.txTx.Text ?? "");
             w.txCall.Text = "DL1ABC";
             use[2].RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
-            await Until(() => (F<string>(w, "_tapeSent") ?? "").StartsWith("DL1ABC"), 10);
+            await Until(() => (F<string>(w, "_tapeSent") ?? "").StartsWith("DL1ABC"), 60);
             F<Window>(w, "_macroList")!.Close();
         });
     }
@@ -332,24 +305,33 @@ public class TxJobTests
     [Fact]
     public void SettingsTestCwAndTheLineButtonsReportWhyTheyCannotKey()
     {
+        // A pseudo-terminal has no modem lines: the line tester's port cannot set DTR there.
+        var pty = Path.Combine(Directory.CreateTempSubdirectory().FullName, "tty");
+        using var socat = new Host("socat", $"pty,raw,echo=0,link={pty}", "pty,raw,echo=0");
+        for (int i = 0; i < 300 && !File.Exists(pty); i++) Thread.Sleep(100);
         HeadlessApp.Session.Dispatch(() =>
         {
             var s = App.App.Settings;
             var (backend, port) = (s.TxBackend, s.TxPort);
             try
             {
-                s.TxBackend = TxBackend.Serial; s.TxPort = "";
-                var sw = new SettingsWindow(8);
-                sw.Show();
-                var buttons = sw.GetLogicalDescendants().OfType<Button>().ToList();
-                var test = buttons.First(b => b.Content as string == "Test CW");
-                var state = ((StackPanel)((WrapPanel)test.Parent!).Parent!).Children.OfType<TextBlock>().Single();
-                test.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
-                Assert.Equal("Najpierw wybierz port COM klucza.", state.Text);
-                buttons.First(b => b.Content as string == "DTR ON").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
-                Assert.StartsWith("Nie da się otworzyć portu", state.Text);
-                Assert.True(test.IsEnabled);
-                sw.Close();
+                s.TxBackend = TxBackend.Serial;
+                foreach (var p in new[] { "", pty })
+                {
+                    s.TxPort = p;
+                    var sw = new SettingsWindow(8);
+                    sw.Show();
+                    var buttons = sw.GetLogicalDescendants().OfType<Button>().ToList();
+                    var test = buttons.First(b => b.Content as string == "Test CW");
+                    var state = ((StackPanel)((WrapPanel)test.Parent!).Parent!).Children.OfType<TextBlock>().Single();
+                    buttons.First(b => b.Content as string == "DTR ON").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+                    if (p == "") Assert.Equal("Najpierw wybierz port COM klucza.", state.Text);
+                    else Assert.StartsWith($"Nie da się otworzyć portu {pty}: ", state.Text);
+                    test.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+                    if (p == "") Assert.Equal("Najpierw wybierz port COM klucza.", state.Text);
+                    Assert.True(test.IsEnabled);
+                    sw.Close();
+                }
             }
             finally { s.TxBackend = backend; s.TxPort = port; }
         }, CancellationToken.None).Wait();

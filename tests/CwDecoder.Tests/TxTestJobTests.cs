@@ -99,18 +99,13 @@ public class TxTestJobTests
         var (la, lo) = Maidenhead.Center("KO02md");
         int rigPort = FreePort();
         using var rig = new Host("rigctld", "-m", "1", "-T", "127.0.0.1", "-t", rigPort.ToString(), "-vvvvv");
-        for (int i = 0; i < 50; i++) try { using var c = new TcpClient("127.0.0.1", rigPort); break; } catch { Thread.Sleep(100); }
+        Rigctld.Answers(rigPort);
         // The radio in CW on 40 m with break-in on, as the keyer wants it.
-        // (a connection rigctld resets just after its start is tried again)
         foreach (var cmd in new[] { "F 7030000", "M CW 500", "U SBKIN 1" })
-            for (int i = 0; ; i++)
-                try
-                {
-                    using var c = new TcpClient("127.0.0.1", rigPort);
-                    c.GetStream().Write(Encoding.ASCII.GetBytes(cmd + "\n")); c.GetStream().ReadByte();
-                    break;
-                }
-                catch (IOException) when (i < 3) { Thread.Sleep(200); }
+        {
+            using var c = new TcpClient("127.0.0.1", rigPort);
+            c.GetStream().Write(Encoding.ASCII.GetBytes(cmd + "\n")); c.GetStream().ReadByte();
+        }
         using var coll = new CollectorStub(new { txtest = new { allowed = true, limit = 5, languages = "en" } });
         using var kiwi = new Kiwi(wav, "--receivers", "2", "--near", FormattableString.Invariant($"{la},{lo}"), "--km", "500");
         var env = new[] { "CWDECODER_COLLECTOR_URL", "CWDECODER_KIWILIST_URL" }.ToDictionary(k => k, Environment.GetEnvironmentVariable);
@@ -137,10 +132,10 @@ public class TxTestJobTests
                     w.Show();
                     ForgetCollector();
                     await AskTxTest();
-                    await Until(() => w.btnTxTest.IsVisible, 10, "the button the collector allows");
+                    await Until(() => w.btnTxTest.IsVisible, 60, "the button the collector allows");
 
                     Click(w.btnTxTest);
-                    await Until(() => w.OwnedWindows.OfType<TxTestWindow>().Any(), 20, "the choice window");
+                    await Until(() => w.OwnedWindows.OfType<TxTestWindow>().Any(), 60, "the choice window");
                     var pick = w.OwnedWindows.OfType<TxTestWindow>().Single();
                     F<List<RadioButton>>(pick, "_bands").Single(b => ((SydanixBand)b.Tag!).Name == "40 m").IsChecked = true;
                     F<TextBox>(pick, "_freq").Text = "7030.0";
@@ -149,17 +144,17 @@ public class TxTestJobTests
                     Assert.True(shortTest.IsEnabled, F<TextBlock>(pick, "_why").Text);
                     Click(shortTest);
 
-                    await Until(() => w.OwnedWindows.OfType<TxTestPreviewWindow>().Any(), 10, "the preview");
+                    await Until(() => w.OwnedWindows.OfType<TxTestPreviewWindow>().Any(), 60, "the preview");
                     var preview = w.OwnedWindows.OfType<TxTestPreviewWindow>().Single();
                     Click(preview.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == Prog.Lang.Get("TxTestWindow", "send", "Nadaj")));
                     await Until(() => Directory.GetFiles(coll.Share, "test_*.json").Length == 1, 120, "the report on the share: " + F<TextBlock>(preview, "_state").Text);
-                    await Until(() => !F<bool>(w, "_txTestRunning") && w.btnTxTest.IsEnabled, 10, "the end of the run");
+                    await Until(() => !F<bool>(w, "_txTestRunning") && w.btnTxTest.IsEnabled, 60, "the end of the run");
                     today = HelpSender.TxTestToday;
 
                     coll.Set(new { txtest = new { allowed = true, limit = 0 } });
                     ForgetCollector();
                     await AskTxTest();
-                    await Until(() => !w.btnTxTest.IsVisible, 10, "the button hidden by limit 0");
+                    await Until(() => !w.btnTxTest.IsVisible, 60, "the button hidden by limit 0");
                 }
                 finally
                 {

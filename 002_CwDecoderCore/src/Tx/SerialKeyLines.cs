@@ -38,14 +38,6 @@ public sealed class SerialKeyLines : IKeyLines
     }
 
     public void Key(bool on) => Set(_key, on);
-
-    /// <summary>Ustawia obie linie naraz (test linii w ustawieniach).</summary>
-    public void Write(bool dtr, bool rts)
-    {
-        if (!_sp.IsOpen) return;
-        _sp.DtrEnable = dtr;
-        _sp.RtsEnable = rts;
-    }
     public void Ptt(bool on) => Set(_ptt, on);
 
     public void Dispose()

@@ -70,8 +70,6 @@ public sealed class WinKeyerKeyer : ICwKeyer
 
     /// <summary>Czy nadawanie trwa (musi być false przed następnym Send).</summary>
     public bool Busy => Volatile.Read(ref _busy) != 0;
-    /// <summary>Port przestał działać (klucz odłączony): ten keyer już nie nadaje, trzeba otworzyć port od nowa.</summary>
-    public bool Broken => _broken;
     /// <summary>Tekst po zamianie na znaki klucza (jak w Progress).</summary>
     public event Action<string>? Started;
     /// <summary>Indeks znaku (w tekście ze Started), którego echo właśnie przyszło.</summary>
