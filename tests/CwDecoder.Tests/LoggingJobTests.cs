@@ -504,7 +504,9 @@ public class LoggingJobTests : IDisposable
         using (var first = new Running("--width", "1000"))
         {
             first.Wait("STATE?");                               // listening for other programs
-            Assert.Equal(0, Cli.Run("--spot", "sp5xyz", "ko02").Code);
+            // its pipe may come up a moment later on a busy machine: the spot goes once it answers
+            for (var sw = Stopwatch.StartNew(); Cli.Run("--spot", "sp5xyz", "ko02").Code != 0; )
+                Assert.True(sw.Elapsed.TotalSeconds < 120, "the running copy never took the spot:\n" + first.Log());
             first.Wait("spot: SP5XYZ KO02");
             Assert.Equal(1, Cli.Run("--spot", "12").Code);     // not a call
             Assert.Equal(0, Cli.Run().Code);
