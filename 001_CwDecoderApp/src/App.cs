@@ -38,7 +38,7 @@ public class App : Application {
 	/// the null! initialiser suggests.
 	/// </summary>
 	public static AppSettings Settings { get; private set; } = null!;
-	public static Lang Lang { get; private set; } = null!;
+	public static CwDecoder.Core.Settings.Lang Lang { get; private set; } = null!;
 
 	/// <summary>Język wymuszony argumentem --lang (/LANG). null gdy go nie podano.</summary>
 	public static string? LangOverride { get; private set; }
@@ -251,7 +251,7 @@ public class App : Application {
 		// A blank locale, or one without an ini file, falls back to DefaultLocale.
 		if (string.IsNullOrWhiteSpace(locale) || !File.Exists(Path.Combine(BaseDir, "LANGUAGES", locale + ".ini")))
 			locale = DefaultLocale();
-		Lang = Lang.Load(Path.Combine(BaseDir, "LANGUAGES"), locale);
+		Lang = CwDecoder.Core.Settings.Lang.Load(Path.Combine(BaseDir, "LANGUAGES"), locale);
 		// brakujące tłumaczenia zbieramy tylko, gdy dane leżą obok programu
 		Lang.CollectMissing = DataDir == BaseDir;
 	}

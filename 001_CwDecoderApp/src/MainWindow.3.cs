@@ -68,11 +68,16 @@ public partial class MainWindow : Window {
   /// left alone. Tooltips use the name plus "_tip".
   /// </summary>
   private void ApplyLanguage() {
-    var L = App.Lang;
     ShowTitle();
-    foreach (var c in this.GetLogicalDescendants().OfType<Control>()) {
+    ApplyLanguage(this, Sect);
+  }
+  /// <summary>The same pass over any window's view (Lang.Apply), with its own section; menu items by their header.</summary>
+  internal static void ApplyLanguage(Control root, string Sect) {
+    var L = App.Lang;
+    foreach (var c in root.GetLogicalDescendants().OfType<Control>()) {
       if (string.IsNullOrEmpty(c.Name)) continue;
       if (c is ContentControl cc && cc.Content is string s) cc.Content = L.Get(Sect, c.Name!, s);
+      else if (c is MenuItem mi && mi.Header is string mh) mi.Header = L.Get(Sect, c.Name!, mh);
       else if (c is Expander ex && ex.Header is string h) ex.Header = L.Get(Sect, c.Name!, h);
       else if (c is TextBlock tb && !string.IsNullOrEmpty(tb.Text) && (c.Name!.StartsWith("tbLegend") || c.Name.StartsWith("lb") || c.Name.EndsWith("Title"))) tb.Text = L.Get(Sect, c.Name!, tb.Text);
       if (ToolTip.GetTip(c) is string tip) ToolTip.SetTip(c, L.Get(Sect, c.Name + "_tip", tip));

@@ -192,6 +192,7 @@ public sealed class AnalysisWindow : Window
         _ownTxPath = path;
         _list = this.FindControl<StackPanel>("List")!;
         _body = this.FindControl<StackPanel>("Conv")!;
+        Lang.Apply(this);
         WindowLook.Apply(this);
         _status = this.FindControl<TextBlock>("Status")!;
         _mapBox = this.FindControl<Border>("MapBox")!;
