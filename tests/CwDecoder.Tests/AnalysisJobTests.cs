@@ -425,6 +425,22 @@ public class AnalysisJobTests : IDisposable
         Assert.True(PngSize(cfg).W > 0);
     }
 
+    [Fact]
+    public void TheAnalysisWindowOpenedInEnglishShowsItsEnglishMenu() => Ui(() =>
+    {
+        App.App.LoadLanguage("en-EN");
+        try
+        {
+            var w = new AnalysisWindow(MainWindow.ModelDir()!);
+            var menu = w.GetLogicalDescendants().OfType<MenuItem>().Where(m => m.Name is "MenuFile" or "FileLoad" or "ViewList" or "SendAnalysis").Select(m => m.Header);
+            Assert.Equal(["_File", "_Open recording…", "Conversation _list", "Send for _training…"], menu);
+            Assert.Equal("CW Decoder — detailed analysis", w.Title);
+            w.Close();
+        }
+        finally { App.App.LoadLanguage(App.App.Settings.Language); }
+        return Task.FromResult(0);
+    });
+
     static (int W, int H) PngSize(string png)
     {
         var b = File.ReadAllBytes(png);
