@@ -35,14 +35,15 @@ public class TxJobTests
         return ((IPEndPoint)s.LocalEndPoint!).Port;
     }
 
-    static Host Rigctld(int port)
+    /// <summary>rigctld's dummy radio on the port, its verbose log in <c>Out</c>, once it answers.</summary>
+    internal static Host Rigctld(int port)
     {
         var h = new Host("rigctld", "-m", "1", "-T", "127.0.0.1", "-t", port.ToString(), "-vvvvv");
         CwDecoder.Tests.Rigctld.Answers(port);
         return h;
     }
 
-    static string Rig(int port, string cmd)
+    internal static string Rig(int port, string cmd)
     {
         using var c = new TcpClient("127.0.0.1", port);
         var s = c.GetStream();

@@ -98,14 +98,9 @@ public class TxTestJobTests
         KiwiRecorder.WriteWav(wav, Synth.Tone("CQ CQ DE SP5XYZ K", 20).Select(v => (short)(v * 30000)).ToArray(), 8000);
         var (la, lo) = Maidenhead.Center("KO02md");
         int rigPort = FreePort();
-        using var rig = new Host("rigctld", "-m", "1", "-T", "127.0.0.1", "-t", rigPort.ToString(), "-vvvvv");
-        Rigctld.Answers(rigPort);
+        using var rig = TxJobTests.Rigctld(rigPort);
         // The radio in CW on 40 m with break-in on, as the keyer wants it.
-        foreach (var cmd in new[] { "F 7030000", "M CW 500", "U SBKIN 1" })
-        {
-            using var c = new TcpClient("127.0.0.1", rigPort);
-            c.GetStream().Write(Encoding.ASCII.GetBytes(cmd + "\n")); c.GetStream().ReadByte();
-        }
+        foreach (var cmd in new[] { "F 7030000", "M CW 500", "U SBKIN 1" }) TxJobTests.Rig(rigPort, cmd);
         using var coll = new CollectorStub(new { txtest = new { allowed = true, limit = 5, languages = "en" } });
         using var kiwi = new Kiwi(wav, "--receivers", "2", "--near", FormattableString.Invariant($"{la},{lo}"), "--km", "500");
         var env = new[] { "CWDECODER_COLLECTOR_URL", "CWDECODER_KIWILIST_URL" }.ToDictionary(k => k, Environment.GetEnvironmentVariable);
