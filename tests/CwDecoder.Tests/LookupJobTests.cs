@@ -87,7 +87,9 @@ public class LookupJobTests : IDisposable
         public readonly int Port = FreePort();
         public Rig(long hz)
         {
-            _p = Process.Start(new ProcessStartInfo("rigctld", $"-m 1 -T 127.0.0.1 -t {Port} -P RIG") { RedirectStandardError = true })!;
+            var psi = Rigctld.Psi($"-m 1 -T 127.0.0.1 -t {Port} -P RIG");
+            psi.RedirectStandardError = true;
+            _p = Process.Start(psi)!;
             Rigctld.Answers(Port);
             using var c = new TcpClient("127.0.0.1", Port);
             using var s = c.GetStream();

@@ -24,8 +24,38 @@ sealed class Rigctld : IDisposable
 
     public void Start()
     {
-        _p = Process.Start(new ProcessStartInfo("rigctld", $"-m 1 -T 127.0.0.1 -t {Port} -P RIG") { UseShellExecute = false })!;
+        _p = Process.Start(Psi($"-m 1 -T 127.0.0.1 -t {Port} -P RIG"))!;
         Answers(Port);
+    }
+
+    /// <summary>rigctld with <see cref="Preload"/>.</summary>
+    public static ProcessStartInfo Psi(string args) => new("rigctld", args) { UseShellExecute = false, Environment = { ["LD_PRELOAD"] = Preload } };
+
+    /// <summary>rigctld 4.5 opens both FILEs of a client on one socket and closes it three times, so a connection
+    /// accepted meanwhile gets that fd closed and is dropped at once ("fdopen … Bad file descriptor", Hamlib
+    /// issue 760). This preload, built once with gcc, gives each FILE its own dup.</summary>
+    public static readonly string Preload = Build();
+    static string Build()
+    {
+        var dir = Directory.CreateTempSubdirectory("rigctld-fdopen").FullName;
+        File.WriteAllText(Path.Combine(dir, "fdopen.c"), """
+            #define _GNU_SOURCE
+            #include <dlfcn.h>
+            #include <stdio.h>
+            #include <unistd.h>
+            FILE *fdopen(int fd, const char *mode)
+            {
+                FILE *(*real)(int, const char *) = (FILE *(*)(int, const char *))dlsym(RTLD_NEXT, "fdopen");
+                int d = dup(fd);
+                FILE *f = real(d < 0 ? fd : d, mode);
+                if (!f && d >= 0) close(d);
+                return f;
+            }
+            """);
+        using var gcc = Process.Start(new ProcessStartInfo("gcc", "-shared -fPIC -o fdopen.so fdopen.c -ldl") { WorkingDirectory = dir })!;
+        gcc.WaitForExit();
+        Assert.Equal(0, gcc.ExitCode);
+        return Path.Combine(dir, "fdopen.so");
     }
 
     /// <summary>Waits until rigctld on the port answers <c>f</c>: on a loaded machine it may refuse or reset

@@ -38,7 +38,7 @@ public class TxJobTests
     /// <summary>rigctld's dummy radio on the port, its verbose log in <c>Out</c>, once it answers.</summary>
     internal static Host Rigctld(int port)
     {
-        var h = new Host("rigctld", "-m", "1", "-T", "127.0.0.1", "-t", port.ToString(), "-vvvvv");
+        var h = new Host("env", "LD_PRELOAD=" + CwDecoder.Tests.Rigctld.Preload, "rigctld", "-m", "1", "-T", "127.0.0.1", "-t", port.ToString(), "-vvvvv");
         CwDecoder.Tests.Rigctld.Answers(port);
         return h;
     }
