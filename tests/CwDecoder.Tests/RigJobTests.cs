@@ -259,9 +259,7 @@ public class RigWindowJobTests
     public async Task RigIsLeftAloneWhileTransmitting()
     {
         using var rig = new Rigctld();
-        // a rig that keys (set again if a busy machine lost a command)
-        for (int i = 0; i < 3 && rig.Rigctl("u", "SBKIN").FirstOrDefault() != "1"; i++)
-            rig.Rigctl("F", "7020000", "M", "CW", "500", "U", "SBKIN", "1", "T", "1");
+        rig.Rigctl("F", "7020000", "M", "CW", "500", "U", "SBKIN", "1", "T", "1");   // a rig that keys
         await InWindow(rig, async w =>
         {
             var k = (ICwKeyer)Call(w, "EnsureKeyer", new object?[] { null })!;
