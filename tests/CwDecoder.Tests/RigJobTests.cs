@@ -256,6 +256,24 @@ public class RigWindowJobTests
     }
 
     [Fact]
+    public async Task InEnglishTheRigsResultReadsEnglishWithItsNumber()
+    {
+        using var rig = new Rigctld();
+        rig.Rigctl("F", "7020000", "M", "CW", "500");
+        await InWindow(rig, async w =>
+        {
+            await Until(() => w.fdRig.Frequency == 7_020_000);
+            CwApp.LoadLanguage("en-EN");
+            try
+            {
+                await (Task)Call(w, "RigCommand", (Func<IRigSource, TuneResult>)(s => s.SetPassband(1800)), "filtr 1800 Hz")!;
+                Assert.Equal("Radio: radio filter 1800 Hz", w.tbHealth.Text);
+            }
+            finally { CwApp.LoadLanguage(CwApp.Settings.Language); }
+        });
+    }
+
+    [Fact]
     public async Task RigIsLeftAloneWhileTransmitting()
     {
         using var rig = new Rigctld();
