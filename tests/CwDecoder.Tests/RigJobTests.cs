@@ -259,15 +259,15 @@ public class RigWindowJobTests
     public async Task InEnglishTheRigsResultReadsEnglishWithItsNumber()
     {
         using var rig = new Rigctld();
-        rig.Rigctl("F", "7020000", "M", "CW", "500");
+        rig.Rigctl("F", "7020000");
         await InWindow(rig, async w =>
         {
             await Until(() => w.fdRig.Frequency == 7_020_000);
             CwApp.LoadLanguage("en-EN");
             try
             {
-                await (Task)Call(w, "RigCommand", (Func<IRigSource, TuneResult>)(s => s.SetPassband(1800)), "filtr 1800 Hz")!;
-                Assert.Equal("Radio: radio filter 1800 Hz", w.tbHealth.Text);
+                Call(w, "OnLcdTune", 14_030_000L);                      // fdRig.TuneRequested: over 1 MHz is refused
+                Assert.Equal($"Tuning: step too large ({7010.0:+0.0;-0.0} kHz)", w.tbHealth.Text);
             }
             finally { CwApp.LoadLanguage(CwApp.Settings.Language); }
         });
