@@ -352,7 +352,7 @@ public sealed class AnalysisOpenDialog : Window
         }
 
         DateTime? utc = null;
-        if (!string.IsNullOrWhiteSpace(_start.Text))
+        if (_params.IsVisible && !string.IsNullOrWhiteSpace(_start.Text))
         {
             // A time without a zone is read as UTC and kept in UTC.
             if (!DateTime.TryParse(_start.Text, CultureInfo.InvariantCulture,
