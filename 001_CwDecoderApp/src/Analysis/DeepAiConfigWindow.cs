@@ -152,6 +152,7 @@ public sealed class DeepAiConfigWindow : Window
         var ok = new Button { Content = App.Lang.G("OK", "OK"), IsDefault = true, MinWidth = 80 };
         ok.Classes.Add("green");
         var cancel = new Button { Content = App.Lang.G("Cancel", "Anuluj"), IsCancel = true, MinWidth = 80 };
+        var closedByButton = false;
         ok.Click += (_, _) =>
         {
             s.DeepAi = _on.IsChecked == true;
@@ -163,6 +164,7 @@ public sealed class DeepAiConfigWindow : Window
             try { s.Save(); } catch { }
             SavePrompt(DeepAi.Kind.Fix, _pFix.Text ?? "");
             SavePrompt(DeepAi.Kind.Explain, _pExplain.Text ?? "");
+            closedByButton = true;
             Close();
         };
         // The Test page saves prompts to their files before each run, so Cancel must write the
@@ -172,7 +174,15 @@ public sealed class DeepAiConfigWindow : Window
             // the prompts are reverted too
             SavePrompt(DeepAi.Kind.Fix, startFix);
             SavePrompt(DeepAi.Kind.Explain, startExplain);
+            closedByButton = true;
             Close();
+        };
+        // Closing the window any other way than OK or Cancel also writes the starting texts back.
+        Closed += (_, _) =>
+        {
+            if (closedByButton) return;
+            SavePrompt(DeepAi.Kind.Fix, startFix);
+            SavePrompt(DeepAi.Kind.Explain, startExplain);
         };
 
         var buttons = new StackPanel
