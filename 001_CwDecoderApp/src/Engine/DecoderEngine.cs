@@ -401,6 +401,7 @@ public sealed class DecoderEngine : IDisposable
             // during the switch waits for a later quiet pass.
             if (swap is not null && !final && Quiet())
             {
+                var oldPipe = _pipe;
                 try
                 {
                     if (!_multiOn) Updated?.Invoke(_live!.Flush(), Assess(0)); // pending text out first
@@ -413,7 +414,7 @@ public sealed class DecoderEngine : IDisposable
                     _overSince.Reset();
                     _tooSlowSent = false; _interval = _baseInterval;
                 }
-                catch (Exception) { }             // language model missing etc.
+                catch (Exception ex) { _pipe = oldPipe; AppLog.Add("model", "zmiana modelu: " + ex.Message); }   // language model missing etc.
                 continue;
             }
             if (_multiOn)
