@@ -56,7 +56,7 @@ internal static partial class GpuLoad
                 using var p = Process.Start(psi);
                 if (p == null)
                     return lowest;
-                string output = p.StandardOutput.ReadToEnd();
+                var outputTask = p.StandardOutput.ReadToEndAsync();
                 // If the tool does not exit within 3 s, it is killed and whatever the earlier run
                 // produced is returned.
                 if (!p.WaitForExit(3000))
@@ -72,6 +72,7 @@ internal static partial class GpuLoad
                     return lowest;
                 }
 
+                string output = outputTask.Result;
                 foreach (string line in output.Split('\n', StringSplitOptions.RemoveEmptyEntries))
                 {
                     if (double.TryParse(line.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double v))
