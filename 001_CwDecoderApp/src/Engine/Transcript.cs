@@ -64,7 +64,7 @@ public sealed class Transcript(Vocab? vocab, DateTime startUtc)
 		int c = 0;
 		foreach (char ch in st.CommittedNew)
 		{
-			if (ch == ' ') { FinishWord(); continue; }
+			if (ch is ' ' or '\n' or '\r') { FinishWord(); continue; }
 			// A character beyond the anchor list gets a LiveChar built from the current sender and
 			// the previous end time, which already includes TimeOffset, so the offset is added
 			// only to real anchors.
@@ -75,7 +75,7 @@ public sealed class Transcript(Vocab? vocab, DateTime startUtc)
 			double t1 = hasAnchor ? a.T1 + TimeOffset : a.T1;
 			// Example: with _lastT1 = 10.0 and a character ending at 13.2, the 3.2 s gap starts a
 			// new line, and the pending word is finished first so it stays on the old line.
-			bool newLine = _lines.Count == 0 || (SplitSenders && a.Op != _lines[^1].Op) || t1 - _lastT1 >= 3.0;
+			bool newLine = _lines.Count == 0 || _lines[^1].Note != null || (SplitSenders && a.Op != _lines[^1].Op) || t1 - _lastT1 >= 3.0;
 			if (newLine && _cur.Length > 0) FinishWord();
 			if (newLine) NewLine(a.Op, t1);
 			// A new word takes its start time from its first character and restarts its confidence
