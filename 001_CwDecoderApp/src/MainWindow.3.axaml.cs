@@ -237,9 +237,9 @@ public partial class MainWindow : Window
         {
             // Offered only while hiding is on, the word is below the level and its anchor shows
             // the text rather than "…", meaning it was revealed. The click closes the popup and
-            // calls ShowHide.
+            // redraws the text, which hides the word again.
             var again = new Button { Content = T("hideAgain", "Schowaj z powrotem") };
-            again.Click += (_, _) => { fly?.Hide(); ShowHide(); };
+            again.Click += (_, _) => { fly?.Hide(); RebuildText(); ShowHide(); };
             pnl.Children.Add(again);
         }
         // After an edit or a match, offer to restore the reading from the signal.
