@@ -252,6 +252,8 @@ public partial class MainWindow
         // QSO reaches the logs before transmitting.
         _queueQrzCts?.Cancel();
         await PumpQueue(true);
+        // A pump already running keeps the queue; wait until it has delivered, cancelling any QRZ wait.
+        while (_queueBusy) { _queueQrzCts?.Cancel(); await Task.Delay(25); }
         // Polls every 25 ms for up to 1 s until _sentUtc moves past _deliveredUtc. For example, if
         // a new number arrives 300 ms after delivery, sending starts after about 300 ms.
         var until = DateTime.UtcNow.AddSeconds(1.0);
