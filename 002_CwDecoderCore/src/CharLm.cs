@@ -129,7 +129,7 @@ public sealed class CharLm
     private double LogPSlow(string ctx, char c)
     {
         string pad = _bos + _bos + ctx;
-        string key = pad[^2..];
+        string key = pad.Length >= 2 ? pad[^2..] : pad;
         double cnt = _tri.TryGetValue(key, out var m) && m.TryGetValue(c.ToString(), out var n) ? n : 0.0;
         double tot = _ctxTot.TryGetValue(key, out var t) ? t : 0.0;
         return Math.Log((cnt + _k) / (tot + _k * _vocab));
