@@ -579,7 +579,7 @@ public static class FlacReader
         /// </summary>
         public long BytePos => (_pos + 7) / 8;
 
-        public bool End => _pos >= _b.Length * 8;
+        public bool End => _pos >= _b.Length * 8L;
 
         public void Align() => _pos = (_pos + 7) / 8 * 8;
 
@@ -595,7 +595,7 @@ public static class FlacReader
                 return 0;
             }
 
-            if (_pos + n > _b.Length * 8)
+            if (_pos + n > _b.Length * 8L)
             {
                 throw new EndOfStreamException("FLAC: plik urwany");
             }
@@ -645,7 +645,7 @@ public static class FlacReader
             var zeros = 0;
             while (true)
             {
-                if (_pos >= _b.Length * 8)
+                if (_pos >= _b.Length * 8L)
                 {
                     throw new EndOfStreamException("FLAC: plik urwany");
                 }
