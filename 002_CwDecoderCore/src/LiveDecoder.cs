@@ -183,12 +183,12 @@ public sealed class LiveDecoder : ILiveReader
         // aligned to whole frames and CTC steps.
         long drop = Math.Max(0L, (_n8 - keep) / (Frame * _pool) * (Frame * _pool) - _bufS0);
         int cut = (int)Math.Min(drop, _buf.Length);
-        var next = new float[_buf.Length - cut + resampled.Length];
+        int skip = (int)(drop - cut);
+        var next = new float[_buf.Length - cut + resampled.Length - skip];
         Array.Copy(_buf, cut, next, 0, _buf.Length - cut);
-        resampled.CopyTo(next, _buf.Length - cut);
+        Array.Copy(resampled, skip, next, _buf.Length - cut, resampled.Length - skip);
         _buf = next;
-        // _bufS0 moves by the full drop, so it keeps matching the index of _buf[0] whenever drop
-        // does not exceed the buffer length.
+        // _bufS0 moves by the full drop, so it keeps matching the index of _buf[0].
         _bufS0 += drop;
     }
 
