@@ -109,6 +109,8 @@ public static class FileScan
 
         // NoBuffering makes each worker take one index at a time, so the longest-first order is
         // kept instead of handing out chunks.
+        try
+        {
         Parallel.ForEach(Partitioner.Create(order, EnumerablePartitionerOptions.NoBuffering), par, i =>
         {
             long t0 = System.Diagnostics.Stopwatch.GetTimestamp();
@@ -150,9 +152,9 @@ public static class FileScan
             }
             finally { pipes.Add(pipe); }
         });
-
-        // Once ForEach returns, every fork is back in the bag and can be disposed.
-        foreach (var p in pipes) p.Dispose();
+        }
+        // Once ForEach returns or throws, every fork is back in the bag and can be disposed.
+        finally { foreach (var p in pipes) p.Dispose(); }
 
         var convs = new List<Conversation>();
         // Segments are grouped by track, and the parts of all of a track's segments are merged in
