@@ -78,7 +78,7 @@ public static class SpotSources
                 // not valid JSON is reported as that source's error.
                 all.AddRange(Parse(src, await http.GetStringAsync(url, ct)));
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             { errors?.Add(src + ": " + ex.Message); }
         }
         // tylko zakresy CW w dowolnym paśmie
