@@ -43,17 +43,20 @@ public static class StationMemory
   {
     int n = x.Length;
     int box = Math.Max(1, (int)Math.Round(0.004 * fs));
-    int stepn = Math.Max(1, (int)Math.Round(FrameS * fs));
+    double stepn = FrameS * fs;
     var re = new double[n]; var im = new double[n];
     double w = 2 * Math.PI * tone / fs;
     for (int i = 0; i < n; i++) { re[i] = x[i] * Math.Cos(w * i); im[i] = -x[i] * Math.Sin(w * i); }
     Box(re, box); Box(im, box); Box(re, box); Box(im, box);
     // Ceiling division, so a partial last frame still gets a value: n=100 and stepn=16 give 7
     // frames, the last read at sample 96.
-    int nf = (n + stepn - 1) / stepn;
+    int nf = (int)Math.Ceiling(n / stepn);
     var env = new float[nf];
-    for (int t = 0, i = 0; i < n; t++, i += stepn)
+    for (int t = 0; t < nf; t++)
+    {
+      int i = Math.Min(n - 1, (int)(t * stepn));
       env[t] = (float)Math.Sqrt(re[i] * re[i] + im[i] * im[i]);
+    }
     return env;
   }
 
