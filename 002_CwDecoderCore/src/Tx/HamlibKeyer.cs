@@ -230,6 +230,8 @@ public sealed class HamlibKeyer : ICwKeyer, IDisposable
         catch (Exception e) { if (started) StopQuietly(); Interlocked.Exchange(ref _busy, 0); why = e.Message; return false; }
         // Each run gets a new token source; Stop cancels whichever one is current.
         var cts = _cts = new CancellationTokenSource();
+        // A Stop that arrived while the first chunk was being sent found no current token source.
+        if (_stopReq) cts.Cancel();
         new Thread(() => Follow(text, plan, sends, dur, cts.Token))
             { IsBackground = true, Name = "keyer Hamlib" }.Start();
         return true;
