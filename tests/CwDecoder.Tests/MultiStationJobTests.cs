@@ -218,6 +218,26 @@ public class MultiStationJobTests
     }
 
     [Fact]
+    public void WordsAfterAChannelNoteStartTheirOwnLineInTheLogWithSendersNotSplit()
+    {
+        bool split = Transcript.SplitSenders;
+        Transcript.SplitSenders = false;
+        try
+        {
+            var tr = new Transcript(null, new DateTime(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc));
+            var log = new List<string>();
+            tr.LineFinished += l => log.Add(Transcript.LogLine(l, 0));
+            LiveState Heard(string s, double t) => new(s, s, "", 0, [.. s.Where(c => c != ' ').Select((c, i) => new LiveChar(c, 1, 0, t + i * 0.1))], []);
+            tr.Apply(Heard("TU ", 1));
+            tr.AddNote("— SP5XYZ → 700 Hz —", 1.5);
+            tr.Apply(Heard("73", 2));                       // under 3 s after the note
+            tr.Close();
+            Assert.Equal(["2026-01-01 12:00:01Z  A  TU", "2026-01-01 12:00:01Z  — SP5XYZ → 700 Hz —", "2026-01-01 12:00:02Z  A  73"], log);
+        }
+        finally { Transcript.SplitSenders = split; }
+    }
+
+    [Fact]
     public void TheSavedProfileIsUsedUntilTheHardwareOrTheSettingsCallForANewMeasurement()
     {
         var p = new HardwareProfile("FP", "2026-01-01 00:00",
