@@ -314,6 +314,15 @@ public class MainWindowJobTests : IDisposable
             Assert.Equal("tylko czytelne · 1 jako „…”", w.tbHide.Text);
             Click(w.btnCopy);                                            // plain words only, a hidden one in full
             await Until(() => w.Clipboard!.TryGetTextAsync().Result == Cq, 60);
+            // A click shows the hidden word; its editor hides it again.
+            var hidden = w.spLines.Children.OfType<WrapPanel>().SelectMany(p => p.Children.OfType<TextBlock>()).Single(t => t.Text == "…");
+            Click(hidden);
+            Assert.Equal("CQ CQ DE SP5XYZ SP5XYZ K", Lines(w)[0]);
+            var hideAgain = new List<Button>();
+            using (Control.LoadedEvent.AddClassHandler<Button>((b, _) => hideAgain.Add(b)))
+                Click(hidden);
+            Click(hideAgain.First(b => b.Content as string == "Schowaj z powrotem"));
+            Assert.Equal("CQ … DE SP5XYZ SP5XYZ K", Lines(w)[0]);
 
             // The word editor: typing replaces the whole word.
             var boxes = new List<TextBox>(); var buttons = new List<Button>();
