@@ -392,6 +392,17 @@ public class AnalysisJobTests : IDisposable
             Get<TextBox>(third, "_pFix").Text = DeepAi.Instructions;
             Click(third.GetLogicalDescendants().OfType<Button>().Single(b => b.IsDefault));
             Assert.False(File.Exists(DeepAi.PromptFile));
+            // closing the window, not by OK, also puts back the prompt its test run wrote
+            var fourth = new DeepAiConfigWindow();
+            fourth.Show();
+            Get<TextBox>(fourth, "_pFix").Text = "Copy the conversation unchanged.";
+            fourth.GetLogicalDescendants().OfType<ListBox>().Single().SelectedIndex = names.Count - 1;
+            var test4 = Get<ContentControl>(fourth, "_page").GetLogicalDescendants().OfType<Button>().First();
+            Click(test4);
+            await Until(() => test4.IsEnabled && Texts(Get<ContentControl>(fourth, "_page")).Contains("DL1ABC K\n12:00:40"));
+            Assert.True(File.Exists(DeepAi.PromptFile));
+            fourth.Close();
+            Assert.False(File.Exists(DeepAi.PromptFile));
             return 0;
         });
     }
