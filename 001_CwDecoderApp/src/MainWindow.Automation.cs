@@ -58,7 +58,7 @@ public partial class MainWindow : Window
         }
         if (av.Contains("--live"))
         { OnStart(null, new RoutedEventArgs()); av.C(); }
-        // samotesty (MainWindow.8.axaml.cs): nadawanie „none” / „serial-then-none”, zapis ustawień RAL „host:port”
+        // samotesty (MainWindow.SelfTests.cs): nadawanie „none” / „serial-then-none”, zapis ustawień RAL „host:port”
         if (av.V("--selftest-tx") is { } stx) { SelfTestTx(stx); return; }
         if (av.V("--selftest-ral") is { } sral) { SelfTestDalvoBex(sral); return; }
         // --- WIZARD USTAWIEŃ, każdy krok do PNG (--wizard-screenshot) ---
