@@ -4,7 +4,7 @@
  * time span, QRZ words that read close to the signal, and corrector candidates drawn from known
  * words in the text and spotted calls. Each reading becomes a button that passes its text to
  * ApplyWordFix. Other buttons mark, merge, hide again or restore the word in place, then call
- * Rerender. PlainText rebuilds the transcript from the rendered panels, so it saves what is on
+ * RebuildText. PlainText rebuilds the transcript from the rendered panels, so it saves what is on
  * screen rather than the word list.
  */
 using System.Diagnostics;
