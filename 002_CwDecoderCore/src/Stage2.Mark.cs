@@ -1,6 +1,6 @@
 /*
  * Holds Stage2's positional mark, whose Dur is recomputed as T1 minus T0 on each read. (The
- * settings record Config is declared whole, with its defaults, in Stage2.5.cs.)
+ * settings record Config is declared whole, with its defaults, in Stage2.RepeatsAndConfig.cs.)
  */
 using System; using System.Runtime.CompilerServices; using System.Collections.Generic; using System.Linq; using System.Security.Cryptography; using System.Text; using System.Text.Json; using System.Text.RegularExpressions;
 namespace CwDecoder.Core;
