@@ -1,5 +1,0 @@
-namespace CwDecoder.Core;
-
-public sealed partial class Stage2
-{
-}
