@@ -100,14 +100,14 @@ public static class Diarize
         for (int k = 1; k < n; k++)
         {
             if (ch[k] < w.ChangeTh) continue;
-            // ch[k] >= mn holds only when k is the maximum over indices k-6..k+6; ties pass here,
+            // ch[k] >= peak holds only when k is the maximum over indices k-6..k+6; ties pass here,
             // but the MinSeg spacing drops later ones.
             int l = Math.Max(1, k - 6), r = Math.Min(n, k + 6 + 1);  // local maximum (6-mark radius) in score space
-            double mn = double.NegativeInfinity;
-            for (int j = l; j < r; j++) mn = Math.Max(mn, ch[j]);
+            double peak = double.NegativeInfinity;
+            for (int j = l; j < r; j++) peak = Math.Max(peak, ch[j]);
             // The scan runs left to right, so the first peak that qualifies wins within MinSeg
             // marks, and no cut falls within MinSeg of either end.
-            if (ch[k] >= mn && (cand.Count == 0 || k - cand[^1] >= MinSeg) && n - k >= MinSeg && k >= MinSeg)
+            if (ch[k] >= peak && (cand.Count == 0 || k - cand[^1] >= MinSeg) && n - k >= MinSeg && k >= MinSeg)
                 cand.Add(k);
         }
         // Bounds 0, the cuts, then n, so the segments are contiguous and cover every mark.

@@ -261,10 +261,10 @@ public sealed class MultiLive(int fs, Func<int, Pipeline> rootFor, double window
                 c.LastGrid = g;
                 // Quiet windows are skipped when slow says so or when more than one second of
                 // samples is still queued.
-                bool toListen = _slow() || Interlocked.Read(ref c.Queued) > _fs;
+                bool skipQuiet = _slow() || Interlocked.Read(ref c.Queued) > _fs;
                 // Only the decode is timed, and its seconds go out as DecodeS.
                 var sw = System.Diagnostics.Stopwatch.StartNew();
-                var st = c.Live.Update(skipQuiet: toListen);
+                var st = c.Live.Update(skipQuiet: skipQuiet);
                 c.LastUpdate = now; c.Last = st;
                 Publish(new(c, c.Def.Slot, st, sw.Elapsed.TotalSeconds, false));
             }

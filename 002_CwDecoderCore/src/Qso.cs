@@ -118,12 +118,12 @@ public sealed class Qso
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         // En eksisterende fil normaliseres til CRLF først; en tom/ny fil får ADIF-overskriften.
-        bool nyFil = !File.Exists(path) || new FileInfo(path).Length == 0;
+        bool newFile = !File.Exists(path) || new FileInfo(path).Length == 0;
         // Runs before the append, so the whole file ends up with consistent CRLF endings. A new or
         // empty file has nothing to fix, and the header goes in front of the record instead.
-        if (!nyFil) FixLineEnds(path);
+        if (!newFile) FixLineEnds(path);
         // Writes UTF-8 without a byte order mark.
-        File.AppendAllText(path, (nyFil ? AdifHeader : "") + ToAdif() + "\r\n",
+        File.AppendAllText(path, (newFile ? AdifHeader : "") + ToAdif() + "\r\n",
                            new UTF8Encoding(false));
     }
 
@@ -132,12 +132,12 @@ public sealed class Qso
     public static void FixLineEnds(string path)
     {
         var b = File.ReadAllBytes(path);
-        bool kræver = false;
+        bool needsFix = false;
         // Stops scanning at the first LF that has no CR before it. An LF at index 0 counts as such
         // a lone LF.
-        for (int i = 0; i < b.Length && !kræver; i++)
-            kræver = b[i] == (byte)'\n' && (i == 0 || b[i - 1] != (byte)'\r');
-        if (!kræver) return;
+        for (int i = 0; i < b.Length && !needsFix; i++)
+            needsFix = b[i] == (byte)'\n' && (i == 0 || b[i - 1] != (byte)'\r');
+        if (!needsFix) return;
         // Reserves about 5% extra room for the CR bytes that get inserted.
         var o = new List<byte>(b.Length + b.Length / 20);
         for (int i = 0; i < b.Length; i++)

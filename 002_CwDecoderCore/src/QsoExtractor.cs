@@ -145,31 +145,31 @@ public static class QsoExtractor
         string my = myCall.Trim().ToUpperInvariant();
         // other maps a call to its index and its DE or RST origin, and later hits overwrite
         // earlier ones. txt counts calls after CQ/TEST, keeping the index of the CQ word. bot
-        // counts every word that passes ber.
+        // counts every word that passes IsCallAt.
         var other = new Dictionary<string, (int, string)>();
         var txt = new Dictionary<string, (int n, int idx)>();
         var bot = new Dictionary<string, (int n, int idx)>();
         for (int i = 0; i < words.Count; i++)
         {
             var w = Keyword(words[i].W);
-            // ber(k) rejects indexes out of range and our own call. A non-null callMarks entry
+            // IsCallAt(k) rejects indexes out of range and our own call. A non-null callMarks entry
             // decides alone. Otherwise the word needs confidence ≥0.5, at least three characters,
             // a call in the vocabulary, no glued abbreviation, and must not be a cut number.
-            bool ber(int k) => k >= 0 && k < words.Count && !words[k].W.Equals(my, StringComparison.OrdinalIgnoreCase) &&
+            bool IsCallAt(int k) => k >= 0 && k < words.Count && !words[k].W.Equals(my, StringComparison.OrdinalIgnoreCase) &&
                 (callMarks is { Count: > 0 } && k < callMarks.Count && callMarks[k] is { } cm ? cm
                  : words[k].Conf >= 0.5 && words[k].W.Length >= 3 &&
                     vocab.IsCall(words[k].W.ToUpperInvariant()) && !Calls.GluedAbbrev(words[k].W.ToUpperInvariant()) &&
                     (k == 0 || CutNumber(words[k - 1].W, words[k].W) == null));
-            if (ber(i)) { var e = bot.GetValueOrDefault(words[i].W.ToUpperInvariant()); bot[words[i].W.ToUpperInvariant()] = (e.n + 1, i); }
+            if (IsCallAt(i)) { var e = bot.GetValueOrDefault(words[i].W.ToUpperInvariant()); bot[words[i].W.ToUpperInvariant()] = (e.n + 1, i); }
             var raw = words[i].W.ToUpperInvariant();
             // Matches both "CQ X" and "CQ DE X", crediting X.
-            if ((raw is "CQ" or "TEST") && (ber(i + 1) || (i + 2 < words.Count && Keyword(words[i + 1].W) == "DE" && ber(i + 2))))
-            { var b = words[ber(i + 1) ? i + 1 : i + 2].W.ToUpperInvariant(); var e = txt.GetValueOrDefault(b); txt[b] = (e.n + 1, i); }
-            else if (w == "DE" && ber(i + 1)) other[words[i + 1].W.ToUpperInvariant()] = (i + 1, "DE");
+            if ((raw is "CQ" or "TEST") && (IsCallAt(i + 1) || (i + 2 < words.Count && Keyword(words[i + 1].W) == "DE" && IsCallAt(i + 2))))
+            { var b = words[IsCallAt(i + 1) ? i + 1 : i + 2].W.ToUpperInvariant(); var e = txt.GetValueOrDefault(b); txt[b] = (e.n + 1, i); }
+            else if (w == "DE" && IsCallAt(i + 1)) other[words[i + 1].W.ToUpperInvariant()] = (i + 1, "DE");
             var rst = NormalizeRst(words[i].W);
             // A call directly before a strong RST report (third digit 7–9) is taken as the station
             // being worked.
-            if (rst.Length == 3 && rst[2] >= '7' && ber(i - 1)) other[words[i - 1].W.ToUpperInvariant()] = (i - 1, "RST");
+            if (rst.Length == 3 && rst[2] >= '7' && IsCallAt(i - 1)) other[words[i - 1].W.ToUpperInvariant()] = (i - 1, "RST");
         }
         // The runner is the call with the most CQ hits, with ties going to the most recent.
         var run = txt
@@ -202,7 +202,7 @@ public static class QsoExtractor
         var calls = new Dictionary<string, (int n, double conf)>();
         for (int i = 0; i < words.Count; i++)
         {
-            (string W, double Conf)? Adw(int k = 1)
+            (string W, double Conf)? NextWord(int k = 1)
             {
                 // Looks up to three words past i, skipping filler such as IS or OP, and returns
                 // the first other word, or null.
@@ -212,7 +212,7 @@ public static class QsoExtractor
             }
             var w = Keyword(words[i].W);
             if (w == "DE"
-                && Adw(1) is var (c, cConf) && c.Length >= 3 && vocab.IsCall(c.ToUpperInvariant())
+                && NextWord(1) is var (c, cConf) && c.Length >= 3 && vocab.IsCall(c.ToUpperInvariant())
                 && !c.Equals(my, StringComparison.OrdinalIgnoreCase))
             {
                 var k = c.ToUpperInvariant();
@@ -220,24 +220,24 @@ public static class QsoExtractor
                 calls[k] = (e.n + 1, Math.Max(e.conf, cConf));
             }
             // Only a three-character result counts, and a later report overwrites an earlier one.
-            if (w is "UR" or "RST" && Adw(1) is var (r, rConf)
+            if (w is "UR" or "RST" && NextWord(1) is var (r, rConf)
                 && NormalizeRst(r) is var rc && rc.Length == 3)
                 ex["RstRcvd"] = new(rc, rConf);
             // Names must be all letters and not a known vocabulary word.
-            if ((w is "NAME" or "OP") && i + 1 < words.Count && Adw(1) is var (n, nConf)
+            if ((w is "NAME" or "OP") && i + 1 < words.Count && NextWord(1) is var (n, nConf)
                 && !vocab.Words.Contains(n.ToUpperInvariant()) && n.All(char.IsLetter))
                 ex["Name"] = new(n.ToUpperInvariant(), nConf);
             // A locator after a grid anchor always sets Grid. A bare six-character locator fills
             // it only while Grid is still empty.
-            if (GridKeys.Contains(w) && Adw(1) is var (g, gConf) && Maidenhead.IsGrid(g))
+            if (GridKeys.Contains(w) && NextWord(1) is var (g, gConf) && Maidenhead.IsGrid(g))
                 ex["Grid"] = new(Maidenhead.Normalize(g), gConf);
             else if (w.Length == 6 && Maidenhead.IsGrid(w) && !ex.ContainsKey("Grid"))
                 ex["Grid"] = new(Maidenhead.Normalize(w), words[i].Conf);
             // A locator after QTH overwrites Grid. Any other word after QTH goes to Qth, unless it
             // is a vocabulary word or a call.
-            if (w == "QTH" && Adw(1) is var (q, qConf) && Maidenhead.IsGrid(q))
+            if (w == "QTH" && NextWord(1) is var (q, qConf) && Maidenhead.IsGrid(q))
                 ex["Grid"] = new(Maidenhead.Normalize(q), qConf);
-            else if (w == "QTH" && Adw(1) is var (qth, qthConf) && !vocab.Words.Contains(qth.ToUpperInvariant()) &&
+            else if (w == "QTH" && NextWord(1) is var (qth, qthConf) && !vocab.Words.Contains(qth.ToUpperInvariant()) &&
                 !vocab.IsCall(qth.ToUpperInvariant()))
                 ex["Qth"] = new(qth.ToUpperInvariant(), qthConf);
         }

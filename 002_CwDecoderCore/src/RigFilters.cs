@@ -67,13 +67,13 @@ public sealed partial class RigFilterTable
                 var i = line.IndexOf(':');
                 if (i < 0) continue;
                 // This is the text before the colon: a width such as «2.4 kHz», or the word «Any».
-                var mode = line[..i].Trim();
+                var head = line[..i].Trim();
                 var list = line[(i + 1)..].Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries).Select(m => m.ToUpperInvariant());
                 // «2.4 kHz: USB LSB» adds 2400 to both USB and LSB. If Hz cannot read the width,
                 // or it lies outside 50–4000 Hz, the whole line is dropped.
-                if (mode.Equals("ANY", StringComparison.OrdinalIgnoreCase)) { foreach (var m in list) any.Add(m); }
-                else if (Hz(mode) is { } fallbackWidth)
-                    foreach (var m in list) Add(m, fallbackWidth);
+                if (head.Equals("ANY", StringComparison.OrdinalIgnoreCase)) { foreach (var m in list) any.Add(m); }
+                else if (Hz(head) is { } width)
+                    foreach (var m in list) Add(m, width);
             }
             else if (section == "B")
             {   // «CW Normal: 500 Hz, Narrow: 250 Hz» — a mode, then labelled widths

@@ -33,9 +33,9 @@ public static class RigTuner
         // −1 for the inverted ones, and 0 for anything else, which yields null. Example: CW at
         // 7,020,000 Hz with tone 750 Hz and pitch 600 Hz gives 7,020,150 Hz, while LSB gives
         // 7,019,850 Hz.
-        var cw = st.Mode.ToUpperInvariant() switch
+        var sign = st.Mode.ToUpperInvariant() switch
         { "CW" or "USB" or "PKTUSB" => 1, "CWR" or "LSB" or "PKTLSB" => -1, _ => 0 };
-        return cw == 0 ? null : Math.Round(st.FreqHz + cw * (toneHz - pitchHz));
+        return sign == 0 ? null : Math.Round(st.FreqHz + sign * (toneHz - pitchHz));
     }
 
     /// <summary>Podgląd dostrojenia — czy i dokąd, bez dotykania radia.</summary>

@@ -308,7 +308,7 @@ public sealed partial class Stage2
         // spreads. A pause is a gap longer than a lost dash can leave at a character boundary
         // (character gap + dash + element gap) stretched by one gap spread, so a template never
         // bridges a real pause yet survives a dropped mark. True when some template passes.
-        bool HasMoteDense(int n)
+        bool TemplateCanFit(int n)
         {
             int maxNeed = 1;
             foreach (var (w, cells) in _templates) maxNeed = Math.Max(maxNeed, cells.Count - TmplEdits(w));
@@ -368,7 +368,7 @@ public sealed partial class Stage2
             var (jgd, jga) = pj > 0 ? MarkLl(t, marks[n + 1].T1 - m.T0) : (0.0, 0.0);
             double lpj = m.PJoin > 0 ? Math.Log(1.0 - m.PJoin) : 0;
             var nh = new List<Hyp>(active.Count * 6 + 8);
-            bool doTemplates = _cfg.Templates && HasMoteDense(n);
+            bool doTemplates = _cfg.Templates && TemplateCanFit(n);
             int tmplHyps = 0;
             // Sorting puts the strongest hypotheses first, so the limit of eight template
             // expansions goes to them.

@@ -214,17 +214,17 @@ public sealed partial class Stage2
 
     /// <summary>Operator-labelled segment spans for display: each island's marks are diarized with the
     /// display parameters (with audio8k, on the same clock as key, a gated-spectrum tone measure is
-    /// passed as camera), then operators are assigned across all segments.</summary>
+    /// passed as tone), then operators are assigned across all segments.</summary>
     public List<(double T0, double T1, int Station)> DisplayOps(double[] key, double[] conf, double[] freq,
         float[]? audio8k = null)
     {
-        Func<double, double, double>? camera = null;
+        Func<double, double, double>? tone = null;
         if (audio8k is not null)
         {
             // tone measured with +-0.1 s context
             var gs = new GatedSpectrum(audio8k, key.Select(v => (float)v).ToArray());
             // Tone is measured between 100 and 2950 Hz over the mark padded by 0.1 s on each side.
-            camera = (t0, t1) => gs.Tone(t0 - 0.1, t1 + 0.1, 100.0, 2950.0);
+            tone = (t0, t1) => gs.Tone(t0 - 0.1, t1 + 0.1, 100.0, 2950.0);
         }
         var pre = new List<(Diarize.Segment Seg, double R0, double R1)>();
         foreach (var (i0, i1, thr) in GatedIslands(key, conf))
@@ -241,7 +241,7 @@ public sealed partial class Stage2
             }
             if (marks.Count < 2) continue;
             // diarize with the display parameters
-            foreach (var seg in Diarize.Segments(marks, gapUnit: true, tone: camera, weights: Diarize.Display))
+            foreach (var seg in Diarize.Segments(marks, gapUnit: true, tone: tone, weights: Diarize.Display))
                 pre.Add((seg, marks[seg.Start].T0, marks[seg.End - 1].T1));
         }
         // Operators are assigned once across every island's segments, so labels agree between

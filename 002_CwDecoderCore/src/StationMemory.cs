@@ -387,13 +387,13 @@ public static class StationMemory
     // ln(1.1)/0.02 ≈ 4.8 before widening. Only f's N widens the sigmas, so swapping the arguments
     // can change the result.
     double Sq(double v) => v * v;
-    double Refund = Math.Max(1.0, Math.Sqrt(p.NRef / Math.Max(f.N, 1)));
+    double widen = Math.Max(1.0, Math.Sqrt(p.NRef / Math.Max(f.N, 1)));
     double d2 =
-        Sq((f.Tone    - s.Tone)    / (p.SigmaTone  * Refund)) +
-        Sq((f.LevelDb - s.LevelDb) / (p.SigmaLevel * Refund)) +
-        Sq(Math.Log(f.Unit / s.Unit) / (p.SigmaUnit * Refund));  // the dot, as a RATIO
+        Sq((f.Tone    - s.Tone)    / (p.SigmaTone  * widen)) +
+        Sq((f.LevelDb - s.LevelDb) / (p.SigmaLevel * widen)) +
+        Sq(Math.Log(f.Unit / s.Unit) / (p.SigmaUnit * widen));  // the dot, as a RATIO
     if (double.IsFinite(f.DashRatio) && double.IsFinite(s.DashRatio))
-      d2 += Sq((f.DashRatio - s.DashRatio) / (p.SigmaRatio * Refund));
+      d2 += Sq((f.DashRatio - s.DashRatio) / (p.SigmaRatio * widen));
     return Math.Sqrt(d2);
   }
 
