@@ -56,9 +56,8 @@ public sealed record ContestMsg(ContestMsg.Kinds Kind, string Arg)
 
             case "SENT":
             {
-                int len = rest.Length;
                 // The message is kept uppercased and must be 1 to 30 characters after trimming.
-                return len is 0 or > 30 ? null : new ContestMsg(Kinds.Sent, rest.ToUpperInvariant());
+                return rest.Length is 0 or > 30 ? null : new ContestMsg(Kinds.Sent, rest.ToUpperInvariant());
             }
 
             case "DUPE":
@@ -67,8 +66,7 @@ public sealed record ContestMsg(ContestMsg.Kinds Kind, string Arg)
                 // are dropped. An empty argument gives an empty string that fails the length test.
                 string f = (rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()
                     ?.ToUpperInvariant()) ?? "";
-                int fb = f.Length;
-                if (fb is < 3 or > 15 || !f.All(ch => ch is >= 'A' and <= 'Z' or (>= '0' and <= '9') or '/'))
+                if (f.Length is < 3 or > 15 || !f.All(ch => ch is >= 'A' and <= 'Z' or (>= '0' and <= '9') or '/'))
                 {
                     return null;
                 }

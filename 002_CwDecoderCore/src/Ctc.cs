@@ -73,8 +73,7 @@ public static class Ctc
         // Rescores every surviving prefix as the log-sum of its blank and non-blank mass plus its
         // language score; keys arrive best first from Search, and the strict comparison keeps the
         // earlier key on ties.
-        var search = Search(logp, alphabet, lm, lmW, beam, spaceBonus, prune);
-        var (keys, beams) = search;
+        var (keys, beams) = Search(logp, alphabet, lm, lmW, beam, spaceBonus, prune);
 
         string best = keys[0];
         double bestScore = double.NegativeInfinity;
@@ -111,8 +110,7 @@ public static class Ctc
     {
         // Uses no space bonus and a fixed pruning threshold, so only lmW and beam width change the
         // candidate set.
-        var search = Search(logp, alphabet, lm, lmW, beam, 0.0, -12.0);
-        var (keys, beams) = search;
+        var (keys, beams) = Search(logp, alphabet, lm, lmW, beam, 0.0, -12.0);
         // Prefixes that differ only by a trailing space trim to the same text, so grouping keeps
         // one entry per text with its best score; empty texts are dropped before the top k are
         // taken.

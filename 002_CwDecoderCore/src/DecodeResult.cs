@@ -34,8 +34,8 @@ public sealed record DecodeResult(
     /// <summary>How many positions the Stage 5 Viterbi / replacement-word pass overrode (diagnostic).</summary>
     public int MachineReplaced { get; init; }
 
-    /// <summary>Word-level text lines — the natural lines of the message (a pause > 2.5 code units breaks a line).</summary>
-    public List<(int CodeUnit, string Text)> Lines() => Stage2.TextLines(Words, 2.5);
+    /// <summary>Word-level text lines — the natural lines of the message (a pause > 2.5 s breaks a line).</summary>
+    public List<(int Op, string Text)> Lines() => Stage2.TextLines(Words, Stage2.LinePauseS);
 
     /// <summary>Median per-window confidence.</summary>
     public double ConfP50 => Percentile(Prediction.Conf, 50);

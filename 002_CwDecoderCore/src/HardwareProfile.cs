@@ -254,7 +254,7 @@ public sealed record LivePlan(LiveCost Cost, double IntervalS, string Why)
         {
             if (For(t).FirstOrDefault() is not { } c) continue;
             for (double I = minI; I <= 3; I++)
-                if (CostAt(c, I) <= 0.4 * 1000 * I)
+                if (CostAt(c, I) <= Budget * 1000 * I)
                     return new LivePlan(c, I, tier == Settings.ModelTier.Auto
                         ? $"{t} {c.UpdateMs:0} ms na analizę — analiza co {I:0} s"
                         : $"ustawienie ręczne — analiza co {I:0} s");

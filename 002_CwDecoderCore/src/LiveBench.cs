@@ -46,7 +46,7 @@ public static class LiveBench
         int n = roots.Count;
         // Covers the window plus ten one-second chunks (rounds 0–9 end at n0 + 10·8000), with one
         // spare second.
-        var x = Signal(windowS + 10 + 1);
+        var x = Signal(windowS + WarmUpdates + 1);
         // step is how often, in rounds, channel 1 is analysed. iv1 = 2.6 gives 3, and anything
         // that rounds to 0 becomes 1.
         int n0 = (int)(windowS * 8000), step = Math.Max(1, (int)Math.Round(iv1));
@@ -211,7 +211,7 @@ public static class LiveBench
             // Always runs on the CPU, whatever the later measurements use.
             using var w = new Pipeline(modelDir, LiveDecoder.Config, threads, path, gpu: false);
             var dec = new LiveDecoder(w, 8000, windowS);
-            var x = LiveBench.Signal(windowS + 10);
+            var x = LiveBench.Signal(windowS + WarmUpdates);
             int n0 = (int)(windowS * 8000);
             dec.Feed(x.AsSpan(0, n0));
             dec.Update();

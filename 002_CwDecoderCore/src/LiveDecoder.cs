@@ -178,7 +178,7 @@ public sealed class LiveDecoder : ILiveReader
         _n8 += resampled.Length;
         // Samples to keep: the window plus context, lookahead and 1000 spare frames of 16 samples
         // each.
-        long keep = (long)(_window * 8000) + (_hist + _la + 1000) * 16L;
+        long keep = (long)(_window * 8000) + (_hist + _la + 1000) * (long)Frame;
         // The new buffer start is rounded down to a multiple of Frame times _pool, so _bufS0 stays
         // aligned to whole frames and CTC steps.
         long drop = Math.Max(0L, (_n8 - keep) / (Frame * _pool) * (Frame * _pool) - _bufS0);
@@ -249,12 +249,12 @@ public sealed class LiveDecoder : ILiveReader
     private (Prediction, long) PredictWindow()
     {
         // Frames are 16 samples at 8 kHz, or 2 ms; endF counts the whole frames fed so far.
-        long endF = _n8 / 16L;
-        long bufF0 = _bufS0 / 16L;
+        long endF = _n8 / Frame;
+        long bufF0 = _bufS0 / Frame;
         // Once a final boundary exists, prediction restarts _hist frames before it, not before the
         // buffer start; earlier frames come from the cache.
         long startF = _finalF > 0 ? Math.Max(bufF0, _finalF - _hist) : bufF0;
-        float[] audio = _buf[(int)((startF - bufF0) * 16L)..(int)((endF - bufF0) * 16L)];
+        float[] audio = _buf[(int)((startF - bufF0) * Frame)..(int)((endF - bufF0) * Frame)];
         Prediction full = _pipe.Predict(audio);
         long t = LiveProfile.Now();
         // Fresh output is only used from the final boundary on, because the frames before it had
@@ -298,7 +298,7 @@ public sealed class LiveDecoder : ILiveReader
             _cache = Slice(_cache, trim, _pool);
             _cacheF0 = w0;
         }
-        LiveProfile.Add(2, t);
+        LiveProfile.Add(LiveProfile.Window, t);
         return (_cache, w0);
     }
 
@@ -313,9 +313,9 @@ public sealed class LiveDecoder : ILiveReader
     /// </summary>
     private float[]? WindowAudio(Prediction p, long w0)
     {
-        long at = w0 * 16L - _bufS0;
+        long at = w0 * Frame - _bufS0;
         if (at < 0 || at >= _buf.Length) return null;
-        int n = (int)Math.Min(p.Frames * 16L, _buf.Length - at);
+        int n = (int)Math.Min(p.Frames * (long)Frame, _buf.Length - at);
         return _buf[(int)at..((int)at + n)];
     }
 
@@ -330,7 +330,7 @@ public sealed class LiveDecoder : ILiveReader
         DecodeResult r = _pipe.DecodePrediction(pred, null, true);
         if (_pipe.DisplayOpsFromGaps)
         {
-            double start = w0 * 16L / 8000d;
+            double start = w0 * Frame / 8000d;
             // Display spans are recomputed every LabelEveryS seconds, or right away after a final
             // update; they are kept in absolute seconds, so they keep their place while the window
             // slides.
@@ -343,9 +343,9 @@ public sealed class LiveDecoder : ILiveReader
             }
             r = Pipeline.Relabel(r, _spans.Select(s => (s.T0 - start, s.T1 - start, s.Op)).ToList());
         }
-        LiveProfile.Add(3, t);
+        LiveProfile.Add(LiveProfile.Stage2, t);
         t = LiveProfile.Now();
-        double winStart = w0 * 16L / 8000d;
+        double winStart = w0 * Frame / 8000d;
         // Window stations become stable global ids; the speed estimate and each LiveChar use those
         // ids, and unmapped stations pass through unchanged.
         Dictionary<int, int> map = OperatorMap(r.Chars, winStart);
@@ -386,7 +386,7 @@ public sealed class LiveDecoder : ILiveReader
                 }
             }
         }
-        LiveProfile.Add(4, t);
+        LiveProfile.Add(LiveProfile.Chars, t);
         LastPrediction = (r.Prediction, winStart);
         float[] key = r.Prediction.Key;
         // The key tail is the last 3000 frames, 6 s at 2 ms per frame, or the whole key when it is
@@ -394,7 +394,7 @@ public sealed class LiveDecoder : ILiveReader
         _keyTail = key.Length > KeyTailFrames ? key[^KeyTailFrames..] : key;
         t = LiveProfile.Now();
         _listenHz = ListenFromWindow(pred, w0);
-        LiveProfile.Add(5, t);
+        LiveProfile.Add(LiveProfile.Tone, t);
         float[] conf = r.Prediction.Conf;
         double confP90 = -30;
         if (conf.Length != 0)
@@ -455,8 +455,8 @@ public sealed class LiveDecoder : ILiveReader
         int f1 = Math.Min(p.Frames, (int)Math.Ceiling((t1 + 0.3) / 0.002));
         // Spans under 50 frames, 0.1 s, give no tone, and the word is kept.
         if (f1 - f0 < 50) return (0, false);
-        long at = (w0 + f0) * 16L - _bufS0;
-        if (at >= 0 && at + (f1 - f0) * 16L <= _buf.Length)
+        long at = (w0 + f0) * Frame - _bufS0;
+        if (at >= 0 && at + (f1 - f0) * (long)Frame <= _buf.Length)
         {
             double hz = ListenTone.Gated(_buf.AsSpan((int)at, (f1 - f0) * Frame), p.Key.AsSpan(f0, f1 - f0), 100, 2950);
             if (hz > 0) return (hz + _offset, true);
@@ -479,15 +479,15 @@ public sealed class LiveDecoder : ILiveReader
         int from = frames - _la - Math.Max(n, 0);
         // A span starting before the last offset change reports no tone, so an old tone is not
         // shown with the new offset.
-        if ((w0 + from) * 16L < _offsetSince) return 0;
+        if ((w0 + from) * Frame < _offsetSince) return 0;
         double hz = 0;
         bool measured = false;
         // Gated measurement needs at least 250 frames, 0.5 s, of buffered audio; if it ran and
         // found nothing, the prediction fallback is skipped.
         if (n >= 250)
         {
-            long at = (w0 + from) * 16L - _bufS0;
-            if (at >= 0 && at + n * 16L <= _buf.Length)
+            long at = (w0 + from) * Frame - _bufS0;
+            if (at >= 0 && at + n * (long)Frame <= _buf.Length)
             {
                 hz = ListenTone.Gated(_buf.AsSpan((int)at, n * Frame), p.Key.AsSpan(from, n), 100, 2950);
                 measured = true;
@@ -562,7 +562,7 @@ public sealed class LiveDecoder : ILiveReader
         if (skipQuiet && !final && _last is not null && Now - _lastFullT < MaxQuietSkipS)
         {
             var (pred, _) = PredictWindow();
-            long endF = _n8 / 16L;
+            long endF = _n8 / Frame;
             int frames = pred.Key.Length;
             int fresh = (int)Math.Min(frames, Math.Max(0L, endF - _lastFullE));
             bool quiet = true;
@@ -582,7 +582,7 @@ public sealed class LiveDecoder : ILiveReader
         }
         LiveState state = Full(final);
         _last = state;
-        _lastFullE = _n8 / 16L;
+        _lastFullE = _n8 / Frame;
         _lastFullT = Now;
         return state;
     }
@@ -647,7 +647,7 @@ public sealed class LiveDecoder : ILiveReader
             text = "";
             chars.Clear();
         }
-        LiveProfile.Add(6, t);
+        LiveProfile.Add(LiveProfile.Rest, t);
         LiveProfile.CountUpdate();
         return new LiveState(text, Committed, provisional.Trim(), confP90, chars, provChars)
         {
@@ -697,7 +697,7 @@ public sealed class LiveDecoder : ILiveReader
             }
             // A character's start is taken as T1 minus CharS; a gap of 0.9 s or more opens a new
             // block, e.g. last end 10.0 and T1 11.1 give a gap of 0.95.
-            if (double.IsNaN(_blkT0) || ch.T1 - CharS - _blkLastT1 >= 0.9)
+            if (double.IsNaN(_blkT0) || ch.T1 - CharS - _blkLastT1 >= StationMemory.BlockGapS)
             {
                 double gap = double.IsNaN(_blkT0) ? double.PositiveInfinity : ch.T1 - CharS - _blkLastT1;
                 if (!double.IsNaN(_blkT0)) _prevBlkText = _blkText;
@@ -714,7 +714,7 @@ public sealed class LiveDecoder : ILiveReader
             // The block extends over spaces and over characters starting under 0.9 s after the
             // previous end.
             while (end + 1 < newChars.Count
-                   && (newChars[end + 1].Ch == ' ' || newChars[end + 1].T1 - CharS - lastT1 < 0.9))
+                   && (newChars[end + 1].Ch == ' ' || newChars[end + 1].T1 - CharS - lastT1 < StationMemory.BlockGapS))
             {
                 end++;
                 if (newChars[end].Ch != ' ') lastT1 = newChars[end].T1;
@@ -727,7 +727,7 @@ public sealed class LiveDecoder : ILiveReader
             {
                 foreach (LiveChar p in provChars.Where(p => p.Ch != ' '))
                 {
-                    if (p.T1 - CharS - spanT1 >= 0.9) break;
+                    if (p.T1 - CharS - spanT1 >= StationMemory.BlockGapS) break;
                     spanT1 = Math.Max(spanT1, p.T1);
                 }
             }
@@ -769,7 +769,7 @@ public sealed class LiveDecoder : ILiveReader
         {
             if (p.Ch != ' ')
             {
-                if (p.T1 - CharS - prevT1 >= 0.9) inBlock = false;
+                if (p.T1 - CharS - prevT1 >= StationMemory.BlockGapS) inBlock = false;
                 prevT1 = p.T1;
             }
             LiveChar c = p;

@@ -125,7 +125,7 @@ public static class MeasureGuard
     /// signature. AttemptDone resets the count, and a new signature releases the hold.
     /// </summary>
     public static bool AutoMeasureHeld(AppSettings s, string version)
-        => s.MeasureUnfinished >= 3 && s.MeasureUnfinishedSig == BlockSignature(version);
+        => s.MeasureUnfinished >= HardwareProfile.MaxUnfinished && s.MeasureUnfinishedSig == BlockSignature(version);
 
     /// <summary>
     /// The length check stops an empty stored signature from ever matching.

@@ -228,10 +228,10 @@ public sealed partial class Stage2 {
                 var g = LongestOff(key, conf, fa, (int)((w.T0 + CtcCharS) / FrameS), Math.Max(_cfg.ConfVisibleDb, _cfg.RhythmMinDb));
                 // The gap is measured only where the signal is visible enough (at least RhythmMinDb).
                 if (g is { } gap) {
-                    var (wPos, wSp, wDe) = GapLl(t, gap);
+                    var (elemLl, charLl, wordLl) = GapLl(t, gap);
                     // The pair is fused only when GapLl's second value beats its third by more
                     // than RhythmSpaceMargin.
-                    if (wSp - wDe > _cfg.RhythmSpaceMargin) {
+                    if (charLl - wordLl > _cfg.RhythmSpaceMargin) {
                         // The fused word replaces prev in place and w is not added; confidences
                         // multiply.
                         res[^1] = new Word(prev.Text + w.Text, prev.Conf * w.Conf, prev.T0, w.T1, "rytm", prev.Op); continue;
@@ -293,8 +293,8 @@ public sealed partial class Stage2 {
 
     private static double[] RepDsSum(double[] x) {
         // Sums blocks of 5 frames and drops any leftover frames, e.g. 12 frames give 2 values.
-        int n = x.Length / 5; var d = new double[n];
-        for (int i = 0; i < n; i++) { double s = x[i*5]; for (int k = 1; k < 5; k++) s += x[i*5+k]; d[i] = s; }
+        int n = x.Length / RepDs; var d = new double[n];
+        for (int i = 0; i < n; i++) { double s = x[i*RepDs]; for (int k = 1; k < RepDs; k++) s += x[i*RepDs+k]; d[i] = s; }
         return d;
     }
     private static double Dot(ReadOnlySpan<double> a, ReadOnlySpan<double> b) { double s = 0; for (int i = 0; i < a.Length; i++) s += a[i] * b[i]; return s; }
@@ -332,7 +332,7 @@ public sealed partial class Stage2 {
             int bestD = -1; double best = double.NegativeInfinity;
             // The coarse lag is refined at full frame resolution within ±5 frames of P·5, never
             // below 5, e.g. P = 120 searches 595 to 605.
-            for (int cand = Math.Max(5, P * 5 - 5); cand <= P * 5 + 5; cand++) {
+            for (int cand = Math.Max(5, P * RepDs - 5); cand <= P * RepDs + 5; cand++) {
                 var r5 = NCorr(cs.AsSpan(0, cs.Length - cand), cs.AsSpan(cand));
                 if (r5 > best) { best = r5; bestD = cand; }
             }
