@@ -125,8 +125,7 @@ public sealed class Pipeline : IDisposable
         => DecodeResampled(Dither(To8k(audio, sampleRate)));
 
     /// <summary>
-    /// RX input hygiene (plan.md Phase ML24, the operator-confirmed "silence
-    /// dithering"). Disconnected SDR chains emit bit-exact 0.0 on empty
+    /// RX input hygiene (the operator-confirmed "silence dithering"). Disconnected SDR chains emit bit-exact 0.0 on empty
     /// spectrogram rows, and the conv stem pads 0.0 at its edges — the net
     /// memorized "an empty row means dashes". Filling pure zeros with low noise
     /// matching the recording's marginal statistics removes the shortcut.
@@ -193,13 +192,13 @@ public sealed class Pipeline : IDisposable
     /// <summary>Run the network once; reusable for the repronounced pass.</summary>
     public Prediction Predict(float[] audio8k) => _net.Predict(audio8k[..(audio8k.Length / 16 * 16)]);
 
-    // Machine handling (plan.md Phase D13 — a polish layer, not a mode). Note:
+    // Machine handling (a polish layer, not a mode). Note:
     // none of MTReader's documented tactics move live-band accuracy; gains come
-    // from segmentation caveats (#78: decode_audio must see the SAME segment).
+    // from segmentation caveats (decode_audio must see the SAME segment).
 
     public bool MachineMode { get; set; }
 
-    /// <summary>Display-only label change (#39): keep the network's words and
+    /// <summary>Display-only label change: keep the network's words and
     /// letters, but colour them from the auto-gap timing op map so decoy dits
     /// in dashes dips and lost-dah spans show as what the timing pass would
     /// flip. Exact metric lines stay on the aligned decode.</summary>
@@ -219,8 +218,8 @@ public sealed class Pipeline : IDisposable
 
     /// <summary>
     /// Machine re-tightening outside mode: recompute a locked region's timing
-    /// pass (#39) without paying for a second Stage-1 run — the neural timing
-    /// replacement (#44) stays here as the operator's quality tier.
+    /// pass without paying for a second Stage-1 run — the neural timing
+    /// replacement stays here as the operator's quality tier.
     /// </summary>
     public DecodeResult WithTimingLock(DecodeResult r, float[] audio8k)
     {
@@ -244,7 +243,7 @@ public sealed class Pipeline : IDisposable
         // Without a lock, text and words stay the network's; only Lock is set, possibly to null.
         if (ctw is null || !ctw.Locked) return r with { Lock = ctw };
 
-        // Old-style replacement merge (plan.md Phase D13): automat words
+        // Old-style replacement merge: automat words
         // overrule net letters only where the net was uncertain; confident net
         // spans keep their key signatures; everything sorted by timing.
         var (merged, n) = MergeMachine(r.Words, ctw.Words);
@@ -302,7 +301,7 @@ public sealed class Pipeline : IDisposable
         return (mw, n);
     }
 
-    /// <summary>Full-signal timing lock for learn() (plan.md Phase D13):
+    /// <summary>Full-signal timing lock for learn():
     /// sits on full context where the scorer's clipped re-predictions took
     /// consensus rules. Null when the timing pass fails.</summary>
     public TimingLock.Result? MachineRead(float[] audio8k)
@@ -328,7 +327,7 @@ public sealed class Pipeline : IDisposable
     }
 
     /// <summary>
-    /// n-best alternatives for one word's signal span (plan.md Phase D13): CTC
+    /// n-best alternatives for one word's signal span: CTC
     /// hypotheses under the char LM, realigned. Empty when the model carries no
     /// CTC log-probs (char head only — SingleStage / sliced ensemble).
     /// </summary>
@@ -384,7 +383,7 @@ public sealed class Pipeline : IDisposable
         var result = new DecodeResult(r.Text, r.Chars, r.Timings, p)
                      { Words = r.Words, Repeats = r.Repeats, RawText = r.RawText };
 
-        // Display labels from the auto timing rule (#39) — the aligned decode
+        // Display labels from the auto timing rule — the aligned decode
         // stays for metrics.
         if (!DisplayOpsFromGaps || noLabels) return result;
         // audio8k is passed to DisplayOps as given, including when it was left as its null
@@ -393,7 +392,7 @@ public sealed class Pipeline : IDisposable
         return Relabel(result, spans);
     }
 
-    /// <summary>Auto-op display map of a decode's signal (plan.md Phase D13):
+    /// <summary>Auto-op display map of a decode's signal:
     /// spans with per-element op codes, display-only input for Relabel.</summary>
     public List<(double T0, double T1, int Op)> DisplaySpans(Prediction p, float[] audio8k)
         => _stage2.DisplayOps(p.Key.Select(v => (double)v).ToArray(),
@@ -401,7 +400,7 @@ public sealed class Pipeline : IDisposable
                               p.Freq.Select(v => (double)v).ToArray(), audio8k);
 
     /// <summary>
-    /// Crown display colours with the display op map (plan.md Phase D13): the
+    /// Crown display colours with the display op map: the
     /// op of the span holding each char/word midpoint, else of the nearest span.
     /// </summary>
     public static DecodeResult Relabel(DecodeResult r,
