@@ -21,7 +21,7 @@ public static class ClassicDecoder
     public static readonly Dictionary<string, char> Inv = Morse.ToDictionary(kv => kv.Value, kv => kv.Key);
 
     /// <summary>Słowo: tekst i czas od początku pierwszego do końca ostatniego elementu (s).</summary>
-    public sealed record Word(string W3, double T0, double T1);
+    public sealed record Word(string Text, double T0, double T1);
 
     /// <summary>Decoded character: marks from T0 to T1 (s), confidence 0..1, and whether a word gap
     /// (or the start of the reading) comes before it.</summary>
@@ -30,7 +30,7 @@ public static class ClassicDecoder
     /// <summary>Wynik odczytu: słowa; dla odczytu na żywo także znaki, klucz i poziom.</summary>
     public sealed class Result
     {
-        public required IReadOnlyList<Word> Words3 { get; init; }
+        public required IReadOnlyList<Word> Words { get; init; }
         internal IReadOnlyList<Sym> Chars { get; init; } = [];
         /// <summary>Per-frame key probability and SNR (dB in 2500 Hz), FrameS apart.</summary>
         internal float[] Key { get; init; } = [];
@@ -83,7 +83,7 @@ public static class ClassicDecoder
         }
         return new Result
         {
-            Words3 = Words(kept), Chars = kept, Key = r.Key, SnrDb = r.SnrDb, FrameS = r.FrameS, Tone = r.Tone,
+            Words = Words(kept), Chars = kept, Key = r.Key, SnrDb = r.SnrDb, FrameS = r.FrameS, Tone = r.Tone,
             Wpm = kept.Count > 0 ? r.Wpm : 0, Floor = r.Floor, Level = r.Level,
         };
     }
@@ -109,7 +109,7 @@ public static class ClassicDecoder
     /// </summary>
     internal static Result Read(double[] x, double? tone, double refineHz, bool coherent)
     {
-        var empty = new Result { Words3 = [] };
+        var empty = new Result { Words = [] };
         // RefineTone needs whole 2048-sample segments; half a second is the least worth reading.
         if (x.Length < 4000 || !x.Any(v => v != 0)) return empty;
         double f0 = tone is double t ? (refineHz > 0 ? ClassicFront.RefineTone(x, t, refineHz) : t) : ClassicFront.FindTones(x)[0].Freq;
@@ -140,7 +140,7 @@ public static class ClassicDecoder
         int tail = Math.Min(T, (int)(3 / fr));
         double floor = Median(s2.AsSpan(T - tail)), level = Median(a2.AsSpan(T - tail));
         if (tm is not Timing tf)
-            return new Result { Words3 = [], Key = keyF, SnrDb = snr, FrameS = fr, Tone = front.Tone, Floor = floor, Level = level };
+            return new Result { Words = [], Key = keyF, SnrDb = snr, FrameS = fr, Tone = front.Tone, Floor = floor, Level = level };
 
         int dMax = (int)Math.Ceiling(Math.Max(tf.Dash, tf.Dot) / fr * Math.Exp(3 * SigMark)) + 1;
         (zr, zi) = Derotate(zr, zi, key, fr);
@@ -175,7 +175,7 @@ public static class ClassicDecoder
         var chars = kept.Select(c => new Sym(Tree.Ch[c.Node], c.Marks[0].A * fr, c.Marks[^1].B * fr, c.Conf, c.NewWord)).ToList();
         return new Result
         {
-            Words3 = Words(chars), Chars = chars, Key = keyF, SnrDb = snr, FrameS = fr, Tone = front.Tone,
+            Words = Words(chars), Chars = chars, Key = keyF, SnrDb = snr, FrameS = fr, Tone = front.Tone,
             Wpm = chars.Count > 0 ? 2.4 / (tf.Dot + tf.Intra) : 0, Floor = floor, Level = level,
         };
     }

@@ -80,8 +80,8 @@ public static class DeepRead
                 // The classic decoder runs only on the first reading's pieces, so classic words
                 // are collected once however many readings there are. Empty words are skipped.
                 if (r == 0)
-                    foreach (var c in Classic.ClassicDecoder.Decode(piece, 600).Words3)
-                        if (c.W3.Length > 0) classic.Add((c.W3, offset + c.T0, offset + c.T1));
+                    foreach (var c in Classic.ClassicDecoder.Decode(piece, 600).Words)
+                        if (c.Text.Length > 0) classic.Add((c.Text, offset + c.T0, offset + c.T1));
             }
             readings.Add(cs);
             progress?.Invoke((++done) / (double)total);

@@ -246,11 +246,11 @@ public static class FileScan
         {
             var cl = ClassicDecoder.Decode(piece, 600);
             classic = new string[decode.Words.Count];
-            foreach (var w in cl.Words3)
+            foreach (var w in cl.Words)
             {
                 double m = (w.T0 + w.T1) / 2;
                 for (int i = 0; i < decode.Words.Count; i++)
-                    if (m >= decode.Words[i].T0 - .05 && m <= decode.Words[i].T1 + .05) { classic[i] ??= w.W3; break; }
+                    if (m >= decode.Words[i].T0 - .05 && m <= decode.Words[i].T1 + .05) { classic[i] ??= w.Text; break; }
             }
         }
         Dictionary<int, string[]>? alts = null;
