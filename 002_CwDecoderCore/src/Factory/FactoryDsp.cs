@@ -420,9 +420,9 @@ public static class FactoryDsp
     /// <summary>
     /// Per-frame level in dB at each 62.5 Hz bin from <paramref name="lo"/> to <paramref name="hi"/>
     /// (the nearest bin when none lies between): a 128-sample Hann window centred on every 2 ms frame
-    /// of 8 kHz audio. tonePower holds each row's frequency in Hz, which Pair takes as the tone.
+    /// of 8 kHz audio. tones holds each row's frequency in Hz, which Pair takes as the tone.
     /// </summary>
-    public static (double[][] env, double[] tonePower) Envelopes(double[] raw8, double lo, double hi)
+    public static (double[][] env, double[] tones) Envelopes(double[] raw8, double lo, double hi)
     {
         const int n = 128;
         const double df = (double)Fs / n;

@@ -197,7 +197,7 @@ public sealed class FactorySession(Pipeline pipe)
         var freq = ToDouble(pred.Freq);
 
         // ——— moc tonu i szumu ———
-        var (ps, pn, power) = FactoryDsp.TonePowers(x8, key, freq);
+        var (ps, pn, toneHz) = FactoryDsp.TonePowers(x8, key, freq);
 
         // ——— surowe nagranie w 8 kHz, bez filtra i przesunięcia ———
         var raw8 = ToDouble(FactoryDsp.To8k(audioD, fsD));
@@ -211,7 +211,7 @@ public sealed class FactorySession(Pipeline pipe)
             Key = key,
             Freq = freq,
             Result = result,
-            Tone = power,
+            Tone = toneHz,
             Shift = shift,
             Ps = ps,
             Pn = pn,
@@ -227,7 +227,7 @@ public sealed class FactorySession(Pipeline pipe)
     }
 
     /// <summary>Wyrównanie kopii <paramref name="d"/> do <paramref name="t"/>: przesunięcie i gotowe obwiednie.</summary>
-    public ((int, int, double) align, double[] tonePower) Align(Copy t, Copy d)
+    public ((int, int, double) align, double[] tones) Align(Copy t, Copy d)
     {
         // Envelopes depend only on d, so they are computed on first use and then reused for any
         // reference.
@@ -236,12 +236,12 @@ public sealed class FactorySession(Pipeline pipe)
         // klucz pozycji kopii wzorcowej to jej obiekt, z referencją, żeby wyrzucony nie wracał tym samym numerem
         if (!ReferenceEquals(d.AlignedTo, t))
         {
-            // The tuple holds an index into tonePower, a position that Pair turns into a lag, and
+            // The tuple holds an index into tones, a position that Pair turns into a lag, and
             // the correlation.
             d.Align = FactoryDsp.BestAlignment(t.Key, d.Env.Value.env);
             d.AlignedTo = t;
         }
-        return (d.Align, d.Env.Value.tonePower);
+        return (d.Align, d.Env.Value.tones);
     }
 
     /// <summary>Zaokrąglenie przez zapis tekstowy w kulturze niezmiennej.</summary>
@@ -255,11 +255,11 @@ public sealed class FactorySession(Pipeline pipe)
     /// <summary>Wyrównuje kopię <paramref name="d"/> do wzorca <paramref name="t"/> i zapisuje parę.</summary>
     public PairResult Pair(Copy t, Copy d, string path)
     {
-        var (align, tonePower) = Align(t, d);
+        var (align, tones) = Align(t, d);
         var (a, b, corr) = align;
         // Centres the position: e.g. b=13 gives lag 5 frames, which is 80 samples or 0.01 s.
         var lag = b - 16 / 2;
-        var tone = tonePower[a];
+        var tone = tones[a];
         // przesunięcie w sekundach, do milisekundy
         var lagS = Round(lag * 16 / 8000d, 3);
 
@@ -314,7 +314,7 @@ public sealed class FactorySession(Pipeline pipe)
 
         var tone2s = new double[lab.Length];
         System.Array.Fill(tone2s, tone);
-        var (ps, pn, power) = FactoryDsp.TonePowers(audio, tval, tone2s);
+        var (ps, pn, toneHz) = FactoryDsp.TonePowers(audio, tval, tone2s);
         // E.g. ps/pn = 100 gives 20.0 dB.
         var snr = Round(10 * Math.Log10(ps / pn), 1);
 
@@ -324,7 +324,7 @@ public sealed class FactorySession(Pipeline pipe)
         {
             files.Add("audio", audio);
             files.Add("valid", valid);
-            files.Add("tone_hz", power);
+            files.Add("tone_hz", toneHz);
             files.Add("shift_hz", shift);
             files.Add("lag_s", lagS);
             files.Add("corr", corr);
@@ -334,7 +334,7 @@ public sealed class FactorySession(Pipeline pipe)
         }
 
         // Tone carries TonePowers' third value, not the tone variable measured above.
-        return new PairResult(true, corr, lag, lagS, power, shift, ps, pn, snr);
+        return new PairResult(true, corr, lag, lagS, toneHz, shift, ps, pn, snr);
     }
 
     /// <remarks>
@@ -608,7 +608,7 @@ public sealed class FactorySession(Pipeline pipe)
         public double EnvHi;
 
         // Obwiednie zależą tylko od kopii, nie od wzorca; liczone raz.
-        internal (double[][] env, double[] tonePower)? Env;
+        internal (double[][] env, double[] tones)? Env;
 
         // Wyrównanie jest deterministyczne dla tej samej pary; cache per kopia.
         internal Copy? AlignedTo;

@@ -587,7 +587,7 @@ public sealed class FftD
             for (int q = 0; q < p; q++)
             {
                 // krok indeksu twiddle dla wyjścia idxScratch: fstride * idxScratch (mod N)
-                long tom = (long)fstride * idxScratch;
+                long twStep = (long)fstride * idxScratch;
                 // The twiddle index advances by fstride·(u + q·m) per term, reduced mod N, which
                 // gives exponent q2·fstride·idx. The index 0 term is added as the starting sum.
                 int kTw = 0;
@@ -596,7 +596,7 @@ public sealed class FftD
                 {
                     // The sum is done in long before the modulo, which keeps it in range before it
                     // is cast back.
-                    kTw = (int)((kTw + tom) % N);
+                    kTw = (int)((kTw + twStep) % N);
                     double wr = Unsafe.Add(ref tw, 2 * kTw);
                     double wi = Unsafe.Add(ref tw, 2 * kTw + 1);
                     double re = scratchRe[q2], im = scratchIm[q2];
@@ -751,8 +751,7 @@ public sealed class FftD
             // The per-step angle is -2π/n, and its sine and cosine form the fixed rotation applied
             // in the recurrence.
             _step = -2 * Math.PI / n;
-            var (ss, cc) = Math.SinCos(_step);
-            _ds = ss; _dc = cc;
+            (_ds, _dc) = Math.SinCos(_step);
             _c = 1; _s = 0; _k = 0;
         }
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -353,11 +353,11 @@ public static class TruthTester
         int wr = (wbox - 1) / 2;
         double[] gmax = ClassicDsp.MaxFilter(w, wbox, wr), gmin = ClassicDsp.MaxFilter(w, wbox, -wr);
         // For noise 1 and word level 10, the floor is min(4, 5) = 4 and the cap is 40.
-        double shift = Math.Min(UP * s2, 0.5 * a2w);
+        double floor = Math.Min(UP * s2, 0.5 * a2w);
         double cap = UP * a2w;
         double[] effective = new double[seg.Length];
         for (int i = 0; i < effective.Length; i++)
-            effective[i] = Math.Min(Math.Max(Math.Min(gmax[i], gmin[i]), shift), cap);
+            effective[i] = Math.Min(Math.Max(Math.Min(gmax[i], gmin[i]), floor), cap);
         return effective;
     }
 
@@ -456,9 +456,9 @@ public static class TruthTester
         for (int i = l - 1; i >= 0; i--)
         {
             // The mirror pass from the end: loo[i] covers frames i to l-1 in the same way.
-            double nrun = LogAddExp(gap + STAY, run + SWITCH) + t[i];
+            double ngap = LogAddExp(gap + STAY, run + SWITCH) + t[i];
             run = LogAddExp(run + STAY, gap + SWITCH);
-            gap = nrun;
+            gap = ngap;
             loo[i] = LogAddExp(run, gap + SWITCH);
         }
 
