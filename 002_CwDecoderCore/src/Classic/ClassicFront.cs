@@ -119,7 +119,7 @@ public sealed class ClassicFront
     public static double RefineTone(double[] x, double f0, double half = 25)
     {
         var sxx = Spectrogram(x, 2048, 1024);               // df = 3.90625
-        double df = 8000.0 / 2048;
+        double df = Fs / 2048.0;
         int nK = sxx.Length, nT = sxx[0].Length;
         // k0 is the bin nearest f0, and frames are ranked by power summed over bins k0-2..k0+2.
         int k0 = 0;
@@ -449,8 +449,7 @@ public sealed class ClassicFront
             for (int r = 0; r < YRe.Length; r++)
             {
                 double re = YRe[r][t] - YRe[r][t - d], im = YIm[r][t] - YIm[r][t - d];
-                double m = Math.Sqrt(re * re + im * im);
-                gc = Math.Max(gc, m);
+                gc = Math.Max(gc, Math.Sqrt(re * re + im * im));
             }
             // Ps and Ns are the mean level and mean floor over the window, with Ns kept positive.
             double Ps = (A[t] - A[t - d]) / d, Ns = Math.Max((S[t] - S[t - d]) / d, 1e-30);

@@ -39,7 +39,7 @@ public sealed class ClassicLive : ILiveReader
     public ClassicLive(int fsIn, double windowS, double commitDelayS, double minAudioS, bool coherent)
     {
         (_fs, _window, _delay, _minS, _coherent) = (fsIn, windowS, commitDelayS, minAudioS, coherent);
-        _rs = new StreamResampler(fsIn, 8000);
+        _rs = new StreamResampler(fsIn, ClassicDsp.Fs);
     }
 
     /// <summary>Stały ton (Hz, w dźwięku po przesunięciu); null = szukany w każdym oknie.</summary>
@@ -61,7 +61,7 @@ public sealed class ClassicLive : ILiveReader
         float[] resampled = _rs.Feed(x);
         _nTotal += x.Length;
         _n8 += resampled.Length;
-        int cut = (int)Math.Clamp(_n8 - (long)(_window * 8000) - _bufS0, 0, _buf.Length);
+        int cut = (int)Math.Clamp(_n8 - (long)(_window * ClassicDsp.Fs) - _bufS0, 0, _buf.Length);
         var next = new float[_buf.Length - cut + resampled.Length];
         Array.Copy(_buf, cut, next, 0, _buf.Length - cut);
         resampled.CopyTo(next, _buf.Length - cut);
@@ -71,7 +71,7 @@ public sealed class ClassicLive : ILiveReader
 
     public LiveState Update(bool final = false, bool skipQuiet = false)
     {
-        if (_n8 < Math.Max(_minS * 8000, 4000))
+        if (_n8 < Math.Max(_minS * ClassicDsp.Fs, 4000))
             return new LiveState("", _committed, "", -30, Array.Empty<LiveChar>(), Array.Empty<LiveChar>());
         // Quiet skip: within LiveDecoder.MaxQuietSkipS of the last full update, new audio with no
         // keying at the last tone reuses the last state.
@@ -107,13 +107,13 @@ public sealed class ClassicLive : ILiveReader
     private LiveState Full(bool final)
     {
         var x = Array.ConvertAll(_buf, v => (double)v);
-        double winStart = _bufS0 / 8000.0;
+        double winStart = _bufS0 / (double)ClassicDsp.Fs;
         double? tone = Tone;
         if (tone is null)
         {
             // Tones are picked from the audio not yet committed (from a second before it), and
             // at least the last 10 s, so the reading follows the station now keying.
-            int from = (int)Math.Clamp((_committedT - 1 - winStart) * 8000, 0, Math.Max(0, x.Length - 80000));
+            int from = (int)Math.Clamp((_committedT - 1 - winStart) * ClassicDsp.Fs, 0, Math.Max(0, x.Length - 80000));
             var picks = ClassicFront.FindTones(x.AsSpan(from));
             var near = picks.Where(q => _track > 0 && Math.Abs(q.Freq - _track) < 30).ToList();
             _track = near.Count > 0 ? near[0].Freq : picks[0].Freq;
