@@ -17,7 +17,7 @@ public sealed class AudioRing
         {
             // Input at least as long as the buffer keeps only its last capacity samples, since the
             // older ones would be overwritten anyway.
-            if (x.Length >= _buf.Length) { var skip = _buf.Length; x = x[^skip..]; }
+            if (x.Length >= _buf.Length) x = x[^_buf.Length..];
             int first = Math.Min(x.Length, _buf.Length - _next);
             x[..first].CopyTo(_buf.AsSpan(_next));
             // The part that runs past the end of the buffer wraps to the start.

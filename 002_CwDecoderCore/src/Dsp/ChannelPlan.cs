@@ -52,7 +52,7 @@ public static class ChannelPlan
         IReadOnlyList<Channel>? previous = null,
         Func<double, double, double>? overlap = null,
         IReadOnlyDictionary<int, double>? pinned = null,
-        int hardMax = 4,                // the host's channel limit; it may lower MaxChannels, never raise it
+        int hardMax = MaxChannels,      // the host's channel limit; it may lower MaxChannels, never raise it
         Func<double, double, bool>? together = null)   // decides whether two close tones share a signal; otherwise overlap does
     {
         pinned ??= new Dictionary<int, double>();
@@ -78,7 +78,7 @@ public static class ChannelPlan
             {
                 // Slots above maxChannels are not carried over. A drift of StillHz or less keeps
                 // the old tone, so small jitter doesn't move the channel.
-                var near = byLevel.FirstOrDefault(s => Math.Abs(s.Hz - p.Hz) <= 30);
+                var near = byLevel.FirstOrDefault(s => Math.Abs(s.Hz - p.Hz) <= KeepHz);
                 if (near != null && !Landed(near.Hz))
                     tones[p.Slot] = (Math.Abs(near.Hz - p.Hz) <= StillHz ? p.Hz : near.Hz, false);
             }

@@ -351,13 +351,13 @@ public sealed class MultiPlanner
 
     // records this period's stations, keeps those measured steadily or still
     // holding a slot, and plans the channels
-    public List<Channel> Tick(double now, IReadOnlyDictionary<int, double> manual, IReadOnlyList<KeyedStations.Station> stations, int maxChannels, double widthHz, Func<double, double, double> overlap = null, IReadOnlyDictionary<int, double> pinned = null, int hardMax = 4)
+    public List<Channel> Tick(double now, IReadOnlyDictionary<int, double> manual, IReadOnlyList<KeyedStations.Station> stations, int maxChannels, double widthHz, Func<double, double, double> overlap = null, IReadOnlyDictionary<int, double> pinned = null, int hardMax = ChannelPlan.MaxChannels)
     {
-        // Each measured station joins the first history entry within DropAfterS1 of its tone, or
+        // Each measured station joins the first history entry within ChannelPlan.KeepHz of its tone, or
         // starts a new one. The entry's tone then moves to the median of its recent readings.
         foreach (var st in stations)
         {
-            var entry = _seen.FirstOrDefault(e => Math.Abs(e.Hz - st.Hz) <= DropAfterS1);
+            var entry = _seen.FirstOrDefault(e => Math.Abs(e.Hz - st.Hz) <= ChannelPlan.KeepHz);
             if (entry == null) _seen.Add(entry = new Seen());
             entry.AddTone(st.Hz); entry.LevelDb = st.LevelDb;
             entry.Times.Add(now);
@@ -377,7 +377,7 @@ public sealed class MultiPlanner
             bool steady = e.Times.Count(t => t >= now - SeenWindowS) >= NeedSeen;
             // Occupancy uses the entry's newest sighting. A slot-1 occupant last seen 20 s ago
             // stays a candidate, while an occupant of any other slot drops out after 12 s.
-            bool occupied = Current.Any(c => !c.Manual && Math.Abs(c.Hz - e.Hz) <= DropAfterS1
+            bool occupied = Current.Any(c => !c.Manual && Math.Abs(c.Hz - e.Hz) <= ChannelPlan.KeepHz
                 && e.Times.Max() >= now - (c.Slot == 1 ? DropAfterS1 : DropAfterS));
             // The candidate carries the filtered tone and the latest level.
             if (steady || occupied) candidates.Add(new KeyedStations.Station(e.Hz, e.LevelDb));
@@ -398,15 +398,15 @@ public sealed class MultiPlanner
     /// Returns the newest sighting of any entry near hz, or negative infinity when there is none,
     /// so a caller can compare it with a time directly.
     /// </summary>
-    public double LastSeen(double hz) => _seen.Where(e => Math.Abs(e.Hz - hz) <= DropAfterS1)
+    public double LastSeen(double hz) => _seen.Where(e => Math.Abs(e.Hz - hz) <= ChannelPlan.KeepHz)
         .SelectMany(e => e.Times).DefaultIfEmpty(double.NegativeInfinity).Max();
 
     public void Forget(double hz)
     {
-        _seen.RemoveAll(e => Math.Abs(e.Hz - hz) <= DropAfterS1);
+        _seen.RemoveAll(e => Math.Abs(e.Hz - hz) <= ChannelPlan.KeepHz);
         // Removes both the history and any current channel near hz, manual channels included, so
         // the station must qualify again from nothing.
-        Current = Current.Where(c => Math.Abs(c.Hz - hz) > DropAfterS1).ToList();
+        Current = Current.Where(c => Math.Abs(c.Hz - hz) > ChannelPlan.KeepHz).ToList();
     }
 
     public void Reset() { _seen.Clear(); _together.Clear(); Current = new List<Channel>(); }
@@ -438,9 +438,9 @@ public sealed class MultiPlanner
         // Ordering the two tones makes the lookup independent of argument order.
         if (a > b) (a, b) = (b, a);
         var existing = _together.FirstOrDefault(p =>
-            Math.Abs(p.A - a) <= DropAfterS1 && Math.Abs(p.B - b) <= DropAfterS1);
+            Math.Abs(p.A - a) <= ChannelPlan.KeepHz && Math.Abs(p.B - b) <= ChannelPlan.KeepHz);
         // keyed together THIS snapshot refreshes the pair
-        if (overlap(a, b) >= 0.15)
+        if (overlap(a, b) >= ChannelPlan.TogetherOverlap)
         {
             // A refresh stores the current tones, so the pair follows slow drift.
             if (existing == null) _together.Add(existing = new Pair());

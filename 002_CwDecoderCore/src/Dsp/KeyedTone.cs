@@ -51,10 +51,10 @@ public static class KeyedTone
             double mean = v.Average();
             // Standard deviation of the bin's dB level over time. A keyed tone alternates between
             // signal and floor, so it swings far more than steady noise or a carrier.
-            double level = Math.Sqrt(v.Sum(s => (s - mean) * (s - mean)) / v.Length);
+            double swing = Math.Sqrt(v.Sum(s => (s - mean) * (s - mean)) / v.Length);
             double peak = Stats.Percentile(v, 90);
             // rank by how far this bin stands above the band's noise floor, not by absolute peak level
-            double crest = level * Math.Max(0, peak - background);
+            double crest = swing * Math.Max(0, peak - background);
             // Bins whose 90th percentile is at or below background score 0 and can never win,
             // because the comparison is strict.
             if (crest > bestCrest) { bestCrest = crest; best = b; bestPeak = peak; }
