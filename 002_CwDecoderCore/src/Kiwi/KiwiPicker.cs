@@ -50,11 +50,11 @@ public static class KiwiPicker
         // NaN means "no latitude"; any real latitude, even 0, takes the sun-elevation path.
         if (!double.IsNaN(lat))
         {
-            var mid = SunElevation(utc, lat, lon);
+            var elev = SunElevation(utc, lat, lon);
             // The sun at least 5 degrees up counts as day, down to 10 degrees below the horizon as
             // twilight, and lower as night.
-            if (mid >= 5) return DayPart.Day;
-            if (mid >= -10) return DayPart.Twilight;
+            if (elev >= 5) return DayPart.Day;
+            if (elev >= -10) return DayPart.Twilight;
             return DayPart.Night;
         }
         var tt = utc.TimeOfDay;

@@ -142,7 +142,7 @@ public sealed class KiwiRecorder(KiwiReceiver receiver) : IAsyncDisposable
                     // The dial is set 1000 Hz below the station, in kHz, so in USB the station is
                     // heard as a 1000 Hz tone; e.g. stationHz 7030000 gives (7030000 - 1000) /
                     // 1000 = 7029.000.
-                    var want = (stationHz - ToneHz) / ToneHz;
+                    var want = (stationHz - ToneHz) / 1000;
                     await Send("SET squelch=0 max=0");
                     await Send("SET genattn=0");
                     await Send("SET gen=0 mix=-1");
@@ -182,9 +182,9 @@ public sealed class KiwiRecorder(KiwiReceiver receiver) : IAsyncDisposable
         {
             // Otherwise the payload holds 16-bit pairs: with flag 0x80 the first byte is the low
             // one, without it the high one; an odd trailing byte is ignored.
-            bool be = (flags & 0x80) != 0;
+            bool littleEndian = (flags & 0x80) != 0;
             for (int i = pos; i + 1 < d.Length; i += 2)
-                outS.Add(be ? (short)(d[i] | d[i + 1] << 8) : (short)(d[i] << 8 | d[i + 1]));
+                outS.Add(littleEndian ? (short)(d[i] | d[i + 1] << 8) : (short)(d[i] << 8 | d[i + 1]));
         }
         lock (_gate)
         {
