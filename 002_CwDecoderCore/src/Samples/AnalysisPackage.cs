@@ -50,20 +50,20 @@ public static class AnalysisPackage
         var ext = Path.GetExtension(src).ToLowerInvariant();
         // Dla WAV bajty/s mierzone na 20 s najlepiej ocenionej minuty (po ograniczeniu do pasma);
         // w pozostałych przypadkach rozmiar pliku / czas trwania.
-        double idle;
+        double bytesPerS;
         // Only WAVs at up to 1048575 Hz are measured; higher rates and other formats fall back to
         // file size over duration.
-        if (ext == ".wav" && band.SampleRate <= 1048575)
+        if (ext == ".wav" && band.SampleRate <= Flac.MaxRate)
         {
             var env = AnalysisTrim.MinuteScores(res, edited);
             // The first minute with the highest score wins; the 20 s window starts 30 s into it,
             // so minute 3 measures 210 s to 230 s.
             int best = Array.IndexOf(env, env.Max());
             using var f = IqFile.Open(src, res.Info.IsIq, res.Info.IsIq ? res.Info.CenterHz : null);
-            idle = AnalysisTrim.MeasureBytesPerS(f, band, best * 60 + 30, 20, ct);
+            bytesPerS = AnalysisTrim.MeasureBytesPerS(f, band, best * 60 + 30, 20, ct);
         }
-        else idle = new FileInfo(src).Length / Math.Max(1, res.Info.Seconds);
-        var plan = AnalysisTrim.Choose(res, band, idle, limitBytes, edited);
+        else bytesPerS = new FileInfo(src).Length / Math.Max(1, res.Info.Seconds);
+        var plan = AnalysisTrim.Choose(res, band, bytesPerS, limitBytes, edited);
         // An untrimmed non-WAV is copied as is, so its file-size rate holds; a time-trimmed one is
         // re-encoded, so the estimate is redone, e.g. 44,100 Hz gives 39,690 bytes/s.
         if (ext != ".wav" && plan.TimeTrimmed)
@@ -102,20 +102,20 @@ public static class AnalysisPackage
                 object source;
                 // Taken only for IQ WAV when band or time is actually cut; an untrimmed SDR WAV
                 // goes to the third branch.
-                if (ext == ".wav" && sdr && plan.Band.SampleRate <= 1048575 && (plan.Band.Trimmed || plan.TimeTrimmed))
+                if (ext == ".wav" && sdr && plan.Band.SampleRate <= Flac.MaxRate && (plan.Band.Trimmed || plan.TimeTrimmed))
                 {
                     // Decymacja / przycięcie w czasie wprost do FLAC: bez pośredniego pliku i jego zapisu.
                     audioName = "nagranie.flac";
                     // FLAC output is already compressed, so the entry is stored without deflate.
                     var entrySdr = zip.CreateEntry(audioName, CompressionLevel.NoCompression);
                     using var iqs = IqFile.Open(src, true, res.Info.CenterHz);
-                    // start counts source-rate frames, column counts band-rate frames: T0 = 12 s
+                    // start counts source-rate frames, frames counts band-rate frames: T0 = 12 s
                     // at 1,000,000 Hz gives 12,000,000, while 60 s at a 48,000 Hz band gives
                     // 2,880,000.
                     long start = (long)Math.Round(plan.T0 * res.Info.SampleRate);
-                    long column = (long)Math.Floor(plan.Seconds * plan.Band.SampleRate);
+                    long frames = (long)Math.Floor(plan.Seconds * plan.Band.SampleRate);
                     using (var es = entrySdr.Open())
-                        Flac.EncodeTo(es, 2, plan.Band.SampleRate, column, AnalysisTrim.Reader(iqs, plan.Band, start), progress, ct);
+                        Flac.EncodeTo(es, 2, plan.Band.SampleRate, frames, AnalysisTrim.Reader(iqs, plan.Band, start), progress, ct);
                     // A pure time cut keeps integer samples of at most 16 bits intact; narrowing
                     // the band always makes it lossy.
                     bool sdrLossless = !plan.Band.Trimmed && !iqs.IsFloat && iqs.Bits <= 16;
@@ -139,7 +139,7 @@ public static class AnalysisPackage
                     using (var es = entry.Open()) Flac.EncodeTo(es, 1, rate, pcm.Length, (s, len) => new[] { pcm.AsSpan((int)s, len).ToArray() }, progress, ct);
                     source = SourceJson(src, res.Info, m, 16, false, 1f, false, plan);
                 }
-                else if (ext == ".wav" && res.Info.SampleRate <= 1048575)
+                else if (ext == ".wav" && res.Info.SampleRate <= Flac.MaxRate)
                 {
                     audioName = "nagranie.flac";
                     var entry = zip.CreateEntry(audioName, CompressionLevel.NoCompression);
@@ -159,9 +159,9 @@ public static class AnalysisPackage
                     long start = (long)Math.Round(plan.T0 * iq.Info.SampleRate);
                     // Min with the remaining frames keeps the read from running past the end of
                     // the file.
-                    long column = Math.Min(iq.Info.Frames - start, (long)Math.Floor(plan.Seconds * iq.Info.SampleRate));
+                    long frames = Math.Min(iq.Info.Frames - start, (long)Math.Floor(plan.Seconds * iq.Info.SampleRate));
                     using (var es = entry.Open())
-                        Flac.EncodeTo(es, chans, iq.Info.SampleRate, column, (s0, n) =>
+                        Flac.EncodeTo(es, chans, iq.Info.SampleRate, frames, (s0, n) =>
                         {
                             var i = new float[n]; var q = new float[n];
                             // s0 is relative to the cut; adding start maps it to the file frame.

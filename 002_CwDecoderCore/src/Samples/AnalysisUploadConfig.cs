@@ -30,7 +30,7 @@ public sealed record AnalysisUploadConfig(bool Sdr, int FreeMb, int MaxMb, int T
         // With no usable "analysis" object, SDR stays off and both caps follow the collector
         // maximum, held to 95: a collectorMax of 200 gives 95, and 20 gives 20.
         if (!r.TryGetProperty("analysis", out var a) || a.ValueKind != JsonValueKind.Object)
-            return Default with { MaxMb = Math.Min(collectorMax, 95), TesterMaxMb = Math.Min(collectorMax, 95) };
+            return Default with { MaxMb = Math.Min(collectorMax, AnalysisTrim.HardLimitMb), TesterMaxMb = Math.Min(collectorMax, AnalysisTrim.HardLimitMb) };
         const int Cap = 95;   // the collector's hard ceiling; a dump over this is unserveable at any setting
         // A present integer is clamped to 1..95, while an absent or non-integer field takes its
         // default held only to 95, so a collectorMax of 0 yields a zero cap.

@@ -267,9 +267,9 @@ public static class Flac
         // Costs count the bits after the 8-bit subframe header, which every type shares; bestOrder
         // −1 keeps VERBATIM unless some prediction beats 16 bits per sample.
         long bestCost = 16L * n;           // VERBATIM at order 0
-        int bestOrder = -1, bestK = 0;
+        int bestOrder = -1, bestPartOrder = 0;
         int[]? bestRes = null;
-        int[]? bestK2 = null;
+        int[]? bestRiceK = null;
         int[]? bestLpc = null;
         int bestShift = 0;
 
@@ -278,15 +278,15 @@ public static class Flac
         for (int order = 0; order <= 4 && order < n; order++)
         {
             var res = Residual(x, order);
-            var (cost, k, k2) = RiceChoice(res, n, order);
+            var (cost, po, ks) = RiceChoice(res, n, order);
             cost += 16L * order + 6;               // warmup + partition header
             if (cost < bestCost)
             {
                 bestCost = cost;
                 bestOrder = order;
-                bestK = k;
+                bestPartOrder = po;
                 bestRes = res;
-                bestK2 = k2;
+                bestRiceK = ks;
                 bestLpc = null;
             }
         }
@@ -298,15 +298,15 @@ public static class Flac
             int order = q.Length;
             var res = LpcResidual(x, q, shift);
             if (res == null) continue;
-            var (cost, k, k2) = RiceChoice(res, n, order);
-            cost += 16L * order + 4 + 5 + 14L * order + 6;   // warmup + qlp + shift/coefs + header
+            var (cost, po, ks) = RiceChoice(res, n, order);
+            cost += 16L * order + 4 + 5 + LpcPrecision * order + 6;   // warmup + qlp + shift/coefs + header
             if (cost < bestCost)
             {
                 bestCost = cost;
                 bestOrder = order;
-                bestK = k;
+                bestPartOrder = po;
                 bestRes = res;
-                bestK2 = k2;
+                bestRiceK = ks;
                 bestLpc = q;
                 bestShift = shift;
             }
@@ -328,16 +328,14 @@ public static class Flac
         for (var i = 0; i < order2; i++) w.Bits((ushort)x[i], 16);   // warmup
         if (bestLpc != null)
         {
-            w.Bits(0b1101, 4);                      // qlp coeff precision - 1 = 13
+            w.Bits(LpcPrecision - 1, 4);            // qlp coeff precision - 1 = 13
             w.Bits((uint)bestShift, 5);
             // Each coefficient keeps its low 14 bits, which is the two's-complement form of a
             // value in −8192..8191.
             foreach (var c in bestLpc) w.Bits((uint)(c & 0x3FFF), LpcPrecision);
         }
 
-        // bestK holds the partition order chosen by RiceChoice, and bestK2 holds the Rice
-        // parameter for each partition.
-        int partOrder = bestK;
+        int partOrder = bestPartOrder;
         w.Bits(0, 2);                               // RICE
         w.Bits((uint)partOrder, 4);
         int parts = 1 << partOrder;
@@ -348,7 +346,7 @@ public static class Flac
             // The first partition holds samples − order residuals because the warmup samples
             // already sit in the header, so idx walks bestRes straight through.
             int count = p == 0 ? samples - order2 : samples;
-            int k = bestK2![p];
+            int k = bestRiceK![p];
             w.Bits((uint)k, 4);
             for (var i = 0; i < count; i++)
             {

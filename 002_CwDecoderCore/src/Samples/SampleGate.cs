@@ -115,12 +115,12 @@ public static class SampleGate
 
         // Without a correction minimum (the tester policy) the allowance is the
         // regular daily cap, but never below the tags-less one.
-        int allowance = l.MinCorrections == 0 ? Math.Max(5, l.PerDay) : NoFixPerDay;
+        int allowance = l.MinCorrections == 0 ? Math.Max(NoFixPerDay, l.PerDay) : NoFixPerDay;
         // Only tags-less sends count toward this allowance, newest first.
-        var sk = noFixSends.Where(s => s <= nowUtc.AddMinutes(1) && nowUtc - s < TimeSpan.FromDays(1))
+        var noFixToday = noFixSends.Where(s => s <= nowUtc.AddMinutes(1) && nowUtc - s < TimeSpan.FromDays(1))
             .OrderByDescending(x => x).ToList();
-        if (sk.Count >= allowance)
-            return new(GateKind.DayLimit, sk[allowance - 1] + TimeSpan.FromDays(1) - nowUtc);
+        if (noFixToday.Count >= allowance)
+            return new(GateKind.DayLimit, noFixToday[allowance - 1] + TimeSpan.FromDays(1) - nowUtc);
 
         var all = sends.Where(s => s <= nowUtc.AddMinutes(1)).OrderByDescending(x => x).ToList();
         // Spacing counts from the newest regular send: with a 2-minute gap and a send 30 seconds
