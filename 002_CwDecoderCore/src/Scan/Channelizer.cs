@@ -33,7 +33,7 @@ public static class Channelizer {
             var audio = Extract(file, hz, (double)b / fs, (double)c / fs, toneHz, halfWidthHz, a0, normalize: false);
             // i0 is where the chunk starts inside the padded output and i1 is its length; e.g. at
             // 48 kHz with s = 96000, b = 91200, so i0 = 800 and i1 = 16000 for a 2 s chunk.
-            int i0 = (int)Math.Round((s - b) * 8000.0 / fs), i1 = (int)Math.Round((a - s) * 8000.0 / fs);
+            int i0 = (int)Math.Round((s - b) * (double)FsOut / fs), i1 = (int)Math.Round((a - s) * (double)FsOut / fs);
             // An empty or too short result ends the sequence.
             if (i0 >= audio.Length) break;
             i1 = Math.Min(i1, audio.Length - i0);
@@ -165,10 +165,10 @@ public static class Channelizer {
         var wy = new float[Math.Min(xr.Length, xi.Length)];
 
         // peak starts above zero so a silent span is scaled without dividing by zero.
-        double wc = 2 * Math.PI * toneHz / 8000, peak = 1e-12;
+        double wc = 2 * Math.PI * toneHz / FsOut, peak = 1e-12;
         // firstPhase is a0's distance from pr in 8 kHz samples, so a chunk that starts later
         // continues the same tone phase.
-        double firstPhase = (a0 - pr) * 8000.0 / fs;
+        double firstPhase = (a0 - pr) * (double)FsOut / fs;
         // For a whole-hertz tone, 8e6 samples hold 1000·toneHz full cycles, so the modulo keeps
         // the argument small without changing the phase.
         for (int i = 0; i < wy.Length; i++) {

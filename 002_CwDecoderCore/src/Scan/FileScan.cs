@@ -213,11 +213,11 @@ public static class FileScan
         if (avail is not { } b) return (byCpu, $"{byCpu} ({which}, rdzeni {cpu}; wolnej pamięci nie odczytano)");
         double budgetGb = (full ? 0.75 : 0.5) * b / (1024.0 * 1024 * 1024);
         // Fixed cost and cost per thread, in GB.
-        double perGb = gpu ? 0.8 : 4.5, threadCost = gpu ? 0.3 : 0.35;
+        double fixedGb = gpu ? 0.8 : 4.5, threadCost = gpu ? 0.3 : 0.35;
         // Example without a GPU: 16 GiB free at half gives a budget of 8 GB, (8 - 4.5) / 0.35 = 10
         // threads. A budget below the fixed cost makes this negative, and the Max below turns it
         // into 1.
-        int byRam = (int)Math.Floor((budgetGb - perGb) / threadCost);
+        int byRam = (int)Math.Floor((budgetGb - fixedGb) / threadCost);
         int n = Math.Max(1, Math.Min(byCpu, byRam));
         return (n, $"{n} ({which}, rdzeni {cpu}, wolnej pamięci {b / (1024.0 * 1024 * 1024):F1} GB{(byRam < byCpu ? ", ograniczone pamięcią)" : ")")}");
     }
@@ -288,7 +288,7 @@ public static class FileScan
     private static Conversation? Build(IqInfo info, Track t, List<Part> parts, Options o)
     {
         var words = new List<ScanWord>();
-        var lowered = new List<double>();
+        var wpms = new List<double>();
         var gBlocks = new List<(int B0, int B1)>(); var gFeat = new List<StationMemory.Features>();
         // The offset turns a block's word indices within its piece into indices over all of the
         // track's words, the same order used by allT, fill and the counter k below.
@@ -340,7 +340,7 @@ public static class FileScan
             }
             // Only timings with a positive Dot count. Example: Dot 0.06 and Elem 0.06 give 1.2 /
             // 0.06 = 20. The median of these values is taken when the conversation is built.
-            foreach (var ti in timings.Where(x => x.Dot > 0)) lowered.Add(1.2 / ((ti.Dot + ti.Elem) / 2));
+            foreach (var ti in timings.Where(x => x.Dot > 0)) wpms.Add(1.2 / ((ti.Dot + ti.Elem) / 2));
         }
 
         // Rhythm gluing runs first, then dictionary gluing on its result; both merge only
@@ -367,9 +367,9 @@ public static class FileScan
                          .Where((g, i) => i == 0 || g.Count() >= 2).Select(g => g.Key).Take(3).ToList();
         // Sorting lets the middle element serve as the median; with an even count this is the
         // upper of the two middle values.
-        lowered.Sort();
+        wpms.Sort();
         return new Conversation(info.IsIq ? BandScan.BandOf(t.Hz) : "", t.Hz, words[0].T0, words[^1].T1, t.LevelDb,
-                                lowered.Count > 0 ? lowered[lowered.Count / 2] : 0, calls, lines);
+                                wpms.Count > 0 ? wpms[wpms.Count / 2] : 0, calls, lines);
     }
 
     /// <summary>Joins adjacent words of one operator where that operator's typical gap between words says the break
@@ -411,12 +411,12 @@ public static class FileScan
         // all is sorted, so the middle element is the median gap, the upper one for an even count.
         var all = typical.Select(x => x.Gap).OrderBy(x => x).ToList(); double global = all[all.Count / 2];
         // An operator whose own typical gap is null falls back to the global median.
-        var line = typical.GroupBy(x => x.Op).ToDictionary(g => g.Key, g => RhythmGlue.Typical([.. g.Select(x => x.Gap)])?? global);
+        var typicalByOp = typical.GroupBy(x => x.Op).ToDictionary(g => g.Key, g => RhythmGlue.Typical([.. g.Select(x => x.Gap)])?? global);
         var glued = new List<ScanWord>(words.Count);
         foreach (var w in words)
         {
             // An operator with no usable gaps at all also uses the global median.
-            if (glued.Count > 0 && glued[^1] is var prev && prev.Op == w.Op && ShouldGlueWords(prev.Text, w.Text, w.T0 - prev.T1, line.GetValueOrDefault(w.Op, global), lex))
+            if (glued.Count > 0 && glued[^1] is var prev && prev.Op == w.Op && ShouldGlueWords(prev.Text, w.Text, w.T0 - prev.T1, typicalByOp.GetValueOrDefault(w.Op, global), lex))
                 glued[^1] = new ScanWord(prev.Text + w.Text, Math.Min(prev.Conf, w.Conf), prev.T0, w.T1, prev.Op)
                     { Classic = prev.Classic ?? w.Classic, Alts = new[] { $"{prev.Text} {w.Text}" }.Concat(prev.Alts).Take(6).ToArray() };
             else glued.Add(w);

@@ -48,7 +48,7 @@ public sealed class ScanReport
 
     /// <summary>Etykieta operatora w listingu TXT/HTML: litera A–Z, a własne nadawanie
     /// (operator 100) oznaczamy „TX".</summary>
-    public static string OpLabel(int op) => op == 100 ? "TX" : ((char)('A' + Math.Min(op, 25))).ToString();
+    public static string OpLabel(int op) => op == ScanLine.OwnOp ? "TX" : ((char)('A' + Math.Min(op, 25))).ToString();
 
     /// <summary>Własne nadawanie: runy „Tx: …" dokładane do najbliższej rozmowy (odstęp do 60 s),
     /// która rozszerza się o przedział runu; bez takiej rozmowy run tworzy nową. Słowa runu
@@ -72,9 +72,9 @@ public sealed class ScanReport
             // which OpLabel shows as "TX". Example: a run from 10 s to 14 s with four words gives
             // step 1, so the words span 10–10.95, 11–11.95, 12–12.95 and 13–13.95 s; each word
             // ends 5% of a step early.
-            var line = new ScanLine(t0, 100,
+            var line = new ScanLine(t0, ScanLine.OwnOp,
                 words.Select((w, i) => new ScanWord(
-                    w, 1, t0 + i * step, t0 + (i + 1) * step - 0.05 * step, 100)
+                    w, 1, t0 + i * step, t0 + (i + 1) * step - 0.05 * step, ScanLine.OwnOp)
                 { Classic = w }).ToList());
             // best starts at 60, so only a conversation within 60 s qualifies; because the test is
             // <=, a tie goes to the later conversation in the list.
@@ -203,7 +203,6 @@ public sealed class ScanReport
         // Czas bezwzględny (UTC) tylko, gdy znany jest początek nagrania.
         string? AbsT(double t) => r.Info.StartUtc?.AddSeconds(t).ToString("yyyy-MM-ddTHH:mm:ss.fffZ", Inv);
         const string Format = "cwdecoder-analysis/1";
-        string generator = app;
         // The creation time is the current clock, so two calls on the same result give different
         // JSON.
         string analysedAt = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", Inv);
@@ -217,7 +216,7 @@ public sealed class ScanReport
         var jdoc = new
         {
             format = Format,
-            app = generator,
+            app,
             created_utc = analysedAt,
             source = new { name = file, kind, center_hz = centerHz,
                 center_from = r.Info.CenterFrom, sample_rate = r.Info.SampleRate,
