@@ -372,7 +372,7 @@ public sealed class AppSettings
     /// start empty, and Load replaces each one with Tx.MacroColors.Normalize of the stored text.
     /// </summary>
     public string[] TxMacroTexts { get; set; } = Tx.TxMacros.Defaults.Select(d => d.Macro).ToArray();
-    public string[] TxMacroColors { get; set; } = Enumerable.Repeat("", 12).ToArray();
+    public string[] TxMacroColors { get; set; } = Enumerable.Repeat("", Tx.TxMacros.Count).ToArray();
 
     // per-mode stores
     public string[] NormalMacroNames { get; set; } = Tx.TxMacros.Defaults.Select(d => d.Fkey).ToArray();
@@ -383,10 +383,10 @@ public sealed class AppSettings
     /// defaults.
     /// </summary>
     public string[] NormalMacroTexts { get; set; } = Tx.TxMacros.Defaults.Select(d => d.Macro).ToArray();
-    public string[] NormalMacroColors { get; set; } = Enumerable.Repeat("", 12).ToArray();
+    public string[] NormalMacroColors { get; set; } = Enumerable.Repeat("", Tx.TxMacros.Count).ToArray();
     public string[] ContestMacroNames { get; set; } = Tx.TxMacros.ContestDefaults.Select(d => d.Fkey).ToArray();
     public string[] ContestMacroTexts { get; set; } = Tx.TxMacros.ContestDefaults.Select(d => d.Macro).ToArray();
-    public string[] ContestMacroColors { get; set; } = Enumerable.Repeat("", 12).ToArray();
+    public string[] ContestMacroColors { get; set; } = Enumerable.Repeat("", Tx.TxMacros.Count).ToArray();
 
     // CONTEST
     public bool ContestOn { get; private set; }
@@ -676,7 +676,7 @@ public sealed class AppSettings
         s.TxMyCountry = ini.Read("TX", "MyCountry", s.TxMyCountry);
         s.TxMyAddInfo = ini.Read("TX", "MyAddInfo", s.TxMyAddInfo);
         // per-mode sets, starting from the shipped content
-        for (int i = 0; i < 12; i++)
+        for (int i = 0; i < Tx.TxMacros.Count; i++)
         {
             // Names and texts fall back to the shipped entry at the same index, while colors fall
             // back to "" and are normalized. The TX section fills the live arrays and the CONTEST
@@ -879,7 +879,7 @@ public sealed class AppSettings
         SyncMacroStores();
         // The TX section always receives the normal store and the CONTEST section the contest
         // store, whichever mode is live. This matches the way Load reads them back.
-        for (int i = 0; i < 12; i++)
+        for (int i = 0; i < Tx.TxMacros.Count; i++)
         {
             ini.Write("TX", $"Name{i + 1}", NormalMacroNames[i]);
             ini.Write("TX", $"Macro{i + 1}", NormalMacroTexts[i]);

@@ -315,7 +315,7 @@ public sealed class HamlibKeyer : ICwKeyer, IDisposable
             // Waits until the planned duration plus _extraS, still running Tick, then gives the
             // radio up to 5 s to report receive; the result of WaitRx is not checked.
             while (sw.Elapsed.TotalSeconds < durS + _extraS) { Tick(); Thread.Sleep(20); }
-            WaitRx(5);
+            WaitRx(MaxWaitRxS);
         }
         catch (OperationCanceledException)
         {

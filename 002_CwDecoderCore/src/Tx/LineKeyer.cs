@@ -5,7 +5,7 @@
  * switches the key at each absolute mark, and then either keeps PTT up or waits the tail and drops
  * both lines. Stop, ReleasePtt and the hold timer act from other threads, so the busy flag, PTT
  * timestamp and pending edge go through Volatile or Interlocked, and ReleasePtt shares a lock with
- * Send. Each switch is measured by Cam, and Run publishes the totals as LastTiming.
+ * Send. Each switch is measured by RecordSwitch, and Run publishes the totals as LastTiming.
  */
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
@@ -218,20 +218,19 @@ public sealed class LineKeyer : ICwKeyer
                 // leaves the reason set, and the finally block drops both lines.
                 if (Stopwatch.GetTimestamp() > tPttHardOff) { why = "limit czasu nadawania"; break; }
 
-                var target2 = Stopwatch.GetTimestamp();
-                var tOT = tOff + (long)(e.OffMs * TicksPerMs);
-                Volatile.Write(ref _nextSwitch, tOT);
+                var before = Stopwatch.GetTimestamp();
+                Volatile.Write(ref _nextSwitch, tOff + (long)(e.OffMs * TicksPerMs));
                 _lines.Key(true); _down = true;
                 // before and after bracket the line call, splitting lateness from the time the
                 // line took to set.
-                Cam(true, target, target2, Stopwatch.GetTimestamp());
+                RecordSwitch(true, target, before, Stopwatch.GetTimestamp());
                 Key?.Invoke(true);
                 var tOffTarget = tOff + (long)(e.OffMs * TicksPerMs);
                 WaitUntil(tOffTarget, ct);
-                target2 = Stopwatch.GetTimestamp();
+                before = Stopwatch.GetTimestamp();
                 _down = false;
                 _lines.Key(false);
-                Cam(false, tOffTarget, target2, Stopwatch.GetTimestamp());
+                RecordSwitch(false, tOffTarget, before, Stopwatch.GetTimestamp());
                 Key?.Invoke(false);
 
                 // Progress fires once per source character, on its first element.
@@ -251,10 +250,10 @@ public sealed class LineKeyer : ICwKeyer
                     WaitUntil(tOff + (long)(CwSchedule.DurationMs(plan) * TicksPerMs), ct);
                     heldAfter = true;
                     // Zegar zwalniający przytrzymane PTT: 7 długości pierwszego elementu (najwyżej 400 ms) + 2 s.
-                    var timeout = plan.Count > 0 ? Math.Max(20, plan[0].OffMs - plan[0].OnMs) : 60;
+                    var firstMs = plan.Count > 0 ? Math.Max(20, plan[0].OffMs - plan[0].OnMs) : 60;
                     // Example: first element 60 ms gives 7 × 60 + 2000 = 2420 ms. 500 ms is capped
                     // to 400 and gives 4800 ms. An empty plan uses 60.
-                    _holdGuard = new Timer(_ => ReleasePtt(), null, (int)(7 * Math.Min(timeout, 400)) + 2000, Timeout.Infinite);
+                    _holdGuard = new Timer(_ => ReleasePtt(), null, (int)(7 * Math.Min(firstMs, 400)) + 2000, Timeout.Infinite);
                 }
                 else
                     WaitUntil(tOff + (long)((CwSchedule.DurationMs(plan) + _tailMs) * TicksPerMs), ct);
@@ -357,7 +356,7 @@ public sealed class LineKeyer : ICwKeyer
     int _worstN;
 
     // Zapisuje jedno przełączenie: spóźnienie względem znacznika i czas ustawienia linii.
-    void Cam(bool on, long target, long before, long after)
+    void RecordSwitch(bool on, long target, long before, long after)
     {
         // Counts both edges, so a full element adds two.
         _switches++;

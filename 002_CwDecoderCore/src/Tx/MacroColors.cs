@@ -18,7 +18,7 @@ public static class MacroColors
     public const double BottomFactor = 0.6;
 
     /// <summary>Kolory domyślne dwunastu makr: puste (kolor przycisku).</summary>
-    public static string[] Defaults() => Enumerable.Repeat("", 12).ToArray();
+    public static string[] Defaults() => Enumerable.Repeat("", TxMacros.Count).ToArray();
 
     /// <summary>Normalizuje zapis <c>#RRGGBB</c>; kolor spoza palety, null albo pusty daje "" (bez koloru).</summary>
     public static string Normalize(string? hex)
