@@ -246,7 +246,7 @@ public sealed partial class SettingsWindow : Window
 	// Does nothing when no page-navigation callback was set.
 	if (_goPage != null)
 	{
-	_goPage(4);
+	_goPage(PageLogbook);
 	}
 	}
 

@@ -22,7 +22,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Pub = CwDecoder.App.Engine.HelpSender;
+using HelpSender = CwDecoder.App.Engine.HelpSender;
 
 namespace CwDecoder.App;
 
@@ -153,15 +153,15 @@ public sealed partial class SettingsWindow : Window
         var pendTxt = new TextBlock { VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
         var sendNow = new Button { Content = T("helpSendNow", "Wyślij teraz") };
         var pendRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Children = { sendNow, pendTxt } };
-        sendNow.Click += (_, _) => Pub.Flush();
+        sendNow.Click += (_, _) => HelpSender.Flush();
         // Rebuilds the sent summary and the pending count from the publisher's current state. It
         // runs once while the page is built.
         void Refresh()
         {
             sentBox.Children.Clear();
-            sentBox.Children.Add(new TextBlock { Text = Pub.SentText(), TextWrapping = TextWrapping.Wrap,
+            sentBox.Children.Add(new TextBlock { Text = HelpSender.SentText(), TextWrapping = TextWrapping.Wrap,
                 FontSize = 12.5, Opacity = 0.9 });
-            int n = Pub.PendingCount();
+            int n = HelpSender.PendingCount();
             // With n = 3 the label reads "3 " followed by the pending-packages phrase, the number
             // formatted in the UI culture; with n = 0 the empty-queue text is shown instead.
             pendTxt.Text = n > 0 ? $"{n.ToString(culture)} {T("helpPendPkg", "paczek czeka w kolejce")}" : T("helpEmpty", "Kolejka czysta.");

@@ -432,7 +432,7 @@ public sealed partial class SettingsWindow : Window
         // A value that is neither empty nor a valid grid is dropped and the previous `MyGrid`
         // stays. An empty value is passed through `Maidenhead.Normalize` like a valid one.
         Row("myGrid", "Mój lokator", "Twój lokator QTH (np. KO02 albo KO02mf) — trafia do logu i pozwala policzyć odległość do rozmówcy. To samo pole jest w panelu QSO.",
-            Text(_s.MyGrid, v => { if (v.Trim().Length == 0 || Maidenhead.IsGrid(v)) _s.MyGrid = Maidenhead.Normalize(v); }, PageTxMacros), null);
+            Text(_s.MyGrid, v => { if (v.Trim().Length == 0 || Maidenhead.IsGrid(v)) _s.MyGrid = Maidenhead.Normalize(v); }, 10), null);
         Row("adifFile", "Plik ADIF", "Ścieżka względna = obok programu.",
             Text(_s.AdifFile, v => _s.AdifFile = v.Trim(), 400), null);
         _cur.Children.Add(new TextBlock { Text = T("loggers", "Programy logujące"), FontWeight = FontWeight.SemiBold, Margin = new Thickness(0, 6, 0, 0) });
@@ -457,7 +457,7 @@ public sealed partial class SettingsWindow : Window
         edited = [.. _s.LogTargets];
         rowsT = _logRows;
         // Registered here because it checks the logger targets this page edits.
-        _validate.Add(OwnKeyerTargetError);
+        _validate.Add(DuplicateTargetError);
         while (edited.Count < 3) edited.Add(new LogTarget(false, "", LogProtocol.Wsjtx, "127.0.0.1", 2237));
         for (int i = 0; i < 3; i++)
         {
@@ -792,7 +792,7 @@ public sealed partial class SettingsWindow : Window
         Row("txMyCall", "Mój znak  *", "", Text(_s.MyCall, v => _s.MyCall = v.Trim().ToUpperInvariant(), 20), null);
         // Unlike the Logbook field, this one trims before the grid check, so " KO02mf " is
         // accepted.
-        Row("txMyGrid", "Mój lokator  <GRID>", "", Text(_s.MyGrid, v => { var t = v.Trim(); if (t.Length == 0 || Maidenhead.IsGrid(t)) _s.MyGrid = Maidenhead.Normalize(t); }, PageTxMacros), null);
+        Row("txMyGrid", "Mój lokator  <GRID>", "", Text(_s.MyGrid, v => { var t = v.Trim(); if (t.Length == 0 || Maidenhead.IsGrid(t)) _s.MyGrid = Maidenhead.Normalize(t); }, 10), null);
         var tbName = Text(_s.TxMyName, v => _s.TxMyName = v, 60);
         var tbQth = Text(_s.TxMyQth, v => _s.TxMyQth = v, 60);
         var tbRig = Text(_s.TxMyRig, v => _s.TxMyRig = v, 60);
@@ -804,8 +804,7 @@ public sealed partial class SettingsWindow : Window
         // Nagłówek kolumn nad siatką makr (jeden wspólny dla wszystkich 12 wierszy, bez powtarzania na każdym przycisku).
         TextBlock Head(string key, string sv, double ui)
         {
-            var h = new TextBlock { Text = T(key, sv), FontSize = 12, Opacity = 0.7, Width = ui, Margin = new Thickness(0, 4, 0, 0), TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis };
-            return h;
+            return new TextBlock { Text = T(key, sv), FontSize = 12, Opacity = 0.7, Width = ui, Margin = new Thickness(0, 4, 0, 0), TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis };
         }
         Row("txMyName", "Imię  <NAME>", "", tbName, null);
         Row("txMyQth", "QTH  <QTH>", "", tbQth, null);
@@ -967,7 +966,7 @@ public sealed partial class SettingsWindow : Window
             Cursor = new Cursor(StandardCursorType.Hand), HorizontalAlignment = HorizontalAlignment.Left };
         // Page 4 is the Logbook page (General 0, Audio 1, Decoder 2, Rig 3, Logbook 4). `_goPage`
         // is assigned only near the end of the constructor, hence the null-conditional call.
-        logBtn.Click += (_, _) => _goPage?.Invoke(4);
+        logBtn.Click += (_, _) => _goPage?.Invoke(PageLogbook);
         _cur.Children.Add(logBtn);
 
         // Asystent AI: zestawienie ustawień.
@@ -992,17 +991,17 @@ public sealed partial class SettingsWindow : Window
         // Układ okna: lewa lista poza paskiem przewijania — pasek siada dopiero przy treści, nie przy oknie.
         page = Math.Clamp(page, 0, _pages.Count - 1);
         // The list shows only the labels; the pages are reached by the same index.
-        var navItems = _pages.Select(p => (object)p.Item1).ToList();
+        var navItems = _pages.Select(p => p.Item1).ToList();
         bool mayHelp = HelpPageUseful();
         // Index 6 is the recordings-for-training page. When it is not in use, a request for it
         // falls back to page 0.
-        if (!mayHelp && page == 6) page = 0;
+        if (!mayHelp && page == PageHelp) page = 0;
         list = new ListBox { ItemsSource = navItems, Width = 200 };
         list.SelectedIndex = page;
         // Hides the list item for index 6 instead of removing it, so every other page keeps its
-        // index and `_goPage(4)` still lands on the Logbook page.
+        // index and `_goPage(PageLogbook)` still lands on the Logbook page.
         if (!mayHelp)
-            list.ContainerPrepared += (_, e) => { if (e.Index == 6) e.Container!.IsVisible = false; };
+            list.ContainerPrepared += (_, e) => { if (e.Index == PageHelp) e.Container!.IsVisible = false; };
         _goPage = p => list.SelectedIndex = p;
         // Each page is wrapped in its own ScrollViewer once, so the scroll position is kept when
         // the user switches back and forth.
@@ -1164,7 +1163,7 @@ public sealed partial class SettingsWindow : Window
 
         // Two enabled logger targets on one address and port would both land in one program; the
         // Logbook text asks for a port per program. Reads the rows, since validation runs before apply.
-        string? OwnKeyerTargetError()
+        string? DuplicateTargetError()
         {
             var dup = rowsT.Where(x => x.On.IsChecked == true)
                 .Select(x => (Host: string.IsNullOrWhiteSpace(x.Host.Text) ? "127.0.0.1" : x.Host.Text.Trim().ToLowerInvariant(),

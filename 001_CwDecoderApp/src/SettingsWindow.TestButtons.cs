@@ -296,7 +296,7 @@ public sealed partial class SettingsWindow : Window
             string? expl = null;
             // When Send refuses, expl carries the reason and the keyer is disposed at once, so the
             // button never gets disabled.
-            if (!keyer.Send("TEST", Math.Clamp(_s.TxWpm, PageTxMacros, 40), out expl))
+            if (!keyer.Send("TEST", Math.Clamp(_s.TxWpm, 10, 40), out expl))
             {
                 keyer.Dispose(); state.Text = expl ?? ""; return;
             }

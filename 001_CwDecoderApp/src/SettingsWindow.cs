@@ -2,7 +2,7 @@
  * Reads and writes the Logbook tab's log-target rows, each a tuple of checkbox, name box, protocol
  * combo, host box and port spinner held in _logRows. LogTargetsNow builds LogTarget records from
  * the controls' current values, and SetLogTargets writes records back into them by position. Both
- * must keep the same combo-index order for protocols: 0 Wsjtx, 1 N1mm, 2 Adif. HelpPageUseful
+ * must keep the same combo-index order for protocols: 0 Wsjtx, 1 Adif, 2 DalvoBex. HelpPageUseful
  * decides from app settings and the help queue whether the Help page is listed.
  */
 using System;
