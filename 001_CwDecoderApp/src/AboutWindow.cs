@@ -1,7 +1,7 @@
 /*
  * Builds the About dialog entirely in code, as two equal columns. The column in grid column 0
  * stacks the app info, the guide buttons and a clipped credits roll that scrolls itself. The panel
- * named left sits in grid column 2 and holds the support box, the license and log buttons, an
+ * named right sits in grid column 2 and holds the support box, the license and log buttons, an
  * optional tester card and OK. The credits come first from a cached list and are replaced when an
  * async fetch returns a list. The guide and help buttons record a choice in OpenGuide or OpenHelp
  * and then close the window. The credits animation runs on per-frame callbacks and only between
@@ -75,12 +75,12 @@ public sealed class AboutWindow : Window
             // gap counts as 0.1 s and moves 1.8 px.
             double dt = last is { } prev ? Math.Clamp((t - prev).TotalSeconds, 0, 0.1) : 0;
             last = t;
-            bool once = Overflows();
+            bool overflowing = Overflows();
             // The duplicate list and the edge fade appear only while the list is too tall. A short
             // list shows once, unmasked and at rest.
-            second.IsVisible = once;
-            roll.OpacityMask = once ? mask : null;
-            if (!once)
+            second.IsVisible = overflowing;
+            roll.OpacityMask = overflowing ? mask : null;
+            if (!overflowing)
                 pos = 0;
             else if (delay > 0)
                 delay -= dt;                             // początkowa pauza, żeby oko zdążyło przeczytać pierwsze nazwiska
@@ -147,7 +147,7 @@ public sealed class AboutWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
         StackPanel p = new StackPanel { Spacing = 10 };
-        StackPanel left = new StackPanel { Spacing = 10 };
+        StackPanel right = new StackPanel { Spacing = 10 };
 
         StackPanel header = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
         try
@@ -227,7 +227,7 @@ public sealed class AboutWindow : Window
         // The help box is built but hidden. Nothing in this constructor shows it again, so it
         // takes no space.
         helpBox.IsVisible = false;
-        left.Children.Add(helpBox);
+        right.Children.Add(helpBox);
 
         TextBlock helpersHead = new TextBlock { Text = T("helpers", "Pomogli przy rozwoju (nagrania, testy):"), FontWeight = FontWeight.Medium, Margin = new Thickness(0, 14, 0, 6) };
         WrapPanel helpers = new WrapPanel { Margin = new Thickness(12, 6, 6, 0) };
@@ -286,7 +286,7 @@ public sealed class AboutWindow : Window
         supCol.Children.Add(supQr);
         supCol.Children.Add(supText);
         support.Child = supCol;
-        left.Children.Add(support);
+        right.Children.Add(support);
         Button licences = new Button { Content = T("licenses", "Licencje składników innych autorów…"), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center };
         licences.Click += async (_, _) =>
         {
@@ -295,7 +295,7 @@ public sealed class AboutWindow : Window
             if (f.Exists && TopLevel.GetTopLevel(this)?.Launcher is { } launcher)
                 await launcher.LaunchFileInfoAsync(f);
         };
-        left.Children.Add(licences);
+        right.Children.Add(licences);
         Button logs = new Button { Content = T("logsFolder", "Dziennik programu (folder LOGS)…"), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, -4, 0, 0) };
         logs.Click += async (_, _) =>
         {
@@ -305,15 +305,15 @@ public sealed class AboutWindow : Window
             if (TopLevel.GetTopLevel(this)?.Launcher is { } launcher)
                 await launcher.LaunchDirectoryInfoAsync(new DirectoryInfo(CwDecoder.Core.Settings.AppLog.Folder));
         };
-        left.Children.Add(logs);
+        right.Children.Add(logs);
         if (Environment.GetCommandLineArgs().Contains("--about-tester-demo"))       // podgląd karty bez serwera QRZ: --about-tester-demo
-            left.Children.Add(TesterCard.Build("SP0ZZZ", new CwDecoder.Core.QrzRecord("SP0ZZZ", "Jan", "Łomża", "Poland", "KO03ab") { Surname = "Kowalski", Card = true, Iso = "PL" }));
+            right.Children.Add(TesterCard.Build("SP0ZZZ", new CwDecoder.Core.QrzRecord("SP0ZZZ", "Jan", "Łomża", "Poland", "KO03ab") { Surname = "Kowalski", Card = true, Iso = "PL" }));
         else if (TesterCard.Wanted(out string testerCall))
-            left.Children.Add(TesterCard.Build(testerCall));
+            right.Children.Add(TesterCard.Build(testerCall));
         // Marked both default and cancel, so Enter and Escape both press it and close the window.
         Button ok = new Button { Content = App.Lang.G("OK", "OK"), IsDefault = true, IsCancel = true, MinWidth = 80, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 4, 0, 0) };
         ok.Click += (_, _) => Close();
-        left.Children.Add(ok);
+        right.Children.Add(ok);
         // Rows are Auto, Auto and *, so the roll gets all the height left after the info stack and
         // its heading.
         Grid leftCol = new Grid { RowDefinitions = new RowDefinitions("Auto,Auto,*") };
@@ -322,19 +322,19 @@ public sealed class AboutWindow : Window
         leftCol.Children.Add(p);
         leftCol.Children.Add(helpersHead);
         leftCol.Children.Add(roll);
-        left.VerticalAlignment = VerticalAlignment.Top;
+        right.VerticalAlignment = VerticalAlignment.Top;
         leftCol.VerticalAlignment = VerticalAlignment.Top;
-        // Example: left is 500 tall, p is 300 and the heading is 40, so the column height is
+        // Example: right is 500 tall, p is 300 and the heading is 40, so the column height is
         // max(500, 450) = 500.
-        left.SizeChanged += (_, e) => leftCol.Height = Math.Max(e.NewSize.Height, p.Bounds.Height + helpersHead.Bounds.Height + 110);   // minimalna wysokość karty — żeby rolka miała miejsce do poruszania się
-        // Starting height used until left reports its first size.
+        right.SizeChanged += (_, e) => leftCol.Height = Math.Max(e.NewSize.Height, p.Bounds.Height + helpersHead.Bounds.Height + 110);   // minimalna wysokość karty — żeby rolka miała miejsce do poruszania się
+        // Starting height used until right reports its first size.
         leftCol.Height = 420;
         // Two equal star columns with a 24-pixel gap. leftCol has no column set, so it stays in
-        // column 0, and left goes to column 2.
+        // column 0, and right goes to column 2.
         Grid grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,24,*"), Margin = new Thickness(24, 20, 24, 18) };
-        Grid.SetColumn(left, 2);
+        Grid.SetColumn(right, 2);
         grid.Children.Add(leftCol);
-        grid.Children.Add(left);
+        grid.Children.Add(right);
         Content = grid;
         // Runs last, after every localized lookup in the constructor has been made.
         App.Lang.SaveIfChanged();

@@ -497,7 +497,7 @@ internal static class Headless
         // Zero means --threads was not given. The values below then come from the core count and
         // the measurement.
         int threads = (int)(o.Num("--threads", 1, 64) ?? 0);
-        // th is the thread count for the first timing and mx the larger one. For example, 12 cores
+        // th is the thread count for the first timing and maxTh the larger one. For example, 12 cores
         // give 6 and 8.
         int th = threads > 0 ? threads : Math.Clamp(Environment.ProcessorCount / 2, 1, 8);
         int maxTh = threads > 0 ? threads : Math.Clamp(Environment.ProcessorCount - 1, 1, 8);
@@ -786,9 +786,9 @@ internal static class Headless
             // This pipeline is built on the first long file and reused for every later one, then
             // disposed once after the loop.
             Pipeline? livePipe = null;       // the live pipeline is built once, for long files
-            // words counts added contact candidates, not decoded words, and failed counts files
+            // candidates counts added contact candidates, and failed counts files
             // that raised an error.
-            int words = 0, failed = 0;
+            int candidates = 0, failed = 0;
             try
             {
                 foreach (string file in o.Files)
@@ -829,7 +829,7 @@ internal static class Headless
                             // left empty.
                             var qsos = AdifCandidates(lines, myCall ?? "", pipe.Vocabulary, gap, (freq ?? 0) * 1000);
                             foreach (Qso q in qsos) q.AppendToAdif(adif);
-                            words += qsos.Count;
+                            candidates += qsos.Count;
                         }
                     }
                     catch (UsageException) { throw; }
@@ -837,7 +837,7 @@ internal static class Headless
                 }
             }
             finally { livePipe?.Dispose(); }
-            if (adif is not null) Console.Error.WriteLine($"ADIF: {words} QSO candidates added to {Path.GetFullPath(adif)} - check them before import.");
+            if (adif is not null) Console.Error.WriteLine($"ADIF: {candidates} QSO candidates added to {Path.GetFullPath(adif)} - check them before import.");
             // One failed file is enough to make the exit code 1, even when the other files were
             // decoded.
             return failed > 0 ? 1 : 0;
@@ -1034,7 +1034,7 @@ internal static class Headless
                                 // The cut starts half a second before the conversation, but never
                                 // before 0 s, and ends one second after it.
                                 float[] aud = Channelizer.Extract(own, c.Hz, Math.Max(0, c.T0 - 0.5), c.T1 + 1, 600, 250);
-                                AnalysisWindow.WriteAudio(dest, "." + convFmt, aud, 8000);
+                                AnalysisWindow.WriteAudio(dest, "." + convFmt, aud, Channelizer.FsOut);
                             }
                             // The increment happens inside the lock, so the count stays correct
                             // across workers.

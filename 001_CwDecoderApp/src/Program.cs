@@ -23,7 +23,7 @@ internal static class Program
         // Argument „--dalvobex”: przekazywany aplikacji albo już działającej kopii.
         int ri = Array.FindIndex(args, a =>
             a.Equals("--dalvobex", StringComparison.OrdinalIgnoreCase));
-        string? rigArg = ri >= 0 && ri + 1 < args.Length ? args[ri + 1] : null;
+        string? linkArg = ri >= 0 && ri + 1 < args.Length ? args[ri + 1] : null;
         int ci = Array.FindIndex(args, a =>
             a.Equals("--dalvobex-config", StringComparison.OrdinalIgnoreCase));
         App.DalvoBexConfigArg = ci >= 0 && ci + 1 < args.Length ? args[ci + 1] : null;
@@ -49,7 +49,7 @@ internal static class Program
             if (single is null)
             {
                 bool raised = SingleInstance.SignalShow(App.DataDir, 2000,
-                    rigArg is not null ? "dalvobex=" + rigArg : null);
+                    linkArg is not null ? "dalvobex=" + linkArg : null);
                 Settings.AppLog.Init(App.DataDir);
                 Settings.AppLog.Add("program", $"druga kopia programu (PID {Environment.ProcessId}) nie startuje — " + (raised
                     ? "pierwsza już działa, jej okno przywołane"
@@ -57,7 +57,7 @@ internal static class Program
                 return 0;
             }
             App.Single = single;
-            App.DalvoBexArg = rigArg;
+            App.DalvoBexArg = linkArg;
             return BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
         }
         finally { single?.Dispose(); }

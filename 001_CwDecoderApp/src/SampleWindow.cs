@@ -69,8 +69,7 @@ public sealed class SampleWindow : Window
         var stack = new StackPanel { Spacing = 4 };
         if (_plan is { Why: null } p)
         {
-            var ts = TimeSpan.FromSeconds(p.AudioS);
-            var len = ts.ToString(p.AudioS >= 3600 ? @"h\:mm\:ss" : @"m\:ss", ci);
+            var len = TimeSpan.FromSeconds(p.AudioS).ToString(p.AudioS >= 3600 ? @"h\:mm\:ss" : @"m\:ss", ci);
             var mb = p.AudioS * 8000 * 2 * 0.55 / (1024 * 1024);
             stack.Children.Add(new TextBlock { TextWrapping = TextWrapping.Wrap, FontWeight = FontWeight.Medium,
                 Text = Tn("what", "Do wysłania: # dźwięku (kawałków: #) · poprawionych słów: # z # · ok. # MB", len, $"{p.Segs.Count}", $"{p.Corrections}", $"{p.Words}", mb.ToString("0.0", ci)) });
@@ -246,7 +245,7 @@ public sealed class SampleWindow : Window
             GateKind.Ok => _noFix.IsChecked == true ? T("noFixOk", "Wyślesz bez poprawek — dziękujemy, przyjrzymy się temu fragmentowi.") : "",
             GateKind.NeedTags => T("gateTags", "Zaznacz „Co słychać?” albo napisz, co jest ciekawego w tym fragmencie."),
             GateKind.DayLimit when _noFix.IsChecked == true =>
-                Tn("gateNoFixDay", "Limit wysyłek bez poprawek: # na dobę — następna za # godz.", $"{5}", $"{Math.Max(1, (int)Math.Ceiling(_gate.Wait.TotalHours))}"),
+                Tn("gateNoFixDay", "Limit wysyłek bez poprawek: # na dobę — następna za # godz.", $"{SampleGate.NoFixPerDay}", $"{Math.Max(1, (int)Math.Ceiling(_gate.Wait.TotalHours))}"),
             GateKind.FewCorrections => Tn("gateFix", "Poprawione słowa: najmniej # (kliknij słowo w tekście, by je poprawić) — próbki bez poprawek mało uczą.", $"{lim.MinCorrections}"),
             GateKind.TooShort => Tn("gateShort", "Za mało dźwięku z tekstem — najmniej # s.", lim.MinAudioS.ToString("0", ci)),
             GateKind.FewWords => Tn("gateWords", "Za mało odczytanych słów — najmniej #.", $"{lim.MinWords}"),

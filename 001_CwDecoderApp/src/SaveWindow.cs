@@ -97,17 +97,17 @@ public sealed class SaveWindow : Window
         var range = new StackPanel { Spacing = 4, Margin = new Thickness(26, 0, 0, 0) };
         // The conversation range can be picked only while some of its audio remains.
         _conv = new RadioButton { GroupName = "range", IsEnabled = o.ConvAudioS != null };
-        var convWhy = T("conv", "tej rozmowy");
+        var convLabel = T("conv", "tej rozmowy");
         // The length is appended only when the audio is complete; partial audio shows both lengths
         // in the note instead.
-        if (o.ConvAudioS is double rs && !o.ConvPartial) convWhy += "   " + Dur(rs);
+        if (o.ConvAudioS is double rs && !o.ConvPartial) convLabel += "   " + Dur(rs);
         // Partial audio compares audio length with conversation length. Missing audio explains
         // whether it is gone or there is no text to count from. Complete audio leaves the note
         // empty, which hides it.
-        var convWhen = o.ConvAudioS is double c ? (o.ConvPartial ? string.Format(T("convPart", "Dźwięk nagrania ({0}) krótszy od rozmowy ({1})"), Dur(c), Dur(o.ConvTextS)) : "")
+        var convNote = o.ConvAudioS is double c ? (o.ConvPartial ? string.Format(T("convPart", "Dźwięk nagrania ({0}) krótszy od rozmowy ({1})"), Dur(c), Dur(o.ConvTextS)) : "")
             : (o.HasText ? T("convGone", "dźwięku tej rozmowy już nie ma") : T("convNone", "nie ma tekstu, od którego liczyć"));
-        _conv.Content = new StackPanel { Children = { new TextBlock { Text = convWhy, TextWrapping = TextWrapping.Wrap },
-            new TextBlock { Text = convWhen, TextWrapping = TextWrapping.Wrap, FontSize = 12, Opacity = 0.7, IsVisible = convWhen.Length > 0 } } };
+        _conv.Content = new StackPanel { Children = { new TextBlock { Text = convLabel, TextWrapping = TextWrapping.Wrap },
+            new TextBlock { Text = convNote, TextWrapping = TextWrapping.Wrap, FontSize = 12, Opacity = 0.7, IsVisible = convNote.Length > 0 } } };
         range.Children.Add(_conv);
 
         // Created in both branches so Check can always set its state, but it is placed in the
@@ -171,13 +171,13 @@ public sealed class SaveWindow : Window
         void Check(object? a, RoutedEventArgs _)
         {
             bool useAudio = _audio.IsChecked == true;
-            bool cooa = _conv.IsChecked == true;
+            bool useConv = _conv.IsChecked == true;
             // Disabling the range panel disables both range radios but leaves their checked state
             // as it was.
             _flac.IsEnabled = _wav.IsEnabled = range.IsEnabled = useAudio;
             _min.IsEnabled = useAudio && _last.IsChecked == true;
             // Save needs text, or audio together with one of the two range radios checked.
-            _save.IsEnabled = _text.IsChecked == true || (useAudio && (cooa || _last.IsChecked == true));
+            _save.IsEnabled = _text.IsChecked == true || (useAudio && (useConv || _last.IsChecked == true));
         }
 
         // Radios sharing a group raise the change event both when checked and when unchecked, so

@@ -344,7 +344,7 @@ public sealed class TxTestWindow : Window
             : string.Format(CultureInfo.CurrentUICulture,
               T("hintBand2", "Sugerowane pasmo o tej porze: {2} (ok. {0} km od KO13ae, na trasie {1})."),
                 Math.Round(s.Value.Km / 10) * 10, s.Value.Night ? T("night", "noc") : T("day", "dzień"), s.Value.Band);
-        var km = Maidenhead.Distance(_grid, "KO13ae")?.Km;
+        var km = Maidenhead.Distance(_grid, TxTestCheck.SydanixGrid)?.Km;
         // The pattern is false when the distance is null, for example without a valid locator, so
         // the near text is shown then.
         bool far = km is > 500;

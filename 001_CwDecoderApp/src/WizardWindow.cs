@@ -52,7 +52,7 @@ public sealed class WizardWindow : Window
     /// </summary>
     private int _i;
 
-    private static string T(string key, string def) => App.Lang.Get("WizardWindow", key, def);
+    private static string T(string key, string def) => App.Lang.Get(Sect, key, def);
 
     public WizardWindow(WizardContext ctx)
     {
