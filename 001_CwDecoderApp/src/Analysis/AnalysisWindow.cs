@@ -97,21 +97,21 @@ public sealed class AnalysisWindow : Window
         if (_res is null || _req is null) return null;
         string acc = _req.Accuracy == AnalysisAccuracy.Fast ? "fast" : "full";
         var toSave = _info is not null ? _res with { Info = _info } : _res;
-        string png = Path.Combine(dir, $"okno_{n}.json");
-        File.WriteAllText(png, ScanReport.Json(toSave, _req.Path, "CW Decoder " + AppInfo.Version, acc,
+        string statePath = Path.Combine(dir, $"okno_{n}.json");
+        File.WriteAllText(statePath, ScanReport.Json(toSave, _req.Path, "CW Decoder " + AppInfo.Version, acc,
             _req.LoHz, _req.HiHz), new UTF8Encoding(false));
-        File.WriteAllText(png + ".path", _req.Path, new UTF8Encoding(false));
-        return png;
+        File.WriteAllText(statePath + ".path", _req.Path, new UTF8Encoding(false));
+        return statePath;
     }
 
     /// <summary>Odtwarza okno z pliku zapisanego przez SaveState; gdy się nie da, otwiera dialog z tym nagraniem.</summary>
-    private void LoadRestore((string Png, string Path) st)
+    private void LoadRestore((string StateFile, string Path) st)
     {
         // Any failure, whether an unreadable or missing JSON file or a format error, is logged and
         // falls back to the open dialog for the same recording.
         try
         {
-            var (res, acc, lo, hi) = ScanReport.FromJson(File.ReadAllText(st.Png));
+            var (res, acc, lo, hi) = ScanReport.FromJson(File.ReadAllText(st.StateFile));
             // The request is rebuilt from the saved report. The center frequency is set only for
             // IQ recordings, and full power is off because the restored window does no new scan.
             _req = new AnalysisRequest(st.Path, res.Info.IsIq ? res.Info.CenterHz : null, res.Info.StartUtc, lo, hi,
@@ -158,7 +158,7 @@ public sealed class AnalysisWindow : Window
     /// <summary>Test: analiza od razu po otwarciu, potem wybór rozmowy, zrzut ekranu i zamknięcie.</summary>
     public (AnalysisRequest Req, string? Shot, int Pick)? Auto { get; init; }
     /// <summary>Stan zapisany przez SaveState (plik JSON, ścieżka nagrania): odtwarzany po starcie.</summary>
-    public (string Png, string Path)? Restore { get; init; }
+    public (string StateFile, string Path)? Restore { get; init; }
 
     /// <summary>
     /// Used for automated runs. It analyses the request and picks a conversation; index 0 is left
@@ -661,7 +661,7 @@ public sealed class AnalysisWindow : Window
                 float[] x;
                 using (var iq = IqFile.Open(src, centerHz: center))
                     x = Channelizer.Extract(iq, c.Hz, Math.Max(0, c.T0 - 0.5), c.T1 + 1, 600, 250);
-                WriteAudio(path, ext, x, 8000);
+                WriteAudio(path, ext, x, Channelizer.FsOut);
             });
             _status.Text = T("savedTo", "Zapisano:") + " " + path;
         }
@@ -748,7 +748,7 @@ public sealed class AnalysisWindow : Window
         {
             try
             {
-                const int sps = 8000;
+                const int sps = Channelizer.FsOut;
                 // Blocks of 400 samples, or 50 ms at 8 kHz.
                 int step = sps / 20;
                 float gain = 0;                       // jedno wzmocnienie na cały odsłuch, zmniejszane tylko przy przesterowaniu

@@ -146,10 +146,10 @@ public sealed class ConversationMap : Control
         // The zero-width default rectangle is skipped by the drawing and labelling passes.
         if (s < 0) return default;
         double x = XOf(s, c.Hz);
-        double halfTime = _info!.IsIq ? 120 : 30;    // nominal signal width, Hz
+        double widthHz = _info!.IsIq ? 120 : 30;    // nominal signal width, Hz
         // Boxes stay between 8 and 24 px wide whatever the zoom, and at least 4 px tall so short
         // conversations stay visible.
-        double w = Math.Clamp(halfTime * _zoom * Scale, 8, 24);
+        double w = Math.Clamp(widthHz * _zoom * Scale, 8, 24);
         double y0 = YOf(c.T0), y1 = Math.Max(y0 + 4, YOf(c.T1));
         return new Rect(x - w / 2, y0, w, y1 - y0);
     }

@@ -544,24 +544,23 @@ public sealed class DeepAiConfigWindow : Window
         });
         sp.Children.Add(box);
         sp.Children.Add(restore);
-        Control page = sp;
         // Only the Explain page gets the two style presets. Exactly one starts checked: bold when
         // the trimmed text equals the bold preset, careful otherwise, including for custom text.
-        if (k == DeepAi.Kind.Explain && page is StackPanel spe)
+        if (k == DeepAi.Kind.Explain)
         {
             var careful = new RadioButton
             {
                 GroupName = "explainKind",
                 Content = T("cfgExplainCareful", "Ostrożna — tylko to, co wynika z liter; nieczytelne nazywa nieczytelnym"),
                 IsChecked = (box.Text ?? "").Trim() !=
-                    "You are helping a listener who is not a radio amateur understand a Morse code (CW) conversation that a decoder program transcribed from the air. Input: each line is 'time speaker: text' (speaker letters are the decoder's guess); words in [brackets] are uncertain, {a|b} lists other readings; the decoder makes mistakes (split words, letters one Morse element off, lost letters).\nWrite in {LANGUAGE}, in plain everyday words, like a friend who knows both radio and how people talk:\n1. A short summary (2-4 sentences): who calls whom (callsigns, and the country if the callsign prefix makes it clear), what the conversation is about and how it ends.\n2. Then the conversation turn by turn in plain language. Explain ham abbreviations and Q-codes in passing the first time they appear (e.g. QTH = location, 73 = best regards).\nWhere the text is garbled, do try to work out what was most likely said from the context of the whole conversation (topics, jokes, what the other station answers, typical small talk), and say it — but always mark such a guess clearly, e.g. '(probably: …)' written in {LANGUAGE}, so the reader can tell guesses from what was actually read. Never guess callsigns, names, numbers or reports. No markdown, no tables, no headings with # signs; plain paragraphs and short lines.".Trim(),
+                    DeepAi.ExplainBoldInstructions.Trim(),
             };
             var boldRb = new RadioButton
             {
                 GroupName = "explainKind",
                 Content = T("cfgExplainBold", "Śmiała — dopowiada z kontekstu, co pewnie powiedziano, zawsze z dopiskiem „(prawdopodobnie: …)”"),
                 IsChecked = (box.Text ?? "").Trim() ==
-                    "You are helping a listener who is not a radio amateur understand a Morse code (CW) conversation that a decoder program transcribed from the air. Input: each line is 'time speaker: text' (speaker letters are the decoder's guess); words in [brackets] are uncertain, {a|b} lists other readings; the decoder makes mistakes (split words, letters one Morse element off, lost letters).\nWrite in {LANGUAGE}, in plain everyday words, like a friend who knows both radio and how people talk:\n1. A short summary (2-4 sentences): who calls whom (callsigns, and the country if the callsign prefix makes it clear), what the conversation is about and how it ends.\n2. Then the conversation turn by turn in plain language. Explain ham abbreviations and Q-codes in passing the first time they appear (e.g. QTH = location, 73 = best regards).\nWhere the text is garbled, do try to work out what was most likely said from the context of the whole conversation (topics, jokes, what the other station answers, typical small talk), and say it — but always mark such a guess clearly, e.g. '(probably: …)' written in {LANGUAGE}, so the reader can tell guesses from what was actually read. Never guess callsigns, names, numbers or reports. No markdown, no tables, no headings with # signs; plain paragraphs and short lines.".Trim(),
+                    DeepAi.ExplainBoldInstructions.Trim(),
             };
             // The handlers are added after IsChecked was set in the initializers, so building the
             // page does not overwrite the text already in the editor. Later, choosing a style
@@ -569,22 +568,22 @@ public sealed class DeepAiConfigWindow : Window
             careful.IsCheckedChanged += (_, _) =>
             {
                 if (careful.IsChecked == true)
-                    box.Text = "You are helping a listener who is not a radio amateur understand a Morse code (CW) conversation that a decoder program transcribed from the air. Input: each line is 'time speaker: text' (speaker letters are the decoder's guess); words in [brackets] are uncertain, {a|b} lists other readings; the decoder makes mistakes (split words, letters one Morse element off).\nWrite in {LANGUAGE}, in plain everyday words:\n1. A short summary (2-4 sentences): who calls whom (callsigns, and the country if the callsign prefix makes it clear), what the conversation is (a chat, a contest exchange, a CQ call, a bulletin…) and how it ends.\n2. Then the conversation turn by turn in plain language: what each station says — signal report, name, location, equipment, weather, plans, jokes. Explain ham abbreviations and Q-codes in passing the first time they appear (e.g. QTH = location, RST 599 = perfect signal, 73 = best regards, TNX = thanks).\nDo not invent facts that are not in the text; where a part is unreadable, say so briefly. No markdown, no tables, no headings with # signs; plain paragraphs and short lines.";
+                    box.Text = DeepAi.ExplainInstructions;
             };
             boldRb.IsCheckedChanged += (_, _) =>
             {
                 if (boldRb.IsChecked == true)
-                    box.Text = "You are helping a listener who is not a radio amateur understand a Morse code (CW) conversation that a decoder program transcribed from the air. Input: each line is 'time speaker: text' (speaker letters are the decoder's guess); words in [brackets] are uncertain, {a|b} lists other readings; the decoder makes mistakes (split words, letters one Morse element off, lost letters).\nWrite in {LANGUAGE}, in plain everyday words, like a friend who knows both radio and how people talk:\n1. A short summary (2-4 sentences): who calls whom (callsigns, and the country if the callsign prefix makes it clear), what the conversation is about and how it ends.\n2. Then the conversation turn by turn in plain language. Explain ham abbreviations and Q-codes in passing the first time they appear (e.g. QTH = location, 73 = best regards).\nWhere the text is garbled, do try to work out what was most likely said from the context of the whole conversation (topics, jokes, what the other station answers, typical small talk), and say it — but always mark such a guess clearly, e.g. '(probably: …)' written in {LANGUAGE}, so the reader can tell guesses from what was actually read. Never guess callsigns, names, numbers or reports. No markdown, no tables, no headings with # signs; plain paragraphs and short lines.";
+                    box.Text = DeepAi.ExplainBoldInstructions;
             };
             restore.Click += (_, _) => box.Text = boldRb.IsChecked == true
-                ? "You are helping a listener who is not a radio amateur understand a Morse code (CW) conversation that a decoder program transcribed from the air. Input: each line is 'time speaker: text' (speaker letters are the decoder's guess); words in [brackets] are uncertain, {a|b} lists other readings; the decoder makes mistakes (split words, letters one Morse element off, lost letters).\nWrite in {LANGUAGE}, in plain everyday words, like a friend who knows both radio and how people talk:\n1. A short summary (2-4 sentences): who calls whom (callsigns, and the country if the callsign prefix makes it clear), what the conversation is about and how it ends.\n2. Then the conversation turn by turn in plain language. Explain ham abbreviations and Q-codes in passing the first time they appear (e.g. QTH = location, 73 = best regards).\nWhere the text is garbled, do try to work out what was most likely said from the context of the whole conversation (topics, jokes, what the other station answers, typical small talk), and say it — but always mark such a guess clearly, e.g. '(probably: …)' written in {LANGUAGE}, so the reader can tell guesses from what was actually read. Never guess callsigns, names, numbers or reports. No markdown, no tables, no headings with # signs; plain paragraphs and short lines."
-                : "You are helping a listener who is not a radio amateur understand a Morse code (CW) conversation that a decoder program transcribed from the air. Input: each line is 'time speaker: text' (speaker letters are the decoder's guess); words in [brackets] are uncertain, {a|b} lists other readings; the decoder makes mistakes (split words, letters one Morse element off).\nWrite in {LANGUAGE}, in plain everyday words:\n1. A short summary (2-4 sentences): who calls whom (callsigns, and the country if the callsign prefix makes it clear), what the conversation is (a chat, a contest exchange, a CQ call, a bulletin…) and how it ends.\n2. Then the conversation turn by turn in plain language: what each station says — signal report, name, location, equipment, weather, plans, jokes. Explain ham abbreviations and Q-codes in passing the first time they appear (e.g. QTH = location, RST 599 = perfect signal, 73 = best regards, TNX = thanks).\nDo not invent facts that are not in the text; where a part is unreadable, say so briefly. No markdown, no tables, no headings with # signs; plain paragraphs and short lines.";
+                ? DeepAi.ExplainBoldInstructions
+                : DeepAi.ExplainInstructions;
             // Index 2 places the radio buttons right after the heading and the description, before
             // the warning and the editor.
-            spe.Children.Insert(2, careful);
-            spe.Children.Insert(3, boldRb);
+            sp.Children.Insert(2, careful);
+            sp.Children.Insert(3, boldRb);
         }
-        return page;
+        return sp;
     }
 
     /// <summary>

@@ -31,7 +31,7 @@ using CwDecoder.Core.Settings;
 namespace CwDecoder.App.Analysis;
 
 /// <summary>Okno „Dokładna analiza": pełny odczyt programu i opcjonalne pytanie do AI. AI nie
-/// czyta sygnału — dostaje tekst odczytu programu i poprawia ewidentne pomyłki (PLAN §9.4).</summary>
+/// czyta sygnału — dostaje tekst odczytu programu i poprawia ewidentne pomyłki.</summary>
 public sealed class DeepWindow : Window
 {
     /// <summary>
@@ -93,7 +93,7 @@ public sealed class DeepWindow : Window
     /// </summary>
     readonly CancellationTokenSource _cts = new();
 
-    // nakładka postępu — rozmowy liczą się dziesiątki sekund (PLAN §9.4)
+    // nakładka postępu — rozmowy liczą się dziesiątki sekund
     readonly Border _overlay;
     readonly TextBlock _ovTitle, _ovText;
     readonly ProgressBar _ovBar;
@@ -106,7 +106,7 @@ public sealed class DeepWindow : Window
     /// <summary>
     /// Null until a reading exists; RunAi, Lines and ShowAiButtons all check it.
     /// </summary>
-    List<ScanWord>? _words;        // odczyt użyty w analizie (skorygowany operator, PLAN §9.7.1)
+    List<ScanWord>? _words;        // odczyt użyty w analizie (skorygowany operator)
     string? _fixText, _explainText;
     /// <summary>
     /// True while an AI request runs; it blocks a second RunAi and counts as "panel in use" in
@@ -317,7 +317,7 @@ public sealed class DeepWindow : Window
         cancel.Click += (_, _) => _ovCancel?.Invoke();
         // A dark layer with alpha 170 of 255 covers the whole window and takes clicks meant for
         // the controls beneath while visible.
-        var overlay = new Border
+        _overlay = new Border
         {
             Background = new SolidColorBrush(Color.FromArgb(170, 10, 10, 12)),
             IsVisible = false,
@@ -338,7 +338,6 @@ public sealed class DeepWindow : Window
                 },
             },
         };
-        _overlay = overlay;
 
         // The overlay is added after the main layout in the same Panel cell, so it draws on top of
         // it.
@@ -569,8 +568,8 @@ public sealed class DeepWindow : Window
                 {
                     // When tips are on and Abbrev knows the word, its explanation goes above the
                     // confidence lines.
-                    var fallback = Abbrev.Explain(w.Text);
-                    if (fallback != null) tip = fallback + "\n" + tip;
+                    var explanation = Abbrev.Explain(w.Text);
+                    if (explanation != null) tip = explanation + "\n" + tip;
                 }
                 ToolTip.SetTip(tb, tip);
                 wp.Children.Add(tb);
@@ -638,8 +637,8 @@ public sealed class DeepWindow : Window
             {
                 // A Fix answer is split into its main text and an optional translation; a new
                 // answer always opens on the original tab.
-                var (ru, tr) = DeepAi.SplitBlocks(raw);
-                _fixText = ru;
+                var (orig, tr) = DeepAi.SplitBlocks(raw);
+                _fixText = orig;
                 _fixTr = tr;
                 _showTr = false;   // nowy wynik — najpierw oryginał
             }
@@ -738,7 +737,7 @@ public sealed class DeepWindow : Window
         await dlg.ShowDialog(this);
         if (result)
         {
-            // „Nie pytaj więcej" — trwałe od pierwszego wysłania (PLAN §9.4)
+            // „Nie pytaj więcej" — trwałe od pierwszego wysłania
             if (never.IsChecked == true) { App.Settings.DeepAiAsked = true; try { App.Settings.Save(); } catch { } }
         }
         return result;
@@ -782,13 +781,13 @@ public sealed class DeepWindow : Window
         {
             // The name comes from the conversation when recording info exists, otherwise from the
             // local date and minute.
-            var conv = _req != null && _info != null && _conv != null
+            var suggestedName = _req != null && _info != null && _conv != null
                 ? ScanReport.ConvName(_info, _conv, _req.Path) + "_dokladna.txt"
                 : $"rozmowa_AI_{DateTime.Now:yyyyMMdd_HHmm}.txt";
             var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
             {
                 Title = T("save", "Zapisz jako tekst…").TrimEnd('…'),
-                SuggestedFileName = conv,
+                SuggestedFileName = suggestedName,
                 DefaultExtension = "txt",
                 FileTypeChoices = [new FilePickerFileType("TXT") { Patterns = ["*.txt"] }],
             });
