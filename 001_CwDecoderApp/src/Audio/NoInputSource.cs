@@ -9,7 +9,7 @@ using System.Diagnostics;
 using System.Threading;
 using CwDecoder.Core;
 
-/// <summary>Tryb bez wejścia (REQ-INP-9b): zamiast audio źródło podaje ciszę, 8 kHz w paczkach po 20 ms.</summary>
+/// <summary>Tryb bez wejścia: zamiast audio źródło podaje ciszę, 8 kHz w paczkach po 20 ms.</summary>
 public sealed class NoInputSource : IAudioSource, IDisposable
 {
     /// <summary>Id urządzenia dla trybu bez wejścia: `none:`.</summary>

@@ -57,7 +57,7 @@ public static class OmniRigCom
                     if (t == null) return null;
                     _engine = Activator.CreateInstance(t)!;
                 }
-                dynamic engine = (dynamic)_engine;
+                dynamic engine = _engine;
                 // Any rigNo other than 2 selects Rig1, so 0 or 3 both give RIG1.
                 return new Port(rigNo == 2 ? engine.Rig2 : engine.Rig1);
             }

@@ -78,14 +78,14 @@ public sealed class MacroPanel : Panel
             : available.Width;
         // One gap is added back because every pitch includes a trailing gap that the last column
         // does not need.
-        double cols = width - MW - MG + FGap;
+        double gridWidth = width - MW - MG + FGap;
         double minPitch = (Compact ? MinCompact : Math.Min(MaxButton, MinRatio * natural)) + FGap;
         int rows = _maxRows;
         for (int r = 1; r < _maxRows; r++)
-            if (cols / ((n + r - 1) / r) >= minPitch + (r < _rows ? 8 : 0)) { rows = r; break; }
+            if (gridWidth / ((n + r - 1) / r) >= minPitch + (r < _rows ? 8 : 0)) { rows = r; break; }
         _rows = rows;
         _cols = (n + rows - 1) / rows;
-        _pitch = Math.Max(1, Math.Min(MaxButton + FGap, cols / _cols));
+        _pitch = Math.Max(1, Math.Min(MaxButton + FGap, gridWidth / _cols));
         _rowH = 0;
         foreach (var c in fs)
         {

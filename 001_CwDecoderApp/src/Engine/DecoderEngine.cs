@@ -708,7 +708,7 @@ public sealed class DecoderEngine : IDisposable
             // audio during shutdown.
             _source.Samples -= OnSamples;              // no events after stop
             _source.Stopped -= OnStopped;
-            _source.Stop(); ((IDisposable)_source).Dispose(); _source = null;
+            _source.Stop(); _source.Dispose(); _source = null;
         }
         _stop = true;
         // Both waits are released at once, so the threads see the stop flag without waiting out

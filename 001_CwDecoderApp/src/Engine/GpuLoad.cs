@@ -30,8 +30,7 @@ internal static partial class GpuLoad
     {
         // The nvidia-smi figure is for the whole device and so includes this process; the own-PID
         // filter only affects the WMI fallback.
-        var smi = NvidiaSmi();
-        return smi ?? OthersPercent(ownPids);
+        return NvidiaSmi() ?? OthersPercent(ownPids);
     }
 
     /// <summary>
@@ -99,10 +98,10 @@ internal static partial class GpuLoad
         try
         {
             // pierwsze zapytanie inicjuje licznik, następny odczyt po sekundzie będzie miał wartość
-            using (var _ = new ManagementObjectSearcher(
+            using (var warmup = new ManagementObjectSearcher(
                        "SELECT Name, UtilizationPercentage FROM Win32_PerfFormattedData_GPUPerformanceCounters_GPUEngine"))
             {
-                _.Get().Dispose();
+                warmup.Get().Dispose();
             }
 
             Thread.Sleep(1000);
