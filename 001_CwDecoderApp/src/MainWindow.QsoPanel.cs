@@ -31,7 +31,7 @@ namespace CwDecoder.App
             txMyCall.Text = App.Settings.MyCall;
             chAdif.IsChecked = App.Settings.AdifEnabled;
             chUdp.IsChecked = App.Settings.UdpEnabled;
-            // 0.6: po ręcznej korekcie pole nie jest już ruszane przez ekstrakcję
+            // po ręcznej korekcie pole nie jest już ruszane przez ekstrakcję
             foreach (var tb in QsoBoxes.Append(txComment).Append(txRstSent))
                 // TextChanging runs at once, while `_filling` is still set; TextChanged is posted later.
                 tb.TextChanging += (_, _) =>
@@ -39,9 +39,9 @@ namespace CwDecoder.App
                     // Changes made by the code itself run inside `_filling` and never count as
                     // user edits.
                     if (_filling) return;
-                    // 1.3: ręczna korekta (zmiana tekstu po tym, gdy zapisaliśmy OSTATNIĄ tę wartość)
+                    // ręczna korekta (zmiana tekstu po tym, gdy zapisaliśmy OSTATNIĄ tę wartość)
                     if (_autoValue.TryGetValue(tb, out var last) && last == (tb.Text ?? "")) return;
-                    // 1.4: pusty Rprt sent startuje domyślnym 599 — to nie jest ręczna korekta
+                    // pusty Rprt sent startuje domyślnym 599 — to nie jest ręczna korekta
                     if (tb == txRstSent && tb.Text == "599") return;
                     // A box in `_userEdited` is skipped by FillQso, AddRepeats and PickCall until
                     // NewQso clears the set. It also stops counting as filled from QRZ.
@@ -51,7 +51,7 @@ namespace CwDecoder.App
                 };
             // The call sign is stored trimmed and upper-cased, so " sp5abc" is saved as "SP5ABC".
             txMyCall.TextChanged += (_, _) => App.Settings.MyCall = (txMyCall.Text ?? "").Trim().ToUpperInvariant();
-            txMyGrid.Text = App.Settings.MyGrid;                    // 1.1: jedno źródło — także panel QRZ
+            txMyGrid.Text = App.Settings.MyGrid;                    // jedno źródło — także panel QRZ
             txMyGrid.TextChanged += (_, _) =>
             {
                 var g = (txMyGrid.Text ?? "").Trim();
@@ -74,7 +74,7 @@ namespace CwDecoder.App
             ShowTargets();
         }
 
-        /// <summary>1.3: podpowiedź pod „Wyślij do...” = to, gdzie naprawdę trafi QSO.</summary>
+        /// <summary>Podpowiedź pod „Wyślij do...” = to, gdzie naprawdę trafi QSO.</summary>
         private void ShowTargets()
         {
             // Only enabled targets that have a name are counted. The checkbox label shows the
@@ -95,7 +95,7 @@ namespace CwDecoder.App
             // Distance returns null when it cannot use the two locators. The label is then hidden
             // and keeps its old text.
             var d = Maidenhead.Distance(App.Settings.MyGrid, (txGrid.Text ?? "").Trim());
-            // 1.1: zawody mają własną podpowiedź (nr stacji + km); km w panelu byłoby sprzeczne
+            // zawody mają własną podpowiedź (nr stacji + km); km w panelu byłoby sprzeczne
             tbDistance.IsVisible = d != null && !ContestOn;
             if (d != null) tbDistance.Text = $"{d.Value.Km:0} km · {T("bearing", "azymut")} {d.Value.Bearing:0}°";
         }
@@ -120,11 +120,11 @@ namespace CwDecoder.App
                 tb.ClearValue(Avalonia.Controls.Primitives.TemplatedControl.BorderBrushProperty);
             }
             txRstSent.Text = "599";
-            // 1.2: w zawodach RST wymiany jest stały (59 / 599), nie uczymy go ze złego tonu
+            // w zawodach RST wymiany jest stały (59 / 599), nie uczymy go ze złego tonu
             if (ContestOn) txRstRcvd.Text = "599";
             _filling = false;
             tbQsoStatus.Text = "";
-            ContestNewQso();                                // 1.6: Srx, log zawodowy, trwający CQ, focus na znak
+            ContestNewQso();                                // Srx, log zawodowy, trwający CQ, focus na znak
             // Without this reset, AddRepeats would treat an old repeat-filled call as its own and
             // could overwrite the new one.
             _repeatFilled = false;
@@ -138,7 +138,7 @@ namespace CwDecoder.App
             ShowRepeats();
         }
 
-        /// <summary>1.6: wybór znaku z listy podpowiedzi — głównej lub „Znaki w tekście”. Pola wypełnione
+        /// <summary>Wybór znaku z listy podpowiedzi — głównej lub „Znaki w tekście”. Pola wypełnione
         /// dla poprzedniego znaku (z QRZ albo z ekstrakcji) są czyszczone, znak trafia do pola jako jawny wybór.</summary>
         private void PickCall(string call)
         {
@@ -226,10 +226,10 @@ namespace CwDecoder.App
             wpRepeats.Children.Clear();
             // Runner calls are always shown. Other calls are cut to three unless the user expanded
             // the list.
-            var all = _textCalls.Where(c => !c.Runner).ToList();
+            var others = _textCalls.Where(c => !c.Runner).ToList();
             var runners = _textCalls.Where(c => c.Runner);
-            // pasek pokazuje do 3 chipów spoza stacji prowadzącej; reszta za licznikiem „+N” (0.5)
-            var shown = runners.Concat(_chipsAll ? all : all.Take(3)).ToList();
+            // pasek pokazuje do 3 chipów spoza stacji prowadzącej; reszta za licznikiem „+N”
+            var shown = runners.Concat(_chipsAll ? others : others.Take(3)).ToList();
             foreach (var c in shown)
             {
                 var b = ChipButton(c.Runner ? c.Call + " ★" : c.Call,
@@ -238,14 +238,14 @@ namespace CwDecoder.App
                     : c.Why == "RST" ? T("chipRst", "dostała raport (znak przed 5NN / 599)") : T("chipTxt", "znak w tekście"));
                 // The call is copied to a local so each chip's click handler picks its own call.
                 var call = c.Call;
-                b.Click += (_, _) => PickCall(call);            // 1.6
+                b.Click += (_, _) => PickCall(call);
                 wpRepeats.Children.Add(b);
             }
             // The toggle appears only when there are more than three non-runner calls. Its label
             // shows "+N" for the hidden count, or "−" when the list is expanded.
-            if (all.Count > 3)                                  // reszta znaków: „pokaż wszystkie”
+            if (others.Count > 3)                                  // reszta znaków: „pokaż wszystkie”
             {
-                var more = new Button { Content = _chipsAll ? "−" : $"+{all.Count - 3}", FontSize = 12, Padding = new Avalonia.Thickness(6, 1), Margin = new Avalonia.Thickness(0, 0, 4, 4) };
+                var more = new Button { Content = _chipsAll ? "−" : $"+{others.Count - 3}", FontSize = 12, Padding = new Avalonia.Thickness(6, 1), Margin = new Avalonia.Thickness(0, 0, 4, 4) };
                 ToolTip.SetTip(more, _chipsAll ? T("chipLess", "pokaż mniej") : T("chipMore", "pokaż wszystkie znaki z tekstu"));
                 more.Click += (_, _) => { _chipsAll = !_chipsAll; ShowRepeats(); };
                 wpRepeats.Children.Add(more);
@@ -258,7 +258,7 @@ namespace CwDecoder.App
                 var b = ChipButton(g.Strong ? g.Text : g.Text + "?",
                     (g.Strong ? T("repStrong", "pewny") : T("repWeak", "możliwy — sprawdź")) + $" · {T("repSupport", "odczyt z miejsc / nałożeń")}: {g.N} / {g.NInst}");
                 var call = g.Text;
-                b.Click += (_, _) => PickCall(call);            // 1.6
+                b.Click += (_, _) => PickCall(call);
                 wpRepeats.Children.Add(b);
             }
             lbRepeats.Text = T("lbCalls", "Znaki w tekście (klik — rozmówca + QRZ):");
@@ -281,13 +281,13 @@ namespace CwDecoder.App
                 {
                     words.Add((w.Text, w.Conf));
                     // `marks` stays index-aligned with `words`, one entry per word, for CallChips.
-                    marks.Add(w.CallMark);                      // 1.5: duży '?' — ekstrakcja nie szuka tam znaku
+                    marks.Add(w.CallMark);                      // duży '?' — ekstrakcja nie szuka tam znaku
                 }
             var guess = QsoExtractor.Extract(words, App.Settings.MyCall, b);
             void Set(TextBox tb, string key)
             {
                 if (_userEdited.Contains(tb) || !guess.TryGetValue(key, out var q)) return;
-                // 1.3: znak zgadnięty z nakładania powtórzeń nie tonie w świeższym odczytcie z seriami
+                // znak zgadnięty z nakładania powtórzeń nie tonie w świeższym odczytcie z seriami
                 if (tb == txCall && _repeatFilled && q.Conf < App.Settings.UncertainBelow) return;
                 if (tb == txCall) _repeatFilled = false;        // znak wyekstrahowany bierze znów pierwszeństwo
                 _autoValue[tb] = q.Value;
@@ -299,7 +299,7 @@ namespace CwDecoder.App
                 ToolTip.SetTip(tb, Readability(q.Conf));
             }
             _filling = true;
-            if (ContestOn)                                  // 1.2: nr stacji partnera z wymiany
+            if (ContestOn)                                  // nr stacji partnera z wymiany
             {
                 var rcvd = QsoExtractor.Exchange(words, App.Settings.ContestSent);
                 // In a contest, the received exchange number is injected as "Srx" before the
@@ -309,7 +309,7 @@ namespace CwDecoder.App
             Set(txCall, "Call"); Set(txRstRcvd, "RstRcvd"); Set(txName, "Name"); Set(txQth, "Qth");
             Set(txGrid, "Grid"); Set(txSrx, "Srx");
             _filling = false;
-            // 1.6: chipy z tego samego przejścia, co pola QSO — z CallMark
+            // chipy z tego samego przejścia, co pola QSO — z CallMark
             var chips = QsoExtractor.CallChips(words, App.Settings.MyCall, b, 0, marks);
             // The chip bar is rebuilt only when the ordered (Call, Runner) pairs changed, not on
             // every pass.
@@ -317,7 +317,7 @@ namespace CwDecoder.App
             { _textCalls = chips; ShowRepeats(); }
         }
 
-        // ---- Logowanie QSO (0.5) ----
+        // ---- Logowanie QSO ----
         private async System.Threading.Tasks.Task LogQso()
         {
             // A second click while a contact is being logged is ignored. The finally block

@@ -97,7 +97,7 @@ public partial class MainWindow : Window
         if (before.Model != App.Settings.Model || before.Accel != App.Settings.Accel
             || before.NetThreads != App.Settings.NetThreads || before.HwProfile != App.Settings.HwProfile)
             ResetModel(); // model/akcelerator/wątki/profil zmienione → model od nowa
-        // Miniaturka forces the waterfall on and Blisko forces it off. Any other mode enables it
+        // WaterfallMode.Always forces the waterfall on and WaterfallMode.Never forces it off. Any other mode enables it
         // only when more than two processors are present, so a two-core machine gets no waterfall.
         wf.Enabled = App.Settings.Waterfall switch { WaterfallMode.Always => true, WaterfallMode.Never => false,
             _ => Environment.ProcessorCount > 2 };

@@ -114,7 +114,7 @@ namespace CwDecoder.App
             if (_updTipShown) return;
             // The tooltip is shown once per run, even when both startup and the weekly check ask
             // for it.
-            _updTipShown = true;                                                     // pojedyncze jest w spec (1.9)
+            _updTipShown = true;                                                     // pojedyncze jest w spec
             var old = ToolTip.GetTip(btnAbout);                                      // poprzednia podpowiedź
             ToolTip.SetTip(btnAbout, T("updAvailTip", "Jest dostępna aktualizacja, kliknij"));
             ToolTip.SetIsOpen(btnAbout, true);
