@@ -30,7 +30,7 @@ public partial class MainWindow
     private const double TuneIconsW = 150;
     /// <summary>Ostatnią literę pisaną na żywo program wstrzymuje tyle sekund (może zaraz przyjść następna).</summary>
     private const double LiveLazyS = 1.0;
-    /// <summary>Co ile dni pasek wsparcia; to samo 10 to strona makr w ustawieniach i dziesiąty percentyl.</summary>
+    /// <summary>Co ile dni pasek wsparcia; to samo 10 to dziesiąty percentyl.</summary>
     private const int CoffeeEveryDays = 10;
     /// <summary>Ile słów liczy sesję.</summary>
     private const int CoffeeMinWords = 30;

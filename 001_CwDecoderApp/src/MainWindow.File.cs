@@ -621,12 +621,12 @@ public partial class MainWindow
             var b = _fileBand;
             // A narrow recording gets a 1500 Hz view, a wide one 3000 Hz; with no band the current
             // view stays.
-            return b is null ? _viewAuto : b.Narrow ? 1500 : 3000;
+            return b is null ? _viewAuto : b.Narrow ? 1500 : SpecHz;
         }
         var rig = _rig;
         if (rig is { PassbandHz: > 0 } && _engine is not null)
-            return rig.PassbandHz <= 800 ? 1500 : 3000;
+            return rig.PassbandHz <= 800 ? 1500 : SpecHz;
         var live = _liveBand;
-        return live != null ? (live.Narrow ? 1500 : 3000) : _viewAuto;
+        return live != null ? (live.Narrow ? 1500 : SpecHz) : _viewAuto;
     }
 }

@@ -152,7 +152,7 @@ public partial class MainWindow : Window
 
         var ended = DateTime.UtcNow;
         w.ShowReporting();
-        var wavs = new List<(string, byte[])>();
+        var files = new List<(string, byte[])>();
         var kiwiMeta = new List<object>();
         if (kiwi.Count > 0)
         {
@@ -182,7 +182,7 @@ public partial class MainWindow : Window
                     // File names count only accepted recordings, giving _kiwi1.flac, _kiwi2.flac
                     // and so on.
                     string name = $"_kiwi{++n}.flac";
-                    wavs.Add((name, Flac.Encode(pcm, (int)Math.Round(rec.SampleRate), null, default)));
+                    files.Add((name, Flac.Encode(pcm, (int)Math.Round(rec.SampleRate), null, default)));
                     if (!double.IsNaN(km))
                         KiwiRank.Recorded(rec.Receiver, KiwiRanking.BandOf(choice.FreqKhz * 1000d), null);
                     kiwiMeta.Add(new
@@ -203,7 +203,7 @@ public partial class MainWindow : Window
                     });
                 }
             }
-            AppLog.Add("test do nauki", $"nagrania Kiwi: {wavs.Count}");
+            AppLog.Add("test do nauki", $"nagrania Kiwi: {files.Count}");
             KiwiRank.Save();
         }
 
@@ -241,7 +241,7 @@ public partial class MainWindow : Window
 
         string? err;
         // Cancellation ends silently; other exceptions from the upload propagate to the caller.
-        try { err = await HelpSender.SendTxTestReportAsync(report, ct, wavs); }
+        try { err = await HelpSender.SendTxTestReportAsync(report, ct, files); }
         catch (OperationCanceledException) { return; }
         // After an abort during upload, nothing more is shown.
         if (aborted()) return;

@@ -121,7 +121,7 @@ public partial class MainWindow
         if (HelpSender.Queue.NextDue(DateTime.UtcNow) is { } due) HelpSender.WakeAt(due);
     }
 
-    private void StartSampleBuffer(int fs, double startS = 0) => _sampleBuf = new SampleBuffer(fs, 1800, startS);
+    private void StartSampleBuffer(int fs, double startS = 0) => _sampleBuf = new SampleBuffer(fs, SampleBuffer.DefaultMaxS, startS);
 
     private void MaybeAskHelp()
     {
@@ -207,15 +207,15 @@ public partial class MainWindow
         _sampleBuf = null; // nic do wysłania też nie mamy
         AppLog.Add("pomoc", "użytkownik nie bierze udziału (bez bufora i propozycji)");
         // potwierdzenie w dymku przy przycisku — znika samo
-        var top = new Button { Content = App.Lang.G("OK", "OK"), HorizontalAlignment = HorizontalAlignment.Right };
+        var ok = new Button { Content = App.Lang.G("OK", "OK"), HorizontalAlignment = HorizontalAlignment.Right };
         var fly = new Flyout { Placement = PlacementMode.Top,
             Content = new StackPanel { Spacing = 8, MaxWidth = 340, Children =
             {
                 new TextBlock { TextWrapping = TextWrapping.Wrap, Text = T("helpSad", "Jest nam smutno — ale rozumiemy. Możesz do tego wrócić w Ustawienia → Nagrania do nauki.") },
-                top
+                ok
             }},
         };
-        top.Click += (_, _) => fly.Hide();
+        ok.Click += (_, _) => fly.Hide();
         fly.ShowAt(btnHelp);
         // The confirmation closes itself after 10 s, even if OK was not clicked.
         DispatcherTimer.RunOnce(() => fly.Hide(), TimeSpan.FromSeconds(10));
@@ -236,19 +236,19 @@ public partial class MainWindow
         // Only lines with at least one word take part. Each line spans from its first word's T0 to
         // its last word's T1.
         var texted = ShownLines.Where(l => l.Words.Count > 0).ToList();
-        bool note = _fsn != null;
+        bool fromFile = _fsn != null;
         double oldest, newest;
-        if (_fsn is { } fs) { oldest = 0; newest = fs.Dur; }            // cały plik analizowany
+        if (_fsn is { } f) { oldest = 0; newest = f.Dur; }            // cały plik analizowany
         else if (_sampleBuf is { } sb) { oldest = sb.OldestS; newest = sb.NewestS; }
-        else return new SamplePlan(new(), new(), note, 0, 0, 0,
+        else return new SamplePlan(new(), new(), fromFile, 0, 0, 0,
             App.Settings.HelpOptOut ? T("helpNoAudioOff", "Program nie pamięta dźwięku — udział wyłączony (Ustawienia → Nagrania do nauki).") : T("helpNoAudio", "Brak dźwięku do wysłania — włącz „Nasłuch” albo otwórz plik."));
         var segs = SampleRange.Pick(texted.Select(l => (l.Words[0].T0, l.Words[^1].T1,
             l.Words.Any(w => w.Edited))).ToArray(), oldest, newest);
         // In live mode, the intervals of finished own transmissions are removed from the segments.
         // File analysis keeps them.
-        if (!note) segs = SampleRange.Cut(segs, _txLog.Where(e => e.Done)
+        if (!fromFile) segs = SampleRange.Cut(segs, _txLog.Where(e => e.Done)
             .Select(e => (e.TDec, e.TDecEnd)).ToArray()); // nagranie naszego nadawania wyciąć z dźwięku
-        if (segs.Count == 0) return new SamplePlan(segs, new(), note, 0, 0, 0,
+        if (segs.Count == 0) return new SamplePlan(segs, new(), fromFile, 0, 0, 0,
             T("helpNoText", "Brak tekstu z dźwiękiem do wysłania (odczyt starszy niż 30 min albo jeszcze nic nie odczytano)."));
         // A line is chosen if it overlaps any segment. Its words are deep-copied, so the plan does
         // not share objects with the displayed lines.
@@ -260,10 +260,10 @@ public partial class MainWindow
         // For example, segments (100,160) and (300,330) give 90 s of audio.
         var audioSec = segs.Sum(s => s.Item2 - s.Item1);
         // własne nadawanie w pobliżu wybranych odcinków (±20 s)
-        var txEv = note
+        var txEv = fromFile
             ? new List<TxEvent>()
             : _txLog.Where(e => e.Done && e.TDec >= segs[0].Item1 - 20 && e.TDec <= segs[^1].Item2 + 20).ToList();
-        return new SamplePlan(segs, chosen, note, audioSec,
+        return new SamplePlan(segs, chosen, fromFile, audioSec,
             chosen.Sum(l => l.Words.Count), chosen.Sum(l => l.Words.Count(w => w.Edited)), null) { Tx = txEv };
     }
 }

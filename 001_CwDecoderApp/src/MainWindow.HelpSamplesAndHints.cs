@@ -46,11 +46,11 @@ public partial class MainWindow
         // extracted: a segment at 12.0 s whose part holds 16000 samples becomes (12.0, 14.0). The
         // second lambda turns a span back into a sample count, so 2.0 s gives 16000.
         var segs = SampleRange.Layout(
-            plan.Segs.Zip(parts).Select(z => (z.First.Item1, z.First.Item1 + z.Second.Length / 8000d)),
-            (a, b) => (int)Math.Round((b - a) * 8000d));
+            plan.Segs.Zip(parts).Select(z => (z.First.Item1, z.First.Item1 + z.Second.Length / (double)SampleBuffer.Fs)),
+            (a, b) => (int)Math.Round((b - a) * SampleBuffer.Fs));
         var audio = SamplePackage.Concat(parts);
         // The progress callback is wrapped so that a null progress is tolerated.
-        var flac = Flac.Encode(audio, 8000, v => progress?.Invoke(v), ct);
+        var flac = Flac.Encode(audio, SampleBuffer.Fs, v => progress?.Invoke(v), ct);
         var rig = file == null ? _rig : null; // z pliku: radio nie ma nic wspólnego z nagraniem
         // The model is only used if its load task has already succeeded. A pending or failed load
         // leaves the model fields empty instead of blocking.
@@ -98,7 +98,7 @@ public partial class MainWindow
             PassbandHz = rig is { PassbandHz: > 0 } ? rig.PassbandHz : null,
             PitchHz = file != null ? null : Pitch(),
             Channel = file == null ? _picker?.Current : null,
-            AudioS = audio.Length / 8000d,
+            AudioS = audio.Length / (double)SampleBuffer.Fs,
             Words = plan.Words,
             Corrections = plan.Corrections,
             Consent = true,
@@ -145,7 +145,7 @@ public partial class MainWindow
         var pcm = SamplePackage.Concat(SampleParts(plan, ct));
         var x = new float[pcm.Length];
         for (int i = 0; i < x.Length; i++) x[i] = pcm[i] / 32768f;
-        var res = SampleTags.Estimate(x, 8000);
+        var res = SampleTags.Estimate(x, SampleBuffer.Fs);
         AppLog.Add("pomoc", "ocena fragmentu: [" + string.Join(", ", res.Tags) + "] — " + res.Detail);
         return res;
     }
@@ -171,7 +171,7 @@ public partial class MainWindow
     {
         int i0 = Math.Clamp((int)(a * f.Fs), 0, f.X.Length);
         int i1 = Math.Clamp((int)(b * f.Fs), i0, f.X.Length);
-        var x = Resampler.Resample(f.X[i0..i1], f.Fs, 8000);
+        var x = Resampler.Resample(f.X[i0..i1], f.Fs, SampleBuffer.Fs);
         var pcm = new short[x.Length];
         for (int i = 0; i < x.Length; i++)
             pcm[i] = (short)Math.Clamp(Math.Round(x[i] * 32767d), -32768d, 32767d);

@@ -50,7 +50,7 @@ public partial class MainWindow : Window {
       // The owner is the last active visible application window, or this window if there is none;
       // the finally clears the flag even if the dialog throws.
       owner ??= (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Windows
-        .LastOrDefault(w => w.IsActive && w.IsVisible) ?? (Window)this;
+        .LastOrDefault(w => w.IsActive && w.IsVisible) ?? this;
       await new HwCrashWindow(report).ShowDialog(owner);
     } catch (Exception ex) { App.LogError("awaria", ex); }
     finally { _hwCrashShowing = false; }
@@ -236,12 +236,12 @@ public partial class MainWindow : Window {
     var mt = ModelTask().GetAwaiter().GetResult();
     // File decoding takes the Tier1 model when ModelSelector finds one, else the chosen model;
     // live decoding always uses the chosen one.
-    var tier = file ? CwDecoder.Core.ModelSelector.PathFor(ModelDir()!, Settings.ModelTier.Max) ?? mt.OnnxPath : mt.OnnxPath;
+    var onnxPath = file ? CwDecoder.Core.ModelSelector.PathFor(ModelDir()!, Settings.ModelTier.Max) ?? mt.OnnxPath : mt.OnnxPath;
     // Threads: a positive user setting always wins. Otherwise file decoding uses cores minus one
     // within 1..8, and live decoding uses the plan's threads, falling back to NetThreads.
     var m = App.Settings.NetThreads > 0 ? App.Settings.NetThreads : file ? Math.Clamp(Environment.ProcessorCount - 1, 1, 8) : (mt.Threads > 0 ? mt.Threads : NetThreads());
-    try { return new Pipeline(ModelDir()!, cfg, m, tier, mt.Gpu) { DisplayOpsFromGaps = true }; }
-    catch (Exception) when (mt.Gpu) { return new Pipeline(ModelDir()!, cfg, m, tier, false) { DisplayOpsFromGaps = true }; }
+    try { return new Pipeline(ModelDir()!, cfg, m, onnxPath, mt.Gpu) { DisplayOpsFromGaps = true }; }
+    catch (Exception) when (mt.Gpu) { return new Pipeline(ModelDir()!, cfg, m, onnxPath, false) { DisplayOpsFromGaps = true }; }
   }
 
   private void InitIcons() {
@@ -369,18 +369,18 @@ public partial class MainWindow : Window {
   private static HardwareProfile MeasureOnce(CwDecoder.Core.Settings.AppSettings s, string dir, int n, int maxMul, Action<string> log, Action<string>? onGpuCrash) {
     // GPU load is sampled only on Windows, with a GPU available, not blocked and acceleration on
     // Auto; only this process's id is passed in.
-    bool gg = OperatingSystem.IsWindows() && CwNet.GpuAvailable && !s.GpuBlocked && s.Accel == Settings.Acceleration.Auto;
+    bool sampleGpu = OperatingSystem.IsWindows() && CwNet.GpuAvailable && !s.GpuBlocked && s.Accel == Settings.Acceleration.Auto;
     var own = new[] { Environment.ProcessId };
-    double? before = gg && OperatingSystem.IsWindows() ? GpuLoad.BusyPercent(own) : null;
+    double? before = sampleGpu && OperatingSystem.IsWindows() ? GpuLoad.BusyPercent(own) : null;
     var prof = MeasureGuard.Guarded(OwnExe(), App.DataDir, AppInfo.Version, s, dir, n, maxMul, log, onGpuCrash);
     // Karta potrzebuje chwili, żeby skończyć zaległe przebiegi.
-    if (gg) Thread.Sleep(1500);
-    double? after = gg && OperatingSystem.IsWindows() ? GpuLoad.BusyPercent(own) : null;
+    if (sampleGpu) Thread.Sleep(1500);
+    double? after = sampleGpu && OperatingSystem.IsWindows() ? GpuLoad.BusyPercent(own) : null;
     // The higher reading counts and a missing one counts as 0. For example, before 5% and after
     // 20% gives 20, which reaches 15 and marks GpuBusy, so a later start can measure again once
     // the card is free.
     var load = Math.Max(before ?? 0, after ?? 0);
-    if (gg) log($"zajętość karty: przed pomiarem {before?.ToString("0") ?? "?"}%, po {after?.ToString("0") ?? "?"}%");
+    if (sampleGpu) log($"zajętość karty: przed pomiarem {before?.ToString("0") ?? "?"}%, po {after?.ToString("0") ?? "?"}%");
     if (load >= 15) { log("karta była zajęta — wynik karty niepewny; pomiar powtórzy się przy starcie, gdy karta będzie wolna"); prof = prof with { GpuBusy = true }; }
     return prof;
   }

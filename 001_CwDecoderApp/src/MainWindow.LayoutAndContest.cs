@@ -75,19 +75,19 @@ public partial class MainWindow
         // change the toolbar's size.
         Classes.Set("compact", c);
         _toolbarNeed = null;
-        ((Decorator)bdTopBar).Padding = c ? new Thickness(5, 2) : new Thickness(8, 7);
-        ((Decorator)bdStatus).Padding = c ? new Thickness(8, 2) : new Thickness(10, 4);
+        bdTopBar.Padding = c ? new Thickness(5, 2) : new Thickness(8, 7);
+        bdStatus.Padding = c ? new Thickness(8, 2) : new Thickness(10, 4);
         grMain.Margin = c ? new Thickness(6, 2, 6, 3) : new Thickness(8, 3, 8, 6);
         pnPanes.Margin = c ? new Thickness(0, 3, 0, 0) : new Thickness(0, 6, 0, 0);
         dpBottom.Margin = c ? new Thickness(0, 3, 0, 0) : new Thickness(0, 6, 0, 0);
         wpLegend.Margin = c ? new Thickness(2, 0, 2, 3) : new Thickness(2, 0, 2, 6);
-        ((Decorator)bdTx).Padding = c ? new Thickness(6, 4) : new Thickness(8, 7);
+        bdTx.Padding = c ? new Thickness(6, 4) : new Thickness(8, 7);
         bdTx.Margin = c ? new Thickness(0, 0, 0, 3) : new Thickness(0, 0, 0, 6);
         spTx.Spacing = c ? 3 : 6;
         spBottomBtns.Spacing = c ? 4 : 6;
         slHide.Margin = new Thickness(0, c ? -19d : -15d, 0, 0);
         lbHide.Margin = new Thickness(0, c ? -1d : 3, 0, 0);
-        ((Control)cbDevice).MinHeight = c ? 26 : 36;
+        cbDevice.MinHeight = c ? 26 : 36;
         MinHeight = c ? 440 : 500;
         // ApplyCompact can run many times, and without this flag every call would attach another
         // copy of each handler.
@@ -217,7 +217,6 @@ public partial class MainWindow
     {
         // The icon is built only once, and only btnFind's content is replaced.
         if (btnFind.Content is Path) return;
-        var b = btnFind;
         var icon = new Path
         {
             Data = Geometry.Parse("M6.5,1.5 A5,5 0 1 1 6.49,1.5 Z M10.2,10.2 L14.5,14.5"),
@@ -228,7 +227,7 @@ public partial class MainWindow
             StrokeLineCap = PenLineCap.Round,
             Stroke = new SolidColorBrush(Color.Parse("#CCE0B8")),
         };
-        b.Content = icon;
+        btnFind.Content = icon;
     }
 
     void PlaceRadioBar(bool pasek)
@@ -337,7 +336,7 @@ public partial class MainWindow
         // On leaving the field, the text is replaced by QsoExtractor.UncutNumber's result only if
         // it differs from the trimmed text.
         txSrx.AddHandler(InputElement.LostFocusEvent, (_, _) => { string nr = QsoExtractor.UncutNumber(txSrx.Text); if (nr != (txSrx.Text ?? "").Trim()) txSrx.Text = nr; });
-        gdQsoHead.AddHandler(InputElement.PointerPressedEvent, async (_, _) => { if (ContestOn) await OpenSettings(11); });
+        gdQsoHead.AddHandler(InputElement.PointerPressedEvent, async (_, _) => { if (ContestOn) await OpenSettings(SettingsWindow.PageContest); });
         Closing += (_, _) => FlushQueueNow();
         // _saveAnyway is true only for this one LogQso call, and finally resets it even if saving
         // throws.

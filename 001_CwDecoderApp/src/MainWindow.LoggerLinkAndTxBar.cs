@@ -327,7 +327,7 @@ public partial class MainWindow : Window
             // passes through.
             if (!_txInfoIdle) return;
             e.Handled = true;
-            await OpenSettings(8);
+            await OpenSettings(SettingsWindow.PageTx);
         };
         // One button stops when sending or the tape runs, and sends otherwise.
         btnTxState.Click += (_, _) => { if (TxBusy || _tapeRun) TapeStop(); else TapeEnter(); };
@@ -374,7 +374,7 @@ public partial class MainWindow : Window
         // Clears the old menu and buttons so the method can be called again after settings change.
         ugTxMacros.Menu     = null;
         ugTxMacros.Children.Clear();
-        for (int i = 0; i < 12; i++)
+        for (int i = 0; i < TxMacros.Count; i++)
         {
             int idx = i;
             var name = s.TxMacroNames[i].Trim();

@@ -73,7 +73,7 @@ public partial class MainWindow : Window
         var set = App.Settings;
         // Reads indexes 0 to 11 of TxMacroNames, TxMacroTexts and TxMacroColors, so each of those
         // settings arrays must hold at least twelve entries.
-        for (int n = 0; n < 12; n++)
+        for (int n = 0; n < TxMacros.Count; n++)
         {
             // A copy is needed because every lambda would otherwise share the loop variable and
             // see its final value, 12.
@@ -181,7 +181,7 @@ public partial class MainWindow : Window
         {
             // Closing first keeps the list from sitting behind the settings.
             dlg.Close();
-            await OpenSettings(CoffeeEveryDays);
+            await OpenSettings(SettingsWindow.PageTxMacros);
         };
         var close = new Button
         {
@@ -238,7 +238,7 @@ public partial class MainWindow : Window
                 || e.Key is < Key.F1 or > Key.F12) return;
             // Key.F1 to Key.F12 are consecutive enum values, so F1 gives index 0 and F12 gives 11.
             int n = e.Key - Key.F1;
-            if (n < 12) { TapeMacro(App.Settings.TxMacroTexts[n]); e.Handled = true; }
+            if (n < TxMacros.Count) { TapeMacro(App.Settings.TxMacroTexts[n]); e.Handled = true; }
         };
         _macroList = dlg;
 

@@ -217,18 +217,18 @@ public partial class MainWindow
         var bin = _lastBin;
         // Unpinned panes are handed to the planner with their frequencies unless they have been
         // silent for 120 s or more; slot 2's pane is passed however long it has been silent.
-        var empty = new Dictionary<int, double>();
+        var paneHz = new Dictionary<int, double>();
         foreach (var p in _panes.Values)
             if (!_manual.ContainsKey(p.Slot)
                 && (p.Slot == 2 || p.SilentSince is not { } s || now - s < 120))
-                empty[p.Slot] = p.Hz;
+                paneHz[p.Slot] = p.Hz;
         var (localMax, localSearch, _) = MultiLimits();
         // An explicit max from MultiTick overrides Search. The overlap test is supplied only when
         // a bin width is known and the window holds more than LiveLineMax rows.
         var target = _planner.Tick(now, _manual, stations, max ?? localSearch,
             App.Settings.WideFilterHz,
             bin > 0 && win.Count > LiveLineMax ? (a, b) => KeyedStations.Overlap(win, bin, a, b) : null,
-            empty, localMax);
+            paneHz, localMax);
         var plan = target.Where(c => c.Hz > 0).ToList();
         // kanał, na którym radio nie pisze nic, co widać — zostaje na liście, ale jest wstrzymany; gdy ruch wróci, znów się zaczyna
         plan = plan.Select(c => c.Slot >= 2 && _planner.LastSeen(c.Hz) < now - 8

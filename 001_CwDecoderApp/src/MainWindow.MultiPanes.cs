@@ -276,14 +276,14 @@ public partial class MainWindow
         if (kind == ChannelKind.Normal) return "";
         // Nearest other channel with a positive Hz; with none, the default tuple has slot 0 and
         // the generic text is used.
-        var own = all.Where(c => c.slot != slot && c.hz > 0).OrderBy(c => Math.Abs(c.hz - hz)).FirstOrDefault();
-        if (own.slot == 0) return kind == ChannelKind.Together
+        var nearest = all.Where(c => c.slot != slot && c.hz > 0).OrderBy(c => Math.Abs(c.hz - hz)).FirstOrDefault();
+        if (nearest.slot == 0) return kind == ChannelKind.Together
             ? T("multiGroup", "grupa — za blisko sąsiada, jeden wspólny kanał") : T("multiUnsure", "niepewny — sąsiad 40–80 Hz obok");
         // Example: this channel at 700 Hz with slot 3 at 745 Hz gives "45".
-        string d = $"{Math.Abs(own.hz - hz):0}";
+        string d = $"{Math.Abs(nearest.hz - hz):0}";
         return kind == ChannelKind.Together
-            ? Tn("multiGroup2", "za blisko — kanał # (# Hz) tylko # Hz obok, sieć ich nie rozdzieli", $"{own.slot}", $"{own.hz:0}", d)
-            : Tn("multiUnsure2", "niepewny — kanał # (# Hz) tylko # Hz obok", $"{own.slot}", $"{own.hz:0}", d);
+            ? Tn("multiGroup2", "za blisko — kanał # (# Hz) tylko # Hz obok, sieć ich nie rozdzieli", $"{nearest.slot}", $"{nearest.hz:0}", d)
+            : Tn("multiUnsure2", "niepewny — kanał # (# Hz) tylko # Hz obok", $"{nearest.slot}", $"{nearest.hz:0}", d);
     }
 
     /// <summary>Stacja z pola staje się kanałem 1 (prawy klik w numer pola).</summary>

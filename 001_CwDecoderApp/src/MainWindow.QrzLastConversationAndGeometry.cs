@@ -281,7 +281,7 @@ public partial class MainWindow
             var pcm = sb.Extract(a, b);
             // The 8000 Hz passed here must match the rate used by WriteWav16, and t0 = a aligns
             // transmission times with the first extracted sample.
-            MaskTx(pcm, 8000, a, own, seed: 1);
+            MaskTx(pcm, Core.Samples.SampleBuffer.Fs, a, own, seed: 1);
             // Session start plus the offset a gives the UTC start used in the file name.
             var st = _sessionStartUtc.AddSeconds(a);
             var dir = Path.Combine(App.DataDir, "DATA", "analiza");
@@ -292,7 +292,7 @@ public partial class MainWindow
             // Skip(4) keeps four older files because the new one is written next; name order
             // equals time order since the yyyyMMdd_HHmmss stamp sorts lexically.
             var path = Path.Combine(dir, $"ostatnia_rozmowa_{st:yyyyMMdd_HHmmss}Z.wav");
-            WriteWav16(path, pcm, 8000);
+            WriteWav16(path, pcm, Core.Samples.SampleBuffer.Fs);
             // The logged count includes only transmissions overlapping the slice.
             AppLog.Add("analiza", $"ostatnia rozmowa: {b - a:0} s od {st:HH:mm:ss} UTC, nadań wyciszonych {own.Count(e => e.T1 > a && e.T0 < b)}");
             TxStop();

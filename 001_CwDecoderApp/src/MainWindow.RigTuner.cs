@@ -79,11 +79,11 @@ public partial class MainWindow
                     var f = Path.Combine(WindowsDir, win["Analysis=".Length..]);
                     // A companion file with the .path suffix, if present, supplies the trimmed
                     // text passed with the state.
-                    string diag = File.Exists(f + ".path") ? File.ReadAllText(f + ".path").Trim() : "";
+                    string audioPath = File.Exists(f + ".path") ? File.ReadAllText(f + ".path").Trim() : "";
                     // A missing state file is skipped, and each entry has its own try so one bad
                     // window does not stop the rest.
                     if (!File.Exists(f)) continue;
-                    new AnalysisWindow(ModelDir(), null) { Restore = (f, diag) }.Show(this);
+                    new AnalysisWindow(ModelDir(), null) { Restore = (f, audioPath) }.Show(this);
                 }
             }
             catch (Exception e) { App.LogError("okna", e); }

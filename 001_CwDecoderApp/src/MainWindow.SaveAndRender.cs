@@ -190,7 +190,7 @@ public partial class MainWindow : Window
             short[] pcm = buf.Extract(from, Math.Min(t1, buf.NewestS));
             // Anything of 8000 samples or fewer is dropped, which is one second at the buffer's
             // 8000 Hz.
-            if (pcm.Length > 8000) mem = new Engine.SaveAudio.Fragment(pcm, 8000, from, "pamięć programu");
+            if (pcm.Length > Core.Samples.SampleBuffer.Fs) mem = new Engine.SaveAudio.Fragment(pcm, Core.Samples.SampleBuffer.Fs, from, "pamięć programu");
             // If the buffer starts within a second of t0, it covers the range and the recordings
             // are not searched.
             if (mem != null && from <= t0 + 1) return mem;
@@ -200,10 +200,10 @@ public partial class MainWindow : Window
         // finished one.
         var part = (_rec ?? _recDone)?.PartFor(t0);
         string? path = part?.Item1;
-        // Falls back to the last recording's .wav, with its offset taken from _recOffset.
+        // Falls back to the last recording's .wav, with its offset taken from RecOffset.
         if (path == null)
             path = _lastRecBase is { } lb && File.Exists(lb + ".wav") ? lb + ".wav" : null;
-        double offset = part.HasValue ? part.Value.Item2 : (_lastRecBase is { } lr ? _recOffset(lr) : 0);
+        double offset = part.HasValue ? part.Value.Item2 : (_lastRecBase is { } lr ? RecOffset(lr) : 0);
 
         // The recording is used only when it starts earlier than the memory fragment, so the
         // result reaches further back; otherwise mem is returned, which may be null.
@@ -400,8 +400,7 @@ public partial class MainWindow : Window
                     // other notes are shown as small italic text.
                     if (!note.StartsWith(TxNote))
                     {
-                        var tb = new TextBlock { Text = note, Tag = ln, FontSize = 11, FontStyle = FontStyle.Italic, Foreground = Faint, Margin = new Thickness(0, 4) };
-                        cell = tb;
+                        cell = new TextBlock { Text = note, Tag = ln, FontSize = 11, FontStyle = FontStyle.Italic, Foreground = Faint, Margin = new Thickness(0, 4) };
                     }
                     else
                     {

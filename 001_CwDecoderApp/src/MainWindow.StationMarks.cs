@@ -36,7 +36,7 @@ public partial class MainWindow : Window
         var s = App.Settings;
         _viewAuto = AutoView();
         var ch = MultiOn ? MultiMarks() : SingleMarks();
-        var (hasBand, bLo, rLo, rHi) = StationBand();
+        var (hasBand, hz, rLo, rHi) = StationBand();
         // The band centre and width come from the station band, e.g. 500–700 Hz gives 600 and 200.
         // The listen line is sent only when there are no channels and the tone lies inside the
         // view; a tone of 1800 Hz in a 1500 Hz view is sent as 0.

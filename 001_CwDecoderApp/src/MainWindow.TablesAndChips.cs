@@ -82,10 +82,10 @@ public partial class MainWindow : Window
         string.Join("; ", l.Where(t => t.Name.Length > 0).Select(t => $"{(t.Enabled ? '+' : '-')}{t.Name} {t.Protocol} {t.Host}:{t.Port}"));
 
     /// <summary>
-    /// Pairs each mode label shown in the menu with the ADIF mode it is logged as, so CW maps to
-    /// CW-U and CWR maps to CW-L.
+    /// Pairs each rig mode with the label its menu button shows, so CW shows as CW-U and CWR as
+    /// CW-L.
     /// </summary>
-    private static readonly (string ui, string adif)[] ModeMenu =
+    private static readonly (string mode, string label)[] ModeMenu =
         { ("CW", "CW-U"), ("CWR", "CW-L"), ("USB", "USB"), ("LSB", "LSB"), ("AM", "AM"), ("FM", "FM") };
     private static readonly IBrush TxRed = new SolidColorBrush(Color.Parse("#FF8A7A"));
     private static readonly IBrush TxRedBg = new SolidColorBrush(Color.Parse("#5A2320"));
@@ -131,7 +131,7 @@ public partial class MainWindow : Window
     /// A LineRow supplies its own line; any other control falls back to its Tag, which yields null
     /// when the Tag is not a TLine.
     /// </summary>
-    internal static TLine? LineOf(Control c) => c is LineRow row ? (TLine?)row.Line : c.Tag as TLine;
+    internal static TLine? LineOf(Control c) => c is LineRow row ? row.Line : c.Tag as TLine;
 
     /// <summary>Zgadnięte pola QSO (klucz → wartość i pewność).</summary>
     private struct GuessSet { public Dictionary<string, QsoGuess> g; }

@@ -293,7 +293,7 @@ namespace CwDecoder.App
                 string all = txTx.Text ?? "";
                 // the committed part already went out: leave only the uncommitted rest in the pad
                 if (_liveCommitted.Length > 0 && all.StartsWith(_liveCommitted, StringComparison.Ordinal))
-                { string sent = all[_liveCommitted.Length..]; _liveCommitted = ""; LiveSetText(sent); }
+                { string rest = all[_liveCommitted.Length..]; _liveCommitted = ""; LiveSetText(rest); }
                 // clear the TX line after 3 s of idle
                 if (_liveLine.Length > 0 && !_liveSending && _liveIdleSince == DateTime.MaxValue)
                     _liveIdleSince = DateTime.UtcNow;

@@ -90,7 +90,7 @@ public partial class MainWindow
         // F1 to F12 are consecutive key values, so F1 gives index 0 and F12 gives 11 into
         // TxMacroTexts.
         int i = e.Key - Key.F1;
-        if (i < 12)
+        if (i < TxMacros.Count)
         {
             TapeMacro(App.Settings.TxMacroTexts[i]);
             e.Handled = true;
@@ -236,8 +236,7 @@ public partial class MainWindow
             if (_txCancelPrep) { TxStop(); return true; }
         }
         finally { _txPreparing = false; }
-        string la = "nadawanie";
-        AppLog.Add(la, $"{(fromMacro ? "makro" : "tekst")}: {r.Text} ({App.Settings.TxWpm} WPM, {App.Settings.TxBackend})");
+        AppLog.Add("nadawanie", $"{(fromMacro ? "makro" : "tekst")}: {r.Text} ({App.Settings.TxWpm} WPM, {App.Settings.TxBackend})");
         // Oś czasu dla analizatora: jeden wpis na nadanie, z UTC startu.
         if (App.Settings.TxBackend != TxBackend.None)
         {
@@ -297,13 +296,12 @@ public partial class MainWindow
                 // CW with the captured host and port, and returns null on success or an error
                 // text.
                 case "mode":
-                    string md = detail;
                     _txFix = (T("txFixCw", "Przełącz radio na CW"), () =>
                     {
                         var r = RigTuner.SetMode(host, port, "CW");
                         return r.Ok ? null : App.Tc(r.Message);
                     });
-                    return string.Format(T("txNotCw2", "Radio nie przejdzie na nadawanie CW: jest w trybie {0}."), md);
+                    return string.Format(T("txNotCw2", "Radio nie przejdzie na nadawanie CW: jest w trybie {0}."), detail);
                 // For "bkin", the fix asks a fresh HamlibKeyer to enable break-in and returns a
                 // message if the radio refuses.
                 case "bkin":
@@ -432,8 +430,7 @@ public partial class MainWindow
         {
             if (kb is LineKeyer lk && lk.LastTiming is { Switches: > 0 } tm)
             {
-                string la = "nadawanie";
-                AppLog.Add(la, "klucz: " + tm);
+                AppLog.Add("nadawanie", "klucz: " + tm);
             }   // tylko jak klucz coś nadawał
             if (ReferenceEquals(kb, _keyer))
             {

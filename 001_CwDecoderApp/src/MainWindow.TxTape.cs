@@ -210,7 +210,7 @@ public partial class MainWindow
             TapePump();
         };
         // kursor w polu edycyjnym, nie w zamrożonej linii wysyłania
-        ((Avalonia.AvaloniaObject)txTx).PropertyChanged += (_, e) =>
+        txTx.PropertyChanged += (_, e) =>
         {
             // Reacts only to user caret moves, not to TapeSetText's own write.
             if (_tapeSetting || e.Property != TextBox.CaretIndexProperty) return;
@@ -488,7 +488,7 @@ public partial class MainWindow
     // nadany tekst → notatka w dzienniku (z opóźnieniem), linia pokazuje go do tej chwili
     private void TapeCommit(bool showInLine = true)
     {
-        string ids = _tapeSent.Trim();
+        string sentText = _tapeSent.Trim();
         double txT = _tapeT >= 0 ? _tapeT : (DateTime.UtcNow - _sessionStartUtc).TotalSeconds;
         DateTime txWall = _tapeT >= 0 ? _tapeStartUtc : DateTime.UtcNow;   // czas z chwili wysyłania, nie z commita
         _tapeSent = "";
@@ -496,12 +496,12 @@ public partial class MainWindow
         _tapeGap = true;
         if (Ed.Trim().Length == 0)
             _tapeHold = false;         // na pustym polu blokada odpuszcza
-        if (ids.Length == 0) { TapeRender(); return; }
+        if (sentText.Length == 0) { TapeRender(); return; }
         // The note is due CommitDelayS plus 1 s after the send started, never earlier than now;
         // without showInLine it is due at once and the line is not kept.
         DateTime at = showInLine ? txWall.AddSeconds(App.Settings.CommitDelayS + 1.0) : DateTime.UtcNow;
-        _txNotes.Add((at > DateTime.UtcNow ? at : DateTime.UtcNow, txT, ids));
-        _tapeShown = showInLine ? ids : "";
+        _txNotes.Add((at > DateTime.UtcNow ? at : DateTime.UtcNow, txT, sentText));
+        _tapeShown = showInLine ? sentText : "";
         TapeRender();
         FlushTxNotes(false);
     }

@@ -54,7 +54,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Returns the stored offset for b, or 0 when none is stored.
     /// </summary>
-    private double _recOffset(string b)
+    private double RecOffset(string b)
         => _recOffsets.TryGetValue(b, out double v) ? v : 0;
 
     /// <summary>Word editor: other readings, similar known words, hints and marks for one word.</summary>
@@ -335,7 +335,7 @@ public partial class MainWindow : Window
                     // A word prints its text.
                     TextBlock => c.Tag as string ?? ((TextBlock)c).Text,
                     // Score badges are left out.
-                    _ when ((c as Control)?.Classes.Contains("score") ?? false) => "",
+                    _ when (c?.Classes.Contains("score") ?? false) => "",
                     StackPanel sp => "[" + string.Join(", ", sp.Children
                         .OfType<TextBlock>().Select(t => t.Text)) + "]",
                     // The sender badge is left out too.

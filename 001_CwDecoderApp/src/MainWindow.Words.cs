@@ -96,7 +96,7 @@ public partial class MainWindow
 
         if (help)
         {
-            if (grey && senders) ShowWithOps();
+            if (grey && senders) AddSample();
             // Only the stations heard so far get a badge.
             var listed = 0;
             // _lgOps holds one bit per station, for up to 26 stations. Only set bits get a badge,
@@ -114,19 +114,19 @@ public partial class MainWindow
                 : T("lgOp", "stacja (następna dostanie literę B i inny kolor)"))));
             if (_lg.HasFlag(Lg.Call))
             {
-                var sample = ShowWithOps("VE3ABC");
+                var sample = AddSample("VE3ABC");
                 sample.FontWeight = FontWeight.Bold;
                 ShowAs(sample, T("lgCall", "znak wywoławczy"));
             }
             if (_lg.HasFlag(Lg.Fixed))
             {
-                var sample = ShowWithOps("QTH");
+                var sample = AddSample("QTH");
                 sample.FontStyle = FontStyle.Italic;
                 ShowAs(sample, T("lgFixed", "poprawione z tej łączności albo słownikiem (co było w sygnale — w podpowiedzi)"));
             }
             if (_lg.HasFlag(Lg.Weak))
             {
-                var sample = ShowWithOps("RST");
+                var sample = AddSample("RST");
                 sample.TextDecorations = [new TextDecoration
                 {
                     Location = TextDecorationLocation.Underline, Stroke = Warn, StrokeThickness = 2,
@@ -140,7 +140,7 @@ public partial class MainWindow
         // block.
         if (help && _lg.HasFlag(Lg.Hidden))
         {
-            var hidden = ShowWithOps("…");
+            var hidden = AddSample("…");
             hidden.Foreground = Faint;
             ShowAs(hidden, T("lgHidden", "niepewne słowo — kliknij, by pokazać"));
         }
@@ -149,7 +149,7 @@ public partial class MainWindow
 
         // Adds a monospace run two points larger than the window font. With no text it leaves an
         // empty run in place.
-        Run ShowWithOps(string? text = null)
+        Run AddSample(string? text = null)
         {
             var run = new Run(text ?? "a") { FontFamily = mono, FontSize = FontSize + 2 };
             if (text == null) { run.Text = ""; }
@@ -473,9 +473,9 @@ public partial class MainWindow
             Directory.CreateDirectory(Path.GetDirectoryName(baseName)!);
             // Without a recording, the audio still in memory is cut from shortly before the first word.
             string? audio = rec != null || File.Exists(baseName + ".wav") ? Path.GetFileName(baseName + ".wav") : _sessionAudio;
-            // The offset comes from the live recorder or, failing that, from _recOffset for this
+            // The offset comes from the live recorder or, failing that, from RecOffset for this
             // base name.
-            var offset = rec?.OffsetS ?? _recOffset(baseName);
+            var offset = rec?.OffsetS ?? RecOffset(baseName);
             if (rec == null && audio == null && _sampleBuf is { } buf && lines.Count > 0)
             {
                 // The cut starts 5 s before the earliest word, but not before the oldest buffered
@@ -486,15 +486,15 @@ public partial class MainWindow
                 var slice = buf.Extract(start, buf.NewestS);
                 // The samples are treated as 8000 Hz audio, so more than 8000 samples means more
                 // than one second. Anything shorter is not written.
-                if (slice.Length > 8000) // at least a second
+                if (slice.Length > Core.Samples.SampleBuffer.Fs) // at least a second
                 {
-                    Core.Kiwi.KiwiRecorder.WriteWav(baseName + ".wav", slice, 8000);
+                    Core.Kiwi.KiwiRecorder.WriteWav(baseName + ".wav", slice, Core.Samples.SampleBuffer.Fs);
                     audio = Path.GetFileName(baseName + ".wav");
                     offset = start;
                     // Storing the cut start as the offset makes later pause markers line up with
                     // this file, as they do for a recorded one.
                     _recOffsets[baseName] = start; // same mapping for the pause column as for a recording
-                    AppLog.Add("sesja", $"dźwięk z pamięci: {slice.Length / 8000.0:0} s od {start:0.0} s → {audio}");
+                    AppLog.Add("sesja", $"dźwięk z pamięci: {slice.Length / (double)Core.Samples.SampleBuffer.Fs:0} s od {start:0.0} s → {audio}");
                 }
             }
             SessionData.Save(baseName, lines, new SessionMeta(

@@ -60,9 +60,8 @@ public static IRigSource RigSource(){
     IRigSource src = omni
         ? new OmniRigSource(()=>OmniRigCom.Connect(no),no)
         : new HamlibSource(s.RigHost,s.RigPort);
-    string k = key;
     _rigSrc = src;
-    _rigSrcKey = k;
+    _rigSrcKey = key;
     // Records when the current source was created.
     _rigSrcSince = DateTime.UtcNow;
     return src;
@@ -318,16 +317,15 @@ async Task TuneTo(double? target){
         double pitch=s.CwPitchHz>0 ? s.CwPitchHz : read??600;
         // Waterfall history before the move, used later to tell whether the signal shifted.
         var before=_spec!=null?_hist.Snapshot(100):null;
-        var tunedFreq=await Task.Run(()=>src.Tune(target.Value,pitch));
-        string lg="Dostrój";
-        AppLog.Add(lg,$"{(tunedFreq.Ok?"OK":"odmowa")}: {tunedFreq.Message} · ton {target:0.0} Hz → {pitch:0} Hz · "+
-            $"{tunedFreq.FromHz/1000.0:0.000} → {tunedFreq.ToHz/1000.0:0.000} kHz · {src.Name}");
+        var tuneRes=await Task.Run(()=>src.Tune(target.Value,pitch));
+        AppLog.Add("Dostrój",$"{(tuneRes.Ok?"OK":"odmowa")}: {tuneRes.Message} · ton {target:0.0} Hz → {pitch:0} Hz · "+
+            $"{tuneRes.FromHz/1000.0:0.000} → {tuneRes.ToHz/1000.0:0.000} kHz · {src.Name}");
         // Known station tones shift by pitch minus target. Example: target 750, pitch 600 moves
         // them by −150 Hz.
-        if(tunedFreq.Ok && Math.Abs(tunedFreq.ToHz-tunedFreq.FromHz)>=1) _engine?.ShiftStationTones(pitch-target.Value); // znane stacje przesuwają ton razem z radiem
+        if(tuneRes.Ok && Math.Abs(tuneRes.ToHz-tuneRes.FromHz)>=1) _engine?.ShiftStationTones(pitch-target.Value); // znane stacje przesuwają ton razem z radiem
         // A refusal or a move under 1 Hz ends here with only a status message and no check.
-        if(!tunedFreq.Ok || Math.Abs(tunedFreq.ToHz-tunedFreq.FromHz)<1){ // odmowa, albo skok <1 Hz — bez ruchu radia i bez poprawki
-            SetHealth(tunedFreq.Ok ? Health.Ok : Health.Busy,T("tune","Dostrój")+": "+App.Tc(tunedFreq.Message));
+        if(!tuneRes.Ok || Math.Abs(tuneRes.ToHz-tuneRes.FromHz)<1){ // odmowa, albo skok <1 Hz — bez ruchu radia i bez poprawki
+            SetHealth(tuneRes.Ok ? Health.Ok : Health.Busy,T("tune","Dostrój")+": "+App.Tc(tuneRes.Message));
             return;
         }
         // The selection follows the signal to its expected new tone.
@@ -340,21 +338,19 @@ async Task TuneTo(double? target){
         // Drift counts as the measured tone only when the signal moved.
         double? now=check==TuneCheck.Result.Moved ? drift : null;
         if(check==TuneCheck.Result.Stayed){ // sygnał nie poszedł za radiem = dźwięk spoza radia (np. drugi odbiornik SUB) — bez poprawki
-            string ag="Dostrój";
-            AppLog.Add(ag,$"sprawdzenie: sygnał został na {drift:0.0} Hz — nie idzie za radiem (kanał dźwięku: {_picker?.Current??"?"})");
+            AppLog.Add("Dostrój",$"sprawdzenie: sygnał został na {drift:0.0} Hz — nie idzie za radiem (kanał dźwięku: {_picker?.Current??"?"})");
             // Remembering the stuck tone makes `ShowTune` stop offering a tune for it.
             _tuneStuckHz=drift; _selHz=drift;
             if(_softOn) s.WideToneHz=Math.Round(drift);
             ApplySoftParams();
-            SetHealth(Health.Busy,T("tune","Dostrój")+": "+App.Tc(tunedFreq.Message)+" · "+Tn("tuneStayed","sygnał został na # Hz — nie idzie za radiem: to dźwięk z drugiego odbiornika (SUB) albo zakłócenie. Kanał dźwięku: Ustawienia → Audio i odsłuch.",$"{drift:0}"));
+            SetHealth(Health.Busy,T("tune","Dostrój")+": "+App.Tc(tuneRes.Message)+" · "+Tn("tuneStayed","sygnał został na # Hz — nie idzie za radiem: to dźwięk z drugiego odbiornika (SUB) albo zakłócenie. Kanał dźwięku: Ustawienia → Audio i odsłuch.",$"{drift:0}"));
             return;
         }
         // sygnał poszedł za radiem, ale został daleko od tonu CW → jedna poprawka
         if(now is {} dn && Math.Abs(dn-pitch)>10){
             var corr=await Task.Run(()=>src.Tune(dn,pitch));
             if(corr.Ok) _engine?.ShiftStationTones(pitch-dn);
-            string ab="Dostrój";
-            AppLog.Add(ab,$"poprawka: sygnał na {dn:0.0} Hz zamiast {pitch:0} Hz → {(corr.Ok?"OK":"odmowa")}: {corr.Message} · {corr.FromHz/1000.0:0.000} → {corr.ToHz/1000.0:0.000} kHz");
+            AppLog.Add("Dostrój",$"poprawka: sygnał na {dn:0.0} Hz zamiast {pitch:0} Hz → {(corr.Ok?"OK":"odmowa")}: {corr.Message} · {corr.FromHz/1000.0:0.000} → {corr.ToHz/1000.0:0.000} kHz");
             if(corr.Ok){
                 // ponowny pomiar w okolicy tonu CW
                 var fin=await MeasureNear(pitch,TuneBigHz);
@@ -362,13 +358,12 @@ async Task TuneTo(double? target){
             }
         }
         else{
-            string lh="Dostrój";
-            AppLog.Add(lh,now!=null ? $"sprawdzenie: sygnał na {now:0.0} Hz (ton {pitch:0} Hz)" : "sprawdzenie: sygnał niewyraźny — bez poprawki");
+            AppLog.Add("Dostrój",now!=null ? $"sprawdzenie: sygnał na {now:0.0} Hz (ton {pitch:0} Hz)" : "sprawdzenie: sygnał niewyraźny — bez poprawki");
         }
         // zaznaczenie na zmierzonym szczycie sygnału
         if(now is {} nf && _selHz==pitch) _selHz=Math.Round(nf,1);
         ApplySoftParams();
-        SetHealth(Health.Ok,$"{T("tune","Dostrój")}: {App.Tc(tunedFreq.Message)} ({tunedFreq.ToHz/1000.0:0.00} kHz) · "+
+        SetHealth(Health.Ok,$"{T("tune","Dostrój")}: {App.Tc(tuneRes.Message)} ({tuneRes.ToHz/1000.0:0.00} kHz) · "+
             (now!=null ? Tn("tuneNow","sygnał teraz # Hz, Twój ton CW # Hz",now.Value.ToString("0"),pitch.ToString("0")) : Tn("tunePitchTip","Twój ton CW: # Hz",pitch.ToString("0")))+
             FilterCenterWarning(pitch)+ModeWarning());
     }catch(Exception ex){ App.LogError("Dostrój",ex); }

@@ -74,7 +74,7 @@ public partial class MainWindow : Window
     private readonly Stopwatch _decodeSw = new();
     private readonly DispatcherTimer _progressTimer = new() { Interval = TimeSpan.FromMilliseconds(250) };
     private DateTime _listenAt = DateTime.MinValue;
-    private double _viewAuto = 3000;
+    private double _viewAuto = SpecHz;
     private readonly BandSmoother _band = new();
     private readonly SpectrumHistory _hist = new(600);
     private readonly AutoStation _auto = new();
@@ -395,7 +395,7 @@ public partial class MainWindow : Window
         // Settings are opened on tab 6 when the About window asks for help. OpenGuide then picks
         // one guide, and any other value opens nothing.
         if (about.OpenHelp)
-            await OpenSettings(6);
+            await OpenSettings(SettingsWindow.PageHelp);
         switch (about.OpenGuide)
         {
             case "wizard":
@@ -421,8 +421,8 @@ public partial class MainWindow : Window
         // In multi mode the header is the section header text alone. Otherwise the main-field
         // title is put in front of it.
         btnMainAi.Click += (_, _) =>
-            OpenAiFor(ShownLines, MultiOn ? tbMainHeadText()
-                       : T("aiMainTitle", "Główne pole") + " · " + tbMainHeadText(), main: true);
+            OpenAiFor(ShownLines, MultiOn ? MainHeadText()
+                       : T("aiMainTitle", "Główne pole") + " · " + MainHeadText(), main: true);
         btnMainAiSolo.Click += (_, _) =>
             OpenAiFor(ShownLines, T("aiMainTitle", "Główne pole"), main: true);
         Activated += (_, _) => UpdateAiButtons();
@@ -435,7 +435,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Tekst nagłówka sekcji złożony z jej bloków tekstowych.</summary>
-    private string tbMainHeadText() => string.Join(" ",
+    private string MainHeadText() => string.Join(" ",
         spMainHead.Children.OfType<TextBlock>().Select(t => t.Text).Where(t => !string.IsNullOrEmpty(t)));
 
     private void UpdateAiButtons()
