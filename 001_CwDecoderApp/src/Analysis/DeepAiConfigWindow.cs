@@ -152,7 +152,7 @@ public sealed class DeepAiConfigWindow : Window
         var ok = new Button { Content = App.Lang.G("OK", "OK"), IsDefault = true, MinWidth = 80 };
         ok.Classes.Add("green");
         var cancel = new Button { Content = App.Lang.G("Cancel", "Anuluj"), IsCancel = true, MinWidth = 80 };
-        var closedByButton = false;
+        var saved = false;
         ok.Click += (_, _) =>
         {
             s.DeepAi = _on.IsChecked == true;
@@ -164,23 +164,17 @@ public sealed class DeepAiConfigWindow : Window
             try { s.Save(); } catch { }
             SavePrompt(DeepAi.Kind.Fix, _pFix.Text ?? "");
             SavePrompt(DeepAi.Kind.Explain, _pExplain.Text ?? "");
-            closedByButton = true;
+            saved = true;
             Close();
         };
-        // The Test page saves prompts to their files before each run, so Cancel must write the
-        // starting texts back to leave the files as they were.
-        cancel.Click += (_, _) =>
-        {
-            // the prompts are reverted too
-            SavePrompt(DeepAi.Kind.Fix, startFix);
-            SavePrompt(DeepAi.Kind.Explain, startExplain);
-            closedByButton = true;
-            Close();
-        };
-        // Closing the window any other way than OK or Cancel also writes the starting texts back.
+        cancel.Click += (_, _) => Close();
+        // The Test page saves prompts to their files before each run, so closing without OK, by
+        // Cancel or the window's own button, writes the starting texts back to leave the files as
+        // they were.
         Closed += (_, _) =>
         {
-            if (closedByButton) return;
+            if (saved) return;
+            // the prompts are reverted too
             SavePrompt(DeepAi.Kind.Fix, startFix);
             SavePrompt(DeepAi.Kind.Explain, startExplain);
         };
