@@ -11,6 +11,7 @@ using CwDecoder.App.Engine;
 using CwDecoder.Core;
 using CwDecoder.Core.Kiwi;
 using CwDecoder.Core.Samples;
+using CwDecoder.Core.Scan;
 using CwDecoder.Core.Settings;
 using Prog = CwDecoder.App.App;
 
@@ -208,6 +209,25 @@ public class CollectorJobTests : IDisposable
         });
         using var z = ZipFile.OpenRead(Directory.GetFiles(stub.Share, "A-*.zip").Single());
         Assert.Equal(["analiza.json", "nagranie.flac", "raport.txt"], z.Entries.Select(e => e.Name).Order());
+
+        // An SDR WAV too wide for FLAC goes whole even when the plan cut it in time: the JSON times count from its start.
+        const int rate = 2_400_000;
+        var iq = Path.Combine(_dir, "iq.wav");
+        using (var w = new BinaryWriter(File.Create(iq)))
+        {
+            w.Write("RIFF"u8); w.Write(36 + rate * 4); w.Write("WAVE"u8); w.Write("fmt "u8); w.Write(16); w.Write((short)1); w.Write((short)2);
+            w.Write(rate); w.Write(rate * 4); w.Write((short)4); w.Write((short)16); w.Write("data"u8); w.Write(rate * 4); w.Write(new byte[rate * 4]);
+        }
+        var line = new ScanLine(0.8, 1, [new ScanWord("TEST", 0.9, 0.8, 0.9, 1)]);
+        var res = new FileScan.Result(new IqInfo(7_000_000, rate, rate, null, "podany", true), [],
+            [new("40m", 6_500_000, 0.8, 0.9, 20, 20, [], [line]), new("40m", 7_500_000, 0.8, 0.9, 20, 20, [], [line])]);
+        var built = AnalysisPackage.Build(iq, res, new AnalysisPackage.Meta("A-iq", "x", "x", "Fast", 0, 0, null, null, _ => false),
+            new AnalysisTrim.Plan(AnalysisTrim.BandFor(res), 0.6, 1, 1, 0, 0, 0, 0), _dir, null, CancellationToken.None);
+        using var pkg = ZipFile.OpenRead(built.ZipPath);
+        using var json = JsonDocument.Parse(pkg.GetEntry("analiza.json")!.Open());
+        var src = json.RootElement.GetProperty("source");
+        Assert.Equal((1.0, 0.0, rate), (built.Seconds, src.GetProperty("trim").GetProperty("t0").GetDouble(), src.GetProperty("sample_rate").GetInt32()));
+        Assert.Equal(0.8, json.RootElement.GetProperty("conversations")[0].GetProperty("lines")[0].GetProperty("words")[0].GetProperty("t0").GetDouble());
     }
 
     [Fact]

@@ -5,7 +5,8 @@
  * audio takes one of four paths: SDR WAV decimated and cut straight to FLAC, compressed audio
  * decoded and cut to mono 16-bit FLAC, low-rate WAV re-encoded to FLAC, or a byte-for-byte copy.
  * The same plan drives the audio cut, the source description and the JSON times, so conversations,
- * lines and words are shifted by plan.T0 to match the stored audio.
+ * lines and words are shifted by plan.T0 to match the stored audio; a copy holds the whole recording,
+ * so its plan becomes the whole recording first.
  */
 using System.Globalization;
 using System.IO.Compression;
@@ -29,8 +30,8 @@ public static class AnalysisPackage
         double? CenterHz, DateTime? StartUtc, Func<ScanWord, bool> Edited);
 
     /// <summary>
-    /// Seconds is copied from plan.Seconds, the requested cut length, not measured from the written
-    /// audio.
+    /// Seconds is copied from plan.Seconds, the requested cut length (the whole recording for a
+    /// copy), not measured from the written audio.
     /// </summary>
     public sealed record Built(string ZipPath, long Bytes, bool Sdr, double Seconds, string AudioName);
 
@@ -177,6 +178,9 @@ public static class AnalysisPackage
                 {
                     // wav-wysokie-pasmo / mp3 / flac / ogg: kopia 1:1 (mp3/flac już skompresowane → store).
                     audioName = "nagranie" + ext;
+                    // Kopia to całe nagranie w całym paśmie: opis i czasy w JSON liczone od jego początku.
+                    plan = plan with { Band = new(res.Info.CenterHz, res.Info.SampleRate, 1, res.Info.CenterHz - res.Info.SampleRate / 2.0, res.Info.CenterHz + res.Info.SampleRate / 2.0), T0 = 0, T1 = plan.TotalS };
+                    audioS = plan.Seconds;
                     // PCM WAV gets Fastest deflate; already-compressed formats are stored.
                     using (var es = zip.CreateEntry(audioName, ext == ".wav" ? CompressionLevel.Fastest : CompressionLevel.NoCompression).Open())
                     using (var rs = File.OpenRead(src))
