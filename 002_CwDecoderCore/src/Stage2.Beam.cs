@@ -210,7 +210,7 @@ public sealed partial class Stage2
     }
 
     /// <summary>
-    /// Aligns a template of (mark symbol, following edge) pairs to the marks from index i, allowing
+    /// Aligns a template of (mark symbol, edge before it) pairs to the marks from index i, allowing
     /// up to maxEdits deletions or insertions. For each number of marks that completes the
     /// template, it returns the best score and the (template position, mark index) alignment,
     /// ordered by that count. A first mark scoring below -4 for the needed symbol rejects the
