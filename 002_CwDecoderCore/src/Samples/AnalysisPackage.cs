@@ -179,7 +179,7 @@ public static class AnalysisPackage
                     // wav-wysokie-pasmo / mp3 / flac / ogg: kopia 1:1 (mp3/flac już skompresowane → store).
                     audioName = "nagranie" + ext;
                     // Kopia to całe nagranie w całym paśmie: opis i czasy w JSON liczone od jego początku.
-                    plan = plan with { Band = new(res.Info.CenterHz, res.Info.SampleRate, 1, res.Info.CenterHz - res.Info.SampleRate / 2.0, res.Info.CenterHz + res.Info.SampleRate / 2.0), T0 = 0, T1 = plan.TotalS };
+                    plan = plan with { Band = AnalysisTrim.WholeBand(res.Info), T0 = 0, T1 = plan.TotalS };
                     audioS = plan.Seconds;
                     // PCM WAV gets Fastest deflate; already-compressed formats are stored.
                     using (var es = zip.CreateEntry(audioName, ext == ".wav" ? CompressionLevel.Fastest : CompressionLevel.NoCompression).Open())

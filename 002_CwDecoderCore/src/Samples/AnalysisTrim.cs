@@ -61,7 +61,7 @@ public static class AnalysisTrim
         var info = res.Info;
         int sr = info.SampleRate;
         if (!info.IsIq || res.Conversations.Count == 0)
-            return new(info.CenterHz, sr, 1, info.CenterHz - sr / 2.0, info.CenterHz + sr / 2.0);
+            return WholeBand(info);
         double lo = Math.Max(info.CenterHz - sr / 2.0, res.Conversations.Min(c => c.Hz) - MarginHz);
         double hi = Math.Min(info.CenterHz + sr / 2.0, res.Conversations.Max(c => c.Hz) + MarginHz);
 
@@ -73,11 +73,15 @@ public static class AnalysisTrim
         for (int cand = 2; cand <= sr / MinRate; cand++)
             if (sr % cand == 0 && sr / cand >= want) d = cand;
         if (d == 1) // no exact divisor this wide: send it all rather than widen the band
-            return new(info.CenterHz, sr, 1, info.CenterHz - sr / 2.0, info.CenterHz + sr / 2.0);
+            return WholeBand(info);
 
         double center = Math.Round((lo + hi) / 2);
         return new(center, sr / d, d, lo, hi);
     }
+
+    /// <summary>The whole capture, undecimated.</summary>
+    public static Band WholeBand(IqInfo info) =>
+        new(info.CenterHz, info.SampleRate, 1, info.CenterHz - info.SampleRate / 2.0, info.CenterHz + info.SampleRate / 2.0);
 
     /// <summary>
     /// Edit-weighted word confidence per minute of the recording, <c>seconds/60</c>
